@@ -1,0 +1,5 @@
+namespace PririVel.Application.Assistant;
+
+public sealed partial class AssistantOrchestrator
+{
+}

@@ -1,0 +1,11 @@
+namespace PririVel.Domain.OAuth;
+
+public enum OAuthTokenOutcome
+{
+    /// <summary>
+    /// Issued is the only success; InvalidTarget is kept apart from InvalidGrant.
+    /// </summary>
+    Issued,
+    InvalidGrant,
+    InvalidTarget,
+}

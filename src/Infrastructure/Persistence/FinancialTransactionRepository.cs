@@ -1,0 +1,662 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Dapper;
+using PririVel.Abstractions.Persistence;
+using PririVel.Domain.Financial;
+
+namespace PririVel.Infrastructure.Persistence;
+
+/// <summary>
+/// Every command runs on _uow's connection and transaction. Commit, rollback and connection
+/// lifetime belong to the unit of work, not to this class.
+/// </summary>
+public sealed class FinancialTransactionRepository : IFinancialTransactionRepository
+{
+    private readonly IUnitOfWork _uow;
+
+    public FinancialTransactionRepository(IUnitOfWork uow)
+    {
+        _uow = uow;
+    }
+
+    public Task AcquireRepairLockAsync(
+        string tenantId,
+        Guid transactionId,
+        CancellationToken ct)
+    {
+        // The tenant is trimmed, so " t1" and "t1" share a lock. The D format is lowercase and
+        // hyphenated, and every caller must build the same text to meet on the same key.
+        var lockKey = StableRepairLockKey(
+            $"{tenantId.Trim()}|financial_transaction_repair|{transactionId:D}");
+
+        // The lock is scoped to the transaction and is released at commit or rollback, never
+        // explicitly. With no open _uow.Transaction it would end with this one statement and
+        // serialize nothing. Two different inputs that hash to the same key also wait on each
+        // other.
+        const string sql = "select pg_advisory_xact_lock(@LockKey);";
+
+        return _uow.Connection.ExecuteAsync(
+            new CommandDefinition(
+                sql,
+                new { LockKey = lockKey },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+    }
+
+    public async Task<FinancialTransaction> InsertAsync(
+        FinancialTransaction transaction,
+        IReadOnlyList<FinancialEntry> entries,
+        CancellationToken ct)
+    {
+        FinancialTransactionRules.EnsureCanPersist(transaction, entries);
+
+        // This check runs after EnsureCanPersist, so an empty list is rejected even if those rules
+        // allow it.
+        if (entries.Count == 0)
+            throw new InvalidOperationException("Financial transaction must contain at least one entry.");
+
+        const string insertTransactionSql = @"
+INSERT INTO financial_transactions
+(
+    id,
+    tenant_id,
+    occurred_at_utc,
+    direction,
+    nature,
+    currency,
+    description,
+    classification_category,
+    classification_confidence,
+    classification_source,
+    classification_version,
+    classification_reasons_json,
+    source_type,
+    source_id
+)
+VALUES
+(
+    COALESCE(@Id, gen_random_uuid()),
+    @TenantId,
+    @OccurredAtUtc,
+    @Direction,
+    @Nature,
+    @Currency,
+    @Description,
+    @ClassificationCategory,
+    @ClassificationConfidence,
+    @ClassificationSource,
+    @ClassificationVersion,
+    @ClassificationReasonsJson,
+    @SourceType,
+    @SourceId
+)
+RETURNING
+    id AS Id,
+    tenant_id AS TenantId,
+    occurred_at_utc AS OccurredAtUtc,
+    direction AS DirectionRaw,
+    nature AS NatureRaw,
+    currency AS Currency,
+    description AS Description,
+    classification_category AS ClassificationCategory,
+    classification_confidence AS ClassificationConfidence,
+    classification_source AS ClassificationSource,
+    classification_version AS ClassificationVersion,
+    classification_reasons_json AS ClassificationReasonsJson,
+    source_type AS SourceType,
+    source_id AS SourceId,
+    created_utc AS CreatedUtc;";
+
+        // RETURNING reads back the columns the database filled in, such as a generated id and
+        // created_utc, within the same round trip.
+        var createdTransaction = await _uow.Connection.QuerySingleAsync<FinancialTransactionRow>(
+            new CommandDefinition(
+                insertTransactionSql,
+                new
+                {
+                    transaction.Id,
+                    transaction.TenantId,
+                    transaction.OccurredAtUtc,
+                    Direction = transaction.Direction.ToString(),
+                    Nature = transaction.Nature.ToString(),
+                    transaction.Currency,
+                    transaction.Description,
+                    transaction.ClassificationCategory,
+                    transaction.ClassificationConfidence,
+                    transaction.ClassificationSource,
+                    transaction.ClassificationVersion,
+                    transaction.ClassificationReasonsJson,
+                    transaction.SourceType,
+                    transaction.SourceId
+                },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+
+        // Entries are linked to the id the database returned, not to entry.FinancialTransactionId.
+        // This holds even when the id was generated by gen_random_uuid.
+        var createdTransactionId = createdTransaction.Id;
+        var createdEntries = new List<FinancialEntry>(entries.Count);
+
+        const string insertEntrySql = @"
+INSERT INTO financial_entries
+(
+    id,
+    financial_transaction_id,
+    tenant_id,
+    financial_account_id,
+    amount,
+    currency,
+    description,
+    entry_kind,
+    entry_nature
+)
+VALUES
+(
+    COALESCE(@Id, gen_random_uuid()),
+    @FinancialTransactionId,
+    @TenantId,
+    @FinancialAccountId,
+    @Amount,
+    @Currency,
+    @Description,
+    @EntryKind,
+    @EntryNature
+)
+RETURNING
+    id AS Id,
+    financial_transaction_id AS FinancialTransactionId,
+    tenant_id AS TenantId,
+    financial_account_id AS FinancialAccountId,
+    amount AS Amount,
+    currency AS Currency,
+    description AS Description,
+    entry_kind AS EntryKind,
+    entry_nature AS EntryNature,
+    created_utc AS CreatedUtc;";
+
+        foreach (var entry in entries)
+        {
+            // Entries are inserted one at a time, in list order, inside the caller's transaction.
+            // If one fails, the rows already written stay until that transaction is rolled back.
+            var createdEntry = await _uow.Connection.QuerySingleAsync<FinancialEntryRow>(
+                new CommandDefinition(
+                    insertEntrySql,
+                    new
+                    {
+                        entry.Id,
+                        FinancialTransactionId = createdTransactionId,
+                        entry.TenantId,
+                        entry.FinancialAccountId,
+                        entry.Amount,
+                        entry.Currency,
+                        entry.Description,
+                        entry.EntryKind,
+                        entry.EntryNature
+                    },
+                    _uow.Transaction,
+                    commandFlags: CommandFlags.Buffered,
+                    cancellationToken: ct));
+
+            createdEntries.Add(MapEntryRow(createdEntry));
+        }
+
+        var result = MapTransactionRow(createdTransaction);
+        result.Entries = createdEntries;
+        return result;
+    }
+
+    public async Task<int> InsertEntriesAsync(
+        string tenantId,
+        Guid transactionId,
+        IReadOnlyList<FinancialEntry> entries,
+        CancellationToken ct)
+    {
+        if (string.IsNullOrWhiteSpace(tenantId))
+            throw new InvalidOperationException("TenantId is required.");
+
+        if (transactionId == Guid.Empty)
+            throw new InvalidOperationException("TransactionId is required.");
+
+        // An empty list is allowed here and makes no database call, unlike InsertAsync.
+        if (entries.Count == 0)
+            return 0;
+
+        const string sql = @"
+INSERT INTO financial_entries
+(
+    id,
+    financial_transaction_id,
+    tenant_id,
+    financial_account_id,
+    amount,
+    currency,
+    description,
+    entry_kind,
+    entry_nature
+)
+VALUES
+(
+    COALESCE(@Id, gen_random_uuid()),
+    @FinancialTransactionId,
+    @TenantId,
+    @FinancialAccountId,
+    @Amount,
+    @Currency,
+    @Description,
+    @EntryKind,
+    @EntryNature
+);";
+
+        var inserted = 0;
+
+        foreach (var entry in entries)
+        {
+            // Each insert reports 1, so the sum is the number of entries written.
+            inserted += await _uow.Connection.ExecuteAsync(
+                new CommandDefinition(
+                    sql,
+                    new
+                    {
+                        entry.Id,
+                        FinancialTransactionId = transactionId,
+                        TenantId = tenantId.Trim(),
+                        entry.FinancialAccountId,
+                        entry.Amount,
+                        entry.Currency,
+                        entry.Description,
+                        entry.EntryKind,
+                        entry.EntryNature
+                    },
+                    _uow.Transaction,
+                    commandFlags: CommandFlags.Buffered,
+                    cancellationToken: ct));
+        }
+
+        return inserted;
+    }
+
+    private static FinancialTransaction MapTransactionRow(FinancialTransactionRow row)
+    {
+        // Stored text that no longer names an enum member maps to Unknown instead of throwing, so
+        // old rows still load. Parsing ignores case.
+        var direction =
+            Enum.TryParse<TransactionDirection>(row.DirectionRaw, true, out var d)
+                ? d
+                : TransactionDirection.Unknown;
+
+        var nature =
+            Enum.TryParse<TransactionNature>(row.NatureRaw, true, out var n)
+                ? n
+                : TransactionNature.UnknownNature;
+
+        return new FinancialTransaction
+        {
+            Id = row.Id,
+            TenantId = row.TenantId,
+            OccurredAtUtc = row.OccurredAtUtc,
+            Direction = direction,
+            Nature = nature,
+            Currency = row.Currency,
+            Description = row.Description,
+            ClassificationCategory = row.ClassificationCategory,
+            ClassificationConfidence = row.ClassificationConfidence,
+            ClassificationSource = row.ClassificationSource,
+            ClassificationVersion = row.ClassificationVersion,
+            ClassificationReasonsJson = row.ClassificationReasonsJson,
+            SourceType = row.SourceType,
+            SourceId = row.SourceId,
+            CreatedUtc = row.CreatedUtc
+        };
+    }
+
+    /// <summary>
+    /// Returns a deterministic 64-bit lock key for the given text. The same text always gives the
+    /// same key.
+    /// </summary>
+    private static long StableRepairLockKey(string input)
+    {
+        unchecked
+        {
+            // These are the 64-bit FNV-1a offset basis and prime. The key must not change between
+            // processes or restarts, which string.GetHashCode cannot promise because .NET
+            // randomizes it per process. Changing the constants, the hashed text or the loop makes
+            // older and newer code take different locks for the same transaction.
+            ulong hash = 14695981039346656037UL;
+
+            // Each UTF-16 char is XORed in whole, not byte by byte, so this key will not match an
+            // FNV-1a hash of the UTF-8 bytes computed elsewhere.
+            foreach (var c in input)
+            {
+                hash ^= c;
+                hash *= 1099511628211UL;
+            }
+
+            // The cast keeps all 64 bits, so about half of the keys are negative. That is fine for
+            // the bigint that pg_advisory_xact_lock takes.
+            return (long)hash;
+        }
+    }
+
+    private static FinancialEntry MapEntryRow(FinancialEntryRow row)
+    {
+        return new FinancialEntry
+        {
+            Id = row.Id,
+            FinancialTransactionId = row.FinancialTransactionId,
+            TenantId = row.TenantId,
+            FinancialAccountId = row.FinancialAccountId,
+            Amount = row.Amount,
+            Currency = row.Currency,
+            Description = row.Description,
+            EntryKind = row.EntryKind,
+            EntryNature = row.EntryNature,
+            CreatedUtc = row.CreatedUtc
+        };
+    }
+
+    private sealed class FinancialTransactionRow
+    {
+        public Guid Id { get; set; }
+        public string TenantId { get; set; } = string.Empty;
+        public DateTime OccurredAtUtc { get; set; }
+        public string DirectionRaw { get; set; } = string.Empty;
+        public string NatureRaw { get; set; } = string.Empty;
+        public string Currency { get; set; } = "EUR";
+        public string? Description { get; set; }
+        public string? ClassificationCategory { get; set; }
+        public decimal? ClassificationConfidence { get; set; }
+        public string? ClassificationSource { get; set; }
+        public string? ClassificationVersion { get; set; }
+        public string? ClassificationReasonsJson { get; set; }
+        public string? SourceType { get; set; }
+        public string? SourceId { get; set; }
+        public DateTimeOffset? CreatedUtc { get; set; }
+    }
+
+    private sealed class FinancialEntryRow
+    {
+        public Guid Id { get; set; }
+        public Guid FinancialTransactionId { get; set; }
+        public string TenantId { get; set; } = string.Empty;
+        public Guid FinancialAccountId { get; set; }
+        public decimal Amount { get; set; }
+        public string Currency { get; set; } = "EUR";
+        public string? Description { get; set; }
+        public string? EntryKind { get; set; }
+        public string? EntryNature { get; set; }
+        public DateTimeOffset? CreatedUtc { get; set; }
+    }
+
+    public async Task<int> DeleteBySourceAsync(
+    string tenantId,
+    string sourceType,
+    string sourceId,
+    CancellationToken ct)
+    {
+        // Every transaction with this source is removed, so the result can be more than 1. This
+        // statement touches only financial_transactions.
+        const string sql = @"
+DELETE FROM financial_transactions
+WHERE tenant_id = @TenantId
+  AND source_type = @SourceType
+  AND source_id = @SourceId;";
+
+        return await _uow.Connection.ExecuteAsync(
+            new CommandDefinition(
+                sql,
+                new { TenantId = tenantId, SourceType = sourceType, SourceId = sourceId },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+    }
+
+    public async Task<IReadOnlyList<FinancialEntry>> ListEntriesAsync(
+    string tenantId,
+    Guid transactionId,
+    CancellationToken ct)
+    {
+        const string sql = @"
+SELECT
+    id AS Id,
+    financial_transaction_id AS FinancialTransactionId,
+    tenant_id AS TenantId,
+    financial_account_id AS FinancialAccountId,
+    amount AS Amount,
+    currency AS Currency,
+    description AS Description,
+    entry_kind AS EntryKind,
+    entry_nature AS EntryNature,
+    created_utc AS CreatedUtc
+FROM financial_entries
+WHERE tenant_id = @TenantId
+  AND financial_transaction_id = @TransactionId
+ORDER BY id;";
+
+        // The id order is a GUID order, not insertion order.
+        var rows = await _uow.Connection.QueryAsync<FinancialEntryRow>(
+            new CommandDefinition(
+                sql,
+                new { TenantId = tenantId, TransactionId = transactionId },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+
+        return rows.Select(MapEntryRow).ToList();
+    }
+
+    /// <summary>
+    /// Direction and nature are stored as enum names, which matches how MapTransactionRow parses
+    /// them back. Renaming an enum member turns existing rows into Unknown when read.
+    /// </summary>
+    public async Task<int> UpdateClassificationAsync(
+    string tenantId,
+    Guid transactionId,
+    TransactionDirection direction,
+    TransactionNature nature,
+    string? category,
+    decimal? confidence,
+    string source,
+    string version,
+    string? reasonsJson,
+    CancellationToken ct)
+    {
+        const string sql = @"
+UPDATE financial_transactions
+SET
+    direction = @Direction,
+    nature = @Nature,
+    classification_category = @Category,
+    classification_confidence = @Confidence,
+    classification_source = @Source,
+    classification_version = @Version,
+    classification_reasons_json = @ReasonsJson
+WHERE tenant_id = @TenantId
+  AND id = @TransactionId;";
+
+        return await _uow.Connection.ExecuteAsync(
+            new CommandDefinition(
+                sql,
+                new
+                {
+                    TenantId = tenantId,
+                    TransactionId = transactionId,
+                    Direction = direction.ToString(),
+                    Nature = nature.ToString(),
+                    Category = category,
+                    Confidence = confidence,
+                    Source = source,
+                    Version = version,
+                    ReasonsJson = reasonsJson
+                },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+    }
+
+    public async Task<FinancialTransaction?> GetByIdAsync(
+    string tenantId,
+    Guid transactionId,
+    CancellationToken ct)
+{
+    const string sql = @"
+SELECT
+    id AS Id,
+    tenant_id AS TenantId,
+    occurred_at_utc AS OccurredAtUtc,
+    direction AS DirectionRaw,
+    nature AS NatureRaw,
+    currency AS Currency,
+    description AS Description,
+    classification_category AS ClassificationCategory,
+    classification_confidence AS ClassificationConfidence,
+    classification_source AS ClassificationSource,
+    classification_version AS ClassificationVersion,
+    classification_reasons_json AS ClassificationReasonsJson,
+    source_type AS SourceType,
+    source_id AS SourceId,
+    created_utc AS CreatedUtc
+FROM financial_transactions
+WHERE tenant_id = @TenantId
+  AND id = @TransactionId
+LIMIT 1;";
+
+    var row = await _uow.Connection.QuerySingleOrDefaultAsync<FinancialTransactionRow>(
+        new CommandDefinition(
+            sql,
+            new { TenantId = tenantId, TransactionId = transactionId },
+            _uow.Transaction,
+            commandFlags: CommandFlags.Buffered,
+            cancellationToken: ct));
+
+    if (row is null)
+        return null;
+
+    var model = MapTransactionRow(row);
+    // The entries come from a second query. Inside one open transaction both reads see that
+    // transaction's own writes.
+    model.Entries = await ListEntriesAsync(tenantId, transactionId, ct);
+    return model;
+}
+
+    public async Task<FinancialTransaction?> GetBySourceAsync(
+    string tenantId,
+    string sourceType,
+    string sourceId,
+    CancellationToken ct)
+{
+    // If several transactions share a source, the most recently created one is returned. LIMIT 1
+    // keeps QuerySingleOrDefaultAsync from throwing on duplicates.
+    const string sql = @"
+SELECT
+    id AS Id,
+    tenant_id AS TenantId,
+    occurred_at_utc AS OccurredAtUtc,
+    direction AS DirectionRaw,
+    nature AS NatureRaw,
+    currency AS Currency,
+    description AS Description,
+    classification_category AS ClassificationCategory,
+    classification_confidence AS ClassificationConfidence,
+    classification_source AS ClassificationSource,
+    classification_version AS ClassificationVersion,
+    classification_reasons_json AS ClassificationReasonsJson,
+    source_type AS SourceType,
+    source_id AS SourceId,
+    created_utc AS CreatedUtc
+FROM financial_transactions
+WHERE tenant_id = @TenantId
+  AND source_type = @SourceType
+  AND source_id = @SourceId
+ORDER BY created_utc DESC
+LIMIT 1;";
+
+    var row = await _uow.Connection.QuerySingleOrDefaultAsync<FinancialTransactionRow>(
+        new CommandDefinition(
+            sql,
+            new { TenantId = tenantId, SourceType = sourceType, SourceId = sourceId },
+            _uow.Transaction,
+            commandFlags: CommandFlags.Buffered,
+            cancellationToken: ct));
+
+    if (row is null)
+        return null;
+
+    var model = MapTransactionRow(row);
+    // The entries are loaded by the id of the row that was found, since the caller supplied only a
+    // source.
+    model.Entries = await ListEntriesAsync(tenantId, row.Id, ct);
+    return model;
+}
+
+    public async Task<int> UpdateStatementMovementEntryAccountAsync(
+        string tenantId,
+        Guid transactionId,
+        Guid financialAccountId,
+        CancellationToken ct)
+    {
+        // Only statement_movement entries move. Rows already on the target account are skipped, so
+        // the count covers rows actually changed, and 0 means either no match or nothing to do.
+        const string sql = @"
+UPDATE financial_entries
+SET financial_account_id = @FinancialAccountId
+WHERE tenant_id = @TenantId
+  AND financial_transaction_id = @TransactionId
+  AND entry_kind = 'statement_movement'
+  AND financial_account_id <> @FinancialAccountId;";
+
+        return await _uow.Connection.ExecuteAsync(
+            new CommandDefinition(
+                sql,
+                new
+                {
+                    TenantId = tenantId,
+                    TransactionId = transactionId,
+                    FinancialAccountId = financialAccountId
+                },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+    }
+
+    public async Task<int> UpdateSourceIdentityAsync(
+        string tenantId,
+        Guid transactionId,
+        string sourceType,
+        string sourceId,
+        CancellationToken ct)
+    {
+        // IS DISTINCT FROM treats NULL as a comparable value, so a NULL source still counts as
+        // different from a given one. Rewriting the same identity updates nothing and returns 0.
+        const string sql = @"
+UPDATE financial_transactions
+SET
+    source_type = @SourceType,
+    source_id = @SourceId
+WHERE tenant_id = @TenantId
+  AND id = @TransactionId
+  AND (
+        source_type IS DISTINCT FROM @SourceType
+     OR source_id IS DISTINCT FROM @SourceId
+  );";
+
+        return await _uow.Connection.ExecuteAsync(
+            new CommandDefinition(
+                sql,
+                new
+                {
+                    TenantId = tenantId,
+                    TransactionId = transactionId,
+                    SourceType = sourceType,
+                    SourceId = sourceId
+                },
+                _uow.Transaction,
+                commandFlags: CommandFlags.Buffered,
+                cancellationToken: ct));
+    }
+}
