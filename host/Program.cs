@@ -1,0 +1,4 @@
+using Microsoft.Extensions.Hosting;
+using PririVel.Host;
+
+await PririVelHost.Build(args).RunAsync();
