@@ -39,7 +39,7 @@ public sealed partial class AccountingClientCapacityService
         DateTime utcNow, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Member))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.user))
             throw new UnauthorizedAccessException();
 
         var relationship = (await _relationships.ListPortfolioForActorAsync(accountingTenantId, actorUserId, ct))

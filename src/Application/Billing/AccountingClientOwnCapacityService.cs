@@ -35,7 +35,7 @@ public sealed class AccountingClientOwnCapacityService
         string actorUserId, string clientTenantId, DateTime utcNow, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Member))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.user))
             throw new UnauthorizedAccessException();
         var context = await _context.ResolveAsync(clientTenantId, ct);
         if (context.Mode != CompanyCommercialMode.AccountingSponsored ||

@@ -235,7 +235,7 @@ public sealed class AccountingClientPlanService
     {
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
         // A null role, meaning the user has no role in the tenant, also fails this check.
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Administrator or TenantUserRole.Manager))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager))
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant owner or administrator can manage client plans.");
     }

@@ -75,7 +75,7 @@ public class AccountingFirmVerificationService(
     {
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
         // Any other role, including no membership at all, is refused.
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Administrator))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin))
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant owner or administrator can manage the firm verification.");
     }

@@ -64,7 +64,7 @@ public sealed class AccountingProcessingAdministrationService(
         string actorUserId, string accountingTenantId, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Administrator))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin))
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant owner or administrator can configure sponsored processing.");
     }

@@ -30,7 +30,7 @@ public sealed class AccountingProcessingClientReadService(
         // The role is checked on the client tenant, not the firm, so a client can only ever read
         // its own allowance.
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Administrator))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin))
             throw new UnauthorizedAccessException();
         var context = await _experienceContext.ResolveAsync(clientTenantId, ct);
         // Clients not in sponsored mode, or without a linked relationship, get null rather than an
@@ -57,7 +57,7 @@ public sealed class AccountingProcessingClientReadService(
         string actorUserId, string clientTenantId, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Administrator))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin))
             throw new UnauthorizedAccessException();
         var context = await _experienceContext.ResolveAsync(clientTenantId, ct);
         // Without a plan repository the name is always null, even for sponsored clients.

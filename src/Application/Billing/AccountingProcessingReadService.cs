@@ -26,7 +26,7 @@ public sealed class AccountingProcessingReadService(
         CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Administrator))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin))
             throw new UnauthorizedAccessException();
         // The relationship must be in the actor's portfolio and Active; SingleOrDefault throws if
         // the list holds duplicates with that id.

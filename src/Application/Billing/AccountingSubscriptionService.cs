@@ -446,7 +446,7 @@ public sealed class AccountingSubscriptionService
     private async Task RequireAdministratorAsync(string actorUserId, string accountingTenantId, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
-        var allowed = role is TenantUserRole.Owner or TenantUserRole.Administrator or TenantUserRole.Guardian;
+        var allowed = role is TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.superowner;
         if (!allowed)
         {
             throw new UnauthorizedAccessException(

@@ -133,7 +133,7 @@ public class AccountingPortfolioInsightsService
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
         // A null role, meaning the actor is not a member of this firm, is refused in the same way
         // as a viewer.
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Member))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.user))
         {
             return null;
         }
@@ -184,7 +184,7 @@ public class AccountingPortfolioInsightsService
         var role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
         // This is the same gate as processing usage and is checked before configuration, so a
         // caller without permission never learns whether metering is wired.
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Member))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.user))
         {
             return new PortfolioUserActivity(PortfolioUserActivityOutcome.NotPermitted, 0, 0,
                 Array.Empty<ClientUserActivity>(), false);

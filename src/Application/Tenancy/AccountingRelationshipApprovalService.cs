@@ -57,7 +57,7 @@ public sealed class AccountingRelationshipApprovalService
         // Viewer, or no role at all (null), fails this pattern; Owner, Admin and Manager all pass,
         // despite the message naming only owners and administrators.
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Manager))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager))
             throw new UnauthorizedAccessException("Only an owner or administrator of the client tenant can view its accounting relationships.");
         return await _relationships.ListActiveForClientAsync(clientTenantId, ct);
     }
@@ -140,7 +140,7 @@ public sealed class AccountingRelationshipApprovalService
         string relationshipId, string clientTenantId, string actorUserId, bool grant, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Manager))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager))
             throw new UnauthorizedAccessException("Only an owner or administrator of the client tenant can authorize delegated client-user management.");
         // Lookup is scoped to the client tenant, so a relationship id belonging to another client
         // reads as not found rather than being modified.
@@ -160,7 +160,7 @@ public sealed class AccountingRelationshipApprovalService
     public async Task RevokeAsync(string relationshipId, string clientTenantId, string actorUserId, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Manager))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager))
             throw new UnauthorizedAccessException("Only an owner or administrator of the client tenant can end an accounting relationship.");
         var relationship = await _relationships.GetByIdForClientAsync(relationshipId, clientTenantId, ct);
         if (relationship is null)
@@ -207,7 +207,7 @@ public sealed class AccountingRelationshipApprovalService
         // AC-3: only the client tenant's managers decide. AC-4: a forbidden caller is rejected
         // before any UoW transaction begins (`Begin()` is never called).
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
-        if (role is not (TenantUserRole.Owner or TenantUserRole.Admin or TenantUserRole.Manager))
+        if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager))
             throw new UnauthorizedAccessException("Only an owner or administrator of the client tenant can approve or reject accounting relationships.");
         var relationship = await _relationships.GetByIdForClientAsync(relationshipId, clientTenantId, ct);
         if (relationship is null)

@@ -49,7 +49,7 @@ public sealed class AccountingSponsorshipService
         CancellationToken ct)
     {
         TenantUserRole? role = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
-        if (role is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+        if (role is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant administrator can request sponsorship.");
 
@@ -148,7 +148,7 @@ public sealed class AccountingSponsorshipService
         // Owner, Admin and Manager are the only roles allowed here; a null role (not a member)
         // also fails the pattern and is rejected.
         if (await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct)
-                is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+                is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only a client tenant administrator can approve sponsorship.");
 
@@ -217,7 +217,7 @@ public sealed class AccountingSponsorshipService
         string sponsorshipId, string clientTenantId, string actorUserId, CancellationToken ct)
     {
         if (await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct)
-                is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+                is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only a client tenant administrator can end sponsorship.");
 
@@ -247,7 +247,7 @@ public sealed class AccountingSponsorshipService
         string sponsorshipId, string clientTenantId, string actorUserId, CancellationToken ct)
     {
         if (await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct)
-                is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+                is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only a client tenant administrator can reject sponsorship.");
 
@@ -280,7 +280,7 @@ public sealed class AccountingSponsorshipService
         string relationshipId, string accountingTenantId, string actorUserId, CancellationToken ct)
     {
         if (await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct)
-                is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+                is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant administrator can withdraw a sponsorship proposal.");
 
@@ -318,7 +318,7 @@ public sealed class AccountingSponsorshipService
         string relationshipId, string accountingTenantId, string actorUserId, CancellationToken ct)
     {
         if (await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct)
-                is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+                is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant administrator can read its sponsorship proposals.");
 
@@ -339,7 +339,7 @@ public sealed class AccountingSponsorshipService
         string clientTenantId, string actorUserId, CancellationToken ct)
     {
         if (await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct)
-                is not TenantUserRole.Owner and not TenantUserRole.Admin and not TenantUserRole.Manager)
+                is not TenantUserRole.owner and not TenantUserRole.admin and not TenantUserRole.manager)
             throw new UnauthorizedAccessException(
                 "Only a client tenant administrator can see its accounting firms.");
 

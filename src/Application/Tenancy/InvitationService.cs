@@ -276,7 +276,7 @@ public sealed class InvitationService
         // An expiry equal to the current instant still counts as valid. Only a strictly earlier
         // expiry is rejected.
         if (invite == null || invite.Status != TenantInviteStatus.pending
-            || invite.ExpiresAtUtc < DateTimeOffset.UtcNow || invite.Role == TenantUserRole.None)
+            || invite.ExpiresAtUtc < DateTimeOffset.UtcNow || invite.Role == TenantUserRole.none)
         {
             throw new InvalidOperationException(InvalidInviteMessage);
         }

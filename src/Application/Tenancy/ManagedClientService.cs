@@ -52,7 +52,7 @@ public sealed class ManagedClientService
         // The role check runs before the unit of work begins, so an unauthorized caller never
         // opens a transaction or reads the client by NIF.
         var actorRole = await _tenants.GetUserRoleAsync(accountingTenantId, actorUserId, ct);
-        if (actorRole is not (TenantUserRole.Owner or TenantUserRole.Admin))
+        if (actorRole is not (TenantUserRole.owner or TenantUserRole.admin))
         {
             throw new UnauthorizedAccessException(
                 "Only an accounting tenant owner or administrator can create managed clients.");

@@ -513,8 +513,8 @@ public sealed class TenantClosureService
     private async Task RequireOwnerAsync(string tenantId, string actorUserId, CancellationToken ct)
     {
         var role = await _tenants.GetUserRoleAsync(tenantId, actorUserId, ct);
-        // LegacyAdmin has the same rights as Owner here.
-        if (role is not (TenantUserRole.Owner or TenantUserRole.LegacyAdmin))
+        // superowner has the same rights as owner here.
+        if (role is not (TenantUserRole.owner or TenantUserRole.superowner))
             throw new UnauthorizedAccessException("Only an owner of the entity can close or reactivate its account.");
     }
 }

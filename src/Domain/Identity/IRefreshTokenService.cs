@@ -47,10 +47,10 @@ public sealed record AccountDeletionMembership(
 	int OtherActiveOwnerCount)
 {
 	/// <summary>
-	/// Counts both Owner and OwnerInCnc as owners, so removal rules treat either role as one that
+	/// Counts both owner and superowner as owners, so removal rules treat either role as one that
 	/// needs another active owner to remain.
 	/// </summary>
-	public bool IsOwnerOrAbove => Role is TenantUserRole.Owner or TenantUserRole.OwnerInCnc;
+	public bool IsOwnerOrAbove => Role is TenantUserRole.owner or TenantUserRole.superowner;
 }
 
 /// <summary>

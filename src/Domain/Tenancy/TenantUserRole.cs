@@ -10,4 +10,6 @@ public enum TenantUserRole
     owner,
     admin,
     user,
+    manager,
+    none,
 }
