@@ -1,0 +1,65 @@
+// Stands in for the AI invoice extractor (IInvoiceExtractor, a port the host hands in). It reads the
+// file's own text: `label: value` lines for the supplier NIF, the invoice number, the issue date and
+// the totals fill the extraction JSON that InvoiceExtractionJsonMapper reads; a file without such
+// lines gives an empty object.
+// Out of the stubs build (see PririVel.Stubs.csproj) until IInvoiceExtractor compiles.
+using System.Globalization;
+using System.Text;
+using System.Text.Json.Nodes;
+using PririVel.Abstractions.Application;
+
+namespace PririVel.Stubs;
+
+public sealed class InvoiceExtractorStandIn : IInvoiceExtractor
+{
+    /// <summary>Accepted labels (lower case, accents and spaces folded to '_') and their JSON keys.</summary>
+    private static readonly Dictionary<string, string> Labels = new()
+    {
+        ["fornecedor_nif"] = "fornecedor_nif", ["nif_fornecedor"] = "fornecedor_nif", ["supplier_nif"] = "fornecedor_nif",
+        ["numero_fatura"] = "numero_fatura", ["fatura"] = "numero_fatura", ["invoice_number"] = "numero_fatura", ["number"] = "numero_fatura",
+        ["data_emissao"] = "data_emissao", ["data_de_emissao"] = "data_emissao", ["data"] = "data_emissao", ["issue_date"] = "data_emissao", ["date"] = "data_emissao",
+        ["total_liquido"] = "total_liquido", ["net_total"] = "total_liquido",
+        ["iva_valor"] = "iva_valor", ["iva"] = "iva_valor", ["vat"] = "iva_valor",
+        ["total"] = "total",
+    };
+
+    private static readonly HashSet<string> Amounts = ["total_liquido", "iva_valor", "total"];
+
+    public Task<string> ExtractInvoiceJsonAsync(
+        byte[] fileBytes,
+        string fileName,
+        string mimeType,
+        CancellationToken ct,
+        string? tenantNif)
+    {
+        var result = new JsonObject();
+        foreach (var line in Encoding.UTF8.GetString(fileBytes).Split('\n'))
+        {
+            var colon = line.IndexOf(':');
+            if (colon <= 0 || !Labels.TryGetValue(Fold(line[..colon]), out var key) || result.ContainsKey(key))
+                continue;
+            var value = line[(colon + 1)..].Trim();
+            if (Amounts.Contains(key))
+            {
+                if (BankStatementExtractorStandIn.ParseAmount(value) is { } amount)
+                    result[key] = amount;
+            }
+            else if (value.Length > 0)
+            {
+                result[key] = value;
+            }
+        }
+        return Task.FromResult(result.ToJsonString());
+    }
+
+    private static string Fold(string label)
+    {
+        var folded = new StringBuilder();
+        foreach (var c in label.Trim().ToLowerInvariant().Normalize(NormalizationForm.FormD))
+        {
+            if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
+            folded.Append(char.IsWhiteSpace(c) || c == '-' ? '_' : c);
+        }
+        return folded.ToString();
+    }
+}
