@@ -4,11 +4,23 @@ using System.Threading.Tasks;
 namespace PririVel.Abstractions.Application;
 
 /// <summary>Verifies step-up authentication for high-risk reconciliation decisions.</summary>
+/// <remarks>
+/// C3 — recent re-auth gate. Verifies a short-lived "recent re-auth token"
+/// issued by the backend's `/api/users/re-auth` endpoint, which in turn
+/// requires re-entry of the user's password or TOTP.
+///
+/// The token is single-use & TTL-bounded; revocation is enforced through
+/// the LibAuthExchange outbox so the JWT revocation pipeline already in
+/// place for refresh tokens is reused verbatim. There is no per-token
+/// ledger here — that lives in lib online.
+/// </remarks>
 public interface IClosureReauthenticationVerifier
 {
     /// <summary>
     /// Returns true when the token is present and the underlying identity
     /// provider confirms the user re-authenticated (e.g. fresh TOTP).
+    /// Verification consumes the single-use token. Call it once, at the gated action, since a
+    /// repeat with that token should fail.
     /// </summary>
     Task<bool> VerifyAndConsumeAsync(
         string userId,

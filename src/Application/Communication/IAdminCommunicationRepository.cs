@@ -130,3 +130,14 @@ public sealed class AdminCommunicationEmailPaceInfo
     public DateTimeOffset? LastAnySentUtc { get; set; }
     public DateTimeOffset? LastTemplateSentUtc { get; set; }
 }
+
+/// <summary>
+/// One logged admin e-mail, without its body; SentByUserId is null when no admin is recorded.
+/// </summary>
+public sealed class AdminCommunicationEmailLogRow
+{
+    public DateTimeOffset SentUtc { get; set; }
+    public string TemplateKey { get; set; } = string.Empty;
+    public string Subject { get; set; } = string.Empty;
+    public string? SentByUserId { get; set; }
+}

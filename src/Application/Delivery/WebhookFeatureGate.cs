@@ -12,7 +12,7 @@ namespace PririVel.Application.Delivery;
 ///   1. SelfEmployed tenants are always denied.
 ///   2. ESSENTIAL, PROFESSIONAL, or ADVANCED plan → Allow (no trial mode).
 ///   3. Any other plan → Allow while within the 30-day window from tenant.CreatedUtc;
-///      Allow with InTrialMode=true.
+///      Allow with IsTrialActive=true.
 ///   4. After the 30-day window has expired → Deny.
 ///
 /// Entitlement is evaluated at request time against tenant.CreatedUtc rather than
@@ -47,7 +47,7 @@ public sealed class WebhookFeatureGate : IWebhookFeatureGate
 
         if (IsEligiblePlan(planKey))
         {
-            return WebhookFeatureGateResult.Allow(inTrialMode: false);
+            return WebhookFeatureGateResult.Allow(isTrial: false);
         }
 
         // With no tenant the creation time is taken as now, so an unknown tenant is always inside
@@ -58,7 +58,7 @@ public sealed class WebhookFeatureGate : IWebhookFeatureGate
         // creation.
         if (DateTimeOffset.UtcNow <= expiresAt)
         {
-            return WebhookFeatureGateResult.Allow(inTrialMode: true);
+            return WebhookFeatureGateResult.Allow(isTrial: true);
         }
 
         return WebhookFeatureGateResult.Deny(

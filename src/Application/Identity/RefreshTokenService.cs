@@ -49,7 +49,7 @@ public sealed class RefreshTokenService
             UserId: userId,
             TokenHash: Hash(secret),
             DeviceLabel: NormalizeLabel(deviceLabel),
-            IssuedUtc: now,
+            CreatedUtc: now,
             ExpiresUtc: expires,
             AbsoluteExpiresUtc: now.AddDays(_options.AbsoluteDays),
             RotatedUtc: null,

@@ -103,7 +103,8 @@ public sealed class OAuthAuthorizationService : IOAuthAuthorizationService
             "pending",
             null,
             now,
-            now.AddMinutes(_options.RequestTtlMinutes));
+            now.AddMinutes(_options.RequestTtlMinutes),
+            null);
 
         // The insert runs before the purge, and the purge cutoff is in the past. With
         // RequestRetentionHours = 24, only requests created more than a day ago are removed, so
@@ -219,7 +220,7 @@ public sealed class OAuthAuthorizationService : IOAuthAuthorizationService
             var grant = await _grants.FindActiveEquivalentAsync(userId, decided.ClientId, decided.Resource, scopes, ct);
             if (grant is null)
             {
-                grant = new OAuthGrantRecord(Guid.NewGuid(), userId, decided.ClientId, decided.Resource, scopes, "active", now);
+                grant = new OAuthGrantRecord(Guid.NewGuid(), userId, decided.ClientId, decided.Resource, scopes, "active", now, null, null, null);
                 await _grants.InsertGrantAsync(grant, ct);
             }
 
@@ -227,7 +228,7 @@ public sealed class OAuthAuthorizationService : IOAuthAuthorizationService
             // CodeTtlSeconds = 60, the code is redeemable until now + 60 s.
             var code = OAuthSecrets.NewSecret();
             await _tokens.InsertCodeAsync(
-                new OAuthAuthorizationCodeRecord(OAuthSecrets.Hash(code), grant.Id, decided.Id, decided.RedirectUri, decided.CodeChallenge, now, now.AddSeconds(_options.CodeTtlSeconds)),
+                new OAuthAuthorizationCodeRecord(OAuthSecrets.Hash(code), grant.Id, decided.Id, decided.RedirectUri, decided.CodeChallenge, now, now.AddSeconds(_options.CodeTtlSeconds), null),
                 ct);
 
             _uow.Commit();

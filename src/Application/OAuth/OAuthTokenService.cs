@@ -58,7 +58,7 @@ public sealed class OAuthTokenService : IOAuthTokenService
                 if (existing?.ConsumedUtc is not null)
                 {
                     // An auth code presented after consumption means replay or theft.
-                    await _grants.RevokeAsync(existing.GrantId, tenantId: null, userId: null,
+                    await _grants.RevokeAsync(existing.GrantId, ownerUserId: null, clientId: null,
                         reason: "code_replay", now, ct);
                 }
                 // Commit rather than roll back so the replay revocation persists.
@@ -75,7 +75,7 @@ public sealed class OAuthTokenService : IOAuthTokenService
             {
                 // A consumed code that fails verification revokes the whole grant, not just this
                 // attempt.
-                await _grants.RevokeAsync(consumed.GrantId, tenantId: null, userId: null,
+                await _grants.RevokeAsync(consumed.GrantId, ownerUserId: null, clientId: null,
                     reason: "code_verification_failed", now, ct);
                 _uow.Commit();
                 return OAuthTokenIssue.Failed(OAuthTokenOutcome.InvalidGrant);
@@ -108,11 +108,11 @@ public sealed class OAuthTokenService : IOAuthTokenService
                 TokenHash: OAuthSecrets.Hash(secret),
                 GrantId: grant.Id,
                 FamilyId: Guid.NewGuid(),
-                IssuedUtc: now,
+                CreatedUtc: now,
                 ExpiresUtc: expires,
                 ConsumedUtc: null,
                 RevokedUtc: null,
-                SupersededByHash: null), ct);
+                ReplacedByHash: null), ct);
 
             await _grants.TouchLastUsedAsync(grant.Id, now, TimeSpan.FromSeconds(_options.LastUsedTouchSeconds), ct);
             _uow.Commit();
@@ -152,7 +152,7 @@ public sealed class OAuthTokenService : IOAuthTokenService
                 // Reuse of an already-rotated token revokes the grant; the revocation is
                 // committed.
                 if (existing?.ConsumedUtc is not null)
-                    await _grants.RevokeAsync(existing.GrantId, tenantId: null, userId: null, reason: "refresh_replay", now, ct);
+                    await _grants.RevokeAsync(existing.GrantId, ownerUserId: null, clientId: null, reason: "refresh_replay", now, ct);
                 _uow.Commit();
                 return OAuthTokenIssue.Failed(OAuthTokenOutcome.InvalidGrant);
             }

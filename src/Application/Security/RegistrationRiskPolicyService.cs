@@ -99,8 +99,8 @@ public class RegistrationRiskPolicyService : IRegistrationRiskPolicyService
     private bool IsFreeProvider(string normalizedDomain) =>
         MatchesAny(normalizedDomain, _freeDomains);
 
-    private static HashSet<string> BuildDomainSet(IEnumerable<string> domains) =>
-        domains
+    private static HashSet<string> BuildDomainSet(IEnumerable<string>? domains) =>
+        (domains ?? [])
             .Where(domain => !string.IsNullOrWhiteSpace(domain))
             .Select(NormalizeDomain)
             .Where(domain => !string.IsNullOrWhiteSpace(domain))

@@ -1,3 +1,5 @@
+using PririVel.Domain.Tenancy;
+
 namespace PririVel.Domain.Identity;
 
 public sealed record UserAccountDeletionPreview(

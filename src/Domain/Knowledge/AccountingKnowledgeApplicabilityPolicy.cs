@@ -1,5 +1,3 @@
-using PririVel.Application.Contracts.Knowledge;
-
 namespace PririVel.Domain.Knowledge;
 
 /// <summary>
@@ -114,10 +112,10 @@ public static class AccountingKnowledgeApplicabilityPolicy
                 .Select(static r => ToMatch(r, KnowledgeApplicabilityState.Conflict, Array.Empty<string>()))
                 .ToList();
             return new KnowledgeLookupResult(
-                state: KnowledgeApplicabilityState.Conflict,
-                reason: KnowledgeLookupReason.OverlappingVersions,
-                matched: matches,
-                missingInputs: Array.Empty<string>());
+                State: KnowledgeApplicabilityState.Conflict,
+                Reason: KnowledgeLookupReason.OverlappingVersions,
+                Matches: matches,
+                MissingInputs: Array.Empty<string>());
         }
 
         var attributes = BuildAttributes(query);
@@ -144,10 +142,10 @@ public static class AccountingKnowledgeApplicabilityPolicy
                 .Select(static e => ToMatch(e.Rule, KnowledgeApplicabilityState.Conflict, Array.Empty<string>()))
                 .ToList();
             return new KnowledgeLookupResult(
-                state: KnowledgeApplicabilityState.Conflict,
-                reason: KnowledgeLookupReason.ExclusiveRulesConflict,
-                matched: conflicted,
-                missingInputs: Array.Empty<string>());
+                State: KnowledgeApplicabilityState.Conflict,
+                Reason: KnowledgeLookupReason.ExclusiveRulesConflict,
+                Matches: conflicted,
+                MissingInputs: Array.Empty<string>());
         }
 
         var applicableGroups = applicable
@@ -187,10 +185,10 @@ public static class AccountingKnowledgeApplicabilityPolicy
             }
 
             return new KnowledgeLookupResult(
-                state: KnowledgeApplicabilityState.Applicable,
-                reason: KnowledgeLookupReason.None,
-                matched: matched,
-                missingInputs: UnionMissing(insufficient));
+                State: KnowledgeApplicabilityState.Applicable,
+                Reason: KnowledgeLookupReason.None,
+                Matches: matched,
+                MissingInputs: UnionMissing(insufficient));
         }
 
         // No rule fully matched, but some lack only inputs, so the caller is asked for the missing
@@ -202,10 +200,10 @@ public static class AccountingKnowledgeApplicabilityPolicy
 
         // Reached only when every surviving rule had a mismatching value.
         return new KnowledgeLookupResult(
-            state: KnowledgeApplicabilityState.NotApplicable,
-            reason: KnowledgeLookupReason.None,
-            matched: Array.Empty<KnowledgeRuleMatch>(),
-            missingInputs: Array.Empty<string>());
+            State: KnowledgeApplicabilityState.NotApplicable,
+            Reason: KnowledgeLookupReason.None,
+            Matches: Array.Empty<KnowledgeRuleMatch>(),
+            MissingInputs: Array.Empty<string>());
     }
 
     /// <summary>
@@ -224,10 +222,10 @@ public static class AccountingKnowledgeApplicabilityPolicy
         }
 
         return new KnowledgeLookupResult(
-            state: KnowledgeApplicabilityState.InsufficientData,
-            reason: KnowledgeLookupReason.MissingInputs,
-            matched: matched,
-            missingInputs: UnionMissing(insufficient));
+            State: KnowledgeApplicabilityState.InsufficientData,
+            Reason: KnowledgeLookupReason.MissingInputs,
+            Matches: matched,
+            MissingInputs: UnionMissing(insufficient));
     }
 
     /// <summary>
@@ -349,9 +347,9 @@ public static class AccountingKnowledgeApplicabilityPolicy
             Version: rule.Version,
             Title: rule.Title,
             RuleSummary: state == KnowledgeApplicabilityState.Applicable ? rule.RuleSummary : null,
-            State: state,
-            Missing: missing,
-            Authority: rule.SourceAuthority,
+            ApplicabilityState: state,
+            MissingInputs: missing,
+            SourceAuthority: rule.SourceAuthority,
             SourceDocument: rule.SourceDocument,
             SourceReference: rule.SourceReference,
             SourceUrl: rule.SourceUrl,

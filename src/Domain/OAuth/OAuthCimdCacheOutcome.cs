@@ -1,10 +1,12 @@
 namespace PririVel.Domain.OAuth;
 
 /// <summary>
-/// The only two outcomes are Cached and Rejected; there is no partial state.
+/// Cached, Rejected (metadata fails validation) or IdentifierTaken (the client id already belongs to
+/// a row the cache may not overwrite); there is no partial state.
 /// </summary>
 public enum OAuthCimdCacheOutcome
 {
     Cached,
     Rejected,
+    IdentifierTaken,
 }

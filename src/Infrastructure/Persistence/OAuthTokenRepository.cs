@@ -22,7 +22,7 @@ public sealed class OAuthTokenRepository : IOAuthTokenRepository
 
     public Task InsertCodeAsync(OAuthAuthorizationCodeRecord code, CancellationToken ct) =>
         _uow.Connection.ExecuteAsync(new CommandDefinition(
-            sql: """
+            commandText: """
                 insert into public.oauth_authorization_codes (code_hash, grant_id, request_id, redirect_uri, code_challenge, created_utc, expires_utc)
                 values (@CodeHash, @GrantId, @RequestId, @RedirectUri, @CodeChallenge, @CreatedUtc, @ExpiresUtc);
                 """,
@@ -95,7 +95,7 @@ public sealed class OAuthTokenRepository : IOAuthTokenRepository
     /// </summary>
     public Task InsertRefreshAsync(OAuthRefreshTokenRecord token, CancellationToken ct) =>
         _uow.Connection.ExecuteAsync(new CommandDefinition(
-            sql: """
+            commandText: """
                 insert into public.oauth_refresh_tokens (token_hash, grant_id, family_id, created_utc, expires_utc)
                 values (@TokenHash, @GrantId, @FamilyId, @CreatedUtc, @ExpiresUtc);
                 """,
@@ -163,7 +163,7 @@ public sealed class OAuthTokenRepository : IOAuthTokenRepository
     /// </summary>
     private Task LockGrantOfAsync(string table, string hashColumn, string hash, CancellationToken ct) =>
         _uow.Connection.ExecuteAsync(new CommandDefinition(
-            sql: $"""
+            commandText: $"""
                 select g.id from public.oauth_grants g where g.id = (select x.grant_id from public.{table} x where x.{hashColumn} = @Hash) for no key update of g;
                 """,
             parameters: new { Hash = hash }, transaction: _uow.Transaction,
@@ -235,7 +235,7 @@ public sealed class OAuthTokenRepository : IOAuthTokenRepository
     /// </summary>
     public Task<int> PurgeRefreshAsync(Guid grantId, DateTimeOffset expiredBeforeUtc, CancellationToken ct) =>
         _uow.Connection.ExecuteAsync(new CommandDefinition(
-            sql: "delete from public.oauth_refresh_tokens where grant_id = @GrantId and expires_utc < @Before;",
+            commandText: "delete from public.oauth_refresh_tokens where grant_id = @GrantId and expires_utc < @Before;",
             parameters: new { GrantId = grantId, Before = expiredBeforeUtc.UtcDateTime },
             transaction: _uow.Transaction,
             flags: CommandFlags.Buffered,

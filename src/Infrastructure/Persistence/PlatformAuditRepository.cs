@@ -35,7 +35,7 @@ public sealed class PlatformAuditRepository : IPlatformAuditRepository
     /// Null action or actor means no filter on that column. Total is the full match count before
     /// paging, taken from the window count on the first row.
     /// </summary>
-    public async Task<(IReadOnlyList<PlatformAuditEvent> Events, int Total)> ListAsync(
+    public async Task<(IReadOnlyList<PlatformAuditEvent> Items, int Total)> ListAsync(
         string? action, string? actorUserId, int skip, int take, CancellationToken ct)
     {
         // Ordering by id after occurred_utc keeps pages stable when several events share a

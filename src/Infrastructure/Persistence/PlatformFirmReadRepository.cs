@@ -9,7 +9,7 @@ public sealed class PlatformFirmReadRepository : IPlatformFirmReadRepository
     private readonly IUnitOfWork _uow;
     public PlatformFirmReadRepository(IUnitOfWork uow) { _uow = uow; }
 
-    public async Task<(IReadOnlyList<PlatformFirmSummary> Firms, int Total)> ListAsync(
+    public async Task<(IReadOnlyList<PlatformFirmSummary> Items, int Total)> ListAsync(
         PlatformFirmQuery query, CancellationToken ct)
     {
         // Search matches a case-insensitive substring of the name, a case-sensitive substring of
