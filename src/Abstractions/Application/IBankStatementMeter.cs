@@ -24,14 +24,14 @@ namespace PririVel.Abstractions.Application
         /// evaluated, and a snapshot is returned for downstream
         /// observability and audit logs.
         /// </summary>
-        Task<BankStatementMeterContext> ResolveAsync(
+        Task<BankStatementMeterContext?> ResolveAsync(
             string clientTenantId,
             CancellationToken ct);
 
         /// <summary>
         /// Reserves one import against the active period. The reservation
         /// key is bank_statement_upload_id so retries on the same upload
-        /// are idempotent. Returns null on success; a denial on cap
+        /// are idempotent. Returns None on success; a denial on cap
         /// break so the action can decide how to unwind.
         ///
         /// Phase 2 reserves only the upload-level key. The actual
@@ -41,7 +41,7 @@ namespace PririVel.Abstractions.Application
         /// client_tenant_id = delegado; until then the existing tenant_id =
         /// owner scope is preserved end-to-end.
         /// </summary>
-        Task<BankStatementMeterDenial?> ReserveImportAsync(
+        Task<BankStatementMeterDenial> ReserveImportAsync(
             BankStatementMeterContext context,
             CancellationToken ct);
 

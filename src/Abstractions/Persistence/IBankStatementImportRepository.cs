@@ -202,7 +202,7 @@ public interface IBankStatementImportRepository
     /// one import need their own serialisation.
     /// </summary>
     Task<int> GetNextLineNoAsync(string tenantId, Guid importId, CancellationToken ct);
-    Task<BankStatementLine> InsertLineAsync(BankStatementLine line, CancellationToken ct);
+    Task<BankStatementLine?> InsertLineAsync(BankStatementLine line, CancellationToken ct);
     Task<int> RebindStatementMovementEntriesAccountAsync(
         string tenantId,
         Guid importId,

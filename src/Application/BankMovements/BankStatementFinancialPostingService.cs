@@ -163,8 +163,8 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
                 // Lines flagged as any kind of statement duplicate, or excluded from analytics,
                 // never reach the ledger. This is the cheap pre-check on the unlocked copy and is
                 // repeated after the lock.
-                if (content.DuplicateStatus is BankStatementDuplicateStatus.ExactDuplicate
-                    or BankStatementDuplicateStatus.PotentialDuplicate
+                if (content.DuplicateStatus is BankStatementDuplicateStatus.StrongDuplicateSkipped
+                    or BankStatementDuplicateStatus.SuspectedDuplicate
                     or BankStatementDuplicateStatus.ConfirmedDuplicate
                     or BankStatementDuplicateStatus.InactiveDuplicate
                     || content.ExcludedFromAnalytics)
@@ -220,8 +220,8 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
                         continue;
                     }
 
-                    if (line.DuplicateStatus is BankStatementDuplicateStatus.ExactDuplicate
-                        or BankStatementDuplicateStatus.PotentialDuplicate
+                    if (line.DuplicateStatus is BankStatementDuplicateStatus.StrongDuplicateSkipped
+                        or BankStatementDuplicateStatus.SuspectedDuplicate
                         or BankStatementDuplicateStatus.ConfirmedDuplicate
                         or BankStatementDuplicateStatus.InactiveDuplicate
                         || line.ExcludedFromAnalytics)
@@ -1249,7 +1249,7 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
                 var cleared = await _imports.UpdateImportAccountExternalRefHintAsync(
                     tenantId,
                     request.ImportId,
-                    externalRef: null,
+                    accountExternalRefHint: null,
                     ct);
 
                 if (ownsTransaction)

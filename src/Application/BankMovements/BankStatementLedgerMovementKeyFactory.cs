@@ -27,12 +27,12 @@ internal static class BankStatementLedgerMovementKeyFactory
         // fingerprint.
         var normalizedAccountFingerprint = BankStatementMovementDeduplicationPolicy.NormalizeAccountKey(
             bankAccountFingerprint,
-            origin: null);
+            null);
         if (string.IsNullOrWhiteSpace(normalizedAccountFingerprint))
         {
             normalizedAccountFingerprint = BankStatementMovementDeduplicationPolicy.NormalizeAccountKey(
-                accountFingerprint: null,
-                origin: line.Origin);
+                null,
+                line.Origin);
         }
 
         var normalizedMovType = BankStatementMovementDeduplicationPolicy.NormalizeMovType(line.MovType);

@@ -286,8 +286,8 @@ public sealed class BankStatementLineReprocessService : IBankStatementLineReproc
                 tenantId: tenantId,
                 importId: claimedLine.ImportId,
                 lineId: claimedLine.Id.Value,
-                status: "failed",
-                errorMessage: "import_not_found",
+                phase: "failed",
+                message: "import_not_found",
                 ct: ct);
             return true;
         }
@@ -314,8 +314,8 @@ public sealed class BankStatementLineReprocessService : IBankStatementLineReproc
                     tenantId: tenantId,
                     importId: claimedLine.ImportId,
                     lineId: claimedLine.Id.Value,
-                    status: "failed",
-                    errorMessage: "line_not_found",
+                    phase: "failed",
+                    message: "line_not_found",
                     ct: ct);
                 return true;
             }
@@ -390,7 +390,7 @@ public sealed class BankStatementLineReprocessService : IBankStatementLineReproc
                     tenantId: tenantId,
                     importId: claimedLine.ImportId,
                     lineId: claimedLine.Id.Value,
-                    status: "completed",
+                    phase: "completed",
                     message: "ledger_cleared_non_postable_line",
                     ct: ct);
 
@@ -512,7 +512,7 @@ public sealed class BankStatementLineReprocessService : IBankStatementLineReproc
                 tenantId: tenantId,
                 importId: claimedLine.ImportId,
                 lineId: claimedLine.Id.Value,
-                status: "completed",
+                phase: "completed",
                 message: "ledger_rebuilt",
                 ct: ct);
 
@@ -535,8 +535,8 @@ public sealed class BankStatementLineReprocessService : IBankStatementLineReproc
                 tenantId: tenantId,
                 importId: claimedLine.ImportId,
                 lineId: claimedLine.Id.Value,
-                status: "failed",
-                errorMessage: ex.Message,
+                phase: "failed",
+                message: ex.Message,
                 ct: ct);
             return true;
         }

@@ -31,7 +31,7 @@ public sealed class BankStatementMovementDeduplicationService : IBankStatementMo
 
         // Every branch returns the policy result unchanged, so the status checks here do not
         // change what the caller receives.
-        if (evaluation.DuplicateStatus is BankStatementDuplicateStatus.ProbableDuplicate or BankStatementDuplicateStatus.PossibleDuplicate)
+        if (evaluation.DuplicateStatus is BankStatementDuplicateStatus.SuspectedDuplicate)
         {
             return evaluation;
         }

@@ -1,4 +1,3 @@
-using Application.Shared.Errors;
 using PririVel.Abstractions.Persistence;
 using PririVel.Common.Files;
 using PririVel.Domain.BankMovements;

@@ -98,8 +98,8 @@ public sealed class EFaturaDocumentMatchingService
 		return new EFaturaMatchImportOutcome
 		{
 			Status = failed == 0
-				? EFaturaMatchImportOutcomeStatus.completed
-				: EFaturaMatchImportOutcomeStatus.completed_with_failures,
+				? EFaturaMatchImportOutcomeStatus.Completed
+				: EFaturaMatchImportOutcomeStatus.Failed,
 			RowsEvaluated = rowsForImport.Count,
 			AutoMatchedCount = autoMatched,
 			RowsFailed = failed,
@@ -400,7 +400,7 @@ public sealed class EFaturaDocumentMatchingService
 			Candidates = candidates,
 			Conflicts = ranked,
 			EmptyReason = ranked.Count > 0
-				? EFaturaDocumentCandidateLookupEmptyReason.ConflictOnly
+				? EFaturaDocumentCandidateLookupEmptyReason.ProbableDuplicateAlreadyReconciled
 				: EFaturaDocumentCandidateLookupEmptyReason.NoCompatibleRecord,
 		};
 	}
@@ -453,7 +453,7 @@ public sealed class EFaturaDocumentMatchingService
 		var row = await _efatura.GetRecordByIdAsync(tenantId, recordId, ct);
 		// Only accepted rows with an Issuer NIF can be linked manually. Every other case returns
 		// NotMatched without opening a transaction.
-		if (row is null || row.ParseStatus != EFaturaParseStatus.accepted || string.IsNullOrWhiteSpace(row.IssuerNif))
+		if (row is null || row.ParseStatus != EFaturaRowParseStatus.accepted || string.IsNullOrWhiteSpace(row.IssuerNif))
 			return EFaturaManualMatchOutcome.NotMatched;
 
 		await _uow.BeginAsync(ct);

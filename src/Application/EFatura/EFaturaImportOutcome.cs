@@ -22,7 +22,7 @@ public sealed class EFaturaImportOutcome
         => new()
         {
             Status = rejectedRowCount > 0
-                ? EFaturaImportOutcomeStatus.ImportedWithRejectedRows
+                ? EFaturaImportOutcomeStatus.PartiallyImported
                 : EFaturaImportOutcomeStatus.Imported,
             ImportId = importId,
             RowCount = rowCount,

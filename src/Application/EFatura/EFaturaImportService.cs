@@ -133,8 +133,8 @@ public sealed class EFaturaImportService
             Status = rejectedCount == 0
                 ? EFaturaImportStatus.completed
                 : acceptedCount == 0
-                    ? EFaturaImportStatus.rejected
-                    : EFaturaImportStatus.completed_with_rejected_rows,
+                    ? EFaturaImportStatus.failed
+                    : EFaturaImportStatus.@partial,
             RowCount = allRows.Count,
             AcceptedRowCount = acceptedCount,
             RejectedRowCount = rejectedCount

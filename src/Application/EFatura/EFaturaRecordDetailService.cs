@@ -123,10 +123,10 @@ public sealed class EFaturaRecordDetailService
         // match, and request only when there is no exemption, so at most one of the three is ever
         // non-null.
         var state = match is not null
-            ? EFaturaRecordState.reconciled
-            : exemption is not null ? EFaturaRecordState.excepted
-            : request is not null ? EFaturaRecordState.needs_document
-            : EFaturaRecordState.needs_review;
+            ? EFaturaRecordState.Matched
+            : exemption is not null ? EFaturaRecordState.DocumentExempt
+            : request is not null ? EFaturaRecordState.RequestOpen
+            : EFaturaRecordState.Pending;
 
         return new EFaturaRecordDetail(row, state, match, document, movements, exemption, request);
     }

@@ -161,8 +161,8 @@ public sealed class FinancialTransactionDeduplicationService
                 .First();
 
             FinancialMovementDeduplicationStatus status = bestKey.Confidence == FinancialMovementDeduplicationConfidence.Strong
-                ? FinancialMovementDeduplicationStatus.StrongExistingDuplicate
-                : FinancialMovementDeduplicationStatus.MediumExistingDuplicate;
+                ? FinancialMovementDeduplicationStatus.DuplicateStrong
+                : FinancialMovementDeduplicationStatus.DuplicateMedium;
 
             return new FinancialMovementDeduplicationResult
             {

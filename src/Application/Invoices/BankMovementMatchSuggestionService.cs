@@ -191,13 +191,12 @@ public sealed class BankMovementMatchSuggestionService : IBankMovementMatchSugge
         Guid invoiceId = invoice.Id!.Value;
         decimal invoiceAmount = invoice.TotalAmount!.Value;
         // The due date is preferred over the issue date as the reference; tag matching is scored
-        // separately here, so the policy is told there is none.
+        // separately here, outside the policy.
         ReconciliationCandidateScore evaluatedScore = ReconciliationCandidateScorePolicy.Evaluate(
             relevantDate,
             movement.LineTotal,
             invoice.PaymentDueDate ?? invoice.IssueDate,
-            invoiceAmount,
-            hasTagMatch: false);
+            invoiceAmount);
         decimal score = evaluatedScore.Score;
         List<string> reasons = evaluatedScore.Reasons.ToList();
 

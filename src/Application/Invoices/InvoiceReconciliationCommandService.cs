@@ -52,7 +52,7 @@ public sealed class InvoiceReconciliationCommandService(
         {
             // Locks are taken before reading active allocations so two concurrent saves on the
             // same movement cannot both see the same remaining amount.
-            await allocations.AcquireReconciliationLocksAsync(tenantId, candidate.Id, invoiceId, ct);
+            await allocations.AcquireReconciliationLocksAsync(tenantId, candidate.Id, [invoiceId], ct);
             var activeAllocations = await allocations.ListActiveByMovementAsync(tenantId, candidate.Id, ct);
             // The invoice's own existing links are excluded, since they are replaced below;
             // amounts are summed as absolute values so debits and credits count alike.

@@ -579,7 +579,7 @@ public sealed class ReconciliationEnrichmentService : IReconciliationEnrichmentS
 
         // Credit notes map to income and refund at 0.95; every other doc type to supplies and
         // operational expense at 0.9.
-        var (category, nature, confidence, reason) = invoice.DocType == InvoiceDocType.creditNote
+        var (category, nature, confidence, reason) = invoice.DocType == InvoiceDocType.nota_credito
             ? ("other_income", TransactionNature.refund, 0.95m, "exact_value_date_supplier_match")
             : ("supplies_and_operations", TransactionNature.operational_expense, 0.9m, "bank_statement_rule_based_classification");
 

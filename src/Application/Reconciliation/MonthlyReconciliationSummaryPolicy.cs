@@ -30,8 +30,8 @@ public sealed class MonthlyReconciliationSummaryPolicy
             : !hasValidEFatura
                 ? MonthlyReconciliationStatus.DocumentWithoutEFatura
             : movement.Allocations.Any(x => x.HasValidEFaturaExemption)
-                ? MonthlyReconciliationStatus.ExemptedFromEFatura
-                : MonthlyReconciliationStatus.Conforme;
+                ? MonthlyReconciliationStatus.JustifiedByExemption
+                : MonthlyReconciliationStatus.Complete;
 
         if (hasAllocations && allocatedAmount - Math.Abs(movement.Amount) > AllocationTolerance)
             status = MonthlyReconciliationStatus.AmountDifference;

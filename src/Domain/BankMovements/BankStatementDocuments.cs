@@ -19,9 +19,9 @@ public sealed class BankStatementImport
     public string? PromptVersion { get; set; }
     public string? RawJson { get; set; }
     /// <summary>
-    /// A new import starts as received.
+    /// A new import starts as pending.
     /// </summary>
-    public BankStatementImportStatus Status { get; set; } = BankStatementImportStatus.received;
+    public BankStatementImportStatus Status { get; set; } = BankStatementImportStatus.pending;
     /// <summary>
     /// The line counters are set separately from the lines themselves; nothing in this class ties
     /// them to TotalLines.
@@ -79,10 +79,9 @@ public sealed class BankStatementLine
     public BankStatementLineReviewStatus ReviewStatus { get; set; } = BankStatementLineReviewStatus.ignored;
     public BankStatementLineStatus Status { get; set; } = BankStatementLineStatus.pending;
     /// <summary>
-    /// The enum member has a trailing underscore, presumably to avoid a clash with the word
-    /// "unchecked".
+    /// A line reads as Unique until deduplication records a match.
     /// </summary>
-    public BankStatementDuplicateStatus DuplicateStatus { get; set; } = BankStatementDuplicateStatus.unchecked_;
+    public BankStatementDuplicateStatus DuplicateStatus { get; set; } = BankStatementDuplicateStatus.Unique;
     public Guid? DuplicateOfLineId { get; set; }
     public decimal? DuplicateScore { get; set; }
     public string? DuplicateReason { get; set; }

@@ -25,7 +25,7 @@ public sealed class BankStatementUploadFile
     /// The content hash used to detect duplicate uploads per tenant.
     /// </summary>
     public string? ContentSha256 { get; set; }
-    public BankStatementUploadStatus Status { get; set; } = BankStatementUploadStatus.received;
+    public BankStatementUploadStatus Status { get; set; } = BankStatementUploadStatus.pending;
     public int AttemptCount { get; set; }
     public DateTimeOffset? LastAttemptUtc { get; set; }
     public DateTimeOffset? ProcessingStartedUtc { get; set; }

@@ -5,6 +5,7 @@ public enum BankMovementMatchOrigin
     auto_rule = 0,
     manual = 1,
     legacy_migration = 2,
+    suggested = 3,
 }
 
 public enum BankMovementMatchStatus

@@ -9,94 +9,15 @@ namespace PririVel.Infrastructure.Persistence;
 
 public sealed partial class BankStatementImportRepository : IBankStatementImportRepository
 {
-    public async Task<BankStatementImport> UpdateImportStatusAsync(
-        string tenantId,
-        Guid importId,
-        BankStatementImportStatus status,
-        int totalLines,
-        int processedLines,
-        int failedLines,
-        string? errorMessage,
-        DateTimeOffset? completedUtc,
-        CancellationToken ct)
+    /// <summary>
+    /// All commands enlist in this unit of work's connection and transaction, so every read and
+    /// write here commits or rolls back with the caller's other work.
+    /// </summary>
+    private readonly IUnitOfWork _uow;
+
+    public BankStatementImportRepository(IUnitOfWork uow)
     {
-        const string sql = @"
-UPDATE bank_statement_imports
-SET
-    status = @Status,
-    total_lines = @TotalLines,
-    processed_lines = @ProcessedLines,
-    failed_lines = @FailedLines,
-    error_message = @ErrorMessage,
-    completed_utc = @CompletedUtc,
-    updated_utc = now()
-WHERE tenant_id = @TenantId
-  AND id = @ImportId
-RETURNING
-    id,
-
-    tenant_id AS TenantId,
-    user_id AS UserId,
-
-    source_type AS SourceType,
-    source_id AS SourceId,
-
-    original_file_name AS OriginalFileName,
-    currency AS Currency,
-
-    statement_kind AS StatementKind,
-    statement_confidence AS StatementConfidence,
-
-    ai_model AS AiModel,
-    prompt_version AS PromptVersion,
-
-    account_external_ref_hint AS AccountExternalRefHint,
-
-    raw_json AS RawJson,
-
-    status AS StatusRaw,
-    total_lines AS TotalLines,
-    processed_lines AS ProcessedLines,
-    failed_lines AS FailedLines,
-    discarded_lines AS DiscardedLines,
-
-    error_message AS ErrorMessage,
-
-    imported_utc AS ImportedUtc,
-    completed_utc AS CompletedUtc,
-
-    statement_period_start_date AS StatementPeriodStartDate,
-    statement_period_end_date AS StatementPeriodEndDate,
-
-    ledger_deleted_utc AS LedgerDeletedUtc,
-    ledger_deleted_by_user_id AS LedgerDeletedByUserId,
-    ledger_deleted_reason AS LedgerDeletedReason,
-
-    created_utc AS CreatedUtc,
-    updated_utc AS UpdatedUtc;";
-
-        // This opens its own connection outside _uow, so the update commits on its own and is not
-        // rolled back with the caller's unit of work.
-        await using var conn = DbConnectionFactory.CreateOpen();
-
-        // QuerySingleAsync throws when no row matches tenant and id, so a wrong tenant or unknown
-        // import surfaces as an exception rather than a null.
-        var row = await conn.QuerySingleAsync<BankStatementImportRow>(new CommandDefinition(
-            sql,
-            new
-            {
-                TenantId = tenantId,
-                ImportId = importId,
-                Status = status.ToString(),
-                TotalLines = totalLines,
-                ProcessedLines = processedLines,
-                FailedLines = failedLines,
-                ErrorMessage = errorMessage,
-                CompletedUtc = completedUtc
-            },
-            cancellationToken: ct));
-
-        return Map(row);
+        _uow = uow;
     }
 
     /// <summary>
@@ -104,7 +25,7 @@ RETURNING
     /// change commits or rolls back with the rest of that work. It returns the number of lines
     /// unlinked, and 0 when the import has no lines.
     /// </summary>
-    private async Task<int> _ClearLineLinksAndSignalsByImportIdAsync(
+    public async Task<int> ClearFinancialTransactionIdsAsync(
         string tenantId,
         Guid importId,
         CancellationToken ct)
@@ -131,7 +52,7 @@ WHERE tenant_id = @TenantId
     /// Scoped by tenant, import and line together, so a line id from another import or tenant
     /// matches nothing and returns 0.
     /// </summary>
-    private async Task<int> _ClearLineLinkAndSignalsByLineIdAsync(
+    public async Task<int> ClearLineFinancialTransactionAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -162,7 +83,7 @@ WHERE tenant_id = @TenantId
     /// Deletes inside the caller's transaction. The result is 0 when the line does not exist under
     /// this tenant and import, and the caller can treat that as not found.
     /// </summary>
-    private async Task<int> _DeleteLineByIdAsync(
+    public async Task<int> DeleteLineAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -188,14 +109,12 @@ WHERE tenant_id = @TenantId
 
     private static BankStatementImport Map(BankStatementImportRow row)
     {
-        // Unknown stored statuses never throw. The legacy text "partial" reads as Processing, and
-        // any other unparsable value falls back to Uploaded. Matching is case-insensitive, so text
+        // Unknown stored statuses never throw: the legacy text "partial" and any other unparsable
+        // value read as pending. Matching is case-insensitive, so text
         // written by status.ToString() parses back.
         var status = Enum.TryParse<BankStatementImportStatus>(row.StatusRaw, ignoreCase: true, out var parsedStatus)
                      ? parsedStatus
-                     : (string.Equals(row.StatusRaw, "partial", StringComparison.OrdinalIgnoreCase)
-                         ? BankStatementImportStatus.Processing
-                         : BankStatementImportStatus.Uploaded);
+                     : BankStatementImportStatus.pending;
 
         return new BankStatementImport
         {
@@ -293,15 +212,15 @@ WHERE tenant_id = @TenantId
         private static BankStatementLine Map(BankStatementLineRow row)
     {
 
-        // Unparsable line statuses fall back to ReadyToPost, review status falls back to
-        // AutoClassified, and duplicate status falls back to Unique. Parsing ignores case.
+        // Unparsable line statuses fall back to processed, review status falls back to
+        // pending_review, and duplicate status falls back to Unique. Parsing ignores case.
         var status = Enum.TryParse<BankStatementLineStatus>(row.StatusRaw, ignoreCase: true, out var parsedStatus)
                  ? parsedStatus
-                 : BankStatementLineStatus.ReadyToPost;
+                 : BankStatementLineStatus.processed;
 
         var reviewStatus = Enum.TryParse<BankStatementLineReviewStatus>(row.ReviewStatusRaw, ignoreCase: true, out var parsedReviewStatus)
                    ? parsedReviewStatus
-                   : BankStatementLineReviewStatus.AutoClassified;
+                   : BankStatementLineReviewStatus.pending_review;
 
         var duplicateStatus = Enum.TryParse<BankStatementDuplicateStatus>(row.DuplicateStatusRaw, ignoreCase: true, out var parsedDuplicateStatus)
                       ? parsedDuplicateStatus
@@ -552,197 +471,5 @@ WHERE tenant_id = @TenantId
             return null;
 
         return JsonSerializer.Serialize(tags);
-    }
-
-        public async Task<BankStatementImport?> TryClaimForPostingAsync(
-        string tenantId,
-        Guid importId,
-        string workerId,
-        CancellationToken ct)
-    {
-        // The claim is a single conditional UPDATE, so when two workers race for the same import
-        // only one gets a row back. An import qualifies only while ledger_status is 'none' and its
-        // status is either 'processed' or 'posting' with updated_utc null or more than 10 minutes
-        // old. That second case lets a stalled claim be taken over.
-        const string sql = @"
-UPDATE bank_statement_imports
-SET status = 'posting'::bank_statement_import_status
-WHERE tenant_id   = @TenantId
-  AND id          = @ImportId
-  AND ledger_status = 'none'
-  AND (
-        status = 'processed'
-        OR (status = 'posting' AND (updated_utc IS NULL OR updated_utc < now() - INTERVAL '10 minutes'))
-      )
-RETURNING
-    id AS Id,
-
-    tenant_id AS TenantId,
-    user_id AS UserId,
-
-    source_type AS SourceType,
-    source_id AS SourceId,
-
-    original_file_name AS OriginalFileName,
-    currency AS Currency,
-
-    statement_kind AS StatementKind,
-    statement_confidence AS StatementConfidence,
-
-    ai_model AS AiModel,
-    prompt_version AS PromptVersion,
-
-    account_external_ref_hint AS AccountExternalRefHint,
-
-    raw_json AS RawJson,
-
-    status AS StatusRaw,
-    total_lines AS TotalLines,
-    processed_lines AS ProcessedLines,
-    failed_lines AS FailedLines,
-    discarded_lines AS DiscardedLines,
-
-    error_message AS ErrorMessage,
-
-    imported_utc AS ImportedUtc,
-    completed_utc AS CompletedUtc,
-
-    statement_period_start_date AS StatementPeriodStartDate,
-    statement_period_end_date AS StatementPeriodEndDate,
-
-    ledger_deleted_utc AS LedgerDeletedUtc,
-    ledger_deleted_by_user_id AS LedgerDeletedByUserId,
-    ledger_deleted_reason AS LedgerDeletedReason,
-
-    created_utc AS CreatedUtc,
-    updated_utc AS UpdatedUtc;";
-
-        // This runs on a separate connection, not _uow, so the claim is committed immediately and
-        // stays visible to other workers.
-        await using var conn = DbConnectionFactory.CreateOpen();
-
-        var row = await conn.QuerySingleOrDefaultAsync<BankStatementImportRow>(new CommandDefinition(
-            sql,
-            new
-            {
-                TenantId = tenantId,
-                ImportId = importId
-            },
-            cancellationToken: ct));
-
-        // A null result means the import was not claimable: it is missing, belongs to another
-        // tenant, is already posted, or is held by a claim less than 10 minutes old.
-        return row is null ? null : Map(row);
-    }
-
-    /// <summary>
-    /// Builds the prompt context from this tenant's rows only. Top categories come from the most
-    /// recent recentLimit categorized lines, while top tags are counted over every line of the
-    /// tenant that has tags.
-    /// </summary>
-    public async Task<BankStatementAutoClassificationContext> GetTenantAutoClassificationContextAsync(
-        string tenantId,
-        int recentLimit,
-        int topCategories,
-        int topTags,
-        CancellationToken ct)
-    {
-        // Rows with an empty or "uncategorized" category are excluded here. The newest updates
-        // come first, and the LIMIT bounds how many rows feed both the category counts and the
-        // examples.
-        const string recentSql = @"
-SELECT
-    l.description AS ""Description"",
-    l.origin AS ""Origin"",
-    l.mov_type AS ""MovType"",
-    l.ai_category AS ""Category"",
-    l.ai_tags_json::text AS ""TagsJson""
-FROM bank_statement_lines l
-WHERE l.tenant_id = @TenantId
-  AND COALESCE(l.ai_category, '') <> ''
-  AND lower(COALESCE(l.ai_category, '')) <> 'uncategorized'
-ORDER BY l.updated_utc DESC
-LIMIT @RecentLimit;";
-
-        // This query has no LIMIT, so the tag tally covers the tenant's whole line history.
-        const string tagsSql = @"
-SELECT
-    l.ai_tags_json::text AS ""TagsJson""
-FROM bank_statement_lines l
-WHERE l.tenant_id = @TenantId
-  AND l.ai_tags_json IS NOT NULL;";
-
-        await using var conn = DbConnectionFactory.CreateOpen();
-
-        // Dapper buffers results by default, so recentRows can be enumerated twice below without
-        // re-querying.
-        var recentRows = await conn.QueryAsync<ClassificationContextRow>(new CommandDefinition(
-            recentSql,
-            new { TenantId = tenantId, RecentLimit = recentLimit },
-            cancellationToken: ct));
-
-        var tagRows = await conn.QueryAsync<ClassificationContextRow>(new CommandDefinition(
-            tagsSql,
-            new { TenantId = tenantId },
-            cancellationToken: ct));
-
-        // Categories are checked again after normalization because the comparison is made on the
-        // normalized value. Grouping ignores case, and the first spelling seen becomes the key.
-        // Ties on count are ordered alphabetically, so the result is stable. For example, counts
-        // food=3, Rent=3, fuel=1 with topCategories 2 give food, Rent.
-        var topCategoryRows = recentRows
-            .Select(r => BankMovementClassificationCategories.NormalizeCategory(r.Category))
-            .Where(c => !string.IsNullOrWhiteSpace(c))
-            .Where(c => !string.Equals(c, "uncategorized", StringComparison.OrdinalIgnoreCase))
-            .GroupBy(c => c!, StringComparer.OrdinalIgnoreCase)
-            .Select(g => new
-            {
-                Category = g.Key,
-                Count = g.Count()
-            })
-            .OrderByDescending(x => x.Count)
-            .ThenBy(x => x.Category, StringComparer.OrdinalIgnoreCase)
-            .Take(topCategories)
-            .Select(x => x.Category)
-            .ToList();
-
-        // Tags are normalized and then counted case-insensitively across all rows. Higher counts
-        // come first, ties break alphabetically, and only topTags are kept. A tag repeated within
-        // one line counts once per occurrence.
-        var topTagRows = tagRows
-            .SelectMany(r => ParseTags(r.TagsJson))
-            .Select(t => BankMovementClassificationCategories.NormalizeTag(t))
-            .Where(t => !string.IsNullOrWhiteSpace(t))
-            .GroupBy(t => t, StringComparer.OrdinalIgnoreCase)
-            .Select(g => new
-            {
-                Tag = g.Key,
-                Count = g.Count()
-            })
-            .OrderByDescending(x => x.Count)
-            .ThenBy(x => x.Tag, StringComparer.OrdinalIgnoreCase)
-            .Take(topTags)
-            .Select(x => x.Tag)
-            .ToList();
-
-        // Examples keep the recency order and include every recent row, even when its category or
-        // tags normalize to null.
-        var examples = recentRows
-            .Select(r => new BankStatementAutoClassificationExample
-            {
-                Description = r.Description,
-                Origin = r.Origin,
-                MovType = r.MovType,
-                Category = NormalizeExampleCategory(r.Category),
-                TagsJson = NormalizeTagJsonArray(r.TagsJson)
-            })
-            .ToList();
-
-        return new BankStatementAutoClassificationContext
-        {
-            TopCategories = topCategoryRows,
-            TopTags = topTagRows,
-            RecentExamples = examples
-        };
     }
 }

@@ -12,7 +12,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
     /// categories, top tags and a small set of recent examples, all derived in memory from the same
     /// rows.
     /// </summary>
-    public async Task<BankStatementAutoClassificationContext> GetClassificationContextAsync(
+    public async Task<BankStatementAutoClassificationContext> GetAutoClassificationContextAsync(
         string tenantId,
         int recentLimit,
         int topCategories,
@@ -276,7 +276,7 @@ LIMIT 1;";
     /// <summary>
     /// Finds a line by its position within one import, scoped to the tenant.
     /// </summary>
-    public async Task<BankStatementLine?> GetLineByImportAndLineNoAsync(string tenantId, Guid importId, int lineNo, CancellationToken ct = default)
+    public async Task<BankStatementLine?> GetLineByImportLineNoAsync(string tenantId, Guid importId, int lineNo, CancellationToken ct = default)
     {
         // Same column list and defaults as GetLineByIdAsync; keep both in step when columns change
         // so Map receives the same shape.

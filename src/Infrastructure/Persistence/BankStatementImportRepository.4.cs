@@ -11,7 +11,7 @@ namespace PririVel.Infrastructure.Persistence;
 
 public sealed partial class BankStatementImportRepository : IBankStatementImportRepository
 {
-    public async Task<BankStatementImport> InsertAsync(BankStatementImport import, CancellationToken ct = default)
+    public async Task<BankStatementImport> InsertImportAsync(BankStatementImport import, CancellationToken ct = default)
     {
         // discarded_lines is never taken from the caller. It is computed as total minus processed
         // minus failed, floored at zero. Example: 10 total, 6 processed, 1 failed gives 3; 5
@@ -137,7 +137,7 @@ RETURNING
         return Map(row);
     }
 
-    public async Task<BankStatementLine?> GetByIdForUpdateAsync(
+    public async Task<BankStatementLine?> GetLineForUpdateAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -212,7 +212,7 @@ LIMIT 1;";
         return row is null ? null : Map(row);
     }
 
-    public async Task<IReadOnlyList<BankStatementLine>> GetByIdsAsync(
+    public async Task<IReadOnlyList<BankStatementLine>> GetLinesByIdsAsync(
         string tenantId,
         Guid importId,
         IReadOnlyList<Guid> lineIds,
@@ -288,7 +288,7 @@ WHERE tenant_id = @TenantId
         return rows.Select(Map).ToList();
     }
 
-    public async Task<Guid?> GetFinancialTransactionIdByMovementKeysAsync(
+    public async Task<Guid?> GetLinkedFinancialTransactionIdByMovementKeysAsync(
         string tenantId,
         string? movementKey,
         string? strongMovementKey,

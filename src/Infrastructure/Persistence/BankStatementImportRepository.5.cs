@@ -6,7 +6,7 @@ namespace PririVel.Infrastructure.Persistence;
 
 public sealed partial class BankStatementImportRepository : IBankStatementImportRepository
 {
-    public async Task<BankStatementLine?> InsertAsync(BankStatementLine line, CancellationToken ct)
+    public async Task<BankStatementLine?> InsertLineAsync(BankStatementLine line, CancellationToken ct)
     {
         // ON CONFLICT DO NOTHING with RETURNING yields no row when another line of the same tenant
         // already holds this movement_key, so a skipped duplicate comes back as null rather than
@@ -186,7 +186,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         return row is null ? null : Map(row);
     }
 
-    public async Task<int> UpdateFinancialTransactionIdAsync(
+    public async Task<int> LinkLineToFinancialTransactionAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -220,13 +220,13 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
     /// Returns only lines with status 'processed' whose created_utc lies in the half-open range
     /// [fromUtc, toUtc), one page at a time.
     /// </summary>
-    public async Task<IReadOnlyList<BankStatementLine>> ListProcessedLinesAsync(
+    public async Task<IReadOnlyList<BankStatementLine>> ListBackfillCandidatesAsync(
         string tenantId,
         DateTimeOffset fromUtc,
         DateTimeOffset toUtc,
-        int pageSize,
         DateTimeOffset? cursorCreatedUtc,
         Guid? cursorLineId,
+        int pageSize,
         CancellationToken ct)
     {
         // The page size is forced into 100..2000, so a caller asking for 10 still gets up to 100
@@ -315,7 +315,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         return rows.Select(Map).ToList();
     }
 
-    public async Task<IReadOnlyList<BankStatementImport>> ListImportsAsync(
+    public async Task<IReadOnlyList<BankStatementImport>> ListByTenantAsync(
         string tenantId,
         int page,
         int pageSize,
@@ -387,7 +387,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         return rows.Select(Map).ToList();
     }
 
-    public async Task<IReadOnlyList<string>> SearchDescriptionSuggestionsAsync(
+    public async Task<IReadOnlyList<string>> ListLineDescriptionSuggestionsAsync(
         string tenantId,
         string? query,
         int limit,
@@ -442,7 +442,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
             .ToList();
     }
 
-    public async Task<IReadOnlyList<string>> SearchOriginSuggestionsAsync(
+    public async Task<IReadOnlyList<string>> ListLineOriginSuggestionsAsync(
         string tenantId,
         string? query,
         int limit,

@@ -8,7 +8,7 @@ namespace PririVel.Infrastructure.Persistence;
 
 public sealed partial class BankStatementImportRepository : IBankStatementImportRepository
 {
-    public async Task<IReadOnlyList<BankStatementLine>> ListLinesAsync(string tenantId, Guid importId, BankStatementLineStatus? status = null, BankStatementLineReviewStatus? reviewStatus = null, int page = 1, int pageSize = 100, CancellationToken ct = default)
+    public async Task<IReadOnlyList<BankStatementLine>> ListLinesByImportAsync(string tenantId, Guid importId, int page, int pageSize, BankStatementLineStatus? status, BankStatementLineReviewStatus? reviewStatus, CancellationToken ct = default)
     {
         // Page numbers below 1 are treated as the first page, so page 0 or -3 still returns rows
         // from offset 0.
@@ -90,7 +90,7 @@ LIMIT @PageSize;
     /// run's timestamps do not carry over. Each request adds one to the attempt count, with a null
     /// count starting from 0. Returns 0 when the line does not belong to the tenant and import.
     /// </summary>
-    public async Task<int> RequestLineReprocessAsync(string tenantId, Guid importId, Guid lineId, string? requestedByUserId, CancellationToken ct = default)
+    public async Task<int> MarkLineReprocessPendingAsync(string tenantId, Guid importId, Guid lineId, string? requestedByUserId, CancellationToken ct = default)
     {
         const string sql = """
 UPDATE bank_statement_lines
@@ -122,7 +122,7 @@ WHERE tenant_id = @TenantId
     /// Moves the line to 'processing' and records the current phase. The message is overwritten on
     /// every call, so passing null clears the previous one. The started time is not set here.
     /// </summary>
-    public async Task<int> MarkLinePhaseAsync(string tenantId, Guid importId, Guid lineId, string phase, string? message = null, CancellationToken ct = default)
+    public async Task<int> MarkLineReprocessProcessingAsync(string tenantId, Guid importId, Guid lineId, string phase, string? message = null, CancellationToken ct = default)
     {
         const string sql = """
 UPDATE bank_statement_lines
@@ -208,7 +208,7 @@ WHERE tenant_id = @TenantId
     /// The ledger_deleted_utc IS NULL guard makes this a one-time mark: a second call returns 0 and
     /// keeps the first deletion's time, user and reason.
     /// </summary>
-    public async Task<int> MarkImportLedgerDeletedAsync(string tenantId, Guid importId, DateTimeOffset deletedUtc, string? deletedByUserId, string deletedReason, CancellationToken ct = default)
+    public async Task<int> MarkLedgerDeletedAsync(string tenantId, Guid importId, string? deletedByUserId, string? deletedReason, DateTimeOffset deletedUtc, CancellationToken ct = default)
     {
         const string sql = """
 UPDATE bank_statement_imports
@@ -228,7 +228,7 @@ WHERE tenant_id = @TenantId
     /// has no lines, the counts become 0 and both period dates become null, because MIN and MAX
     /// over no rows yield null. Lines with status 'ignored' are counted as discarded.
     /// </summary>
-    public async Task<int> RefreshImportStatisticsAsync(string tenantId, Guid importId, CancellationToken ct = default)
+    public async Task<int> RefreshImportSummaryAsync(string tenantId, Guid importId, CancellationToken ct = default)
     {
         const string sql = """
 UPDATE bank_statement_imports i
@@ -270,7 +270,7 @@ WHERE i.tenant_id = @TenantId
     /// already on the target account are skipped, so the returned count covers only rows that
     /// actually changed, and a repeated call returns 0.
     /// </summary>
-    public async Task<int> UpdateImportedFinancialTransactionAccountAsync(string tenantId, Guid importId, Guid financialAccountId, CancellationToken ct = default)
+    public async Task<int> RebindStatementMovementEntriesAccountAsync(string tenantId, Guid importId, Guid financialAccountId, CancellationToken ct = default)
     {
         const string sql = """
 UPDATE financial_entries e
@@ -291,7 +291,7 @@ WHERE e.tenant_id = @TenantId
     /// Same move as above for a single line. The line is matched by id and tenant without the
     /// import.
     /// </summary>
-    public async Task<int> UpdateImportedFinancialTransactionAccountByLineIdAsync(string tenantId, Guid lineId, Guid financialAccountId, CancellationToken ct = default)
+    public async Task<int> RebindStatementMovementEntryAccountAsync(string tenantId, Guid lineId, Guid financialAccountId, CancellationToken ct = default)
     {
         const string sql = """
 UPDATE financial_entries e

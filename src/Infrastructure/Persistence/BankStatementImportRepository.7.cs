@@ -3,8 +3,6 @@ using Dapper;
 using PririVel.Abstractions.Persistence;
 using PririVel.Domain;
 using PririVel.Domain.BankMovements;
-using PririVel.Domain.BankMovements.Judicial;
-using PririVel.Services;
 
 namespace PririVel.Infrastructure.Persistence;
 
@@ -15,7 +13,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
     /// competing workers. It returns null if the import is missing, belongs to another tenant, is
     /// not 'completed', has been deleted from the ledger, or has already been claimed.
     /// </summary>
-    public async Task<BankStatementImport?> TryClaimPostingStateAsync(string tenantId, Guid importId, string workerId,
+    public async Task<BankStatementImport?> TryClaimForPostingAsync(string tenantId, Guid importId, string workerId,
         CancellationToken ct = default)
     {
         if (string.IsNullOrWhiteSpace(tenantId)) throw new System.InvalidOperationException("TenantId is required.");
@@ -79,7 +77,7 @@ RETURNING
     /// eligible. The row lock lasts until the caller's transaction ends, so the status change
     /// should be committed before slow work.
     /// </summary>
-    public async Task<BankStatementLine?> TryClaimLineReprocessAsync(CancellationToken ct = default)
+    public async Task<BankStatementLine?> TryClaimNextPendingReprocessAsync(CancellationToken ct = default)
     {
         // SKIP LOCKED lets concurrent workers each take a different line instead of waiting on the
         // same row. Lines of a tenant whose closure_state is not 'active' are skipped. A line
@@ -161,7 +159,7 @@ RETURNING
     /// source or version keeps the stored value. The method returns 0 when the line is not in the
     /// given tenant and import.
     /// </summary>
-    public async Task<int> UpdateLineReprocessClassificationAsync(
+    public async Task<int> UpdateBackfillClassificationAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -191,7 +189,7 @@ WHERE tenant_id = @TenantId
     /// <summary>
     /// A null hint clears the stored hint rather than leaving it unchanged.
     /// </summary>
-    public async Task<int> UpdateStatementImportMetadataHintAsync(string tenantId, Guid importId,
+    public async Task<int> UpdateImportAccountExternalRefHintAsync(string tenantId, Guid importId,
         string? accountExternalRefHint, CancellationToken ct = default)
     {
         const string sql = """
@@ -306,7 +304,7 @@ RETURNING
     /// reference, which keeps its stored value on null. The line is also marked reviewed with a
     /// manual classification source.
     /// </summary>
-    public async Task<int> UpdateLineMetadataAsync(
+    public async Task<int> UpdateLineForReprocessAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -362,7 +360,7 @@ WHERE tenant_id = @TenantId
             cancellationToken: ct));
     }
     /// <summary>
-    /// Unlike UpdateLineMetadataAsync, a null reference here clears the stored value. The method
+    /// Unlike UpdateLineForReprocessAsync, a null reference here clears the stored value. The method
     /// returns 0 when the line is not in the given tenant and import.
     /// </summary>
     public async Task<int> UpdateLineFinancialAccountExternalRefAsync(

@@ -12,10 +12,10 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
     /// written, mapped back from the database. Callers can therefore tell new movements from ones
     /// already stored. An empty input returns an empty list without touching the database.
     /// </summary>
-    public async Task<IReadOnlyList<BankStatementLine>> AddLinesIdempotentAsync(
-        IReadOnlyList<BankStatementLine> lines,
-        Guid importId,
+    public async Task<IReadOnlyList<BankStatementLine>> UpsertLinesAsync(
         string tenantId,
+        Guid importId,
+        IReadOnlyList<BankStatementLine> lines,
         CancellationToken ct)
     {
         if (lines.Count == 0)
@@ -153,10 +153,10 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         return inserted;
     }
 
-    public async Task<int> UpdateReviewStatusAsync(
-        IReadOnlyList<Guid> lineIds,
+    public async Task<int> UpdateLineReviewStatusAsync(
         string tenantId,
         Guid importId,
+        IReadOnlyList<Guid> lineIds,
         BankStatementLineReviewStatus reviewStatus,
         CancellationToken ct)
     {
@@ -187,7 +187,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         return await _uow.Connection.ExecuteAsync(cmd);
     }
 
-    public async Task<int> SetManualClassificationAsync(
+    public async Task<int> UpdateManualClassificationAsync(
         string tenantId,
         Guid importId,
         Guid lineId,
@@ -223,7 +223,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         return await _uow.Connection.ExecuteAsync(cmd);
     }
 
-    public async Task<int> UpdateAiNatureAsync(
+    public async Task<int> UpdateManualClassificationOutcomeAsync(
         string tenantId,
         Guid importId,
         Guid lineId,

@@ -74,6 +74,49 @@ public sealed partial class EFaturaReconciliationOverviewRepository : IEFaturaRe
         public string TenantId { get; set; } = string.Empty;
     }
 
+    /// <summary>
+    /// The chronological date follows the SQL ordering: movement date, then document issue date,
+    /// then registry issue date.
+    /// </summary>
+    private static EFaturaReconciliationChainRow MapRow(ChainRowRaw r)
+    {
+        DateOnly? eFaturaIssueDate = DateOnly.TryParseExact(r.EFaturaIssueDateRaw, "yyyy-MM-dd", out var d) ? d : null;
+        return new EFaturaReconciliationChainRow
+        {
+            TenantId = r.TenantId,
+            EFaturaImportRowId = r.EFaturaImportRowId,
+            EFaturaIssuerName = r.EFaturaIssuerName,
+            EFaturaIssuerNif = r.EFaturaIssuerNif,
+            EFaturaDocumentNumber = r.EFaturaDocumentNumber,
+            EFaturaAtcud = r.EFaturaAtcud,
+            EFaturaIssueDate = eFaturaIssueDate,
+            EFaturaTotalAmount = r.EFaturaTotalAmount,
+            DocumentFileId = r.DocumentFileId,
+            DocumentSupplierName = r.DocumentSupplierName,
+            DocumentSupplierNif = r.DocumentSupplierNif,
+            DocumentInvoiceNumber = r.DocumentInvoiceNumber,
+            DocumentAtcud = r.DocumentAtcud,
+            DocumentIssueDate = r.DocumentIssueDate,
+            DocumentPaymentDueDate = r.DocumentPaymentDueDate,
+            DocumentTotalAmount = r.DocumentTotalAmount,
+            DocumentStatus = r.DocumentStatus,
+            AllocationId = r.AllocationId,
+            StatementLineId = r.StatementLineId,
+            MovementDescription = r.MovementDescription,
+            MovementDate = r.MovementDate,
+            MovementAmount = r.MovementAmount,
+            AllocatedAmount = r.AllocatedAmount,
+            IsEFaturaExempt = r.ExemptionId.HasValue,
+            EFaturaExemptionReason = r.ExemptionReason,
+            IsDocumentUploadExempt = r.DocumentExemptionId.HasValue,
+            DocumentUploadExemptionReason = r.DocumentExemptionReason,
+            ChronologicalDate = r.MovementDate
+                ?? r.DocumentIssueDate
+                ?? eFaturaIssueDate?.ToDateTime(TimeOnly.MinValue)
+                ?? DateTime.MinValue
+        };
+    }
+
     public async Task<EFaturaReconciliationChainPage> ListChainAsync(EFaturaReconciliationChainFilter filter, CancellationToken ct)
     {
         // Page size is kept between 1 and 200, so 0 becomes 1 and 500 becomes 200.

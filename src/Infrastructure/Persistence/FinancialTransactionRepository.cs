@@ -44,7 +44,7 @@ public sealed class FinancialTransactionRepository : IFinancialTransactionReposi
                 sql,
                 new { LockKey = lockKey },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
     }
 
@@ -135,7 +135,7 @@ RETURNING
                     transaction.SourceId
                 },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
 
         // Entries are linked to the id the database returned, not to entry.FinancialTransactionId.
@@ -200,7 +200,7 @@ RETURNING
                         entry.EntryNature
                     },
                     _uow.Transaction,
-                    commandFlags: CommandFlags.Buffered,
+                    flags: CommandFlags.Buffered,
                     cancellationToken: ct));
 
             createdEntries.Add(MapEntryRow(createdEntry));
@@ -274,7 +274,7 @@ VALUES
                         entry.EntryNature
                     },
                     _uow.Transaction,
-                    commandFlags: CommandFlags.Buffered,
+                    flags: CommandFlags.Buffered,
                     cancellationToken: ct));
         }
 
@@ -283,17 +283,17 @@ VALUES
 
     private static FinancialTransaction MapTransactionRow(FinancialTransactionRow row)
     {
-        // Stored text that no longer names an enum member maps to Unknown instead of throwing, so
+        // Stored text that no longer names an enum member maps to neutral and unknown instead of throwing, so
         // old rows still load. Parsing ignores case.
         var direction =
             Enum.TryParse<TransactionDirection>(row.DirectionRaw, true, out var d)
                 ? d
-                : TransactionDirection.Unknown;
+                : TransactionDirection.neutral;
 
         var nature =
             Enum.TryParse<TransactionNature>(row.NatureRaw, true, out var n)
                 ? n
-                : TransactionNature.UnknownNature;
+                : TransactionNature.unknown;
 
         return new FinancialTransaction
         {
@@ -412,7 +412,7 @@ WHERE tenant_id = @TenantId
                 sql,
                 new { TenantId = tenantId, SourceType = sourceType, SourceId = sourceId },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
     }
 
@@ -444,7 +444,7 @@ ORDER BY id;";
                 sql,
                 new { TenantId = tenantId, TransactionId = transactionId },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
 
         return rows.Select(MapEntryRow).ToList();
@@ -495,7 +495,7 @@ WHERE tenant_id = @TenantId
                     ReasonsJson = reasonsJson
                 },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
     }
 
@@ -531,7 +531,7 @@ LIMIT 1;";
             sql,
             new { TenantId = tenantId, TransactionId = transactionId },
             _uow.Transaction,
-            commandFlags: CommandFlags.Buffered,
+            flags: CommandFlags.Buffered,
             cancellationToken: ct));
 
     if (row is null)
@@ -581,7 +581,7 @@ LIMIT 1;";
             sql,
             new { TenantId = tenantId, SourceType = sourceType, SourceId = sourceId },
             _uow.Transaction,
-            commandFlags: CommandFlags.Buffered,
+            flags: CommandFlags.Buffered,
             cancellationToken: ct));
 
     if (row is null)
@@ -620,7 +620,7 @@ WHERE tenant_id = @TenantId
                     FinancialAccountId = financialAccountId
                 },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
     }
 
@@ -656,7 +656,7 @@ WHERE tenant_id = @TenantId
                     SourceId = sourceId
                 },
                 _uow.Transaction,
-                commandFlags: CommandFlags.Buffered,
+                flags: CommandFlags.Buffered,
                 cancellationToken: ct));
     }
 }

@@ -243,7 +243,7 @@ RETURNING j.id AS Id, j.tenant_id AS TenantId, j.requested_by_user_id AS Request
         Currency = x.Currency,
         HasActiveEFaturaMatch = x.HasActiveEFaturaMatch,
         HasValidEFaturaExemption = x.HasValidEFaturaExemption,
-        Status = x.HasActiveEFaturaMatch || x.HasValidEFaturaExemption ? MonthlyReconciliationStatus.CLASSIFIED : MonthlyReconciliationStatus.WITHOUT_DOCUMENT
+        Status = x.HasActiveEFaturaMatch || x.HasValidEFaturaExemption ? MonthlyReconciliationStatus.DocumentWithoutMovementInPeriod : MonthlyReconciliationStatus.DocumentWithoutEFatura
     };
 
     private sealed class MovementRaw
