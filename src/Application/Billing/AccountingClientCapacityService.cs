@@ -4,6 +4,20 @@ using PririVel.Domain.Tenancy;
 
 namespace PririVel.Application.Billing;
 
+/// <summary>
+/// Effective capacity of one firm client: how it is financed, its client plan and each resource.
+/// </summary>
+public sealed record AccountingClientCapacityView(
+    string Mode, AccountingClientPlan? Plan, IReadOnlyList<AccountingClientResourceView> Resources);
+
+/// <summary>
+/// One resource of a firm client. A null limit or remaining means unbounded on that side; Remaining
+/// is what can still be used once the firm side is taken into account.
+/// </summary>
+public sealed record AccountingClientResourceView(
+    string Key, int? ClientLimit, int ClientUsed, int? ClientRemaining, int? Remaining,
+    string? Blocker, bool Available);
+
 /// <summary>Firm-scoped effective capacity for one attached client relationship.</summary>
 public sealed partial class AccountingClientCapacityService
 {
@@ -48,6 +62,37 @@ public sealed partial class AccountingClientCapacityService
             ?? throw new InvalidOperationException("Active accounting relationship not found.");
 
         return await ComputeAsync(accountingTenantId, relationshipId, relationship.ClientTenantId, utcNow, ct);
+    }
+
+    /// <summary>
+    /// Documents, client users and the two bank-statement resources of one client, its caps taken
+    /// from the relationship's open client plan assignment and the firm's caps from its effective
+    /// limits, bank usage counted in the firm's metering period.
+    /// </summary>
+    internal async Task<AccountingClientCapacityView> ComputeAsync(
+        string accountingTenantId, string relationshipId, string clientTenantId,
+        DateTime utcNow, CancellationToken ct)
+    {
+        var assignment = await _plans.GetOpenAssignmentAsync(accountingTenantId, relationshipId, ct);
+        var plan = assignment is null ? null : await _plans.GetAsync(accountingTenantId, assignment.ClientPlanId, ct);
+        var limits = await _entitlement.EffectiveLimitsAsync(accountingTenantId, ct);
+        var period = await _entitlement.UsagePeriodAsync(accountingTenantId, utcNow, ct);
+        var firmUsage = period is null ? null
+            : await _bankMeter.GetUsageAsync(accountingTenantId, period.StartUtc, null, ct);
+        var clientUsage = period is null ? null
+            : await _bankMeter.GetUsageAsync(accountingTenantId, period.StartUtc, null, ct, clientTenantId);
+        var firmHasBankLimits = limits.MonthlyBankImports is not null || limits.MonthlyBankLines is not null;
+
+        var resources = new List<AccountingClientResourceView>
+        {
+            await DocumentsAsync(accountingTenantId, relationshipId, utcNow, ct),
+            await UsersAsync(accountingTenantId, clientTenantId, assignment?.MaxClientUsers, limits.MaxClientUsers, ct),
+            PeriodResource("bank_imports", assignment?.MonthlyBankImports, limits.MonthlyBankImports,
+                clientUsage?.Imports, firmUsage?.Imports, firmHasBankLimits, period is not null),
+            PeriodResource("bank_lines", assignment?.MonthlyBankLines, limits.MonthlyBankLines,
+                clientUsage?.Lines, firmUsage?.Lines, firmHasBankLimits, period is not null)
+        };
+        return new AccountingClientCapacityView(AccountingClientCapacityModes.Sponsored, plan, resources);
     }
 
     /// <summary>

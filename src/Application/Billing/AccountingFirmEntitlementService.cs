@@ -232,7 +232,7 @@ public sealed class AccountingFirmEntitlementService : IAccountingFirmCapacityGu
             var usage = meterPeriod is null
                 ? null
                 : await _bankMeter.GetUsageAsync(accountingTenantId, meterPeriod.StartUtc,
-                    excludingTenantId: null, ct);
+                    excludeUploadId: null, ct);
 
             if (limits.MonthlyBankImports is not null)
             {

@@ -116,11 +116,11 @@ public sealed class AccountingSubscriptionService
                 capacity.UsedIngestionCredits,
                 pool.RemainingIngestionCredits,
                 pool.RemainingReprocessCredits),
-            plans: offeredPlans.Select(plan => View(plan, current, live, effectiveKey)).ToList(),
-            canSubscribe: offeredPlans.Count > 0 && !live && !sponsored,
-            canChangePlan: withProviderLink && modifiable && !subscription!.CancelAtPeriodEnd && offeredPlans.Count > 1,
-            canCancel: withProviderLink && !subscription!.CancelAtPeriodEnd,
-            canManagePaymentMethod: _gateway.IsPaymentManagementAvailable
+            Plans: offeredPlans.Select(plan => View(plan, current, live, effectiveKey)).ToList(),
+            CanSubscribe: offeredPlans.Count > 0 && !live && !sponsored,
+            CanChangePlan: withProviderLink && modifiable && !subscription!.CancelAtPeriodEnd && offeredPlans.Count > 1,
+            CanCancel: withProviderLink && !subscription!.CancelAtPeriodEnd,
+            CanManagePayment: _gateway.IsPaymentManagementAvailable
                 && !string.IsNullOrWhiteSpace(subscription?.StripeCustomerId))
         {
             Verification = AccountingFirmVerificationService.ToView(

@@ -211,7 +211,7 @@ public sealed class AccountingSubscriptionWebhookService
             bool recorded = await _subscriptions.TryRecordGrantAsync(
                 new AccountingSubscriptionGrantRequest(
                     AccountingTenantId: row.AccountingTenantId,
-                    InvoiceId: p.InvoiceId!,
+                    StripeInvoiceId: p.InvoiceId!,
                     StripeSubscriptionId: p.SubscriptionId!,
                     PlanKey: plan.Key,
                     PeriodStartUtc: start,
@@ -222,7 +222,7 @@ public sealed class AccountingSubscriptionWebhookService
                     ReprocessCredits: plan.MonthlyReprocessCredits,
                     AmountPaidMinor: p.AmountPaidMinor,
                     Currency: p.Currency!,
-                    SourceEventId: evt.Id)
+                    StripeEventId: evt.Id)
                 { IngestionPooled = false },
                 ct);
 

@@ -59,14 +59,6 @@ public static class AccountingSubscriptionMetadata
     public const string RequestedByUserId = "requestedByUserId";
 }
 
-public enum BillingPlanChangeAction
-{
-    blocked = 0,
-    schedule_downgrade = 1,
-    apply_free_plan = 2,
-    proceed_with_checkout = 3,
-}
-
 public enum BillingWebhookHandleStatus
 {
     handled = 0,

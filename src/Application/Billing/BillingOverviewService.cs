@@ -31,7 +31,7 @@ public sealed class BillingOverviewService
         // Plan, usage and credits are fetched one after another, so the three values are not read
         // as one snapshot.
         string planKey = await _plans.GetPlanAsync(tenantId, ct);
-        QuotaEvaluationResult usage = await _quota.CheckInvoiceIngestionAsync(tenantId, userId, ct: ct);
+        QuotaEvaluationResult usage = await _quota.CheckInvoiceIngestionAsync(tenantId, userId, invoiceCount: 0, ct);
         ProcessingCreditBalance credits = await _credits.GetAvailableBalanceAsync(tenantId, userId, ct);
         return new BillingOverview
         {

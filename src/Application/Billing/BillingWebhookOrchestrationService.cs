@@ -177,10 +177,10 @@ public sealed class BillingWebhookOrchestrationService
                 packageId,
                 tenantId,
                 input.Payload.TargetUserId,
-                target == "user" ? ProcessingCreditTargetType.User : ProcessingCreditTargetType.Tenant,
+                target == "user" ? ProcessingCreditTargetType.user : ProcessingCreditTargetType.tenant,
                 ProcessingCreditSource.purchase,
                 input.Payload.RequestedByUserId,
-                sourceRef: $"stripe-session:{input.Payload.SessionId}",
+                externalReference: $"stripe-session:{input.Payload.SessionId}",
                 ct: ct),
             ct);
     }
@@ -207,7 +207,7 @@ public sealed class BillingWebhookOrchestrationService
                 tenantId,
                 UserCapacityCreditSource.purchase,
                 input.Payload.RequestedByUserId,
-                sourceRef: $"stripe-session:{input.Payload.SessionId}",
+                externalReference: $"stripe-session:{input.Payload.SessionId}",
                 ct: ct),
             ct);
     }
@@ -234,7 +234,7 @@ public sealed class BillingWebhookOrchestrationService
                 tenantId,
                 TenantCreationCreditSource.purchase,
                 input.Payload.RequestedByUserId,
-                sourceRef: $"stripe-session:{input.Payload.SessionId}",
+                externalReference: $"stripe-session:{input.Payload.SessionId}",
                 ct: ct),
             ct);
     }

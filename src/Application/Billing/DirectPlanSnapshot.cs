@@ -30,8 +30,8 @@ public sealed class DirectPlanSnapshot
             // subscribers can still resolve their plan; only active, offered plans go into
             // OfferedKeys.
             options.Add(ToOption(registration.Plan, version));
-            if (registration.Plan.Status == PlanCatalogStatus.active &&
-                registration.Plan.Visibility == PlanVisibility.offered)
+            if (registration.Plan.Status == PlanStatus.Active &&
+                registration.Plan.Visibility == PlanVisibility.Public)
             {
                 offered.Add(registration.Plan.Code);
             }

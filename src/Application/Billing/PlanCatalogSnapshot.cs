@@ -59,7 +59,7 @@ public sealed class PlanCatalogSnapshot
     /// has been archived.
     /// </summary>
     public AccountingSubscriptionPlanOption? FindVersion(Guid versionId) =>
-        _versions.TryGetValue(versionId, out var hit) && hit.Version.Status != PlanStatus.Archived
+        _versions.TryGetValue(versionId, out var hit) && hit.Version.Status != PlanVersionStatus.Archived
             ? ToOption(hit.Plan, hit.Version)
             : null;
 
@@ -96,7 +96,7 @@ public sealed class PlanCatalogSnapshot
         // A pinned version from another plan or an archived one is ignored, and the current
         // version applies instead.
         if (pinnedVersionId is { } id && _versions.TryGetValue(id, out var pinned)
-            && pinned.Plan.Id == plan.Plan.Id && pinned.Version.Status != PlanStatus.Archived)
+            && pinned.Plan.Plan.Id == plan.Plan.Id && pinned.Version.Status != PlanVersionStatus.Archived)
         {
             return ToOption(pinned.Plan, pinned.Version);
         }
@@ -115,7 +115,7 @@ public sealed class PlanCatalogSnapshot
 
         // Matches either the monthly or the annual price, compared by exact ordinal value.
         return _plans.SelectMany(plan => plan.Versions
-                .Where(v => v.Status != PlanStatus.Archived
+                .Where(v => v.Status != PlanVersionStatus.Archived
                     && (string.Equals(v.StripePriceId, priceId, StringComparison.Ordinal)
                         || string.Equals(v.StripePriceIdAnnual, priceId, StringComparison.Ordinal)))
                 .Select(v => ToOption(plan, v)))

@@ -673,7 +673,7 @@ public class PlatformPlanService
     private static PlanVersionRecord Draft(Guid planId, int version, PlatformPlanInput t) => new(
         Guid.NewGuid(), planId, version, PlanVersionStatus.Draft,
         t.PriceAmount, NormalizeCurrency(t.Currency), Clean(t.StripePriceId),
-        Clean(t.StripePriceIdAnnual), t.Limits, Clean(t.Notes), DateTimeOffset.UtcNow);
+        Clean(t.StripePriceIdAnnual), t.Limits, Clean(t.Notes), DateTimeOffset.UtcNow, null, null);
 
     /// <summary>
     /// A price of 0 or null with no Stripe ids counts as no price, so the free tier may state an

@@ -35,7 +35,7 @@ public sealed class TenantQuotaService
     public async Task<QuotaEvaluationResult> CheckInvoiceIngestionAsync(string tenantId, int batchSize, CancellationToken ct)
         => await CheckInvoiceIngestionAsync(tenantId, null, batchSize, ct);
 
-    public async Task<QuotaEvaluationResult> CheckInvoiceIngestionAsync(string tenantId, string? userId, int batchSize, CancellationToken ct)
+    public async Task<QuotaEvaluationResult> CheckInvoiceIngestionAsync(string tenantId, string? userId, int invoiceCount, CancellationToken ct)
     {
         var plan = await _planResolver.GetPlanAsync(tenantId, ct);
         var limits = GetInvoiceLimits(plan);
@@ -45,7 +45,7 @@ public sealed class TenantQuotaService
         var (ingestion, reprocess) = await _usageRepo.GetAsync(tenantId, ym, ct);
         // Reprocessed invoices count against the same monthly limit as newly ingested ones.
         var current = ingestion + reprocess;
-        var next = current + batchSize;
+        var next = current + invoiceCount;
         var baseResult = Evaluate(limits, current, next);
         // Credits are only consulted once the hard limit is reached; soft-limit overruns are
         // returned as is.
@@ -183,8 +183,8 @@ public sealed class TenantQuotaService
                 currentUsage,
                 _planPolicies.Get(plan).BankStatementImportsPerDay,
                 _planPolicies.Get(plan).BankStatementLinesPerImport,
-                IsBypassed: true,
-                UsageKind: "superowner_bypass",
+                Bypassed: true,
+                Reason: "superowner_bypass",
                 ResetAtUtc: resetAtUtc);
         }
 
@@ -202,8 +202,8 @@ public sealed class TenantQuotaService
             currentUsage,
             limits.dailyLimit,
             limits.fileLineLimit,
-            IsBypassed: false,
-            UsageKind: "bank_statement_daily_imports",
+            Bypassed: false,
+            Reason: "bank_statement_daily_imports",
             ResetAtUtc: resetAtUtc);
     }
 
