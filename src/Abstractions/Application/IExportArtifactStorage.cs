@@ -34,7 +34,7 @@ namespace PririVel.Abstractions.Application
         /// the layout, e.g. <c>exports/v1/{tenant}/{user}/{exportId}.{kind}</c>)
         /// — the storage implementation only guarantees defence in depth.
         /// </summary>
-        Task<(string Sha256LowerHex, long ByteLength)> WriteArtifactAtomicAsync(
+        Task<(string Sha256, long SizeBytes)> WriteArtifactAtomicAsync(
             string relativePath,
             Func<Stream, CancellationToken, Task> write,
             CancellationToken ct);

@@ -5,9 +5,10 @@ namespace PririVel.Abstractions.Application
     public interface ILocalFileStorageService
     {
         /// <summary>
-        /// Guarda un archivo físicamente y devuelve su ruta relativa junto su hash de integridad.
+        /// Guarda un archivo físicamente y devuelve el nombre guardado, su URL pública, la ruta
+        /// completa y la ruta relativa.
         /// </summary>
-        Task<(string RelativePath, string FileName, string ContentType, string Sha256Hash)> SaveAsync(
+        Task<(string storedFileName, string publicUrl, string fullPath, string relativePath)> SaveAsync(
             string tenantId,
             string userId,
             string originalFileName,

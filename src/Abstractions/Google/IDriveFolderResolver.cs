@@ -9,14 +9,14 @@ namespace PririVel.Abstractions.Google
     public interface IDriveFolderResolver
     {
         Task<DriveFolderInfo> GetFolderInfoByIdAsync(global::Google.Apis.Drive.v3.DriveService drive, string folderId, CancellationToken ct);
-        (int year, int month) GetLisbonYearMonth();
+        (int Year, int Month) GetLisbonYearMonth();
         Task<bool> FolderExistsByIdAsync(global::Google.Apis.Drive.v3.DriveService drive, string folderId, CancellationToken ct);
         Task<string> FindFolderIdByNameAsync(global::Google.Apis.Drive.v3.DriveService drive, string folderName, string? parentId, CancellationToken ct);
         /// <summary>
         /// Ensure methods create the folder when it is missing; Find and Resolve variants look it
         /// up.
         /// </summary>
-        Task<string> EnsureFolderByNameAsync(global::Google.Apis.Drive.v3.DriveService drive, string folderName, string parentId, CancellationToken ct);
+        Task<string> EnsureFolderByNameAsync(global::Google.Apis.Drive.v3.DriveService drive, string folderName, string? parentFolderId, CancellationToken ct);
         Task<string> EnsureMonthFolderIdAsync(global::Google.Apis.Drive.v3.DriveService drive, string rootFolderName, int year, int month, CancellationToken ct);
         /// <summary>
         /// The UnderRoot variants take a root folder id, avoiding a lookup by name where several

@@ -47,7 +47,7 @@ public interface IDocumentDriveMirrorRepository
         string userId,
         int targetYear,
         int targetMonth,
-        string contentSha256,
+        string? contentSha256,
         CancellationToken ct);
 
     /// <summary>

@@ -14,7 +14,7 @@ public interface IDocumentExportRepository
     /// Returns the existing batch id with Created false when the request key was already used, so a
     /// retried request does not create a second batch.
     /// </summary>
-    Task<(Guid BatchId, bool Created)> CreateBatchAsync(DocumentExportBatch batch, IReadOnlyList<DocumentExportItem> items, string requestKey, CancellationToken ct);
+    Task<(Guid BatchId, bool Created)> CreateBatchAsync(DocumentExportBatch batch, IReadOnlyList<DocumentExportItem> items, string? requestKey, CancellationToken ct);
     Task<DocumentExportBatch?> GetBatchAsync(Guid batchId, string tenantId, CancellationToken ct);
     Task<IReadOnlyList<DocumentExportItem>> ListItemsAsync(Guid batchId, CancellationToken ct);
     Task<DocumentExportStatusView?> GetStatusAsync(Guid batchId, string tenantId, string requestedByUserId, CancellationToken ct);

@@ -150,7 +150,7 @@ public sealed class DocumentExportService(
         if(stream is null)return new(DocumentExportDownloadStatus.NotFound);
         // The file name uses the batch creation date and the first 8 hex digits of its id, e.g.
         // documentos-20240131-1a2b3c4d.zip.
-        return new(DocumentExportDownloadStatus.Found,stream,$"documentos-{batch.CreatedUtc:yyyyMMdd}-{batch.Id.ToString("N")[..8]}.zip",batch.ArtifactSizeBytes,batch.ArtifactSha256);
+        return new(DocumentExportDownloadStatus.Ok,stream,$"documentos-{batch.CreatedUtc:yyyyMMdd}-{batch.Id.ToString("N")[..8]}.zip",batch.ArtifactSizeBytes,batch.ArtifactSha256);
     }
 }
 static class DocumentExportStorageKeys

@@ -95,7 +95,7 @@ public sealed class GoogleDriveMirrorRelocationGateway : IDriveMirrorRelocationG
 
 		await update.ExecuteAsync(ct).ConfigureAwait(false);
 		return new DriveRelocationResult(
-			inPlace ? DriveRelocationStatus.DateRenamed : DriveRelocationStatus.Relocated,
+			inPlace ? DriveRelocationStatus.DateRenamed : DriveRelocationStatus.Moved,
 			destinationId,
 			newName);
 	}

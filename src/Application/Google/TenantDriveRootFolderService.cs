@@ -193,7 +193,7 @@ public sealed class TenantDriveRootFolderService : ITenantDriveRootFolderService
             req.Corpora = "allDrives";
 
             var resp = await req.ExecuteAsync(ct);
-            foreach (var file in resp.Files ?? Enumerable.Empty<Google.Apis.Drive.v3.Data.File>())
+            foreach (var file in resp.Files ?? Enumerable.Empty<global::Google.Apis.Drive.v3.Data.File>())
             {
                 // Entries without an ID cannot be bound, so they are skipped.
                 if (string.IsNullOrWhiteSpace(file.Id))

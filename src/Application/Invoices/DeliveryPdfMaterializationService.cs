@@ -71,7 +71,7 @@ public sealed class DeliveryPdfMaterializationService(
         {
             var relative = StoredFilePath.ToRelative(item.FileLocalPath);
             if (!originals.TryResolve(relative, out var absolutePath))
-                throw new DeliveryPdfConversionException("Ficheiro original não encontrado no storage.");
+                throw new DeliveryPdfConversionException("Ficheiro original não encontrado no storage.", isPermanent: true);
 
             // Any extension other than .png is treated as JPEG, so an unexpected extension is
             // handed to the converter as image/jpeg.

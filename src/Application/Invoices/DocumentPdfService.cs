@@ -54,7 +54,7 @@ public sealed class DocumentPdfService(
         }
         catch (IOException)
         {
-            return new(DocumentPdfResolutionStatus.InProgress, Message: "Não foi possível ler o ficheiro original.");
+            return new(DocumentPdfResolutionStatus.InProgress, Reason: "Não foi possível ler o ficheiro original.");
         }
 
         if (kind == StoredFileKind.Pdf)
@@ -64,7 +64,7 @@ public sealed class DocumentPdfService(
                 logger.LogWarning(
                     "Stored PDF original is not a valid PDF. DocumentId={DocumentId} SourceKind=invalid",
                     source.DocumentFileId);
-                return new(DocumentPdfResolutionStatus.ConversionFailed, Message: "O PDF original está inválido.");
+                return new(DocumentPdfResolutionStatus.ConversionFailed, Reason: "O PDF original está inválido.");
             }
             return new(DocumentPdfResolutionStatus.Ready, stored, SourceKind: "original_pdf");
         }
@@ -86,7 +86,7 @@ public sealed class DocumentPdfService(
             logger.LogWarning(
                 "Stored file is neither PDF, JPEG nor PNG. DocumentId={DocumentId} SourceKind=invalid",
                 source.DocumentFileId);
-            return new(DocumentPdfResolutionStatus.ConversionFailed, Message: "Formato de ficheiro não suportado para PDF.");
+            return new(DocumentPdfResolutionStatus.ConversionFailed, Reason: "Formato de ficheiro não suportado para PDF.");
         }
 
         // A PDF that is already ready is validated and served without claiming a new conversion.
@@ -119,9 +119,9 @@ public sealed class DocumentPdfService(
             // Attempts at or above MaxAttempts mean no further claim can succeed, so waiting would
             // only delay the same failure.
             if (current.DeliveryPdfStatus == "failed" || current.DeliveryPdfAttempts >= MaxAttempts)
-                return new(DocumentPdfResolutionStatus.ConversionFailed, Message: "Não foi possível converter a imagem em PDF.");
+                return new(DocumentPdfResolutionStatus.ConversionFailed, Reason: "Não foi possível converter a imagem em PDF.");
             if (step++ >= WaitSteps)
-                return new(DocumentPdfResolutionStatus.InProgress, Message: "Conversão em curso noutro processo.");
+                return new(DocumentPdfResolutionStatus.InProgress, Reason: "Conversão em curso noutro processo.");
             await Task.Delay(WaitStep, ct);
         }
     }
@@ -137,7 +137,7 @@ public sealed class DocumentPdfService(
         logger.LogError(
             "Delivery PDF marked ready is not a valid PDF. DocumentId={DocumentId} SourceKind=invalid",
             documentId);
-        return new(DocumentPdfResolutionStatus.ConversionFailed, Message: "O PDF de entrega está inválido.");
+        return new(DocumentPdfResolutionStatus.ConversionFailed, Reason: "O PDF de entrega está inválido.");
     }
 
     /// <summary>
@@ -231,8 +231,8 @@ public sealed class DocumentPdfService(
             // A failure that is not permanent and comes before MaxAttempts is reported as
             // InProgress, so a later request can claim the conversion again.
             return permanent || attempt >= MaxAttempts
-                ? new(DocumentPdfResolutionStatus.ConversionFailed, Message: reason)
-                : new(DocumentPdfResolutionStatus.InProgress, Message: reason);
+                ? new(DocumentPdfResolutionStatus.ConversionFailed, Reason: reason)
+                : new(DocumentPdfResolutionStatus.InProgress, Reason: reason);
         }
     }
 }

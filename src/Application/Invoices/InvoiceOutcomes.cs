@@ -1,3 +1,5 @@
+using PririVel.Domain.Billing;
+
 namespace PririVel.Application.Invoices;
 
 /// <summary>
@@ -52,3 +54,8 @@ public enum SponsoredDriveChargeOutcome
     Charged = 1,
     Refused = 2,
 }
+
+/// <summary>
+/// Whether one more reprocess of a document may run, and whether it uses a prepaid credit.
+/// </summary>
+public sealed record ReprocessDecision(ReprocessDecisionStatus Status);

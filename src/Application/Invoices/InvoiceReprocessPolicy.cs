@@ -86,10 +86,10 @@ public sealed class InvoiceReprocessPolicy
         if (decision.Status == ReprocessDecisionStatus.HardLimitExceeded)
             return DelegatedReprocessOutcome.LimitReached;
 
-        // A false result from the repository is reported as InvalidateFailed.
+        // A false result from the repository means the document is no longer failed.
         return await _invoiceRepo.TryReprocessFailedForTenantAsync(invoiceId, tenantId, ct)
             ? DelegatedReprocessOutcome.Reprocessed
-            : DelegatedReprocessOutcome.InvalidateFailed;
+            : DelegatedReprocessOutcome.NotFailed;
     }
 
     public async Task RegisterReprocessAsync(Guid invoiceId, string tenantId, string? userId, CancellationToken ct)

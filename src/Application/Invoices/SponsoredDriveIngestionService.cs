@@ -36,7 +36,7 @@ public sealed class SponsoredDriveIngestionService
                 if (result.Success) await _uow.CommitAsync(ct);
                 else await _uow.RollbackAsync(ct);
             }
-            return result.Success ? SponsoredDriveChargeOutcome.Charged : SponsoredDriveChargeOutcome.Blocked;
+            return result.Success ? SponsoredDriveChargeOutcome.Charged : SponsoredDriveChargeOutcome.Refused;
         }
         catch
         {

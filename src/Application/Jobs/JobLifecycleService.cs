@@ -37,7 +37,7 @@ public sealed class JobLifecycleService
     /// Finalises a claimed job once the worker has stopped owning it.
     ///
     /// A transition that is not applied is reported as
-    /// <see cref="JobFinalState.Stranded"/>, never as success.
+    /// <see cref="JobFinalState.LeaseLost"/>, never as success.
     /// </summary>
     public async Task<JobFinalState> FinalizeAsync(BackgroundJob job, JobExecutionResult result, CancellationToken ct)
     {
@@ -63,6 +63,6 @@ public sealed class JobLifecycleService
             : result.Outcome is JobOutcome.RetryableFailure && job.AttemptCount < job.MaxAttempts ? JobFinalState.RetryScheduled
             : JobFinalState.Failed;
 
-        return transition != JobTransitionResult.Applied ? JobFinalState.Stranded : intendedState;
+        return transition != JobTransitionResult.Applied ? JobFinalState.LeaseLost : intendedState;
     }
 }

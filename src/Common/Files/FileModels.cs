@@ -1,16 +1,5 @@
 namespace PririVel.Common.Files;
 
-/// <summary>
-/// Same members and values as StoredFileKind but a distinct type.
-/// </summary>
-public enum DetectedFileFormat
-{
-    Unknown = 0,
-    Pdf = 1,
-    Jpeg = 2,
-    Png = 3,
-}
-
 public enum ImageInspectionStatus
 {
     Valid = 0,

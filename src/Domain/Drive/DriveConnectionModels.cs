@@ -1,7 +1,8 @@
 namespace PririVel.Domain.Drive;
 
 /// <summary>
-/// Moved is 0, and AlreadyInPlace is a separate success where no move happened.
+/// Moved is 0, and AlreadyInPlace is a separate success where no move happened. DateRenamed is a
+/// file left in its folder whose name took the new issue date.
 /// </summary>
 public enum DriveRelocationStatus
 {
@@ -9,6 +10,7 @@ public enum DriveRelocationStatus
     AlreadyInPlace = 1,
     FileNotFound = 2,
     FileTrashed = 3,
+    DateRenamed = 4,
 }
 
 /// <summary>

@@ -12,4 +12,5 @@ public sealed class InvoiceFileStatusCheck
     public DateTimeOffset? ProcessingStartedUtc { get; set; }
     public DateTimeOffset? LastAttemptUtc { get; set; }
     public string? ErrorMessage { get; set; }
+    public bool IsStale { get; set; }
 }

@@ -27,6 +27,15 @@ public sealed class InvoiceLine
     /// </summary>
     public string? MovType { get; set; }
 
+    public string? ParseMethod { get; set; }
+    public decimal? Confidence { get; set; }
+    public DateTime? LineDate { get; set; }
+    public DateTime? ServicePeriodStart { get; set; }
+    public DateTime? ServicePeriodEnd { get; set; }
+    public string? BuyerNif { get; set; }
+    public decimal? DiscountPercent { get; set; }
+    public decimal? DiscountAmount { get; set; }
+
     public DateTime? CreatedUtc { get; set; }
 
     public string? TenantId { get; set; }

@@ -104,6 +104,7 @@ public enum InvoiceFileSource
 {
     drive = 0,
     upload = 1,
+    Unknown = 2,
 }
 
 /// <summary>

@@ -23,6 +23,8 @@ public sealed class GoogleDriveAuthService : IGoogleDriveAuthService
     private readonly NpgsqlDataSource _dataSource;
     private readonly string _clientId;
     private readonly string _clientSecret;
+    private readonly string _tokenServerUrl;
+    private readonly string? _driveBaseUri;
 
     public GoogleDriveAuthService(
         IConfiguration cfg,
@@ -31,6 +33,9 @@ public sealed class GoogleDriveAuthService : IGoogleDriveAuthService
     {
         _clientId = cfg["Google:ClientId"] ?? throw new InvalidOperationException("Google:ClientId missing.");
         _clientSecret = cfg["Google:ClientSecret"] ?? throw new InvalidOperationException("Google:ClientSecret missing.");
+        // Google's own token endpoint and Drive address unless the settings point elsewhere.
+        _tokenServerUrl = cfg["Google:TokenEndpoint"] ?? GoogleAuthConsts.OidcTokenUrl;
+        _driveBaseUri = cfg["Google:Drive:BaseUri"];
         _repo = repo;
         _dataSource = dataSource;
     }
@@ -104,9 +109,11 @@ public sealed class GoogleDriveAuthService : IGoogleDriveAuthService
         return row.AccessTokenExpiresAtUtc.Value <= DateTimeOffset.UtcNow.Add(RefreshSkew);
     }
 
-    private async Task<Google.Apis.Auth.OAuth2.Responses.TokenResponse> RefreshAsync(string refreshToken, CancellationToken ct)
+    private async Task<global::Google.Apis.Auth.OAuth2.Responses.TokenResponse> RefreshAsync(string refreshToken, CancellationToken ct)
     {
-        var flow = new GoogleAuthorizationCodeFlow(new GoogleAuthorizationCodeFlow.Initializer
+        // The plain OAuth flow, so the token endpoint can be set; by default it is Google's own.
+        var flow = new AuthorizationCodeFlow(new AuthorizationCodeFlow.Initializer(
+            GoogleAuthConsts.OidcAuthorizationUrl, _tokenServerUrl)
         {
             ClientSecrets = new ClientSecrets
             {
@@ -127,14 +134,15 @@ public sealed class GoogleDriveAuthService : IGoogleDriveAuthService
         return token;
     }
 
-    private static DriveService CreateDriveServiceFromAccessToken(string accessToken)
+    private DriveService CreateDriveServiceFromAccessToken(string accessToken)
     {
         var credential = GoogleCredential.FromAccessToken(accessToken);
 
         return new DriveService(new BaseClientService.Initializer
         {
             HttpClientInitializer = credential,
-            ApplicationName = "FiscalRecords"
+            ApplicationName = "FiscalRecords",
+            BaseUri = _driveBaseUri
         });
     }
 }

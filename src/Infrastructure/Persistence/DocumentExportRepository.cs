@@ -34,7 +34,7 @@ public sealed class DocumentExportRepository : IDocumentExportRepository
             new { TenantId = tenantId, Ids = documentFileIds.ToArray() }, _uow.Transaction, cancellationToken: ct))).ToArray();
     }
 
-    public async Task<(Guid Id, bool Created)> CreateBatchAsync(DocumentExportBatch batch, IReadOnlyList<DocumentExportItem> items, string? requestKey, CancellationToken ct)
+    public async Task<(Guid BatchId, bool Created)> CreateBatchAsync(DocumentExportBatch batch, IReadOnlyList<DocumentExportItem> items, string? requestKey, CancellationToken ct)
     {
         const string insertBatch = """
             INSERT INTO document_export_batches (id, tenant_id, requested_by_tenant_id, requested_by_user_id, item_count, request_key, selection_mode)
@@ -235,14 +235,14 @@ public sealed class DocumentExportRepository : IDocumentExportRepository
     {
         // An empty id list returns early without querying the database.
         if (documentFileIds.Count == 0) return new Dictionary<Guid, DocumentExportState>();
-        const string sql = $"""
+        var sql = $"""
             SELECT d.id AS Id, {DocumentExportSql.Included("d")} AS Included, {DocumentExportSql.HasStoredFile("d")} AS HasFile
             FROM document_files d WHERE d.tenant_id = @TenantId AND d.id = ANY(@Ids);
             """;
-        // FirmTenantId is passed for the fragments from DocumentExportSql, which read it from the
-        // parameters.
+        // The firm tenant id is passed as ExportFirm, the name the DocumentExportSql fragments read
+        // from the parameters.
         var rows = await _uow.Connection.QueryAsync<(Guid Id, bool Included, bool HasFile)>(new CommandDefinition(sql,
-            new { TenantId = clientTenantId, Ids = documentFileIds.ToArray(), FirmTenantId = firmTenantId }, _uow.Transaction, cancellationToken: ct));
+            new { TenantId = clientTenantId, Ids = documentFileIds.ToArray(), ExportFirm = firmTenantId }, _uow.Transaction, cancellationToken: ct));
         // Included takes precedence over a missing file. Ids not found for this tenant have no
         // entry in the result.
         return rows.ToDictionary(r => r.Id, r => r.Included ? DocumentExportState.Included : r.HasFile ? DocumentExportState.New : DocumentExportState.Unavailable);

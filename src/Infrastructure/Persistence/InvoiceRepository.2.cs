@@ -1202,59 +1202,6 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
         return detectedUtc ?? await GetDriveCreatedUtcAsync(tenantId, userId, ct);
     }
 
-    public async Task<IReadOnlyList<InvoiceReprocessable>> ListReprocessableAsync(
-        int batchSize,
-        InvoiceFileSource? source,
-        CancellationToken ct)
-    {
-        // Non-local files are skipped while a src_so_xml entry or an undelivered local document with the same
-        // file name exists.
-        const string sql = """
-                           SELECT f.id                AS InvoiceFileId,
-                                  f.tenant_id         AS TenantId,
-                                  f.user_id           AS UserId,
-                                  tr.ext_folder_id    AS DriveFolderId,
-                                  f.current_file_name AS FileName,
-                                  tr.ext_path         AS ExtPath
-                           FROM document_files f
-                           JOIN tenant_user_rules tr
-                             ON tr.tenant_id = f.tenant_id AND tr.user_id = f.user_id
-                           WHERE f.status = 'detected'::invoice_file_status
-                             AND (@Source::invoice_file_source IS NULL OR f.source = @Source::invoice_file_source)
-                             AND f.drive_folder_id IS NOT NULL
-                             AND tr.ext_folder_id IS NOT NULL
-                             AND (
-                                 f.source = 'local'::invoice_file_source
-                                 OR (
-                                     NOT EXISTS (
-                                         SELECT 1 FROM src_so_xml_files s
-                                         WHERE s.tenant_id = f.tenant_id
-                                           AND s.user_id = f.user_id
-                                           AND s.file_name = f.current_file_name
-                                     )
-                                     AND NOT EXISTS (
-                                         SELECT 1 FROM document_files localDoc
-                                         WHERE localDoc.tenant_id = f.tenant_id
-                                           AND localDoc.current_file_name = f.current_file_name
-                                           AND localDoc.file_local_path IS NOT NULL
-                                           AND localDoc.delivery_ready_utc IS NULL
-                                     )
-                                 )
-                             )
-                           ORDER BY COALESCE(f.retried_at_utc, f.detected_utc, f.drive_created_utc, f.created_utc)
-                           LIMIT @BatchSize;
-                           """;
-
-        // The enum is sent as text and cast to invoice_file_source in SQL. Its ToString names must
-        // therefore match the database enum labels.
-        var command = new CommandDefinition(
-            sql, new { BatchSize = batchSize, Source = source?.ToString() },
-            _uow.Transaction, commandType: CommandType.Text, flags: CommandFlags.Buffered, cancellationToken: ct);
-
-        var results = await _uow.Connection.QueryAsync<InvoiceReprocessable>(command);
-        return results.ToList();
-    }
-
     public async Task<Guid> UpsertDetectedAsync(InvoiceFile record, CancellationToken ct)
     {
         // The conflict key is (tenant_id, user_id, source, current_file_name), so seeing the same

@@ -222,7 +222,7 @@ VALUES (
                     TenantId = tenantId,
                     DocumentFileId = target.Id,
                     line.LineNo,
-                    line.RawLine,
+                    RawLine = line.RawJson,
                     line.ParseMethod,
                     line.Confidence,
                     line.Description,
@@ -235,7 +235,7 @@ VALUES (
                     line.MovType,
                     line.DiscountPercent,
                     line.DiscountAmount,
-                    line.Balance,
+                    Balance = line.AccountBalance,
                     Origin = line.Origin
                 },
                 transaction: _uow.Transaction,
@@ -551,9 +551,22 @@ WHERE id = @Id;";
         if (_uow.Transaction is not null)
             upCmd.Transaction = _uow.Transaction;
 
-        await upCmd.ExecuteNonQueryAsync(ct).ConfigureAwait(false);
+        await ((System.Data.Common.DbCommand)upCmd).ExecuteNonQueryAsync(ct).ConfigureAwait(false);
         // The returned attempt number matches the value just written: stored count plus one.
         return new InvoiceAttemptGate(InvoiceAttemptGateStatus.CanProcess, row.Id, row.AttemptCount + 1);
+    }
+
+    /// <summary>
+    /// Runs a raw command on the unit of work's connection and maps its first row, or gives
+    /// default when there is none.
+    /// </summary>
+    private async Task<T?> ExecuteReaderSingleOrDefaultAsync<T>(IDbCommand cmd, Func<IDataReader, T> map, CancellationToken ct)
+    {
+        if (_uow.Transaction is not null)
+            cmd.Transaction = _uow.Transaction;
+
+        await using var reader = await ((System.Data.Common.DbCommand)cmd).ExecuteReaderAsync(ct).ConfigureAwait(false);
+        return await reader.ReadAsync(ct).ConfigureAwait(false) ? map(reader) : default;
     }
 
     public Task<InvoiceFile?> FindByContentHashAsync(string tenantId, string userId, string contentSha256, CancellationToken ct)

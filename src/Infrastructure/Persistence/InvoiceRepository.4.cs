@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using PririVel.Abstractions.Persistence;
-using PririVel.Domain.FileSystem;
 using PririVel.Domain.Invoices;
 
 namespace PririVel.Infrastructure.Persistence;
@@ -282,22 +281,5 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
                 transaction: _uow.Transaction,
                 cancellationToken: ct));
         return summary;
-    }
-
-    /// <summary>
-    /// Runs the list query and the count query in one round trip. InvoiceListPage carries the total
-    /// together with the page and page size that BuildInvoiceListQuery resolved.
-    /// </summary>
-    public async Task<InvoiceListPage> GetPageAsync(InvoiceListFilter filter, CancellationToken ct)
-    {
-        (var sql, var parameters, var page, var pageSize, var take, var offset) = BuildInvoiceListQuery(filter);
-        using var multi = await _uow.Connection.QueryMultipleAsync(new CommandDefinition(
-            sql.List + ";" + sql.Count,
-            parameters,
-            transaction: _uow.Transaction,
-            cancellationToken: ct));
-        var total = await multi.ReadSingleAsync<int>();
-        var rows = (await multi.ReadAsync<InvoiceRow>()).ToList();
-        return new InvoiceListPage(rows.Select(MapRow).ToArray(), total, page, pageSize);
     }
 }

@@ -24,7 +24,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
     private const string NoEFaturaExemptionExists =
         "EXISTS (SELECT 1 FROM efatura_supplier_exemptions ex WHERE ex.tenant_id = document_files.tenant_id AND ex.kind = 'no_efatura' AND ex.status = 'active' AND ex.supplier_nif_normalized = regexp_replace(regexp_replace(document_files.supplier_nif, '[[:space:]]', '', 'g'), '^[A-Za-z][A-Za-z](?=.)', ''))";
 
-    public async Task<InvoiceListPage> ListAsync(InvoiceListFilter filter, CancellationToken ct)
+    public async Task<InvoiceListPage> ListPagedAsync(InvoiceListFilter filter, CancellationToken ct)
     {
         // Page numbers below 1 become 1 and the size is held to 1..100, so a zero or negative size
         // still returns one row. The offset is computed in long, so a very large page number

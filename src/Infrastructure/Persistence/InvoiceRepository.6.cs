@@ -1,8 +1,6 @@
 using Dapper;
 using PririVel.Abstractions.Persistence;
-using PririVel.Domain.Common;
 using PririVel.Domain.Invoices;
-using PririVel.Infrastructure.Persistence.Core;
 using Npgsql;
 
 namespace PririVel.Infrastructure.Persistence;
@@ -405,67 +403,5 @@ LIMIT @BatchSize;
             }, _uow.Transaction, cancellationToken: ct));
 
         return rows.ToList();
-    }
-
-    /// <summary>
-    /// The first statement counts distinct supplier NIFs for the whole filtered set. The second
-    /// returns one page of suppliers ordered by name and then NIF. Both use the same WHERE clause
-    /// so the total and the page agree.
-    /// </summary>
-    public async Task<SupplierSummaryPage> GetSupplierSummaryPageAsync(
-        string tenantId,
-        int page,
-        int pageSize,
-        string? search = null,
-        CancellationToken ct = default)
-    {
-        const string sql = """
-SELECT COUNT(DISTINCT supplier_nif)::int
-FROM document_files
-WHERE tenant_id = @TenantId
-  AND status = 'persisted'::invoice_file_status
-  AND supplier_nif IS NOT NULL
-  AND (@Q::text IS NULL OR (
-      supplier_name ILIKE @Q ESCAPE '\' OR supplier_nif ILIKE @Q ESCAPE '\'
-  ));
-
-SELECT
-    supplier_nif        AS SupplierNif,
-    MAX(supplier_name)  AS SupplierName,
-    COUNT(*)            AS DocumentCount
-FROM document_files
-WHERE tenant_id = @TenantId
-  AND status = 'persisted'::invoice_file_status
-  AND supplier_nif IS NOT NULL
-  AND (@Q::text IS NULL OR (
-      supplier_name ILIKE @Q ESCAPE '\' OR supplier_nif ILIKE @Q ESCAPE '\'
-  ))
-GROUP BY supplier_nif
-ORDER BY MAX(supplier_name), supplier_nif
-LIMIT @PageSize OFFSET @Offset;
-""";
-
-        IEnumerable<SupplierSummary> items;
-        int totalCount;
-        // Results are read in statement order: the count first, then the rows. Swapping the reads
-        // would try to map the count as summaries.
-        using (var multi = await _uow.Connection.QueryMultipleAsync(
-            new CommandDefinition(sql, new
-            {
-                TenantId = tenantId,
-                Q = FiscalDataSensitivity.ToLikeContainsPattern(search),
-                PageSize = pageSize,
-                Offset = (Math.Max(page, 1) - 1) * pageSize,
-            }, _uow.Transaction, cancellationToken: ct)))
-        {
-            totalCount = await multi.ReadSingleAsync<int>();
-            items = await multi.ReadAsync<SupplierSummary>();
-        }
-
-        return new SupplierSummaryPage(
-            items.ToList(),
-            page,
-            pageSize,
-            totalCount);
     }
 }

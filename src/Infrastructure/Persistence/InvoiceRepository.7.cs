@@ -135,7 +135,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
                 transaction: _uow.Transaction,
                 cancellationToken: ct));
 
-        // False means the id was not found or the document was in another status, such as locked,
+        // False means the id was not found or the document was in another status, such as processing,
         // and nothing changed.
         return rows > 0;
     }
@@ -308,7 +308,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
                 {
                     TenantId = tenantId,
                     UserId = userId,
-                    Source = DocumentSource.google_drive.ToString(),
+                    Source = InvoiceFileSource.drive.ToString(),
                     DriveFileId = driveFileId,
                     FileName = initialFileName,
                     Status = InvoiceFileStatus.detected.ToString()
@@ -344,7 +344,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
 
         // A lock held by another worker is honoured until status_updated_utc is older than
         // staleMinutes; after that the lock is treated as abandoned and may be taken over.
-        if (upserted.Status == InvoiceFileStatus.locked.ToString() && !currentState.IsStale)
+        if (upserted.Status == InvoiceFileStatus.processing.ToString() && !currentState.IsStale)
         {
             return new InvoiceAttemptGate(upserted.Id, CanProcess: false, AttemptCount: currentState.AttemptCount);
         }
@@ -375,7 +375,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
                 new
                 {
                     upserted.Id,
-                    LockedStatus = InvoiceFileStatus.locked.ToString(),
+                    LockedStatus = InvoiceFileStatus.processing.ToString(),
                     PersistedStatus = InvoiceFileStatus.persisted.ToString(),
                     FileAvailableStatus = InvoiceFileStatus.file_available.ToString(),
                     MaxAttempts = maxAttempts,

@@ -80,37 +80,6 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
         RETURNING id;
         """;
 
-    /// <summary>
-    /// This keys identifiers with the same expressions as EvidenceNifExpression and
-    /// EvidenceAtcudExpression. The callers' normalizedNifs and normalizedAtcuds must already be
-    /// lower-cased and reduced to alphanumerics, with any two-letter prefix removed from the tax
-    /// number, or = any() finds nothing. For example, "PT 123-456.789" is keyed as "123456789".
-    /// Rows already in document_matches, rows with no issue date and rows with a blank invoice
-    /// number are never returned.
-    /// </summary>
-    internal static readonly string CorrelationCandidatesSql = """
-        select
-          id,
-          supplier_name        as SupplierName,
-          supplier_nif         as SupplierNif,
-          invoice_number       as InvoiceNumber,
-          atcud,
-          issue_date::timestamp as IssueDate,
-          total_amount         as TotalAmount,
-          currency
-        from document_files
-        where tenant_id = @TenantId
-          and issue_date is not null
-          and invoice_number is not null and length(trim(invoice_number)) > 0
-          and not exists (select 1 from document_matches m where m.invoice_file_id = document_files.id)
-          and (
-            regexp_replace(regexp_replace(lower(coalesce(supplier_nif, '')), '[^[:alnum:]]', '', 'g'), '^[a-z]{2}(?=[0-9]{8,}$)', '') = any(@Nifs)
-            or regexp_replace(lower(coalesce(atcud, '')), '[^[:alnum:]]', '', 'g') = any(@Atcuds)
-          )
-        order by issue_date desc, created_utc desc
-        limit @Limit;
-        """;
-
     private readonly IUnitOfWork _uow;
 
     public async Task<IReadOnlyList<InvoiceFile>> ListUnmatchedPersistedByIdentifiersAsync(
@@ -261,7 +230,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
             parameters.Add("SupplierLike", "%" + EscapeLike(supplierText) + "%");
         }
 
-        if (criteria.Tier == DocumentEvidenceTier.Headers)
+        if (criteria.Tier == DocumentEvidenceTier.Structured)
         {
             // selectorFilter is either empty or begins with " AND ", so it can be appended
             // directly after the status condition. User values only enter through parameters and
