@@ -116,7 +116,7 @@ public sealed class InvoiceReprocessPolicy
                 ProcessingCreditKind.reprocess,
                 creditsNeeded,
                 "reprocess_overage",
-                idempotencyKey: invoiceId.ToString("D"),
+                referenceId: invoiceId.ToString("D"),
                 ct);
             // Throws before marking, so the invoice is never queued without paying for its
             // overage.

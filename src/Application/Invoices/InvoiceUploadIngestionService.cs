@@ -154,7 +154,7 @@ public sealed class InvoiceUploadIngestionService
 
         // Quota é verificada antes de gravar o ficheiro (verificação preliminar/barata).
         var quotaResult = isSponsored ? null : await _quota.CheckInvoiceIngestionAsync(
-            request.TenantId, request.UserId, batchSize: 1, ct);
+            request.TenantId, request.UserId, invoiceCount: 1, ct);
 
         // Only a hard limit rejects early; this check is preliminary and the atomic registration
         // below decides.
