@@ -100,7 +100,7 @@ public interface IAccountingRelationshipRepository
     /// (filas generales con user_id null) con las de fila con su mismo user_id, en todas las relaciones
     /// activas de ambos lados del despacho, en una sola query sin existencia de portfolio (0067).
     /// </summary>
-    public Task<IReadOnlyList<(string ClientTenantId, AccountingCapability Capabilities)>>
+    public Task<IReadOnlyList<(string RelationshipId, AccountingCapability Capabilities)>>
         ListCapabilitiesForUserInActiveRelationshipsAsync(
             string accountingTenantId, string userId, CancellationToken ct) =>
         throw new NotSupportedException(

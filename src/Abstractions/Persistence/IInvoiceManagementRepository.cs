@@ -82,7 +82,7 @@ public interface IInvoiceManagementRepository
     /// The date range is half-open: fromInclusive counts and toExclusive does not, so consecutive
     /// ranges never count a document twice.
     /// </summary>
-    Task<IReadOnlyList<(string TenantId, int Count)>> CountDocumentsByTenantAsync(
+    Task<IReadOnlyList<(string TenantId, int Documents)>> CountDocumentsByTenantAsync(
         IReadOnlyCollection<string> tenantIds,
         DateTime fromInclusive,
         DateTime toExclusive,

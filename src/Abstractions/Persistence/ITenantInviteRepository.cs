@@ -60,7 +60,7 @@ public interface ITenantInviteRepository
         var invite = await GetByIdAsync(inviteId, ct);
         // The boundary is exclusive: an invite whose expiry equals the current instant already
         // counts as expired. The clock is the process's UTC time, not the database's.
-        if (invite == null || invite.Status != TenantInviteStatus.Pending || invite.ExpiresAtUtc <= DateTimeOffset.UtcNow)
+        if (invite == null || invite.Status != TenantInviteStatus.pending || invite.ExpiresAtUtc <= DateTimeOffset.UtcNow)
             return false;
         // MarkAcceptedAsync also creates the tenant_user row, so a true result means a membership
         // now exists (or already existed, because of ON CONFLICT DO NOTHING).

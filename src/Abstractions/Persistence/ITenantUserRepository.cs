@@ -25,9 +25,9 @@ public interface ITenantUserRepository
 
     /// <summary>
     /// Members of a tenant with their user details, for the
-    /// tenant settings modal. Returns tuples: (TenantUser, userName, userEmail).
+    /// tenant settings modal. Returns tuples: (TenantUser, userEmail, userName).
     /// </summary>
-    Task<IReadOnlyList<(TenantUser User, string? UserName, string UserEmail)>> ListByTenantWithUserAsync(string tenantId, CancellationToken ct);
+    Task<IReadOnlyList<(TenantUser User, string Email, string? Name)>> ListByTenantWithUserAsync(string tenantId, CancellationToken ct);
 
     /// <summary>
     /// Token-free invitation link: inserts a (tenantId, userId, role) row.

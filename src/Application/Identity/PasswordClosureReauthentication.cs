@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using PririVel.Abstractions.Application;
@@ -12,7 +13,7 @@ namespace PririVel.Application.Identity;
 public sealed class PasswordClosureReauthentication : IClosureReauthenticationVerifier
 {
     private readonly IUserCredentialRepository _credentials;
-    private readonly Dictionary<string, string> _issued = new(StringComparer.Ordinal);
+    private static readonly ConcurrentDictionary<string, string> _issued = new(StringComparer.Ordinal);
 
     public PasswordClosureReauthentication(IUserCredentialRepository credentials)
     {
@@ -39,7 +40,7 @@ public sealed class PasswordClosureReauthentication : IClosureReauthenticationVe
 
     public Task<bool> VerifyAndConsumeAsync(string userId, string reauthToken, CancellationToken ct)
     {
-        if (string.IsNullOrEmpty(reauthToken) || !_issued.Remove(userId, out var issued))
+        if (string.IsNullOrEmpty(reauthToken) || !_issued.TryRemove(userId, out var issued))
             return Task.FromResult(false);
         return Task.FromResult(CryptographicOperations.FixedTimeEquals(
             Encoding.UTF8.GetBytes(issued),

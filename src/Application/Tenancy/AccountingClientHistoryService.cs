@@ -54,7 +54,7 @@ public class AccountingClientHistoryService
     ///
     /// Returns <c>null</c> when the client is not authorized for the accountant — the same
     /// shape as not-found — and otherwise returns a report whose
-    /// <see cref="AccountingClientHistory.SourceQueryCount"/> proves the fixed query budget.
+    /// <see cref="AccountingClientHistory.SourceReads"/> proves the fixed query budget.
     /// </summary>
     public virtual async Task<AccountingClientHistory?> LoadAsync(
         string accountingTenantId,
@@ -200,15 +200,15 @@ public class AccountingClientHistoryService
             CurrentPeriod: current,
             Periods: periods,
             RequestedPeriods: requestedPeriods,
-            WindowClamped: requestedPeriods > periodsCount,
+            LookbackLimited: requestedPeriods > periodsCount,
             Sources: sources,
             Readiness: readiness,
-            DocumentArrivals: arrivals.Where(a => inWindow.Contains(a.Period)).OrderBy(a => a.Period).ToList(),
+            Arrivals: arrivals.Where(a => inWindow.Contains(a.Period)).OrderBy(a => a.Period).ToList(),
             RequestFlow: requestFlow.Where(f => inWindow.Contains(f.Period)).OrderBy(f => f.Period).ToList(),
             RequestState: requestState,
             Processing: processing.Where(p => inWindow.Contains(p.Period)).OrderBy(p => p.Period).ToList(),
-            UnavailableSources: unavailable,
-            SourceQueryCount: reads);
+            Unavailable: unavailable,
+            SourceReads: reads);
     }
 
     /// <summary>

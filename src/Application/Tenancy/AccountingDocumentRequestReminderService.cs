@@ -200,7 +200,7 @@ public sealed class AccountingDocumentRequestReminderService
         // Without this gate an already-fulfilled/cancelled request would keep
         // the claim mechanism busy on every click and misreport completed
         // work as a cooldown ("Skipped") that can never clear.
-        if (request is null || request.Status != EFaturaIngestionStatus.AwaitingDocument)
+        if (request is null || request.Status != EFaturaDocumentRequestStatus.open)
         {
             return CoreOutcome.RequestUnavailable;
         }

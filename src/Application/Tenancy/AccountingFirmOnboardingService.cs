@@ -101,7 +101,7 @@ public sealed class AccountingFirmOnboardingService
                     _uow.Rollback();
                     // On a replay ProfileCompleted is reported false even if the first call set
                     // the name.
-                    return new AccountingFirmOnboardingResult(mine.TenantId, FirmCreated: false, ProfileCompleted: false);
+                    return new AccountingFirmOnboardingResult(mine.TenantId, Created: false, ProfileCompleted: false);
                 }
 
                 throw new AccountingOnboardingException(
@@ -142,7 +142,7 @@ public sealed class AccountingFirmOnboardingService
             // Owner writes the membership directly, without the invitation path.
             await _tenants.AddUserAsync(tenant.Id, userId, TenantUserRole.owner, ct);
             await _firms.CreateAsync(
-                new AccountingFirmProfile(tenant.Id, userId, PracticeType: "onboarding", CreatedUtc: DateTimeOffset.UtcNow),
+                new AccountingFirmProfile(tenant.Id, userId, Origin: "onboarding", CreatedUtc: DateTimeOffset.UtcNow),
                 ct);
 
             // Same transaction as the firm: the account is never observable as
@@ -150,7 +150,7 @@ public sealed class AccountingFirmOnboardingService
             await _entitlement.EnsureMonthlyFreeCapacityAsync(tenant.Id, utcNow, ct);
 
             _uow.Commit();
-            return new AccountingFirmOnboardingResult(tenant.Id, FirmCreated: true, ProfileCompleted: profileCompleted);
+            return new AccountingFirmOnboardingResult(tenant.Id, Created: true, ProfileCompleted: profileCompleted);
         }
         catch (TenantNifConflictException)
         {

@@ -3,7 +3,6 @@ using PririVel.Application.Reconciliation;
 using PririVel.Domain.EFatura;
 using PririVel.Domain.Invoices;
 using PririVel.Domain.Reconciliation;
-using PririVel.Domain.Reconciliation.Ledger;
 using PririVel.Domain.Tenancy;
 using Microsoft.Extensions.Logging;
 
@@ -136,9 +135,9 @@ public class AccountingMonthlyReadinessService
         // Any single document in a requires-attention status marks the month for attention.
         return new AccountingMonthlyReadinessSignal(
             AccountingMonthlyReadinessSignalType.DocumentProcessingFailed,
-            evaluated: true,
-            count: page.Total,
-            requiresAttention: page.Total > 0);
+            Evaluated: true,
+            Count: page.Total,
+            RequiresAttention: page.Total > 0);
     }
 
     private async Task<(IReadOnlyList<AccountingMonthlyReadinessSignal> Signals, AccountingReadinessEFaturaOverview Overview)> LoadEFaturaSignalsAsync(
@@ -161,8 +160,8 @@ public class AccountingMonthlyReadinessService
         var overview = new AccountingReadinessEFaturaOverview(
             Total: records.Total,
             Matched: Count(EFaturaRecordState.Matched),
-            Exempt: Count(EFaturaRecordState.DocumentExempt),
-            Requested: Count(EFaturaRecordState.RequestOpen),
+            DocumentExempt: Count(EFaturaRecordState.DocumentExempt),
+            RequestOpen: Count(EFaturaRecordState.RequestOpen),
             Pending: Count(EFaturaRecordState.Pending));
         // A first page of 500 rows cannot show every row when the period holds more, so both
         // e-Fatura signals are reported as not evaluated rather than undercounted; ComposeState
@@ -172,8 +171,8 @@ public class AccountingMonthlyReadinessService
         {
             return (new[]
             {
-                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing, evaluated: false, count: 0, requiresAttention: false),
-                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentRequested, evaluated: false, count: 0, requiresAttention: false)
+                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing, Evaluated: false, Count: 0, RequiresAttention: false),
+                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentRequested, Evaluated: false, Count: 0, RequiresAttention: false)
             }, overview);
         }
         // No rows in the period means nothing can be missing or requested, so both signals count
@@ -182,8 +181,8 @@ public class AccountingMonthlyReadinessService
         {
             return (new[]
             {
-                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing, evaluated: true, count: 0, requiresAttention: false),
-                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentRequested, evaluated: true, count: 0, requiresAttention: false)
+                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing, Evaluated: true, Count: 0, RequiresAttention: false),
+                new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentRequested, Evaluated: true, Count: 0, RequiresAttention: false)
             }, overview);
         }
 
@@ -202,7 +201,7 @@ public class AccountingMonthlyReadinessService
             request => request);
         var exemptions = await _efaturaExemptions.ListAsync(
             clientTenantId,
-            includeInactive: false,
+            includeRevoked: false,
             kind: EFaturaSupplierExemptionKind.no_document,
             ct).ConfigureAwait(false);
         // Ordinal comparison assumes SupplierNifNormalized and the issuer NIF share one normalized
@@ -233,8 +232,8 @@ public class AccountingMonthlyReadinessService
 
         var signals = new[]
         {
-            new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing, evaluated: true, count: missing, requiresAttention: missing > 0),
-            new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentRequested, evaluated: true, count: requested, requiresAttention: false)
+            new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing, Evaluated: true, Count: missing, RequiresAttention: missing > 0),
+            new AccountingMonthlyReadinessSignal(AccountingMonthlyReadinessSignalType.EFaturaDocumentRequested, Evaluated: true, Count: requested, RequiresAttention: false)
         };
         return (signals, overview);
     }
@@ -261,9 +260,9 @@ public class AccountingMonthlyReadinessService
         // accountant action.
         return new AccountingMonthlyReadinessSignal(
             AccountingMonthlyReadinessSignalType.BankMovementsEvaluated,
-            evaluated: true,
-            count: page.Total,
-            requiresAttention: false);
+            Evaluated: true,
+            Count: page.Total,
+            RequiresAttention: false);
     }
 
     private async Task<(AccountingMonthlyReadinessSignal Signal, AccountingReadinessReconciliationOverview Overview)> LoadReconciliationSignalAsync(
@@ -288,18 +287,18 @@ public class AccountingMonthlyReadinessService
             summary.DocumentsWithoutMovement.Count(document => RequiresReconciliationAttention(document.Status));
         var movements = summary.Movements;
         var overview = new AccountingReadinessReconciliationOverview(
-            Total: movements.Count,
-            Complete: movements.Count(movement => movement.Status is MonthlyReconciliationStatus.Complete or MonthlyReconciliationStatus.JustifiedByExemption),
-            MovementWithoutDocument: movements.Count(movement => movement.Status == MonthlyReconciliationStatus.MovementWithoutDocument),
-            Pending: movements.Count(movement => RequiresReconciliationAttention(movement.Status) && movement.Status != MonthlyReconciliationStatus.MovementWithoutDocument),
-            NotApplicableOrUnclassified: movements.Count(movement => movement.Status == MonthlyReconciliationStatus.NotApplicableOrNeedsClassification),
-            DocumentWithoutMovement: summary.DocumentsWithoutMovement.Count(document => document.Status == MonthlyReconciliationStatus.DocumentWithoutMovementInPeriod),
-            DocumentWithoutEFatura: summary.DocumentsWithoutMovement.Count(document => document.Status == MonthlyReconciliationStatus.DocumentWithoutEFatura));
+            MovementsTotal: movements.Count,
+            MovementsReconciled: movements.Count(movement => movement.Status is MonthlyReconciliationStatus.Complete or MonthlyReconciliationStatus.JustifiedByExemption),
+            MovementsWithoutDocument: movements.Count(movement => movement.Status == MonthlyReconciliationStatus.MovementWithoutDocument),
+            MovementsToReview: movements.Count(movement => RequiresReconciliationAttention(movement.Status) && movement.Status != MonthlyReconciliationStatus.MovementWithoutDocument),
+            MovementsNeedClassification: movements.Count(movement => movement.Status == MonthlyReconciliationStatus.NotApplicableOrNeedsClassification),
+            DocumentsWithoutMovement: summary.DocumentsWithoutMovement.Count(document => document.Status == MonthlyReconciliationStatus.DocumentWithoutMovementInPeriod),
+            DocumentsWithoutEFatura: summary.DocumentsWithoutMovement.Count(document => document.Status == MonthlyReconciliationStatus.DocumentWithoutEFatura));
         return (new AccountingMonthlyReadinessSignal(
             AccountingMonthlyReadinessSignalType.ReconciliationAttention,
-            evaluated: true,
-            count: count,
-            requiresAttention: count > 0), overview);
+            Evaluated: true,
+            Count: count,
+            RequiresAttention: count > 0), overview);
     }
 
     /// <summary>

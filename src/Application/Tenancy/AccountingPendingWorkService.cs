@@ -167,7 +167,7 @@ public class AccountingPendingWorkService
             var hasOpenRequest = openRequestByRecordId.TryGetValue(record.Id.Value, out var request);
             var state = EFaturaPendingClassifier.Classify(
                 matches.ContainsKey(record.Id.Value), hasOpenRequest, record.IssuerNif, exemptions);
-            if (state is EFaturaPendingState.WithDocument or EFaturaPendingState.Exempt)
+            if (state is EFaturaPendingState.Matched or EFaturaPendingState.Exempt)
             {
                 continue;
             }
@@ -180,7 +180,7 @@ public class AccountingPendingWorkService
                     clientTenantId,
                     clientName,
                     relationshipId,
-                    AccountingPendingWorkType.EFaturaRequested,
+                    AccountingPendingWorkType.EFaturaDocumentRequested,
                     BuildEFaturaDescription(record, "Documento solicitado, aguardando envio"),
                     request.CreatedUtc,
                     null,
@@ -194,7 +194,7 @@ public class AccountingPendingWorkService
                 clientTenantId,
                 clientName,
                 relationshipId,
-                AccountingPendingWorkType.EFaturaMissingDocument,
+                AccountingPendingWorkType.EFaturaDocumentMissing,
                 BuildEFaturaDescription(record, "e-Fatura sem documento correspondente"),
                 EFaturaOccurredUtc(record),
                 null,

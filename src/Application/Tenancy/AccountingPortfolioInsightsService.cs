@@ -110,8 +110,8 @@ public class AccountingPortfolioInsightsService
         return new PortfolioDocumentActivity(
             year, month,
             TotalDocuments: ranked.Sum(c => c.Documents),
-            ClientCount: considered.Count,
-            ClientsWithActivity: ranked.Count,
+            ClientsConsidered: considered.Count,
+            ClientsWithDocuments: ranked.Count,
             Top: ranked.Take(Math.Max(1, top)).ToList(),
             Truncated: all.Count > considered.Count);
     }
@@ -225,8 +225,8 @@ public class AccountingPortfolioInsightsService
 
         return new PortfolioUserActivity(
             PortfolioUserActivityOutcome.Ok,
-            ClientCount: considered.Count,
-            ClientsWithActivity: ranked.Count,
+            ClientsConsidered: considered.Count,
+            UsersListed: ranked.Count,
             Rows: ranked,
             Truncated: rows.Count > ranked.Count || all.Count > considered.Count);
     }

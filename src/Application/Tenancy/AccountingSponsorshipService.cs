@@ -175,12 +175,12 @@ public sealed class AccountingSponsorshipService
         DirectSubscriptionNonRenewalResult result =
             await _nonRenewal.ScheduleAsync(clientTenantId, ct);
 
-        // Any result other than ScheduledImmediately, including one with no period end, leaves the
-        // sponsorship waiting for the boundary.
+        // Without a direct subscription there is no boundary to wait for; any other result,
+        // including one with no period end, leaves the sponsorship waiting for the boundary.
         AccountingSponsorshipStatus status = result.Status
-            == DirectSubscriptionNonRenewalStatus.ScheduledImmediately
+            == DirectSubscriptionNonRenewalStatus.NoActiveSubscription
             ? AccountingSponsorshipStatus.Active
-            : AccountingSponsorshipStatus.PendingBoundary;
+            : AccountingSponsorshipStatus.Scheduled;
         // The period end is stamped as UTC before conversion; without this an Unspecified or Local
         // DateTime would take the server's local offset. Null means no boundary is stored.
         DateTimeOffset? boundary = result.CurrentPeriodEndUtc.HasValue

@@ -36,25 +36,25 @@ public static class ClientDocumentEvidencePolicy
         {
             var (row, reasons) = ranked[index];
             // Any exact identifier outranks the tier label. Outside the lexical tier, a row
-            // without one is reported as metadata.
+            // without one is reported as a structured filter.
             var method = reasons.Any(IsExactIdentifier)
-                ? AssistantRetrievalMethod.Identifier
+                ? AssistantRetrievalMethod.ExactIdentifier
                 : tier == DocumentEvidenceTier.Lexical
                     ? AssistantRetrievalMethod.Lexical
-                    : AssistantRetrievalMethod.Metadata;
+                    : AssistantRetrievalMethod.StructuredFilter;
 
             evidence.Add(new AssistantDocumentEvidence(
-                EvidenceId: row.Id.ToString("D"),
-                DocType: string.IsNullOrWhiteSpace(row.DocType) ? "documento" : row.DocType.Trim().ToLowerInvariant(),
-                IssueDate: row.IssueDate,
-                SupplierName: Trim(row.SupplierName),
+                DocumentId: row.Id.ToString("D"),
+                DocumentType: string.IsNullOrWhiteSpace(row.DocType) ? "documento" : row.DocType.Trim().ToLowerInvariant(),
+                Date: row.IssueDate,
+                Supplier: Trim(row.SupplierName),
                 SupplierNif: Trim(row.SupplierNif),
                 InvoiceNumber: Trim(row.InvoiceNumber),
                 Atcud: Trim(row.Atcud),
-                TotalAmount: row.TotalAmount,
+                Amount: row.TotalAmount,
                 Currency: row.Currency,
                 MatchReasons: reasons,
-                DescriptionExcerpt: reasons.Contains(AssistantDocumentMatchReason.DescriptionText)
+                Excerpt: reasons.Contains(AssistantDocumentMatchReason.DescriptionText)
                     ? SanitizeExcerpt(row.DescriptionExcerpt)
                     : null,
                 RetrievalMethod: method,

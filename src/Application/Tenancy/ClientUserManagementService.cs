@@ -139,7 +139,7 @@ public sealed class ClientUserManagementService
         var invite = await _inviteRepo.GetByIdAsync(inviteId, ct);
         // Checking the tenant id stops an invite that belongs to another company from being
         // extended through this client.
-        if (invite == null || invite.TenantId != clientTenantId || invite.Status != TenantInviteStatus.Pending)
+        if (invite == null || invite.TenantId != clientTenantId || invite.Status != TenantInviteStatus.pending)
             return false;
         if (invite.Role != TenantUserRole.user)
             return false;

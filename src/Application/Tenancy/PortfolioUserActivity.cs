@@ -1,5 +1,3 @@
-using PririVel.Domain.Metering;
-
 namespace PririVel.Application.Tenancy;
 
 /// <summary>
@@ -19,26 +17,3 @@ public enum PortfolioUserActivityOutcome
     /// genuinely unavailable rather than empty.</summary>
     NotConfigured
 }
-
-/// <summary>
-/// One client's user-activity row plus that client's display details, for the
-/// firm-wide "who's using the product" report.
-/// </summary>
-public record ClientUserActivity(
-    string ClientTenantId,
-    string ClientName,
-    string AccountingRelationshipId,
-    UserUsageRow Usage);
-
-/// <summary>
-/// Per-user activity across every active portfolio client for a
-/// period: who is actively using the product, over how many
-/// clients. Distinct from portfolio-wide <em>processing</em> usage —
-/// this answers "who", not "how much".
-/// </summary>
-public record PortfolioUserActivity(
-    PortfolioUserActivityOutcome Outcome,
-    int ClientCount,
-    int ClientsWithActivity,
-    IReadOnlyList<ClientUserActivity> Rows,
-    bool Truncated);

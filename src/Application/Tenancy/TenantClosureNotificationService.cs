@@ -149,7 +149,7 @@ public sealed class TenantClosureNotificationService
             // Only owners, admins and managers are e-mailed; blank addresses are dropped and
             // duplicates differing only in case are sent once.
             var recipients = members
-                .Where(m => m.TenantUser.Role is TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager)
+                .Where(m => m.User.Role is TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager)
                 .Select(m => m.Email)
                 .Where(email => !string.IsNullOrWhiteSpace(email))
                 .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -228,7 +228,7 @@ public sealed class TenantClosureService
             // A null result is read below as meaning an open closure already exists for the
             // tenant.
             opened = await _closures.TryOpenAsync(tenantId, actorUserId, normalizedReason,
-                closedAtUtc: now, reactivateUntilUtc: now + TenantClosurePolicy.DefaultReactivationWindow, ct);
+                nowUtc: now, reactivateUntilUtc: now + TenantClosurePolicy.DefaultReactivationWindow, ct);
             _uow.Commit();
         }
         catch { _uow.Rollback(); throw; }

@@ -277,7 +277,7 @@ public sealed class TenantService
 
 		// Counts the invite as one incoming user. Only the hard limit blocks; exceeding the soft
 		// limit still sends the invite with a warning about overage.
-		var capacity = await _capacity.CanAddUsersAsync(tenantId, userId, incomingCount: 1, ct);
+		var capacity = await _capacity.CanAddUsersAsync(tenantId, userId, countToAdd: 1, ct);
 		if (capacity.Status == QuotaEvaluationStatus.HardLimitExceeded)
 			return (false, false, "User hard limit reached for this plan. Please upgrade to add more users.");
 		// Always create invite; no one is added until they accept (same for new user and existing user).
@@ -300,7 +300,7 @@ public sealed class TenantService
 		var tenant = await _tenants.GetByIdAsync(tenantId, ct);
 		// Zero incoming users, so the capacity figures describe the current state; the status is
 		// re-evaluated from the counts rather than taken from this call.
-		var capacity = await _capacity.CanAddUsersAsync(tenantId, currentUserId, incomingCount: 0, ct);
+		var capacity = await _capacity.CanAddUsersAsync(tenantId, currentUserId, countToAdd: 0, ct);
 		var users = await _tenantUsers.ListByTenantWithUserAsync(tenantId, ct);
 		var invites = await _invites.ListPendingAsync(tenantId, ct);
 

@@ -18,6 +18,18 @@ public sealed class TenantInviteItem
 }
 
 /// <summary>
+/// Member row shown in the tenant users view and the tenant detail view.
+/// </summary>
+public sealed class TenantUserItem
+{
+    public string UserId { get; set; } = string.Empty;
+    public string Email { get; set; } = string.Empty;
+    public string? Name { get; set; }
+    public PririVel.Domain.Tenancy.TenantUserRole Role { get; set; }
+    public DateTime CreatedUtc { get; set; }
+}
+
+/// <summary>
 /// Read model for a tenant's members page, carrying the workspace capacity check result alongside
 /// members and pending invites.
 /// </summary>

@@ -3,13 +3,6 @@ using System.Text;
 
 namespace PririVel.Domain.Tenancy;
 
-public enum AccountingAttentionCategory
-{
-    DocumentProcessingFailed,
-    EFaturaDocumentMissing,
-    EFaturaDocumentRequested
-}
-
 public enum AccountingAttentionFeedbackKind
 {
     Snooze,

@@ -1,17 +1,9 @@
 namespace PririVel.Domain.Tenancy;
 
-public enum AccountingBatchItemStatus
-{
-    Succeeded,
-    Failed,
-    Unknown,
-    Stale
-}
-
 /// <summary>
-/// One result per batch item, with a reason code for its status.
+/// One result per batch item, with a reason code for its status (none for a success).
 /// </summary>
 public sealed record AccountingBatchItemResult(
     string ItemId,
     AccountingBatchItemStatus Status,
-    string ReasonCode);
+    string? ReasonCode = null);

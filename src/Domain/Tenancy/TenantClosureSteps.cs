@@ -1,3 +1,5 @@
+using System.Text.Json.Serialization;
+
 namespace PririVel.Domain.Tenancy;
 
 /// <summary>
@@ -45,4 +47,12 @@ public sealed class TenantClosureSteps
 
     public bool? Reminder14Sent { get; set; }
     public bool? Reminder3Sent { get; set; }
+
+    /// <summary>
+    /// True once every step of the closure walk is recorded: both billing closes, the ended
+    /// relationships and the notification. The reminders are not part of the walk.
+    /// </summary>
+    [JsonIgnore]
+    public bool IsComplete =>
+        DirectBilling is not null && AccountingBilling is not null && EndedRelationshipIds is not null && Notified is not null;
 }

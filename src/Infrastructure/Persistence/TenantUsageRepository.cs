@@ -16,7 +16,7 @@ public sealed class TenantUsageRepository : ITenantUsageRepository
         _uow = uow;
     }
 
-    public async Task<(int Ingested, int FromReprocess)> GetAsync(
+    public async Task<(int IngestionCount, int ReprocessCount)> GetAsync(
         string tenantId,
         string yearMonth,
         CancellationToken ct)

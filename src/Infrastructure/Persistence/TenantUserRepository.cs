@@ -82,7 +82,7 @@ public sealed class TenantUserRepository : ITenantUserRepository
     /// Each member row is returned together with the user's email and name; members without a
     /// matching user row are left out by the inner join.
     /// </summary>
-    public async Task<IReadOnlyList<(TenantUser TenantUser, string Email, string Name)>> ListByTenantWithUserAsync(
+    public async Task<IReadOnlyList<(TenantUser User, string Email, string? Name)>> ListByTenantWithUserAsync(
         string tenantId,
         CancellationToken ct)
     {
@@ -109,7 +109,7 @@ public sealed class TenantUserRepository : ITenantUserRepository
 
         // splitOn cuts the row at the Email and Name columns, so the first five columns map to
         // TenantUser and the last two map to strings; the select column order must stay as it is.
-        var rows = await _uow.Connection.QueryAsync<TenantUser, string, string, (TenantUser, string, string)>(
+        var rows = await _uow.Connection.QueryAsync<TenantUser, string, string?, (TenantUser, string, string?)>(
             cmd,
             (tu, email, name) => (tu, email, name),
             splitOn: "Email,Name");
