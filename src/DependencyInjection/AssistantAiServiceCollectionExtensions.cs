@@ -67,6 +67,7 @@ public static class AssistantAiServiceCollectionExtensions
         services.AddSingleton(new GeminiAssistantSettings(apiKey, model));
         services.AddHttpClient<GeminiAssistantClient>(client =>
         {
+            client.BaseAddress = new Uri(configuration["Gemini:BaseAddress"] ?? GeminiAssistantClient.DefaultBaseAddress);
             client.Timeout = TimeSpan.FromSeconds(15);
         });
 

@@ -264,9 +264,7 @@ public static class AssistantDocumentQueryBuilder
         var relative = DeterministicAssistantIntentResolver.RelativeMonth(remaining, nowLisbon);
         if (relative is null) { return (null, null); }
 
-        // Cut is called here with a phrase, not a Match, so it goes through an overload that takes
-        // a string.
-        remaining = Cut(remaining, relative.Value.Phrase);
+        remaining = Cut(remaining, relative.Value.Match);
         var start = new DateOnly(relative.Value.Year, relative.Value.Month, 1);
         return (start, start.AddMonths(1).AddDays(-1));
     }

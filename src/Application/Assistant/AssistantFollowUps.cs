@@ -102,7 +102,7 @@ public static class AssistantFollowUps
     {
         // A partial or evidence-free answer gives no facts to build on, so no follow-up is offered
         // even when the answer is marked grounded.
-        if (answer.EvidenceState != AssistantAnswerEvidenceState.Grounded
+        if (answer.EvidenceState != AssistantEvidenceState.Confirmed
             || answer.Telemetry.PartialResult
             || answer.Telemetry.NoEvidence)
         {

@@ -110,7 +110,7 @@ internal static class AssistantHistoryIntent
     /// question is not one. An anaphora with no subject of its own takes the focus
     /// of the last user turn in <paramref name="conversation"/>.
     /// </summary>
-    public static (AssistantHistoryFocus, int?)? Detect (string normalized, IReadOnlyList<AssistantTurn>? conversation)
+    public static (AssistantHistoryFocus Focus, int? Periods)? Detect (string normalized, IReadOnlyList<AssistantTurn>? conversation)
     {
         var horizon = Horizon.IsMatch(normalized);
         var alreadyAsked = AlreadyAsked.IsMatch(normalized);

@@ -80,7 +80,7 @@ internal static class AssistantHistoryPolicy
 
         if (history.Has(AccountingHistorySources.Readiness) && history.Readiness.Count > 0)
         {
-            if (focus is AssistantHistoryFocus.Overview or AssistantHistoryFocus.Readiness)
+            if (focus is AssistantHistoryFocus.All or AssistantHistoryFocus.Readiness)
             {
                 comparisons.Add(StateComparison(
                     history, AssistantHistoryMetric.MissingDocuments,
@@ -95,7 +95,7 @@ internal static class AssistantHistoryPolicy
                 }
             }
 
-            if (focus is AssistantHistoryFocus.Overview or AssistantHistoryFocus.Readiness
+            if (focus is AssistantHistoryFocus.All or AssistantHistoryFocus.Readiness
                 or AssistantHistoryFocus.Reconciliation)
             {
                 comparisons.Add(StateComparison(
@@ -111,7 +111,7 @@ internal static class AssistantHistoryPolicy
             .ToList();
 
         if (history.Has(AccountingHistorySources.Arrivals)
-            && (focus == AssistantHistoryFocus.Overview || focus == AssistantHistoryFocus.Documents))
+            && (focus == AssistantHistoryFocus.All || focus == AssistantHistoryFocus.Documents))
         {
             comparisons.Add(FlowComparison(
                 AssistantHistoryMetric.DocumentsReceived, completed,
@@ -136,7 +136,7 @@ internal static class AssistantHistoryPolicy
         }
 
         if (history.Has(AccountingHistorySources.Requests)
-            && (focus == AssistantHistoryFocus.Overview || focus == AssistantHistoryFocus.Requests))
+            && (focus == AssistantHistoryFocus.All || focus == AssistantHistoryFocus.Requests))
         {
             comparisons.Add(FlowComparison(
                 AssistantHistoryMetric.RequestsOpened, completed,
@@ -147,7 +147,7 @@ internal static class AssistantHistoryPolicy
         }
 
         if (history.Has(AccountingHistorySources.Processing)
-            && (focus == AssistantHistoryFocus.Overview || focus == AssistantHistoryFocus.Processing)
+            && (focus == AssistantHistoryFocus.All || focus == AssistantHistoryFocus.Processing)
             && !conflicts.Contains(Conflict.RetryExceedsFailed))
         {
             comparisons.Add(FlowComparison(
@@ -377,7 +377,7 @@ internal static class AssistantHistoryPolicy
         // Explanations are offered only for these foci, and only as UnknownCause: they list facts
         // without asserting a cause.
         if (asksWhy
-            && focus is AssistantHistoryFocus.Overview or AssistantHistoryFocus.Readiness
+            && focus is AssistantHistoryFocus.All or AssistantHistoryFocus.Readiness
                 or AssistantHistoryFocus.Documents or AssistantHistoryFocus.Requests)
         {
             var keys = new List<string>();
@@ -469,7 +469,7 @@ internal static class AssistantHistoryPolicy
         }
 
         if (history.Has(AccountingHistorySources.Arrivals)
-            && focus is AssistantHistoryFocus.Overview or AssistantHistoryFocus.Documents
+            && focus is AssistantHistoryFocus.All or AssistantHistoryFocus.Documents
             && history.Arrivals.Any(a => a.Period.CompareTo(history.CurrentPeriod) < 0
                                          && a.Received > 0 && a.LagSamples < MinLagSamples))
         {

@@ -65,14 +65,9 @@ public static class AssistantKnowledgeQueryBuilder
 
         return (new KnowledgeQuery(
             Jurisdiction: Jurisdiction,
-            AsOfDate: asOf,
-            EffectId: null,
+            AsOf: asOf,
             Domain: null,
-            FactKind: null,
-            Terms: terms,
-            Keyword: null,
-            AnchorId: null,
-            FilterRuleFields: null), Array.Empty<string>());
+            Keywords: terms), Array.Empty<string>());
     }
 
     private static DateOnly? ExplicitDate(string text)

@@ -57,18 +57,18 @@ public static class DeterministicAssistantIntentResolver
         var useOverview = isSingular && hasContextClient;
 
         if (Failures.IsMatch(text))
-            return AssistantIntent.Of(useOverview ? AssistantTool.GetClientOverview : AssistantTool.GetProcessingFailures);
+            return AssistantIntent.Of(useOverview ? AssistantTool.GetBusinessAttention : AssistantTool.GetProcessingFailures);
 
         if (Requests.IsMatch(text))
-            return AssistantIntent.Of(useOverview ? AssistantTool.GetClientOverview : AssistantTool.GetAccountantMonitoring);
+            return AssistantIntent.Of(useOverview ? AssistantTool.GetBusinessAttention : AssistantTool.GetOutstandingDocumentRequests);
 
         // Unlike the other branches, pending questions pick the client overview on singular
         // wording alone, without a context client.
         if (Pending.IsMatch(text))
-            return AssistantIntent.Of(isSingular ? AssistantTool.GetClientOverview : AssistantTool.GetPortfolioOverview);
+            return AssistantIntent.Of(isSingular ? AssistantTool.GetBusinessAttention : AssistantTool.GetPortfolioAttention);
 
         if (Attention.IsMatch(text))
-            return AssistantIntent.Of(useOverview ? AssistantTool.GetClientOverview : AssistantTool.GetPortfolioOverview);
+            return AssistantIntent.Of(useOverview ? AssistantTool.GetBusinessAttention : AssistantTool.GetPortfolioAttention);
 
         return AssistantIntent.Unsupported(AssistantUnsupportedReason.Unrecognized);
     }

@@ -53,8 +53,8 @@ public static class DeterministicAssistantPlanner
         {
             var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.PortfolioCostSummary,
-                [new AssistantReadStep(AssistantTool.GetPortfolioCostSummary, AssistantReadScope.Portfolio,
+                AssistantPlanIntent.PortfolioProcessingUsage,
+                [new AssistantReadStep(AssistantTool.GetPortfolioProcessingUsage, AssistantReadScope.Portfolio,
                     new AssistantReadFilters(from, to))]),
                 AssistantUnsupportedReason.None);
         }
@@ -64,9 +64,9 @@ public static class DeterministicAssistantPlanner
             var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             var usage = from is null ? UsageWindowOf(text) : null;
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.PortfolioUsageSummary,
-                [new AssistantReadStep(AssistantTool.GetPortfolioUsageSummary, AssistantReadScope.Portfolio,
-                    new AssistantReadFilters(from, to, UsageWindow: usage))]),
+                AssistantPlanIntent.PortfolioUserActivity,
+                [new AssistantReadStep(AssistantTool.GetPortfolioUserActivity, AssistantReadScope.Portfolio,
+                    new AssistantReadFilters(from, to, Window: usage))]),
                 AssistantUnsupportedReason.None);
         }
 
@@ -74,8 +74,8 @@ public static class DeterministicAssistantPlanner
         {
             var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.PortfolioDocumentSummary,
-                [new AssistantReadStep(AssistantTool.GetPortfolioDocumentSummary, AssistantReadScope.Portfolio,
+                AssistantPlanIntent.PortfolioDocumentActivity,
+                [new AssistantReadStep(AssistantTool.GetPortfolioDocumentActivity, AssistantReadScope.Portfolio,
                     new AssistantReadFilters(from, to))]),
                 AssistantUnsupportedReason.None);
         }
@@ -94,7 +94,7 @@ public static class DeterministicAssistantPlanner
             var issue = Failed.IsMatch(text) && !Missing.IsMatch(text)
                 ? AssistantTool.GetProcessingFailures : AssistantTool.GetOutstandingDocumentRequests;
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.InvestigateClientReadiness,
+                AssistantPlanIntent.ChainedClientReadiness,
                 [
                     new AssistantReadStep(issue, AssistantReadScope.Portfolio),
                     new AssistantReadStep(AssistantTool.GetBusinessReadiness, AssistantReadScope.SelectedClient,
@@ -126,8 +126,8 @@ public static class DeterministicAssistantPlanner
         {
             var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.FindPortfolioDocumentDuplicateCandidates,
-                [new AssistantReadStep(AssistantTool.FindPortfolioDocumentDuplicateCandidates, AssistantReadScope.SelectedClient,
+                AssistantPlanIntent.InvestigateEFaturaDocuments,
+                [new AssistantReadStep(AssistantTool.CorrelateEFaturaWithDocuments, AssistantReadScope.SelectedClient,
                     new AssistantReadFilters(from, to))]), AssistantUnsupportedReason.None);
         }
 
@@ -136,8 +136,8 @@ public static class DeterministicAssistantPlanner
         {
             var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.FindPortfolioMovementMatchCandidates,
-                [new AssistantReadStep(AssistantTool.FindPortfolioMovementMatchCandidates, AssistantReadScope.SelectedClient,
+                AssistantPlanIntent.InvestigateDocumentMovements,
+                [new AssistantReadStep(AssistantTool.CorrelateDocumentsWithBankMovements, AssistantReadScope.SelectedClient,
                     new AssistantReadFilters(from, to))]), AssistantUnsupportedReason.None);
         }
 
@@ -146,7 +146,7 @@ public static class DeterministicAssistantPlanner
         {
             var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.ExplainClientReadinessIssue,
+                AssistantPlanIntent.InvestigateClientReadiness,
                 [
                     new AssistantReadStep(AssistantTool.GetBusinessReadiness, AssistantReadScope.SelectedClient,
                         new AssistantReadFilters(from, to)),
@@ -170,9 +170,9 @@ public static class DeterministicAssistantPlanner
 
         if (!DeterministicAssistantIntentResolver.IsPluralClients(text) && AssistantHistoryIntent.Detect(text, conversation) is { } history)
             return new AssistantPlanDecision(new AssistantPlan(
-                AssistantPlanIntent.PreviousResultSummary,
-                [new AssistantReadStep(AssistantTool.SummarizeLastAssistantAnswer, AssistantReadScope.SelectedClient,
-                    new AssistantReadFilters(HistoryFocus: history.Item1, HistoryOrdinal: history.Item2))]),
+                AssistantPlanIntent.InvestigateClientHistory,
+                [new AssistantReadStep(AssistantTool.GetBusinessHistory, AssistantReadScope.SelectedClient,
+                    new AssistantReadFilters(Focus: history.Item1, HistoryPeriods: history.Item2))]),
                 AssistantUnsupportedReason.None);
 
         if (DeterministicAssistantIntentResolver.IsClientOverview(text))
@@ -202,7 +202,7 @@ public static class DeterministicAssistantPlanner
     }
 
     private static AssistantPlan DocumentPlan(DocumentEvidenceSelectors selectors)
-        => new(AssistantPlanIntent.SearchPortfolioDocumentEvidence,
-            [new AssistantReadStep(AssistantTool.SearchPortfolioDocumentEvidence, AssistantReadScope.SelectedClient,
-                new AssistantReadFilters(DocumentSelectors: selectors))]);
+        => new(AssistantPlanIntent.FindClientDocuments,
+            [new AssistantReadStep(AssistantTool.SearchClientDocumentEvidence, AssistantReadScope.SelectedClient,
+                new AssistantReadFilters(Documents: selectors))]);
 }

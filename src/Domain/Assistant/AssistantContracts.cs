@@ -30,14 +30,15 @@ public sealed record AssistantSource(
 public sealed record AssistantTurn(AssistantTurnRole Role, string Text);
 
 /// <summary>
-/// Only Question is required; the client, year, month and History context all default to null.
+/// Only Question is required; the client, year, month, History context and an already decided Plan all default to null.
 /// </summary>
 public sealed record AssistantRequest(
     string Question,
     string? ContextClientTenantId = null,
     int? ContextYear = null,
     int? ContextMonth = null,
-    IReadOnlyList<AssistantTurn>? History = null);
+    IReadOnlyList<AssistantTurn>? History = null,
+    AssistantPlan? Plan = null);
 
 // Resultado de la interpretación de una pregunta: la herramienta elegida o el motivo por el que no se admite.
 public sealed record AssistantIntent(

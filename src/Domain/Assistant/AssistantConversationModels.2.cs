@@ -39,6 +39,8 @@ public enum AssistantEvidenceState
 {
     Confirmed = 0,
     InsufficientData = 1,
+    Bounded = 2,
+    Unresolved = 3,
 }
 
 public enum AssistantStepInput

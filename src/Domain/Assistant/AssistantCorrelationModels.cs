@@ -41,4 +41,4 @@ public sealed record AssistantCorrelation(
     AssistantCorrelationStrength Strength,
     IReadOnlyList<AssistantCorrelationReason> Reasons,
     AssistantCanonicalMatchStatus CanonicalMatchStatus,
-    AssistantSuggestedNextStep? SuggestedNextStep);
+    AssistantSuggestedNextStep? SuggestedNextStep = null);

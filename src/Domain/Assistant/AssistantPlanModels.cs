@@ -75,6 +75,7 @@ public enum AssistantAnswerKind
     UserActivity = 13,
     ClientHistory = 14,
     Unsupported = 15,
+    Capabilities = 16,
 }
 
 /// <summary>

@@ -113,7 +113,7 @@ internal sealed class GeminiAssistantNarrator : IAssistantNarrator
 
             // Cost is not computed here; token counts are passed through from the provider
             // response.
-            return new AssistantNarration(text, response.InputTokens, response.OutputTokens, CostEur: null);
+            return new AssistantNarration(text, response.InputTokens, response.OutputTokens, EstimatedCost: null);
         }
         catch (OperationCanceledException)
         {

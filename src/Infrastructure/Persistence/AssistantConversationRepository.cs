@@ -88,7 +88,7 @@ public sealed class AssistantConversationRepository : IAssistantConversationRepo
       return rows.Select(r => r.ToDomain()).ToList();
    }
 
-   public async Task<(AssistantAppendResult? Result, AssistantAppendFailure Failure)> AppendUserMessageAsync(
+   public async Task<(AssistantAppendResult? Result, AssistantAppendFailure? Failure)> AppendUserMessageAsync(
       Guid conversationId, Guid clientMessageId, string content, DateTimeOffset nowUtc, int maxMessages, CancellationToken ct)
    {
       return await InTransactionAsync(async () =>
