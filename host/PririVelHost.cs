@@ -2,6 +2,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Npgsql;
+using PririVel.DependencyInjection;
 
 namespace PririVel.Host;
 
@@ -23,7 +24,7 @@ public static class PririVelHost
         builder.Services.AddHostedService<DatabaseConnectionCheck>();
 
         // AddFiscalRecords: brought in by issue 9 (src/DependencyInjection is still out of the build).
-        // AddAssistantAi(configuration): brought in by issue 4 (assistant area).
+        builder.Services.AddAssistantAi(builder.Configuration);
         // AddFiscalJobProcessors(): brought in by issue 9.
 
         return builder.Build();

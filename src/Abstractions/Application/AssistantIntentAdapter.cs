@@ -1,3 +1,4 @@
+using PririVel.Application.Assistant;
 using PririVel.Domain.Assistant;
 namespace PririVel.Abstractions.Application;
 
@@ -37,6 +38,24 @@ public interface IAssistantIntentModel
         // A null intent stays null rather than becoming an empty plan, so callers can tell "no
         // answer" from "nothing to do".
         return intent is null ? null : AssistantPlan.FromIntent(intent);
+    }
+
+    /// <summary>
+    /// Plans one question for the orchestrator: the provider's plan, or null when it gave none (the
+    /// orchestrator then fails closed).
+    /// </summary>
+    async Task<AssistantPlanDecision?> TryPlanAsync(
+        string accountingTenantId,
+        string actorUserId,
+        string question,
+        IReadOnlyList<AssistantTurn> history,
+        bool hasContextClient,
+        DateTimeOffset nowLisbon,
+        CancellationToken ct)
+    {
+        var plan = await PlanAsync(
+            new AssistantIntentModelInput(question, history, hasContextClient, Today: DateOnly.FromDateTime(nowLisbon.DateTime)), ct);
+        return plan is null ? null : new AssistantPlanDecision(plan);
     }
 }
 

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Diagnostics.Metrics;
 
 namespace PririVel.Application.Assistant;
@@ -122,4 +123,7 @@ internal static class AssistantMetrics
     public static readonly Histogram<long> HistoryLatencyMs = Meter.CreateHistogram<long>("assistant_history_latency", unit: "ms");
     public static readonly Counter<long> HistoryPartial = Meter.CreateCounter<long>("assistant_history_partial");
     public static readonly Histogram<long> HistoryFactsCount = Meter.CreateHistogram<long>("assistant_history_facts_count");
+
+    /// <summary>Whole milliseconds since a <see cref="Stopwatch.GetTimestamp"/> value.</summary>
+    public static long ElapsedMs(long startTimestamp) => (long)Stopwatch.GetElapsedTime(startTimestamp).TotalMilliseconds;
 }

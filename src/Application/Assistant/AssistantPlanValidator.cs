@@ -200,6 +200,26 @@ public static class AssistantPlanValidator
 #pragma warning restore IDE0078
     }
 
+    /// <summary>
+    /// Reduces <paramref name="plan"/> to what a model's plan can carry: the intent and, per read,
+    /// the tool, scope and input, with the period only on tools that accept one. <paramref name="mode"/>
+    /// tags the plan-source metric; the filters the server derives from <paramref name="question"/>
+    /// are added afterwards by the orchestrator, as for a model's plan. Null reads stay null, for
+    /// Validate to reject.
+    /// </summary>
+    public static AssistantPlan MinimizeForModel(AssistantPlan plan, string mode, string question)
+    {
+        AssistantMetrics.PlanSource.Add(1, new KeyValuePair<string, object?>("source", mode));
+        return plan with
+        {
+            Reads = plan.Reads?.Select(read => read is null ? read! : new AssistantReadStep(
+                read.Tool,
+                read.Scope,
+                AcceptsPeriod(read.Tool) ? new AssistantReadFilters(read.EffectiveFilters.Year, read.EffectiveFilters.Month) : null,
+                read.Input)).ToList()!,
+        };
+    }
+
     /// <summary>Whether a catalogued tool accepts the bounded (year, month) switch.</summary>
     public static bool AcceptsPeriod(AssistantTool tool) => tool switch
     {
