@@ -27,7 +27,7 @@ public sealed partial class AssistantOrchestrator
             var plan = await _intentModel.PlanAsync(new AssistantIntentModelInput(
                 question, history, hasClient, hasPeriod, DateOnly.FromDateTime(nowLisbon.DateTime)), timeout.Token);
             // The planner's whole structured output is re-validated against the same grammar + budgets the native path uses.
-            var (validated, rejection) = AssistantPlanValidator.Validate(plan, _budgets.MaxReadToolCalls, writeProposal: false);
+            var (validated, rejection) = AssistantPlanValidator.Validate(plan, _budgets.MaxReadToolCalls, trustedFilters: false);
             // A null plan from the model is not counted as invalid output. Only a plan that came
             // back and failed validation is counted, with the rejection reason as a tag.
             if (plan is not null && validated is null)
@@ -50,7 +50,7 @@ public sealed partial class AssistantOrchestrator
 
     /// <summary>
     /// Runs the planned read steps in order and merges what they found. When no step produced an
-    /// outcome, it falls back to the single-answer path.
+    /// outcome, it answers as for a plan it could not apply.
     /// </summary>
     private async Task<AssistantResponse> ExecutePlanAsync(
         string accountingTenantId, string actorUserId, AssistantRequest request, AssistantPlan plan,
@@ -59,9 +59,9 @@ public sealed partial class AssistantOrchestrator
         // Several whitelisted read steps, each grounded independently. Read-only, A2-bounded, never a gate: asking about every
         // unhealthy client area must not require ten round trips, and it must not punish the turn the grammar already allows.
         var budget = new AssistantReadBudget(_budgets.MaxReadToolCalls);
-        var run = new PlanRun(providerMs, providerCalls);
+        var run = new PlanRun();
         var outcomes = new List<StepOutcome>();
-        foreach (var step in plan.ReadSteps)
+        foreach (var step in plan.Reads)
         {
             // Cancellation stops the loop and keeps the outcomes gathered so far; it does not
             // throw from here.
@@ -93,7 +93,13 @@ public sealed partial class AssistantOrchestrator
         // came before the first step ran.
         if (outcomes.Count == 0)
         {
-            return await AnswerAsync(accountingTenantId, actorUserId, request, providerMs, providerCalls, ct);
+            return Insufficient(
+                AssistantAnswerKind.Capabilities,
+                "Não apliquei essa interpretação. Pode reformular a pergunta?",
+                AssistantAnswerGuards.CapabilityCards(request.ContextClientTenantId),
+                providerMs,
+                toolCalls: 0,
+                providerCalls);
         }
         return Combine(outcomes, providerMs, providerCalls);
     }
@@ -106,7 +112,7 @@ public sealed partial class AssistantOrchestrator
         switch (step.Tool)
         {
             case AssistantTool.GetBusinessReadiness:
-                return AnswerReadinessAsync(accountingTenantId, actorUserId, request, step, nowLisbon, ct);
+                return AnswerReadinessAsync(accountingTenantId, actorUserId, request, step, run, nowLisbon, ct);
             case AssistantTool.SearchAccountingKnowledge:
                 return AnswerKnowledgeAsync(question, nowLisbon, ct);
             case AssistantTool.SearchClientDocumentEvidence:
@@ -152,8 +158,8 @@ public sealed partial class AssistantOrchestrator
         {
             // A combined turn never carries another answer's proposal or navigation; each step is shown as what it answered, small and labelled.
             var title = SectionTitle(outcome.Step.Tool);
-            // This reads Response even for unavailable outcomes, whose answer was null.
-            toolCalls += outcome.Response.Telemetry.ToolCalls;
+            // Unavailable outcomes have no answer and add no tool call.
+            toolCalls += outcome.Response?.Telemetry.ToolCalls ?? 0;
             if (outcome.Unavailable)
             {
                 anyUnavailable = true;
@@ -191,8 +197,8 @@ public sealed partial class AssistantOrchestrator
             outcomes.Select(o => new AssistantHumanText.InvestigationPart(o.Step.Tool, SectionTitle(o.Step.Tool), o.Unavailable ? null : o.Response)).ToList());
         return new AssistantResponse(
             investigation, AssistantAnswerKind.ClientInvestigation, state, facts, sources, missing, truncated,
-            new AssistantTelemetry(toolCalls, providerMs, ProposalGeneration: null, Artifacts: null, GeminiCostUsd: null,
-                Cached: false, DailyCapReached: false, Insufficient: insufficient, Partial: partial, providerCalls), null);
+            new AssistantTelemetry(toolCalls, providerMs, InputTokens: null, OutputTokens: null, EstimatedCost: null,
+                NarrationUsed: false, NarrationRejected: false, NoEvidence: insufficient, PartialResult: partial, providerCalls), null);
     }
 
     /// <summary>
@@ -261,6 +267,8 @@ public sealed partial class AssistantOrchestrator
         // The list is materialized once, so counts and the visible slice come from the same
         // snapshot. Counts always cover every matching item, not only the MaxItems shown.
         var materialized = scoped.ToList();
+        // A chained plan's readiness step reads the clients this step found.
+        run.PreviousClients = materialized;
         var visible = materialized.Take(MaxItems).ToList();
         // Partial here marks FactsTruncated: some items were left out of the per-item facts and
         // sources.
@@ -309,5 +317,129 @@ public sealed partial class AssistantOrchestrator
         // This path always reports Confirmed with no missing inputs. The telemetry records a
         // single tool call.
         return new AssistantResponse(text, kind, AssistantEvidenceState.Confirmed, facts, sources, missing, partial, Telemetry(1), null);
+    }
+
+    /// <summary>
+    /// Month-end readiness of the selected client or, for the readiness step of a chained plan, of
+    /// each client the previous step found (at most <see cref="MaxInsightRanking"/>). The period is
+    /// the step's, else the context's, else the current Lisbon month.
+    /// </summary>
+    private async Task<AssistantResponse> AnswerReadinessAsync(
+        string accountingTenantId,
+        string actorUserId,
+        AssistantRequest request,
+        AssistantReadStep step,
+        PlanRun run,
+        DateTimeOffset nowLisbon,
+        CancellationToken ct)
+    {
+        var (year, month) = step.EffectiveFilters is { Year: { } y, Month: { } m }
+            ? (y, m)
+            : request is { ContextYear: { } contextYear, ContextMonth: { } contextMonth }
+                ? (contextYear, contextMonth)
+                : (nowLisbon.Year, nowLisbon.Month);
+
+        var chained = step.Input == AssistantStepInput.PreviousClients;
+        IReadOnlyList<string> clients = chained
+            ? (run.PreviousClients ?? []).Select(i => i.ClientTenantId).Distinct(StringComparer.Ordinal).Take(MaxInsightRanking).ToList()
+            : string.IsNullOrWhiteSpace(request.ContextClientTenantId) ? [] : [request.ContextClientTenantId];
+        if (clients.Count == 0)
+        {
+            return chained
+                ? new AssistantResponse(
+                    "Nenhum cliente da leitura anterior para ver a preparação do mês.",
+                    AssistantAnswerKind.BusinessReadiness, AssistantEvidenceState.Confirmed,
+                    [], [], [], false, Telemetry(0, noEvidence: true))
+                : Insufficient(AssistantAnswerKind.BusinessReadiness, "Selecione um cliente para ver a preparação do mês dele.", ["client"]);
+        }
+
+        var facts = new List<AssistantFact>();
+        var sources = new List<AssistantSource>();
+        var texts = new List<string>();
+        foreach (var clientTenantId in clients)
+        {
+            // The service re-checks that the client is an active one of this portfolio; null is a
+            // client the caller cannot see.
+            var readiness = await _readiness.LoadAsync(accountingTenantId, actorUserId, clientTenantId, year, month, ct);
+            if (readiness is null)
+            {
+                continue;
+            }
+
+            var clientFacts = new List<AssistantFact>
+            {
+                new("readiness.period", "Período", $"{readiness.Year:D4}-{readiness.Month:D2}", AssistantFactValueType.Text, readiness.ClientTenantId),
+                new("readiness.state", "Preparação do mês", readiness.State.ToString(), AssistantFactValueType.State, readiness.ClientTenantId),
+            };
+            foreach (var signal in readiness.Signals)
+            {
+                var key = "readiness.signal." + signal.Type;
+                var label = AssistantHumanText.SignalLabel(signal.Type);
+                clientFacts.Add(new(key + ".count", label, Invariant(signal.Count), AssistantFactValueType.Count, readiness.ClientTenantId));
+                clientFacts.Add(new(key + ".evaluated", label + ": avaliado", signal.Evaluated ? "true" : "false", AssistantFactValueType.Boolean, readiness.ClientTenantId));
+                clientFacts.Add(new(key + ".requires_attention", label + ": exige atenção", signal.RequiresAttention ? "true" : "false", AssistantFactValueType.Boolean, readiness.ClientTenantId));
+            }
+
+            facts.AddRange(clientFacts);
+            sources.Add(new AssistantSource(readiness.ClientTenantId, AssistantSourceType.ClientReadiness, readiness.ClientName, readiness.ClientTenantId));
+            texts.Add(AssistantHumanText.Readiness(readiness.ClientName, clientFacts, withDisclaimer: false));
+        }
+
+        if (sources.Count == 0)
+        {
+            return Insufficient(AssistantAnswerKind.BusinessReadiness, "Esse cliente não está disponível na sua carteira.", ["client"], toolCalls: clients.Count);
+        }
+
+        return new AssistantResponse(
+            string.Join("\n", texts) + " " + AssistantHumanText.OperationalDisclaimer,
+            AssistantAnswerKind.BusinessReadiness,
+            AssistantEvidenceState.Confirmed,
+            facts,
+            sources,
+            [],
+            false,
+            Telemetry(clients.Count));
+    }
+
+    /// <summary>
+    /// The attention answer in words: how many items for how many clients (or for the selected
+    /// client), then one line per visible item and how many were left out.
+    /// </summary>
+    private static string AttentionText(
+        AssistantTool tool,
+        IReadOnlyList<AccountingAttentionItem> all,
+        IReadOnlyList<AccountingAttentionItem> visible,
+        int clientCount,
+        string? clientName,
+        bool clientScoped)
+    {
+        var (one, many) = tool switch
+        {
+            AssistantTool.GetProcessingFailures => ("documento com falha de processamento", "documentos com falha de processamento"),
+            AssistantTool.GetOutstandingDocumentRequests => ("pedido de documentos por receber", "pedidos de documentos por receber"),
+            _ => ("item que precisa de atenção", "itens que precisam de atenção"),
+        };
+        if (all.Count == 0)
+        {
+            return clientScoped ? $"{clientName} não tem {many}." : $"Nenhum cliente tem {many}.";
+        }
+
+        var what = $"{all.Count} {(all.Count == 1 ? one : many)}";
+        var lead = clientScoped
+            ? $"{clientName} tem {what}."
+            : $"{clientCount} {(clientCount == 1 ? "cliente tem" : "clientes têm")} {what}.";
+        var lines = visible.Select(item =>
+        {
+            var category = item.Category switch
+            {
+                AccountingAttentionCategory.DocumentProcessingFailed => "documentos com falha",
+                AccountingAttentionCategory.EFaturaDocumentMissing => "e-Fatura sem documento",
+                AccountingAttentionCategory.EFaturaDocumentRequested => "pedidos por receber",
+                _ => item.Category.ToString(),
+            };
+            return $"• {item.ClientName}: {category} ({Invariant(item.Evidence.Count)}), desde {AssistantHumanText.PtDate(LisbonDate(item.RelevantDateUtc))}";
+        });
+        var more = all.Count > visible.Count ? $"\n… e mais {Invariant(all.Count - visible.Count)}." : "";
+        return lead + "\n" + string.Join("\n", lines) + more;
     }
 }

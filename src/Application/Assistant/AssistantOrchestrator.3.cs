@@ -36,7 +36,7 @@ public sealed partial class AssistantOrchestrator
             return false;
         // Certainty wording is rejected as soon as any correlation has a strength other than the
         // two candidate levels.
-        if (answer.Correlations.Any(c => c.Strength is not (AssistantCorrelationStrength.PossibleCandidate or AssistantCorrelationStrength.WeakCandidate))
+        if (answer.Correlations.Any(c => c.Strength is not (AssistantCorrelationStrength.Possible or AssistantCorrelationStrength.Weak))
             && Certainty.IsMatch(normalized))
             return false;
         // The check is done on the normalized text, so "conflit" matches both accented and plural
@@ -165,20 +165,20 @@ public sealed partial class AssistantOrchestrator
 
     /// <summary>An "insufficient data" answer carrying the facts that are still missing.</summary>
     private static AssistantResponse Insufficient(
-        AssistantAnswerKind kind, string message, string[] missing, long providerMs, int toolCalls, int providerCalls = 0) =>
+        AssistantAnswerKind kind, string message, string[] missing, long providerMs = 0, int toolCalls = 0, int providerCalls = 0) =>
         new(message, kind, AssistantEvidenceState.InsufficientData,
             Array.Empty<AssistantFact>(), Array.Empty<AssistantSource>(),
-            missing, Truncated: false,
+            missing, FactsTruncated: false,
             Telemetry(toolCalls, providerMs, noEvidence: true, providerCalls));
 
     /// <summary>
-    /// Counts, cost and planner or synthesis flags are left unset here. Only tool calls, provider
-    /// time and calls, and the no-evidence flag are reported.
+    /// Token counts, cost and narration flags are left unset here. Only tool calls, provider time
+    /// and calls, and the no-evidence and partial flags are reported.
     /// </summary>
-    private static AssistantTelemetry Telemetry(int toolCalls, long providerMs, bool noEvidence, int providerCalls = 0) =>
-        new(toolCalls, providerMs, FactsCount: null, SourcesCount: null,
-            EstimatedCost: null, PlannerUsed: false, SynthesisUsed: false,
-            NoEvidence: noEvidence, Truncated: false, ProviderCalls: providerCalls);
+    private static AssistantTelemetry Telemetry(int toolCalls, long providerMs = 0, bool noEvidence = false, int providerCalls = 0, bool partial = false) =>
+        new(toolCalls, providerMs, InputTokens: null, OutputTokens: null,
+            EstimatedCost: null, NarrationUsed: false, NarrationRejected: false,
+            NoEvidence: noEvidence, PartialResult: partial, ProviderCalls: providerCalls);
 
     #endregion
 
@@ -289,10 +289,10 @@ public sealed partial class AssistantOrchestrator
             // The source timestamp is the document date at midnight UTC. With no date, the
             // timestamp is null.
             sources.Add(new AssistantSource(
-                item.DocumentId, AssistantSourceType.CustomerSubmittedDocument,
+                item.DocumentId, AssistantSourceType.ClientDocument,
                 DocumentLabel(item), found.ClientTenantId,
                 item.Date is { } d ? new DateTimeOffset(d.ToDateTime(TimeOnly.MinValue), TimeSpan.Zero) : null,
-                OfficialSource: null, DocumentEvidence: item));
+                Official: null, Document: item));
         }
         // OCR can leave a fact's date empty; empty is nothing, not a date to echo.
         facts.RemoveAll(f => f.Key == "document.date" && f.Value.Length == 0);

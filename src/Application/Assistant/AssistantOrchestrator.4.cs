@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Globalization;
-using PririVel.Common.Errors;
 using PririVel.Common.Text;
 using PririVel.Common.Time;
 using PririVel.Domain.Assistant;
@@ -73,7 +72,7 @@ public sealed partial class AssistantOrchestrator
     {
         // Plans with no history read are returned unchanged, and the question is not analysed for
         // them.
-        if (!plan.Reads.Any(r => r.Capability == AssistantCapability.GetBusinessHistory))
+        if (plan.Reads is null || !plan.Reads.Any(r => r?.Tool == AssistantTool.GetBusinessHistory))
         {
             return plan;
         }
@@ -88,13 +87,13 @@ public sealed partial class AssistantOrchestrator
         return plan with
         {
             Reads = plan.Reads
-                .Select(step => step.Capability == AssistantCapability.GetBusinessHistory
+                .Select(step => step?.Tool == AssistantTool.GetBusinessHistory
                     ? step with
                     {
-                        Filters = step.Filters with
+                        Filters = step.EffectiveFilters with
                         {
-                            Focus = step.Filters.Focus ?? detected.Focus,
-                            HistoryPeriods = step.Filters.HistoryPeriods ?? detected.Periods
+                            Focus = step.EffectiveFilters.Focus ?? detected?.Focus,
+                            HistoryPeriods = step.EffectiveFilters.HistoryPeriods ?? detected?.Periods
                         }
                     }
                     : step)
@@ -120,7 +119,7 @@ public sealed partial class AssistantOrchestrator
 
         // Absent focus means the whole picture: the intent resolver fills the
         // focus before planning, this default covers direct orchestrator use.
-        var focus = step.EffectiveFilters.Focus is { } f && Enum.IsDefined(f) ? f : AssistantHistoryFocus.Panorama;
+        var focus = step.EffectiveFilters.Focus is { } f && Enum.IsDefined(f) ? f : AssistantHistoryFocus.All;
         // A missing, zero or negative period count falls back to the configured default. The
         // configured maximum is passed separately to the loader rather than being applied here.
         var periods = step.EffectiveFilters.HistoryPeriods is >= 1
@@ -164,7 +163,7 @@ public sealed partial class AssistantOrchestrator
         var dataIssues = new List<string>();
         foreach (var unavailable in history.Unavailable)
         {
-            dataIssues.Add($"source_unavailable:{nameof(IAccountingPortfolioDataReader.GetBusinessHistory)}:{unavailable}");
+            dataIssues.Add($"source_unavailable:{nameof(AssistantTool.GetBusinessHistory)}:{unavailable}");
         }
 
         foreach (var conflict in ask.Conflicts)
@@ -221,13 +220,12 @@ public sealed partial class AssistantOrchestrator
             facts,
             sources,
             dataIssues,
-            PartialOrSemanticFallback: false,
-            new AssistantTelemetry(
-                ToolCalls: 1,
-                ProcessingSeconds: 0,
-                DegradedMode: false,
-                EmptyResult: empty,
-                PartialData: partial));
+            FactsTruncated: false,
+            Telemetry(
+                toolCalls: 1,
+                providerMs: 0,
+                noEvidence: empty,
+                partial: partial));
     }
 
     /// <summary>
@@ -282,8 +280,8 @@ public sealed partial class AssistantOrchestrator
             facts,
             Array.Empty<AssistantSource>(),
             Array.Empty<string>(),
-            PartialOrSemanticFallback: false,
-            Telemetry(toolCalls: 1, processingSeconds: 0, counts.Total == 0, partial: false));
+            FactsTruncated: false,
+            Telemetry(toolCalls: 1, providerMs: 0, counts.Total == 0, partial: false));
     }
 
     /// <summary>Which clients sent documents in which month, busiest first.</summary>
@@ -323,7 +321,7 @@ public sealed partial class AssistantOrchestrator
                 Array.Empty<AssistantSource>(),
                 Array.Empty<string>(),
                 activity.Truncated,
-                Telemetry(toolCalls: 1, processingSeconds: 0, emptyResult: true, partial: false));
+                Telemetry(toolCalls: 1, providerMs: 0, noEvidence: true, partial: false));
         }
 
         var lines = activity.Top.Select((c, i) => $"{i + 1}. {c.ClientName}: {c.Documents} {(c.Documents == 1 ? "documento" : "documentos")}");
@@ -340,7 +338,7 @@ public sealed partial class AssistantOrchestrator
             sources,
             Array.Empty<string>(),
             activity.Truncated,
-            Telemetry(toolCalls: 1, processingSeconds: 0, emptyResult: false, partial: false));
+            Telemetry(toolCalls: 1, providerMs: 0, noEvidence: false, partial: false));
     }
 
     /// <summary>
@@ -396,8 +394,8 @@ public sealed partial class AssistantOrchestrator
                 facts,
                 Array.Empty<AssistantSource>(),
                 Array.Empty<string>(),
-                PartialOrSemanticFallback: false,
-                Telemetry(toolCalls: 1, processingSeconds: 0, emptyResult: true, partial: false));
+                FactsTruncated: false,
+                Telemetry(toolCalls: 1, providerMs: 0, noEvidence: true, partial: false));
         }
 
         var lines = usage.Top.Select((c, i) => $"{i + 1}. {c.ClientName}: {c.Consumed} de {c.Limit}");
@@ -412,8 +410,8 @@ public sealed partial class AssistantOrchestrator
             facts,
             sources,
             Array.Empty<string>(),
-            PartialOrSemanticFallback: false,
-            Telemetry(toolCalls: 1, processingSeconds: 0, emptyResult: false, partial: false));
+            FactsTruncated: false,
+            Telemetry(toolCalls: 1, providerMs: 0, noEvidence: false, partial: false));
     }
 
     /// <summary>

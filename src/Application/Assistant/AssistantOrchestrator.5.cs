@@ -140,7 +140,7 @@ public sealed partial class AssistantOrchestrator
                 facts,
                 Array.Empty<AssistantSource>(),
                 Array.Empty<string>(),
-                Truncated: false,
+                FactsTruncated: false,
                 Telemetry(1, 0, true));
         }
 
@@ -161,7 +161,7 @@ public sealed partial class AssistantOrchestrator
             facts,
             sources,
             Array.Empty<string>(),
-            Truncated: activity.Truncated,
+            FactsTruncated: activity.Truncated,
             Telemetry(1, 0, false));
     }
 
@@ -266,10 +266,10 @@ public sealed partial class AssistantOrchestrator
 
             sources.Add(new AssistantSource(
                 Id: sid,
-                Type: AssistantSourceType.Document,
-                Title: match.Title,
+                Type: AssistantSourceType.OfficialKnowledge,
+                Label: match.Title,
                 ClientTenantId: null,
-                OccurredAt: null,
+                RelevantDateUtc: null,
                 Official: new AssistantOfficialSource(
                     RuleCode: match.RuleCode,
                     Version: match.Version,
@@ -326,11 +326,11 @@ public sealed partial class AssistantOrchestrator
         return new AssistantResponse(
             AssistantHumanText.Knowledge(lookup, asOf),
             AssistantAnswerKind.KnowledgeRule,
-            satisfied ? AssistantEvidenceState.Confirmed : AssistantEvidenceState.Insufficient,
+            satisfied ? AssistantEvidenceState.Confirmed : AssistantEvidenceState.InsufficientData,
             facts,
             sources,
             missingInputs,
-            Truncated: false,
+            FactsTruncated: false,
             Telemetry(1, 0, !satisfied));
     }
 
@@ -368,9 +368,28 @@ public sealed partial class AssistantOrchestrator
     private static string Iso(DateOnly date)
         => date.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
 
+    /// <summary>
+    /// One numbered line of the user-activity answer: the user and client, logins, the estimated
+    /// time (see <see cref="Duration"/>), pages, and the last activity in Lisbon time.
+    /// </summary>
+    private static string UserLine(ClientUserActivity row, int index, TimeZoneInfo zone)
+    {
+        var usage = row.Usage;
+        var name = string.IsNullOrWhiteSpace(usage.DisplayName) ? "Utilizador" : usage.DisplayName;
+        var lastSeen = TimeZoneInfo.ConvertTime(usage.LastSeenUtc, zone).ToString("dd/MM/yyyy HH:mm", CultureInfo.InvariantCulture);
+        return $"{index}. {name} ({row.ClientName}): " +
+               $"{Invariant(usage.Logins)} {(usage.Logins == 1 ? "início de sessão" : "inícios de sessão")}, " +
+               $"{Duration(usage.TotalSeconds)}, " +
+               $"{Invariant(usage.PageViews)} {(usage.PageViews == 1 ? "página" : "páginas")}; " +
+               $"última atividade em {lastSeen}.";
+    }
+
     private sealed class PlanRun
     {
         public PririVel.Domain.Tenancy.AccountingAttentionOverview Attention { get; set; }
+
+        /// <summary>The attention items the last attention step found, read by a chained readiness step.</summary>
+        public IReadOnlyList<PririVel.Domain.Tenancy.AccountingAttentionItem>? PreviousClients { get; set; }
     }
 
     private sealed record StepOutcome(

@@ -134,9 +134,9 @@ public class AccountingAssistantActionService
         List<string> targets;
         if (type == AssistantActionType.SendDocumentReminder)
         {
-            var all = work.Where(i => i.Type == AccountingPendingWorkType.MissingDocumentRequest).ToList();
+            var all = work.Where(i => i.Type == AccountingPendingWorkType.EFaturaDocumentRequested).ToList();
             targets = work
-                .Where(i => i.Type == AccountingPendingWorkType.MissingDocumentRequest)
+                .Where(i => i.Type == AccountingPendingWorkType.EFaturaDocumentRequested)
                 .Where(i => i is { DocumentRequestLastReminderSentUtc: null }
                     || i.DocumentRequestLastReminderSentUtc <= now - AccountingDocumentRequestReminderService.ReminderCooldown)
                 .OrderBy(i => i.OccurredUtc).ThenBy(i => i.DocumentRequestId)
@@ -208,11 +208,11 @@ public class AccountingAssistantActionService
             new[]
             {
                 new AssistantActionAffectedEntity(
-                    isReminder ? AssistantActionEntityKind.DocumentRequest : AssistantActionEntityKind.Document,
+                    isReminder ? AssistantActionEntityKind.OpenDocumentRequest : AssistantActionEntityKind.FailedDocument,
                     clientName,
                     count)
             },
-            isReminder ? AssistantActionImpact.NotifiesClient : AssistantActionImpact.ExecutesPaidWork,
+            isReminder ? AssistantActionImpact.SendsEmailToClient : AssistantActionImpact.RetriggersDocumentProcessing,
             isReminder
                 ? new[]
                 {
@@ -226,7 +226,7 @@ public class AccountingAssistantActionService
                     AssistantActionPrecondition.DocumentsStillFailed,
                     AssistantActionPrecondition.WithinPlanReprocessLimit
                 },
-            ConfirmationNeeded: true,
+            RequiresConfirmation: true,
             expiresUtc,
             targets,
             token);

@@ -1,5 +1,0 @@
-namespace PririVel.Application.Assistant;
-
-public sealed partial class AssistantOrchestrator
-{
-}
