@@ -49,6 +49,24 @@ public sealed partial class AssistantOrchestrator
     }
 
     /// <summary>
+    /// Runs a validated plan. A single read is the answer on its own, with its kind, proposal and
+    /// correlations; only the intents that may carry several reads are merged into one
+    /// investigation by <see cref="ExecutePlanAsync"/>.
+    /// </summary>
+    private async Task<AssistantResponse> ExecuteChainAsync(
+        string accountingTenantId, string actorUserId, AssistantRequest request, AssistantPlan plan,
+        string question, DateTimeOffset nowLisbon, long providerMs, int providerCalls, CancellationToken ct)
+    {
+        if (AssistantPlanCatalog.AllowsMultipleReads(plan.Intent))
+        {
+            return await ExecutePlanAsync(accountingTenantId, actorUserId, request, plan, question, nowLisbon, providerMs, providerCalls, ct);
+        }
+
+        var answer = await RunStepAsync(accountingTenantId, actorUserId, request, plan.Reads[0], new PlanRun(), question, nowLisbon, ct);
+        return answer with { Telemetry = answer.Telemetry with { ProviderLatencyMs = providerMs, ProviderCalls = providerCalls } };
+    }
+
+    /// <summary>
     /// Runs the planned read steps in order and merges what they found. When no step produced an
     /// outcome, it answers as for a plan it could not apply.
     /// </summary>
