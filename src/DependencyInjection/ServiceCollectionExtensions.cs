@@ -6,7 +6,6 @@ using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Billing;
 using PririVel.Application.Assistant;
 using PririVel.Abstractions.Delivery;
-using PririVel.Abstractions.Financial;
 using PririVel.Abstractions.Persistence;
 using PririVel.Application.BankMovements;
 using PririVel.Abstractions.Google;
