@@ -2,7 +2,11 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Npgsql;
+using PririVel.Abstractions.Application;
+using PririVel.Abstractions.Billing;
 using PririVel.DependencyInjection;
+using PririVel.Options;
+using PririVel.Stubs;
 
 namespace PririVel.Host;
 
@@ -23,9 +27,26 @@ public static class PririVelHost
         builder.Services.AddSingleton(_ => NpgsqlDataSource.Create(connectionString));
         builder.Services.AddHostedService<DatabaseConnectionCheck>();
 
-        // AddFiscalRecords: brought in by issue 9 (src/DependencyInjection is still out of the build).
+        // Ports that an outside provider serves, handed in before AddFiscalRecords so that its
+        // fail-closed fallbacks stay out: the stand-ins of stubs/ (README, "Stand-ins").
+        builder.Services.AddScoped<IInvoiceExtractor, InvoiceExtractorStandIn>();
+        builder.Services.AddScoped<IBankStatementExtractor, BankStatementExtractorStandIn>();
+        builder.Services.AddScoped<BillingGatewayStandIn>();
+        builder.Services.AddScoped<IAccountingSubscriptionGateway>(sp => sp.GetRequiredService<BillingGatewayStandIn>());
+        builder.Services.AddScoped<IDirectSubscriptionNonRenewalGateway>(sp => sp.GetRequiredService<BillingGatewayStandIn>());
+
+        builder.Services.Configure<PostmarkOptions>(builder.Configuration.GetSection("Postmark"));
+        builder.Services.AddFiscalRecords();
         builder.Services.AddAssistantAi(builder.Configuration);
-        // AddFiscalJobProcessors(): brought in by issue 9.
+        builder.Services.AddFiscalJobProcessors();
+        builder.Services.AddHostedService<JobWorker>();
+
+        // Every registration must resolve at start, and no scoped service may be captured by a singleton.
+        builder.ConfigureContainer(new DefaultServiceProviderFactory(new ServiceProviderOptions
+        {
+            ValidateOnBuild = true,
+            ValidateScopes = true,
+        }));
 
         return builder.Build();
     }

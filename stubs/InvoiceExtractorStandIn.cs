@@ -2,7 +2,6 @@
 // file's own text: `label: value` lines for the supplier NIF, the invoice number, the issue date and
 // the totals fill the extraction JSON that InvoiceExtractionJsonMapper reads; a file without such
 // lines gives an empty object.
-// Out of the stubs build (see PririVel.Stubs.csproj) until IInvoiceExtractor compiles.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
