@@ -2,6 +2,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Npgsql;
+using PririVel.Infrastructure.Persistence;
 
 namespace PririVel.Host;
 
@@ -20,7 +21,9 @@ public static class PririVelHost
         var connectionString = builder.Configuration.GetConnectionString("Default")
             ?? throw new InvalidOperationException("ConnectionStrings:Default is not set.");
         builder.Services.AddSingleton(_ => NpgsqlDataSource.Create(connectionString));
-        builder.Services.AddHostedService<DatabaseConnectionCheck>();
+        // Registered first: hosted services start in order, so the schema is in place before any
+        // other part of the program touches the database.
+        builder.Services.AddHostedService<DatabaseSchemaApplication>();
 
         // AddFiscalRecords: brought in by issue 9 (src/DependencyInjection is still out of the build).
         // AddAssistantAi(configuration): brought in by issue 4 (assistant area).
@@ -30,13 +33,10 @@ public static class PririVelHost
     }
 }
 
-/// <summary>Opens one connection at start, so that a wrong connection string stops the program.</summary>
-internal sealed class DatabaseConnectionCheck(NpgsqlDataSource dataSource) : IHostedService
+/// <summary>Applies the library's schema at start; a wrong connection string stops the program.</summary>
+internal sealed class DatabaseSchemaApplication(NpgsqlDataSource dataSource) : IHostedService
 {
-    public async Task StartAsync(CancellationToken cancellationToken)
-    {
-        await using var connection = await dataSource.OpenConnectionAsync(cancellationToken);
-    }
+    public Task StartAsync(CancellationToken cancellationToken) => DatabaseSchema.ApplyAsync(dataSource, cancellationToken);
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

@@ -24,7 +24,7 @@ public sealed class AccountingClientHistoryRepository : IAccountingClientHistory
             SELECT to_char(d.created_utc AT TIME ZONE 'Europe/Lisbon', 'YYYY-MM') AS Month,
                    COUNT(*)::int AS Received,
                    COUNT(*) FILTER (WHERE d.issue_date IS NOT NULL AND (d.created_utc AT TIME ZONE 'Europe/Lisbon')::date >= d.issue_date)::int AS LagSamples,
-                   (percentile_cont(0.5) WITHIN GROUP (ORDER BY ((d.created_utc AT TIME ZONE 'Europe/Lisbon')::date - d.issue_date)::double precision)
+                   (percentile_cont(0.5) WITHIN GROUP (ORDER BY ((d.created_utc AT TIME ZONE 'Europe/Lisbon')::date - d.issue_date::date)::double precision)
                         FILTER (WHERE d.issue_date IS NOT NULL AND (d.created_utc AT TIME ZONE 'Europe/Lisbon')::date >= d.issue_date))::numeric AS MedianLagDays
             FROM document_files d
             WHERE d.tenant_id = @TenantId

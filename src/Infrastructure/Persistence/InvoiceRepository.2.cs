@@ -122,7 +122,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
                     SELECT supplier_name, supplier_nif, customer_nif
                     FROM document_files AS source_docs
                     JOIN supplier_matches AS matches
-                      ON matches.invoice_file_id = source_docs.id
+                      ON matches.document_file_id = source_docs.id
                     WHERE matches.tenant_id = @TenantId
                       AND matches.status = 'active'
                     UNION ALL

@@ -136,7 +136,7 @@ WHERE tenant_id = @TenantId
 
         const string deleteSql = @"DELETE FROM document_lines
 WHERE tenant_id = @TenantId
-  AND document_file_id = (
+  AND invoice_file_id = (
     SELECT id FROM document_files
     WHERE tenant_id = @TenantId AND user_id = @UserId AND drive_file_id = @DriveFileId
     LIMIT 1
@@ -173,7 +173,7 @@ LIMIT 1;",
 
         const string insertSql = @"INSERT INTO document_lines (
   tenant_id,
-  document_file_id,
+  invoice_file_id,
   line_no,
   raw_line,
   parse_method,

@@ -241,8 +241,8 @@ WHERE document_files.tenant_id = @TenantId
   -- ("123456789") — strip a leading two-letter alphabetic prefix on both sides so this
   -- listing does not silently exclude the correct candidate (mirrors
   -- EFaturaDocumentMatchScorePolicy.NormalizeNif and EFaturaRepository.ListUnmatchedByIssuerNifAsync).
-  AND regexp_replace(trim(document_files.supplier_nif), '^[A-Za-z]{2}', '') =
-      regexp_replace(trim(@SupplierNif), '^[A-Za-z]{2}', '')
+  AND regexp_replace(trim(document_files.supplier_nif), '^[A-Za-z]{{2}}', '') =
+      regexp_replace(trim(@SupplierNif), '^[A-Za-z]{{2}}', '')
   AND NOT EXISTS (
       SELECT 1 FROM efatura_document_matches em
       WHERE em.document_file_id = document_files.id
