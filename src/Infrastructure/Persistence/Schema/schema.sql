@@ -1347,7 +1347,7 @@ CREATE TABLE IF NOT EXISTS reconciliation_enrichment_events (
     invoice_file_id uuid,
     movement_line_id uuid,
     source_confidence numeric,
-    source_entity_id text,
+    source_entity_id uuid,
     source_entity_type text,
     source_origin text,
     target_entity_id uuid,
@@ -1512,7 +1512,7 @@ CREATE TABLE IF NOT EXISTS efatura_document_field_overrides (
     document_file_id uuid,
     efatura_match_id uuid,
     field_name text,
-    source_entity_id text
+    source_entity_id uuid
 );
 CREATE UNIQUE INDEX IF NOT EXISTS ux_efatura_document_field_overrides_tenant_id_dedup_key ON efatura_document_field_overrides (tenant_id, dedup_key);
 CREATE TABLE IF NOT EXISTS efatura_supplier_exemptions (
