@@ -9,7 +9,13 @@ namespace PririVel.Tests.Persistence;
 [Collection(DatabaseCollection.Name)]
 public abstract class PersistenceTest : IAsyncLifetime
 {
-    protected PersistenceTest(DatabaseFixture db) => Uow = new NpgsqlUnitOfWork(db.DataSource);
+    protected PersistenceTest(DatabaseFixture db)
+    {
+        Db = db;
+        Uow = new NpgsqlUnitOfWork(db.DataSource);
+    }
+
+    protected DatabaseFixture Db { get; }
 
     protected NpgsqlUnitOfWork Uow { get; }
 
