@@ -111,6 +111,9 @@ public sealed class IdentityPersistenceTests(DatabaseFixture db) : PersistenceTe
         var tokens = new GoogleOAuthTokenRepository(Uow);
         await tokens.UpsertAsync(new GoogleOAuthToken { TenantId = tenant, UserId = user, RefreshToken = "r", AccessToken = "a", AccessTokenExpiresAtUtc = DateTimeOffset.UtcNow.AddMinutes(-1) }, Ct);
         Assert.True(await tokens.IsAccessTokenExpiredAsync(tenant, user, Ct));
+        var google = new PririVel.Infrastructure.Google.GoogleTokenRepository();
+        await google.UpsertAsync(Uow.Connection, new GoogleOAuthToken { TenantId = tenant, UserId = user, RefreshToken = "r2" }, null, Ct);
+        Assert.Equal("r2", (await google.GetAsync(Uow.Connection, tenant, user, null, Ct))!.RefreshToken);
         await tokens.DeleteAsync(tenant, user, Ct);
         Assert.Null(await tokens.GetAsync(tenant, user, Ct));
     }
