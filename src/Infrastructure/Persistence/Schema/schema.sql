@@ -1197,6 +1197,7 @@ CREATE TABLE IF NOT EXISTS bank_statement_duplicate_cleanup_audit (
     year integer
 );
 CREATE TABLE IF NOT EXISTS fin_conciliation_imports (
+    import_id uuid NOT NULL,
     tenant_id text,
     account_external_ref text,
     checksum_sha256 text,
@@ -1204,9 +1205,8 @@ CREATE TABLE IF NOT EXISTS fin_conciliation_imports (
     deleted_reason text,
     deleted_utc timestamptz,
     error_message text,
-    import_id uuid,
     ledger_status text,
-    meta_json text,
+    meta_json jsonb,
     period_from_utc timestamptz,
     period_to_utc timestamptz,
     source_id text,
@@ -1215,14 +1215,16 @@ CREATE TABLE IF NOT EXISTS fin_conciliation_imports (
     status text,
     storage_bucket text,
     storage_path text,
-    total_credit text,
-    total_debit text,
+    total_credit numeric,
+    total_debit numeric,
     total_lines integer,
     transfer_similarity_key text,
     created_utc timestamptz DEFAULT now(),
-    updated_utc timestamptz DEFAULT now()
+    updated_utc timestamptz DEFAULT now(),
+    PRIMARY KEY (import_id)
 );
 CREATE TABLE IF NOT EXISTS fin_conciliation_import_lines (
+    line_id uuid NOT NULL,
     tenant_id text,
     amount numeric,
     amount_date date,
@@ -1238,7 +1240,6 @@ CREATE TABLE IF NOT EXISTS fin_conciliation_import_lines (
     financial_movement_entry_id uuid,
     financial_transaction_id uuid,
     import_id uuid,
-    line_id uuid,
     line_no integer,
     mov_date date,
     mov_type text,
@@ -1267,7 +1268,8 @@ CREATE TABLE IF NOT EXISTS fin_conciliation_import_lines (
     strong_movement_key text,
     tags_json jsonb,
     created_utc timestamptz DEFAULT now(),
-    updated_utc timestamptz DEFAULT now()
+    updated_utc timestamptz DEFAULT now(),
+    PRIMARY KEY (line_id)
 );
 CREATE TABLE IF NOT EXISTS fin_movement_entries (
     fin_movement_entry_id uuid DEFAULT gen_random_uuid() NOT NULL,
