@@ -5,6 +5,7 @@ using Npgsql;
 using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Billing;
 using PririVel.DependencyInjection;
+using PririVel.Infrastructure.Persistence;
 using PririVel.Options;
 using PririVel.Stubs;
 
@@ -25,7 +26,9 @@ public static class PririVelHost
         var connectionString = builder.Configuration.GetConnectionString("Default")
             ?? throw new InvalidOperationException("ConnectionStrings:Default is not set.");
         builder.Services.AddSingleton(_ => NpgsqlDataSource.Create(connectionString));
-        builder.Services.AddHostedService<DatabaseConnectionCheck>();
+        // Registered first: hosted services start in order, so the schema is in place before any
+        // other part of the program touches the database.
+        builder.Services.AddHostedService<DatabaseSchemaApplication>();
 
         // Ports that an outside provider serves, handed in before AddFiscalRecords so that its
         // fail-closed fallbacks stay out: the stand-ins of stubs/ (README, "Stand-ins").
@@ -52,13 +55,10 @@ public static class PririVelHost
     }
 }
 
-/// <summary>Opens one connection at start, so that a wrong connection string stops the program.</summary>
-internal sealed class DatabaseConnectionCheck(NpgsqlDataSource dataSource) : IHostedService
+/// <summary>Applies the library's schema at start; a wrong connection string stops the program.</summary>
+internal sealed class DatabaseSchemaApplication(NpgsqlDataSource dataSource) : IHostedService
 {
-    public async Task StartAsync(CancellationToken cancellationToken)
-    {
-        await using var connection = await dataSource.OpenConnectionAsync(cancellationToken);
-    }
+    public Task StartAsync(CancellationToken cancellationToken) => DatabaseSchema.ApplyAsync(dataSource, cancellationToken);
 
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }
