@@ -39,6 +39,7 @@ public static class PririVelHost
         builder.Services.AddScoped<IDirectSubscriptionNonRenewalGateway>(sp => sp.GetRequiredService<BillingGatewayStandIn>());
 
         builder.Services.Configure<PostmarkOptions>(builder.Configuration.GetSection("Postmark"));
+        builder.Services.Configure<AccountingSubscriptionPlansOptions>(builder.Configuration.GetSection("AccountingSubscriptionPlans"));
         builder.Services.AddFiscalRecords();
         builder.Services.AddAssistantAi(builder.Configuration);
         builder.Services.AddFiscalJobProcessors();

@@ -1,6 +1,7 @@
 // Stands in for Google's OAuth 2.0 token endpoint (POST /token, form-encoded): answers a refresh_token
-// grant with a fresh access token and its lifetime. Sign-in (the consent page and the code exchange)
-// is not rebuilt.
+// grant with a fresh access token and its lifetime, and an authorization_code grant (the Drive
+// connection's code exchange) with an access and a refresh token. Sign-in and the consent page are
+// not rebuilt: any code is taken as granted.
 using System.Security.Cryptography;
 
 namespace PririVel.Stubs;
@@ -17,20 +18,27 @@ public static class GoogleOAuthStub
                 return Error("invalid_request", "The request body must be form-encoded.");
 
             var form = await request.ReadFormAsync();
-            if (form["grant_type"] != "refresh_token")
-                return Error("unsupported_grant_type", "Only the refresh_token grant is served.");
-            if (string.IsNullOrWhiteSpace(form["refresh_token"]) || string.IsNullOrWhiteSpace(form["client_id"]))
-                return Error("invalid_request", "refresh_token and client_id are required.");
+            var grant = form["grant_type"].ToString();
+            if (grant is not ("refresh_token" or "authorization_code"))
+                return Error("unsupported_grant_type", "Only the refresh_token and authorization_code grants are served.");
+            var secret = grant == "refresh_token" ? form["refresh_token"] : form["code"];
+            if (string.IsNullOrWhiteSpace(secret) || string.IsNullOrWhiteSpace(form["client_id"]))
+                return Error("invalid_request", grant + " needs its token or code, and client_id.");
 
-            return Results.Json(new Dictionary<string, object>
+            var answer = new Dictionary<string, object>
             {
-                ["access_token"] = "stub-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant(),
+                ["access_token"] = NewToken(),
                 ["expires_in"] = AccessTokenLifetimeSeconds,
                 ["scope"] = "https://www.googleapis.com/auth/drive.file",
                 ["token_type"] = "Bearer",
-            });
+            };
+            if (grant == "authorization_code")
+                answer["refresh_token"] = NewToken();
+            return Results.Json(answer);
         });
     }
+
+    private static string NewToken() => "stub-" + Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
 
     private static IResult Error(string error, string description) =>
         Results.Json(new Dictionary<string, string> { ["error"] = error, ["error_description"] = description },

@@ -53,7 +53,7 @@ public sealed class DriveOAuthService
             ["grant_type"] = "authorization_code"
         });
 
-        var resp = await http.PostAsync("https://oauth2.googleapis.com/token", form, ct);
+        var resp = await http.PostAsync(_config["Google:TokenEndpoint"] ?? "https://oauth2.googleapis.com/token", form, ct);
         var body = await resp.Content.ReadAsStringAsync(ct);
         if (!resp.IsSuccessStatusCode)
             throw new InvalidOperationException($"Google token exchange failed: {(int)resp.StatusCode} {body}");

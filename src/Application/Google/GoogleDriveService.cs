@@ -7,6 +7,7 @@ using Google.Apis.Auth.OAuth2;
 using Google.Apis.Drive.v3;
 using Google.Apis.Services;
 using Google.Apis.Upload;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 
 namespace PririVel.Application.Google;
@@ -20,12 +21,14 @@ public sealed class GoogleDriveService : IGoogleDriveFileService
 	private readonly IUnitOfWork _uow;
 	private readonly ITenantDriveConnectionRepository _repo;
 	private readonly ILogger<GoogleDriveService> _logger;
+	private readonly string? _driveBaseUri;
 
-	public GoogleDriveService(IUnitOfWork uow, ITenantDriveConnectionRepository repo, ILogger<GoogleDriveService> logger)
+	public GoogleDriveService(IUnitOfWork uow, ITenantDriveConnectionRepository repo, ILogger<GoogleDriveService> logger, IConfiguration config)
 	{
 		_uow = uow;
 		_repo = repo;
 		_logger = logger;
+		_driveBaseUri = config["Google:Drive:BaseUri"];
 	}
 
 	public async Task ConnectAsync(string tenantId, string userId, string rootFolder, CancellationToken ct)
@@ -56,7 +59,8 @@ public sealed class GoogleDriveService : IGoogleDriveFileService
 		return new DriveService(new BaseClientService.Initializer
 		{
 			HttpClientInitializer = credential,
-			ApplicationName = "PririVel"
+			ApplicationName = "PririVel",
+			BaseUri = _driveBaseUri
 		});
 	}
 

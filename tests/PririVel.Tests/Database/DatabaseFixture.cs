@@ -14,8 +14,11 @@ namespace PririVel.Tests.Database;
 /// </summary>
 public sealed class DatabaseFixture : IAsyncLifetime
 {
-    public const string ConnectionString =
-        "Host=127.0.0.1;Port=5432;Database=pririvel_test;Username=pririvel;Password=pririvel";
+    /// <summary>pririvel_test, or the database PRIRIVEL_TEST_DATABASE names (for runs side by side).</summary>
+    public static readonly string ConnectionString =
+        $"Host=127.0.0.1;Port=5432;Database={Environment.GetEnvironmentVariable("PRIRIVEL_TEST_DATABASE") ?? "pririvel_test"};Username=pririvel;Password=pririvel";
+
+    private static readonly Lazy<Task> Reset = new(ResetAsync);
 
     public NpgsqlDataSource DataSource { get; private set; } = null!;
 
@@ -24,28 +27,33 @@ public sealed class DatabaseFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        // The reset and the schema go through their own data source, so the one handed out loads
-        // the types of the fresh schema.
-        await using (var setup = NpgsqlDataSource.Create(ConnectionString))
-        {
-            await using (var command = setup.CreateCommand(
-                "DROP SCHEMA IF EXISTS public CASCADE; DROP SCHEMA IF EXISTS metrics CASCADE; " +
-                "DROP SCHEMA IF EXISTS delivery CASCADE; CREATE SCHEMA public;"))
-            {
-                await command.ExecuteNonQueryAsync();
-            }
+        await ResetOnceAsync();
+        DataSource = NpgsqlDataSource.Create(ConnectionString);
+    }
 
-            await DatabaseSchema.ApplyAsync(setup);
+    /// <summary>Drops and re-applies the schema once per test run, whichever fixture asks first.</summary>
+    public static Task ResetOnceAsync() => Reset.Value;
+
+    private static async Task ResetAsync()
+    {
+        // The reset and the schema go through their own data source, so the ones handed out load
+        // the types of the fresh schema.
+        await using var setup = NpgsqlDataSource.Create(ConnectionString);
+        await using (var command = setup.CreateCommand(
+            "DROP SCHEMA IF EXISTS public CASCADE; DROP SCHEMA IF EXISTS metrics CASCADE; " +
+            "DROP SCHEMA IF EXISTS delivery CASCADE; CREATE SCHEMA public;"))
+        {
+            await command.ExecuteNonQueryAsync();
         }
 
-        DataSource = NpgsqlDataSource.Create(ConnectionString);
+        await DatabaseSchema.ApplyAsync(setup);
     }
 
     public async Task DisposeAsync() => await DataSource.DisposeAsync();
 }
 
 [CollectionDefinition(Name)]
-public sealed class DatabaseCollection : ICollectionFixture<DatabaseFixture>
+public sealed class DatabaseCollection : ICollectionFixture<DatabaseFixture>, ICollectionFixture<App.AppFixture>
 {
     public const string Name = "Database";
 }
