@@ -16,10 +16,11 @@ namespace PririVel.Tests.App;
 
 /// <summary>
 /// Makes the data that the job tests start from through the program's own entry services: users,
-/// companies, an accounting firm with a managed client, uploaded documents. Every call uses a scope
+/// companies, an accounting firm with a managed client, uploaded documents (partial: each job group
+/// adds its own pieces beside its tests). Every call uses a scope
 /// of its own, as a host's request would.
 /// </summary>
-public sealed class Scenario(AppFixture app)
+public sealed partial class Scenario(AppFixture app)
 {
     private static int _nifSeed = Random.Shared.Next(1_000_000, 9_000_000);
 
