@@ -593,8 +593,8 @@ CREATE TABLE IF NOT EXISTS plan_versions (
 );
 CREATE UNIQUE INDEX IF NOT EXISTS ux_plan_versions_plan_id_version ON plan_versions (plan_id, version);
 CREATE UNIQUE INDEX IF NOT EXISTS ux_plan_versions_one_draft ON plan_versions (plan_id) WHERE status = 'draft';
-CREATE UNIQUE INDEX IF NOT EXISTS ux_plan_versions_stripe_price_id ON plan_versions (stripe_price_id) WHERE stripe_price_id IS NOT NULL;
-CREATE UNIQUE INDEX IF NOT EXISTS ux_plan_versions_stripe_price_id_annual ON plan_versions (stripe_price_id_annual) WHERE stripe_price_id_annual IS NOT NULL;
+CREATE UNIQUE INDEX IF NOT EXISTS ux_plan_versions_stripe_price_id ON plan_versions (stripe_price_id) WHERE stripe_price_id IS NOT NULL AND status = 'published';
+CREATE UNIQUE INDEX IF NOT EXISTS ux_plan_versions_stripe_price_id_annual ON plan_versions (stripe_price_id_annual) WHERE stripe_price_id_annual IS NOT NULL AND status = 'published';
 CREATE TABLE IF NOT EXISTS plan_eligibility (
     plan_id uuid NOT NULL,
     tenant_id text NOT NULL,
