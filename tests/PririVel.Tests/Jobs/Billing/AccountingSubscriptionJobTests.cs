@@ -114,6 +114,9 @@ public sealed class AccountingSubscriptionJobTests(AppFixture app)
         await _scenario.WithAsync(async sp => { await plans(sp).UnassignAsync(ownerId, firmId, relationship.Id, CancellationToken.None); return 0; });
         await Assert.ThrowsAsync<KeyNotFoundException>(() => _scenario.WithAsync(async sp =>
         { await plans(sp).UnassignAsync(ownerId, firmId, relationship.Id, CancellationToken.None); return 0; }));
-        Assert.NotEqual(managed.Id, relationship.Id);
+        // A plan taken out of use is no longer assigned.
+        Assert.False((await _scenario.WithAsync(sp => plans(sp).UpdateAsync(ownerId, firmId, plan.Id, terms, false, CancellationToken.None))).IsActive);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(async sp =>
+        { await plans(sp).AssignAsync(ownerId, firmId, managed.Id, plan.Id, CancellationToken.None); return 0; }));
     }
 }

@@ -40,6 +40,16 @@ public sealed class CreditPackageJobTests(AppFixture app)
         Assert.Equal(6, (await credits()).IngestionAvailable);
         Assert.Contains(await _scenario.WithAsync(sp => sp.GetRequiredService<ProcessingPackageCatalogService>().ListRecentGrantsAsync(50, CancellationToken.None)),
             g => g.TenantId == tenantId && g.RemainingIngestionCredits == 6 && g.ExternalReference!.StartsWith("stripe-session:"));
+
+        // A package taken off the catalogue can no longer be bought: the purchase stays unfulfilled.
+        var catalogue = (IServiceProvider sp) => sp.GetRequiredService<ProcessingPackageCatalogService>();
+        var package = (await _scenario.WithAsync(sp => catalogue(sp).ListPackagesAsync(true, CancellationToken.None))).Single(p => p.Id == packageId);
+        package.IsActive = false;
+        Assert.True(await _scenario.WithAsync(sp => catalogue(sp).UpdatePackageAsync(package, CancellationToken.None)));
+        Assert.DoesNotContain(await _scenario.WithAsync(sp => catalogue(sp).ListPackagesAsync(false, CancellationToken.None)), p => p.Id == packageId);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            _scenario.CompleteCheckoutAsync(tenantId, ownerId, operation: BillingWebhookOperations.ProcessingPackagePurchase, packageId: packageId));
+        Assert.Equal(6, (await credits()).IngestionAvailable);
     }
 
     [Fact]

@@ -43,6 +43,15 @@ public sealed class DirectBillingJobTests(AppFixture app)
     }
 
     [Fact]
+    public async Task ACheckoutOfASponsoredCompanyWaitsForReview()
+    {
+        var (_, _, clientId, _) = await _scenario.NewFirmWithClientAsync();
+        var held = await _scenario.CompleteCheckoutAsync(clientId, null, planKey: "essential");
+        Assert.StartsWith("Checkout requires commercial review", held.Message);
+        Assert.Null(await StateAsync(clientId));
+    }
+
+    [Fact]
     public async Task APlanAssignedByPlatformAdministrationGovernsTheCompanyUntilRevoked()
     {
         var admin = await _scenario.NewPlatformAdministratorAsync();
@@ -79,6 +88,10 @@ public sealed class DirectBillingJobTests(AppFixture app)
         Assert.StartsWith("Checkout already fulfilled", again.Message);
         var state = await StateAsync(tenantId);
         Assert.Equal(("PROFESSIONAL", "active", subscriptionId), (state!.PlanKey, state.Status, state.StripeSubscriptionId));
+        // A cheaper plan bought while the subscription runs waits for the period's end.
+        await _scenario.CompleteCheckoutAsync(tenantId, ownerId, planKey: "essential", subscriptionId: subscriptionId, periodEndUtc: periodEnd);
+        state = await StateAsync(tenantId);
+        Assert.Equal(("PROFESSIONAL", "ESSENTIAL"), (state!.PlanKey, state.PendingPlanKey));
 
         // The stand-in never confirms a schedule: nothing is written.
         await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(sp =>
