@@ -51,7 +51,7 @@ public sealed class AccountingSubscriptionJobTests(AppFixture app)
         {
             id = "in_" + Guid.NewGuid().ToString("N"), customer = customerId, subscription = subscriptionId, billing_reason = "subscription_create",
             amount_paid = 4900, currency = "eur",
-            lines = new { data = new[] { new { price = new { id = "price_firm_standard" }, period = new { start = now.AddMinutes(-1).ToUnixTimeSeconds(), end = now.AddMonths(1).ToUnixTimeSeconds() } } } },
+            lines = new { data = new[] { new { price = new { id = "price_FirmStandard01" }, period = new { start = now.AddMinutes(-1).ToUnixTimeSeconds(), end = now.AddMonths(1).ToUnixTimeSeconds() } } } },
         };
         Assert.Equal(500, (await _scenario.AccountingEventAsync("invoice.paid", invoice)).GrantedIngestionCredits);
         Assert.StartsWith("Invoice already granted", (await _scenario.AccountingEventAsync("invoice.paid", invoice)).Message);
