@@ -23,6 +23,7 @@ public static class JobProcessorServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DocumentExportMaintenanceService>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, TenantClosureMaintenanceTask>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DriveMirrorRelocationMaintenanceTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DriveMirrorUploadMaintenanceTask>());
         // The catalog is a singleton built from the root provider while the processors are scoped,
         // so the build step must not keep scoped instances.
         services.TryAddSingleton<IJobProcessorCatalog>(sp => JobProcessorCatalog.Build(sp));

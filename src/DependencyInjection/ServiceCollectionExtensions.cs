@@ -263,6 +263,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<IPdfArtifactVerifier, PdfArtifactVerifier>();
         services.AddScoped<DocumentPdfService>();
         services.AddScoped<DocumentPdfAccessService>();
+        services.AddScoped<DeliveryPdfMaterializationService>();
 
         // The unit of work lives for one scope. The singleton factory exists for code that runs
         // outside a request scope and must create its own.

@@ -204,6 +204,12 @@ public interface IInvoiceManagementRepository
         string userId,
         CancellationToken ct)
         => Task.FromResult<IReadOnlyList<InvoiceDuplicateCandidateRow>>(Array.Empty<InvoiceDuplicateCandidateRow>());
+
+    /// <summary>
+    /// The tenant's persisted invoices and receipts with every field the duplicate review groups
+    /// by (content hash, total, supplier, currency) and their e-Fatura and bank claims.
+    /// </summary>
+    Task<IReadOnlyList<InvoiceDuplicateCandidateRow>> ListDuplicateCandidatesAsync(string tenantId, CancellationToken ct);
 }
 
 /// <summary>

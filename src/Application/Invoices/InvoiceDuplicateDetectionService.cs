@@ -128,7 +128,7 @@ public sealed class InvoiceDuplicateDetectionService
         string userId,
         System.Threading.CancellationToken ct)
     {
-        var rows = await _documents.ListPersistedDuplicateCandidatesAsync(tenantId, userId, ct);
+        var rows = await _documents.ListDuplicateCandidatesAsync(tenantId, ct);
         return rows.Select(row =>
             {
                 // Parsing ignores case. A null, empty or unrecognised source value maps to Unknown

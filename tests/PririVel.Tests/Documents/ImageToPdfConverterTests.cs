@@ -39,7 +39,7 @@ public class ImageToPdfConverterTests
     }
 
     /// <summary>An 8-bit RGB PNG of the given size, every pixel grey.</summary>
-    private static byte[] Png(int width, int height)
+    internal static byte[] Png(int width, int height)
     {
         var raw = new byte[height * (1 + width * 3)];
         for (var i = 0; i < raw.Length; i++)
