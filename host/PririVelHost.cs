@@ -40,6 +40,7 @@ public static class PririVelHost
 
         builder.Services.Configure<PostmarkOptions>(builder.Configuration.GetSection("Postmark"));
         builder.Services.Configure<AccountingSubscriptionPlansOptions>(builder.Configuration.GetSection("AccountingSubscriptionPlans"));
+        builder.Services.Configure<OAuthAuthorizationServerOptions>(builder.Configuration.GetSection("OAuthAuthorizationServer"));
         builder.Services.AddFiscalRecords();
         builder.Services.AddAssistantAi(builder.Configuration);
         builder.Services.AddFiscalJobProcessors();

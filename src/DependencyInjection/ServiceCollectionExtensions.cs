@@ -28,6 +28,7 @@ using PririVel.Application.Tenancy;
 using PririVel.Application.Uploads;
 using PririVel.Application.Metering;
 using PririVel.Domain.Delivery;
+using PririVel.Infrastructure.Delivery;
 using PririVel.Infrastructure.Email;
 using PririVel.Infrastructure.Google;
 using PririVel.Infrastructure.Persistence;
@@ -372,6 +373,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDeliveryAttemptRepository, DeliveryAttemptRepository>();
         services.AddScoped<IDeliveryExecutionLogRepository, DeliveryExecutionLogRepository>();
         services.AddScoped<IWebhookEventLogRepository, WebhookEventLogRepository>();
+        services.AddHttpClient<IWebhookDispatcher, HttpWebhookDispatcher>();
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IDeliveryDispatcher, DeliveryDispatcher>());
         // Fallback outbound dispatcher; it declines every subscription.
         services.TryAddEnumerable(
             ServiceDescriptor.Scoped<IDeliveryDispatcher, NoopDeliveryDispatcher>());
