@@ -544,7 +544,7 @@ CREATE TABLE IF NOT EXISTS assistant_messages (
     id uuid DEFAULT gen_random_uuid() NOT NULL,
     answer_kind text,
     client_message_id uuid,
-    client_refs text,
+    client_refs text[],
     content text,
     conversation_id uuid,
     evidence_state text,
