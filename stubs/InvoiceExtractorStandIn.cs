@@ -21,6 +21,7 @@ public sealed class InvoiceExtractorStandIn : IInvoiceExtractor
         ["iva_valor"] = "iva_valor", ["iva"] = "iva_valor", ["vat"] = "iva_valor",
         ["total"] = "total",
         ["tipo_documento"] = "tipo_documento", ["tipo_de_documento"] = "tipo_documento", ["document_type"] = "tipo_documento",
+        ["is_fatura"] = "is_fatura", ["is_invoice"] = "is_fatura",
     };
 
     private static readonly HashSet<string> Amounts = ["total_liquido", "iva_valor", "total"];
