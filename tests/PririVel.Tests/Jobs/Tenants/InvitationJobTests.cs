@@ -1,0 +1,59 @@
+using Microsoft.Extensions.DependencyInjection;
+using PririVel.Application.Tenancy;
+using PririVel.Domain.Tenancy;
+using PririVel.Tests.App;
+using PririVel.Tests.Database;
+
+namespace PririVel.Tests.Jobs.Tenants;
+
+/// <summary>Job 9: invitations and client user management.</summary>
+[Collection(DatabaseCollection.Name)]
+public sealed class InvitationJobTests(AppFixture app)
+{
+    private readonly Scenario _scenario = new(app);
+
+    [Fact]
+    public async Task AFirmMemberIsInvitedAcceptsAndHasTheRoleChanged()
+    {
+        var (ownerId, firmId) = await _scenario.NewVerifiedFirmAsync();
+        await _scenario.SubscribeFirmAsync(ownerId, firmId);
+        var memberId = await _scenario.NewMemberAsync(firmId, ownerId);
+
+        Assert.Equal(TenantUserRole.user, await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUserRoleAsync(firmId, memberId, CancellationToken.None)));
+        var changed = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().UpdateUserRoleAsync(firmId, ownerId, memberId, TenantUserRole.admin, CancellationToken.None));
+        Assert.True(changed.Success, changed.Message);
+        var detail = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(firmId, ownerId, CancellationToken.None));
+        Assert.Equal(TenantUserRole.admin, detail!.Users.Single(u => u.UserId == memberId).Role);
+        Assert.Equal(TenantInviteStatus.accepted, detail.Invites.Single().Status);
+        var lastOwner = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().RemoveUserAsync(firmId, ownerId, ownerId, CancellationToken.None));
+        Assert.False(lastOwner.Success);
+    }
+
+    [Fact]
+    public async Task TheFirmManagesTheUsersOfItsClientAndAnInviteServesOnlyItsRecipientOnce()
+    {
+        var (firmOwnerId, _, clientId, _) = await _scenario.NewFirmWithClientAsync();
+        var (userId, email) = await _scenario.NewUserAsync();
+        var (strangerId, _) = await _scenario.NewUserAsync();
+        var clientUsers = () => _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ListUsersAsync(firmOwnerId, clientId, CancellationToken.None));
+
+        var invited = await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>()
+            .InviteUserAsync(firmOwnerId, clientId, email, null, CancellationToken.None, "https://app.example.pt"));
+        Assert.True(invited.Ok, invited.Message);
+        var invite = (await clientUsers()).PendingInvites.Single();
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ExtendInviteAsync(firmOwnerId, clientId, invite.Id, CancellationToken.None)));
+        var token = _scenario.InviteTokenFor(email);
+        var invitations = (IServiceProvider sp) => sp.GetRequiredService<InvitationService>();
+
+        await Assert.ThrowsAsync<InviteIdentityMismatchException>(() => _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, strangerId); return 0; }));
+        Assert.Equal("Cliente Gerido Lda", (await _scenario.WithAsync(sp => invitations(sp).GetInvitePreviewAsync(token, userId)))!.TenantName);
+        await _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, userId); return 0; });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, userId); return 0; }));
+        Assert.Equal(userId, (await clientUsers()).Users.Single().UserId);
+
+        var removed = await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RemoveUserAsync(firmOwnerId, clientId, userId, CancellationToken.None));
+        Assert.True(removed.Ok, removed.Message);
+        Assert.Empty((await clientUsers()).Users);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ListUsersAsync(strangerId, clientId, CancellationToken.None)));
+    }
+}
