@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using PririVel.Application.EFatura;
 using PririVel.Application.Tenancy;
 using PririVel.Domain.Tenancy;
 
@@ -24,5 +25,39 @@ public sealed partial class Scenario
             return 0;
         });
         return userId;
+    }
+
+    /// <summary>A new user whom the firm invites into its managed client (delegated client-user management), accepted.</summary>
+    public async Task<string> NewClientUserAsync(string firmActorId, string clientTenantId)
+    {
+        var (userId, email) = await NewUserAsync();
+        var invite = await WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>()
+            .InviteUserAsync(firmActorId, clientTenantId, email, null, CancellationToken.None, "https://app.example.pt"));
+        Assert.True(invite.Ok, invite.Message);
+        await WithAsync(async sp =>
+        {
+            await sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, CancellationToken.None);
+            return 0;
+        });
+        return userId;
+    }
+
+    /// <summary>Imports an e-Fatura CSV of purchases, one row per supplier "NIF - name", issued on the given day.</summary>
+    public async Task<EFaturaImportOutcome> ImportEFaturaAsync(string tenantId, string userId, AccountingRelationship? relationship, DateOnly issued, params string[] suppliers)
+    {
+        var csv = "Setor;Emitente;Nº Fatura / ATCUD;Tipo;Data Emissão;Total;IVA;Base Tributável;Situação;Comunicação Emitente;Comunicação Adquirente\n"
+            + string.Concat(suppliers.Select((supplier, i) => $"Geral;{supplier};FT {Guid.NewGuid():N} / ABC-{i};Fatura;{issued:yyyy-MM-dd};123,00 €;23,00 €;100,00 €;Registado;X;\n"));
+        var outcome = await WithAsync(sp => sp.GetRequiredService<EFaturaImportService>().ImportAsync(new EFaturaImportRequest
+        {
+            TenantId = tenantId,
+            UserId = userId,
+            AccountingRelationshipId = relationship?.Id,
+            AccountingTenantId = relationship?.AccountingTenantId,
+            OriginalFileName = "efatura.csv",
+            DeclaredContentType = "text/csv",
+            Content = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(csv)),
+        }, CancellationToken.None));
+        Assert.True(outcome.Status == EFaturaImportOutcomeStatus.Imported, outcome.RejectionReason);
+        return outcome;
     }
 }

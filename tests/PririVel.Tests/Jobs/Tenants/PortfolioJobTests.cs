@@ -1,0 +1,94 @@
+using Microsoft.Extensions.DependencyInjection;
+using PririVel.Application.EFatura;
+using PririVel.Application.Invoices;
+using PririVel.Application.Metering;
+using PririVel.Application.Tenancy;
+using PririVel.Domain.Tenancy;
+using PririVel.Tests.App;
+using PririVel.Tests.Database;
+
+namespace PririVel.Tests.Jobs.Tenants;
+
+/// <summary>Job 11: portfolio overview, attention and feedback, pending work, work distribution, monthly readiness, insights.</summary>
+[Collection(DatabaseCollection.Name)]
+public sealed class PortfolioJobTests(AppFixture app)
+{
+    private readonly Scenario _scenario = new(app);
+
+    [Fact]
+    public async Task TheFirmSeesItsClientsWorkAndSilencesOrDismissesWhatNeedsAttention()
+    {
+        var (ownerId, firmId, clientId, relationship) = await _scenario.NewFirmWithClientAsync();
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        await _scenario.ImportEFaturaAsync(clientId, ownerId, relationship, today, "123456789 - Loja Lda", "987654321 - Oficina Lda");
+        var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.Pdf("Fatura FT 9/2026"), "a.pdf", relationship);
+        Assert.Equal(InvoiceUploadIngestionStatus.Accepted, upload.Status);
+        var employeeId = await _scenario.NewMemberAsync(firmId, ownerId);
+        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingRelationshipCapabilityService>().GrantAsync(ownerId, firmId, relationship.Id, employeeId,
+            AccountingCapability.DocumentsRead, CancellationToken.None); return 0; });
+
+        var portfolio = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPortfolioService>().ListAsync(firmId, ownerId, CancellationToken.None));
+        Assert.Equal(("Cliente Gerido Lda", AccountingRelationshipStatus.Active), (portfolio.Single().Name, portfolio.Single().Status));
+        var pending = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListAsync(firmId, ownerId, CancellationToken.None));
+        Assert.Equal(2, pending.Count(p => p.Type == AccountingPendingWorkType.EFaturaDocumentMissing));
+
+        var distribution = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, ownerId, CancellationToken.None));
+        Assert.Equal((employeeId, 1), (distribution.EmployeeWorkloads.Single().UserId, distribution.EmployeeWorkloads.Single().AssignedClientCount));
+        Assert.Empty(distribution.UnassignedClients);
+
+        var readiness = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(firmId, ownerId, clientId, today.Year, today.Month, CancellationToken.None));
+        Assert.Equal(AccountingMonthlyReadinessState.AttentionRequired, readiness!.State);
+        Assert.Equal(2, readiness.Signals.Single(s => s.Type == AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing).Count);
+
+        var insights = (IServiceProvider sp) => sp.GetRequiredService<AccountingPortfolioInsightsService>();
+        Assert.Equal(new PortfolioClientCounts(1, 1, 0, 0), await _scenario.WithAsync(sp => insights(sp).GetClientCountsAsync(firmId, ownerId, CancellationToken.None)));
+        var activity = await _scenario.WithAsync(sp => insights(sp).GetDocumentActivityAsync(firmId, ownerId, today.Year, today.Month, 5, CancellationToken.None));
+        Assert.Equal((1, clientId), (activity.TotalDocuments, activity.Top.Single().ClientTenantId));
+        var usage = await _scenario.WithAsync(sp => insights(sp).GetProcessingUsageAsync(firmId, ownerId, today.Year, today.Month, 5, CancellationToken.None));
+        Assert.Equal((1, 50), (usage!.Top.Single().Consumed, usage.Top.Single().Limit));
+        var clientUserId = await _scenario.NewClientUserAsync(ownerId, clientId);
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<UserUsageService>().RecordLoginAsync(clientUserId, "web", CancellationToken.None)));
+        var users = await _scenario.WithAsync(sp => insights(sp).GetUserActivityAsync(firmId, ownerId, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), 5, CancellationToken.None));
+        Assert.Equal((PortfolioUserActivityOutcome.Ok, clientUserId, 1), (users.Outcome, users.Rows.Single().Usage.UserId, users.Rows.Single().Usage.Logins));
+
+        // Attention: one item for the two missing documents; a snooze hides it until it is revoked.
+        var attention = (IServiceProvider sp) => sp.GetRequiredService<AccountingPortfolioAttentionService>();
+        var item = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items
+            .Single(i => i.Category == AccountingAttentionCategory.EFaturaDocumentMissing);
+        Assert.Equal(2, item.Evidence.Count);
+        await _scenario.WithAsync(async sp => { await attention(sp).SnoozeAsync(firmId, ownerId, item.AttentionKey, DateTimeOffset.UtcNow.AddDays(2), CancellationToken.None); return 0; });
+        var overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None));
+        Assert.Equal(AccountingAttentionFeedbackKind.Snooze, overview.Suppressed.Single(s => s.Item.AttentionKey == item.AttentionKey).Suppression.Kind);
+        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.WithAsync(async sp => { await attention(sp).MarkNotApplicableAsync(firmId, ownerId, item.AttentionKey, CancellationToken.None); return 0; }));
+        await _scenario.WithAsync(async sp => { await attention(sp).RevokeSnoozeAsync(firmId, ownerId, item.AttentionKey, CancellationToken.None); return 0; });
+        Assert.Contains((await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items, i => i.AttentionKey == item.AttentionKey);
+
+        // A requested document can be dismissed as not applicable, and brought back.
+        var request = await _scenario.WithAsync(sp => sp.GetRequiredService<EFaturaDocumentRequestService>().CreateAsync(clientId, pending.First(p => p.EFaturaRecordId is not null).EFaturaRecordId!.Value,
+            relationship.Id, ownerId, CancellationToken.None));
+        var requested = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items
+            .Single(i => i.Category == AccountingAttentionCategory.EFaturaDocumentRequested);
+        await _scenario.WithAsync(async sp => { await attention(sp).MarkNotApplicableAsync(firmId, ownerId, requested.AttentionKey, CancellationToken.None); return 0; });
+        overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None));
+        Assert.Equal(AccountingAttentionFeedbackKind.NotApplicable, overview.Suppressed.Single().Suppression.Kind);
+        await _scenario.WithAsync(async sp => { await attention(sp).RevokeNotApplicableAsync(firmId, ownerId, requested.AttentionKey, CancellationToken.None); return 0; });
+        Assert.Equal(2, (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items.Count(i => i.ClientTenantId == clientId && i.Category != AccountingAttentionCategory.DocumentProcessingFailed));
+        Assert.NotNull(request);
+    }
+
+    [Fact]
+    public async Task AnotherFirmSeesNothingOfTheClientAndAnUnknownOrPastSnoozeIsRefused()
+    {
+        var (ownerId, firmId, clientId, _) = await _scenario.NewFirmWithClientAsync();
+        var (otherOwnerId, otherFirmId) = await _scenario.NewVerifiedFirmAsync();
+        var today = DateTime.UtcNow;
+
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListForClientAsync(otherFirmId, otherOwnerId, clientId, CancellationToken.None)));
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(otherFirmId, otherOwnerId, clientId, today.Year, today.Month, CancellationToken.None)));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, otherOwnerId, CancellationToken.None)));
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingPortfolioAttentionService>()
+            .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(1), CancellationToken.None); return 0; }));
+        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingPortfolioAttentionService>()
+            .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(-1), CancellationToken.None); return 0; }));
+    }
+}
