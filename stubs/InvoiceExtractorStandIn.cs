@@ -1,7 +1,7 @@
 // Stands in for the AI invoice extractor (IInvoiceExtractor, a port the host hands in). It reads the
-// file's own text: `label: value` lines for the supplier NIF, the invoice number, the issue date and
-// the totals fill the extraction JSON that InvoiceExtractionJsonMapper reads; a file without such
-// lines gives an empty object.
+// file's own text: `label: value` lines for the document type, the supplier NIF, the invoice number, the
+// issue date and the totals fill the extraction JSON that InvoiceExtractionJsonMapper reads; a file
+// without such lines gives an empty object.
 using System.Globalization;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -20,6 +20,7 @@ public sealed class InvoiceExtractorStandIn : IInvoiceExtractor
         ["total_liquido"] = "total_liquido", ["net_total"] = "total_liquido",
         ["iva_valor"] = "iva_valor", ["iva"] = "iva_valor", ["vat"] = "iva_valor",
         ["total"] = "total",
+        ["tipo_documento"] = "tipo_documento", ["tipo_de_documento"] = "tipo_documento", ["document_type"] = "tipo_documento",
     };
 
     private static readonly HashSet<string> Amounts = ["total_liquido", "iva_valor", "total"];

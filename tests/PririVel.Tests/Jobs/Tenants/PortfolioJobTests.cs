@@ -20,7 +20,7 @@ public sealed class PortfolioJobTests(AppFixture app)
     {
         var (ownerId, firmId, clientId, relationship) = await _scenario.NewFirmWithClientAsync();
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
-        await _scenario.ImportEFaturaAsync(clientId, ownerId, relationship, today, "123456789 - Loja Lda", "987654321 - Oficina Lda");
+        await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, "123456789 - Loja Lda", "987654321 - Oficina Lda");
         var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.Pdf("Fatura FT 9/2026"), "a.pdf", relationship);
         Assert.Equal(InvoiceUploadIngestionStatus.Accepted, upload.Status);
         var employeeId = await _scenario.NewMemberAsync(firmId, ownerId);

@@ -1,6 +1,10 @@
 using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
+using Google.Apis.Drive.v3;
+using PririVel.Abstractions.Application;
+using PririVel.Abstractions.Persistence;
 using PririVel.Application.EFatura;
+using PririVel.Domain.Invoices;
 using PririVel.Application.Tenancy;
 using PririVel.Domain.Tenancy;
 
@@ -43,7 +47,7 @@ public sealed partial class Scenario
     }
 
     /// <summary>Imports an e-Fatura CSV of purchases, one row per supplier "NIF - name", issued on the given day.</summary>
-    public async Task<EFaturaImportOutcome> ImportEFaturaAsync(string tenantId, string userId, AccountingRelationship? relationship, DateOnly issued, params string[] suppliers)
+    public async Task<EFaturaImportOutcome> ImportPurchasesAsync(string tenantId, string userId, AccountingRelationship? relationship, DateOnly issued, params string[] suppliers)
     {
         var csv = "Setor;Emitente;Nº Fatura / ATCUD;Tipo;Data Emissão;Total;IVA;Base Tributável;Situação;Comunicação Emitente;Comunicação Adquirente\n"
             + string.Concat(suppliers.Select((supplier, i) => $"Geral;{supplier};FT {Guid.NewGuid():N} / ABC-{i};Fatura;{issued:yyyy-MM-dd};123,00 €;23,00 €;100,00 €;Registado;X;\n"));
@@ -59,5 +63,18 @@ public sealed partial class Scenario
         }, CancellationToken.None));
         Assert.True(outcome.Status == EFaturaImportOutcomeStatus.Imported, outcome.RejectionReason);
         return outcome;
+    }
+
+    /// <summary>
+    /// Processes the tenant's uploaded documents as the host does for uploads (the stored copy is
+    /// read, so no Drive is involved); a `label: value` line per field feeds the extractor stand-in.
+    /// </summary>
+    public async Task<IReadOnlyList<InvoiceProcessResult>> ProcessUploadsOfAsync(string tenantId)
+    {
+        var candidates = await WithAsync(sp => sp.GetRequiredService<IInvoiceRepository>().ListReprocessableAsync(500, InvoiceFileSource.upload, CancellationToken.None));
+        var results = new List<InvoiceProcessResult>();
+        foreach (var candidate in candidates.Where(c => c.TenantId == tenantId))
+            results.Add(await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(new DriveService(), candidate, CancellationToken.None)));
+        return results;
     }
 }

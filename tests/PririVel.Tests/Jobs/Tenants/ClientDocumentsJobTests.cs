@@ -1,0 +1,62 @@
+using Microsoft.Extensions.DependencyInjection;
+using PririVel.Application.Tenancy;
+using PririVel.Domain.Invoices;
+using PririVel.Domain.Tenancy;
+using PririVel.Tests.App;
+using PririVel.Tests.Database;
+
+namespace PririVel.Tests.Jobs.Tenants;
+
+/// <summary>Job 12: a client's documents for its firm: search, correlation, history, activity.</summary>
+[Collection(DatabaseCollection.Name)]
+public sealed class ClientDocumentsJobTests(AppFixture app)
+{
+    private readonly Scenario _scenario = new(app);
+
+    [Fact]
+    public async Task TheFirmFindsAClientsInvoiceCorrelatesItWithTheEFaturaRowAndReadsTheClientsHistory()
+    {
+        var (ownerId, firmId, clientId, relationship) = await _scenario.NewFirmWithClientAsync();
+        var today = DateOnly.FromDateTime(DateTime.UtcNow);
+        var supplierNif = Scenario.NewCompanyNif();
+        var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.Pdf(
+            $"\ntipo_documento: fatura\nfornecedor_nif: {supplierNif}\nnumero_fatura: FT 2026/77\ndata_emissao: {today:yyyy-MM-dd}\ntotal: 123.00\n"), "fatura.pdf", relationship);
+        var processed = (await _scenario.ProcessUploadsOfAsync(clientId)).Single();
+        Assert.True(processed.Status == InvoiceFileStatus.persisted, processed.ErrorMessage);
+        await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, $"{supplierNif} - Fornecedor Lda");
+
+        var search = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientDocumentSearchService>().SearchAsync(
+            firmId, ownerId, clientId, new DocumentEvidenceSelectors(Nif: supplierNif), 5, 20, CancellationToken.None));
+        Assert.Equal(upload.DocumentId, search!.Items.Single().DocumentId);
+
+        var correlation = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientCorrelationService>().CorrelateEFaturaWithDocumentsAsync(
+            firmId, ownerId, clientId, today.Year, today.Month, new CorrelationLimits(10, 10, 50, 100), CancellationToken.None));
+        Assert.Equal(upload.DocumentId, correlation!.Correlations.Single().Right.SourceId);
+
+        var history = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientHistoryService>().LoadAsync(
+            firmId, ownerId, clientId, 2, 6, AccountingHistorySources.Readiness | AccountingHistorySources.Arrivals | AccountingHistorySources.Requests | AccountingHistorySources.Processing,
+            DateTimeOffset.UtcNow, CancellationToken.None));
+        Assert.Empty(history!.Unavailable);
+        Assert.Equal(2, history.Readiness.Count);
+        Assert.Equal(1, history.Arrivals.Sum(a => a.Received));
+
+        var activity = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientActivityService>().ListAsync(
+            firmId, ownerId, clientId, [], null, null, 1, 10, CancellationToken.None));
+        Assert.Equal([AccountingClientActivityType.EFaturaImported, AccountingClientActivityType.DocumentUploaded], activity!.Items.Select(i => i.Type));
+        Assert.Equal(ownerId, activity.Items[1].ActorUserId);
+    }
+
+    [Fact]
+    public async Task AFirmWithoutTheClientGetsNothing()
+    {
+        var (_, _, clientId, _) = await _scenario.NewFirmWithClientAsync();
+        var (otherOwnerId, otherFirmId) = await _scenario.NewVerifiedFirmAsync();
+
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientDocumentSearchService>().SearchAsync(
+            otherFirmId, otherOwnerId, clientId, new DocumentEvidenceSelectors(Text: "fatura"), 5, 20, CancellationToken.None)));
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientActivityService>().ListAsync(
+            otherFirmId, otherOwnerId, clientId, [], null, null, 1, 10, CancellationToken.None)));
+        await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientHistoryService>().LoadAsync(
+            otherFirmId, otherOwnerId, clientId, 0, 6, AccountingHistorySources.Arrivals, DateTimeOffset.UtcNow, CancellationToken.None)));
+    }
+}
