@@ -77,4 +77,22 @@ public sealed partial class Scenario
             results.Add(await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(new DriveService(), candidate, CancellationToken.None)));
         return results;
     }
+
+    /// <summary>
+    /// A subscribed firm and a company of its own owner that the firm asked for and the owner
+    /// approved (an active relationship with a client that has an owner to decide and be told).
+    /// </summary>
+    public async Task<(string FirmOwnerId, string FirmTenantId, string ClientOwnerId, string ClientEmail, string ClientTenantId, AccountingRelationship Relationship)> NewFirmWithOwnedClientAsync()
+    {
+        var (firmOwnerId, firmId) = await NewVerifiedFirmAsync();
+        await SubscribeFirmAsync(firmOwnerId, firmId);
+        var (clientOwnerId, clientEmail) = await NewUserAsync();
+        var nif = NewCompanyNif();
+        var clientId = await NewCompanyAsync(clientOwnerId, nif);
+        var requested = await WithAsync(sp => sp.GetRequiredService<ManagedClientService>()
+            .CreateAsync(firmOwnerId, firmId, "Cliente", nif, TenantEntityType.Company, CancellationToken.None));
+        var active = await WithAsync(sp => sp.GetRequiredService<AccountingRelationshipApprovalService>()
+            .ApproveAsync(requested.Id, clientId, clientOwnerId, CancellationToken.None));
+        return (firmOwnerId, firmId, clientOwnerId, clientEmail, clientId, active);
+    }
 }
