@@ -54,8 +54,12 @@ public sealed class AccountingFirmJobTests(AppFixture app)
         await _scenario.WithAsync(async sp => { await approvals(sp).SetClientUserManagementGrantAsync(requested.Id, clientId, clientOwnerId, false, CancellationToken.None); return 0; });
         Assert.Null(await access(AccountingCapability.ClientUserManagement));
         Assert.NotNull(await access(AccountingCapability.DocumentsWrite));
-        await _scenario.WithAsync(async sp => { await approvals(sp).RevokeAsync(requested.Id, clientId, clientOwnerId, CancellationToken.None); return 0; });
+        var unassigned = await _scenario.WithAsync(sp => capabilities(sp).UnassignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id], CancellationToken.None));
+        Assert.Equal(AccountingBatchItemStatus.Succeeded, unassigned.Single().Status);
         Assert.Null(await access(AccountingCapability.DocumentsRead));
+        Assert.NotNull(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, CancellationToken.None)));
+        await _scenario.WithAsync(async sp => { await approvals(sp).RevokeAsync(requested.Id, clientId, clientOwnerId, CancellationToken.None); return 0; });
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, CancellationToken.None)));
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Microsoft.Extensions.DependencyInjection;
+using PririVel.Application.Identity;
 using PririVel.Application.Tenancy;
 using PririVel.Domain.Tenancy;
 using PririVel.Tests.App;
@@ -25,6 +26,12 @@ public sealed class InvitationJobTests(AppFixture app)
         var detail = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(firmId, ownerId, CancellationToken.None));
         Assert.Equal(TenantUserRole.admin, detail!.Users.Single(u => u.UserId == memberId).Role);
         Assert.Equal(TenantInviteStatus.accepted, detail.Invites.Single().Status);
+        // A revoked invite no longer opens the firm.
+        var (lateId, lateEmail) = await _scenario.NewUserAsync();
+        await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().InviteOrAddAsync(firmId, ownerId, lateEmail, null, TenantUserRole.user, CancellationToken.None, "https://app.example.pt"));
+        var pending = (await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUsersViewAsync(firmId, ownerId, CancellationToken.None)))!.PendingInvites.Single();
+        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<InvitationService>().RevokeInviteAsync(pending.Id); return 0; });
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<InvitationService>().AcceptInviteAsync(_scenario.InviteTokenFor(lateEmail), lateId); return 0; }));
         var lastOwner = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().RemoveUserAsync(firmId, ownerId, ownerId, CancellationToken.None));
         Assert.False(lastOwner.Success);
     }
@@ -50,6 +57,10 @@ public sealed class InvitationJobTests(AppFixture app)
         await _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, userId); return 0; });
         await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, userId); return 0; }));
         Assert.Equal(userId, (await clientUsers()).Users.Single().UserId);
+
+        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<ClientUserManagementService>().RequestPasswordResetAsync(firmOwnerId, clientId, userId,
+            "https://app.example.pt", sp.GetRequiredService<PasswordResetService>().RequestResetAsync, CancellationToken.None); return 0; });
+        Assert.Equal("Reset your password", app.LastEmailTo(email)!["Subject"]!.GetValue<string>());
 
         var removed = await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RemoveUserAsync(firmOwnerId, clientId, userId, CancellationToken.None));
         Assert.True(removed.Ok, removed.Message);

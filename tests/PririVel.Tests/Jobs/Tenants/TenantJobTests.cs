@@ -45,7 +45,8 @@ public sealed class TenantJobTests(AppFixture app)
         // Free plan: 15 documents a month; reaching the hard limit is refused.
         var quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, CancellationToken.None));
         Assert.Equal((QuotaEvaluationStatus.Allowed, 15, 0), (quota.Status, quota.HardLimit, quota.CurrentUsage));
-        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 13, CancellationToken.None)));
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 12, CancellationToken.None)));
+        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<TenantQuotaService>().RegisterInvoiceIngestionAsync(tenantId, 1, CancellationToken.None); return 0; });
         await _scenario.WithAsync(async sp => { await sp.GetRequiredService<TenantQuotaService>().RegisterExtraInvoiceFromReprocessAsync(tenantId, 1, CancellationToken.None); return 0; });
         quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, CancellationToken.None));
         Assert.Equal((QuotaEvaluationStatus.HardLimitExceeded, 14), (quota.Status, quota.CurrentUsage));
