@@ -67,6 +67,21 @@ public sealed class ClosureJobTests(AppFixture app)
     }
 
     [Fact]
+    public async Task APayingFirmsClosureStopsAtTheProviderStaysOpenAndKeepsItsClientsOutOfReach()
+    {
+        var (ownerId, firmId, clientId, relationship) = await _scenario.NewFirmWithClientAsync();
+        var token = await _scenario.WithAsync(sp => sp.GetRequiredService<PasswordClosureReauthentication>().IssueAsync(ownerId, Scenario.Password, CancellationToken.None));
+
+        // The billing stand-in never confirms the cancellation at the end of the period.
+        await Assert.ThrowsAsync<AccountingSubscriptionException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<TenantClosureService>()
+            .RequestAsync(firmId, ownerId, null, token, CancellationToken.None)));
+        var open = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantClosureService>().GetOpenAsync(firmId, CancellationToken.None));
+        Assert.Equal(("none", null), (open!.Steps.DirectBilling, open.Steps.AccountingBilling));
+        Assert.Equal(AccountingRelationshipStatus.Active, (await _scenario.WithAsync(sp => sp.GetRequiredService<IAccountingRelationshipRepository>().GetByIdAsync(relationship.Id, CancellationToken.None)))!.Status);
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(ownerId, clientId, AccountingCapability.DocumentsRead, CancellationToken.None)));
+    }
+
+    [Fact]
     public async Task OnlyAnOwnerMayCloseAnAccount()
     {
         var (ownerId, _) = await _scenario.NewUserAsync();

@@ -23,6 +23,7 @@ public sealed class PortfolioJobTests(AppFixture app)
         await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, "123456789 - Loja Lda", "987654321 - Oficina Lda");
         var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.Pdf("Fatura FT 9/2026"), "a.pdf", relationship);
         Assert.Equal(InvoiceUploadIngestionStatus.Accepted, upload.Status);
+        await _scenario.ProcessUploadsOfAsync(clientId); // fails: the file says nothing the extractor reads
         var employeeId = await _scenario.NewMemberAsync(firmId, ownerId);
         await _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingRelationshipCapabilityService>().GrantAsync(ownerId, firmId, relationship.Id, employeeId,
             AccountingCapability.DocumentsRead, CancellationToken.None); return 0; });
@@ -31,6 +32,7 @@ public sealed class PortfolioJobTests(AppFixture app)
         Assert.Equal(("Cliente Gerido Lda", AccountingRelationshipStatus.Active), (portfolio.Single().Name, portfolio.Single().Status));
         var pending = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListAsync(firmId, ownerId, CancellationToken.None));
         Assert.Equal(2, pending.Count(p => p.Type == AccountingPendingWorkType.EFaturaDocumentMissing));
+        Assert.Equal((AccountingPendingWorkType.DocumentProcessingFailed, Guid.Parse(upload.DocumentId!)), (pending[0].Type, pending[0].DocumentFileId));
 
         var distribution = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, ownerId, CancellationToken.None));
         Assert.Equal((employeeId, 1), (distribution.EmployeeWorkloads.Single().UserId, distribution.EmployeeWorkloads.Single().AssignedClientCount));
