@@ -20,46 +20,46 @@ public sealed class AccountingFirmJobTests(AppFixture app)
     {
         var (firmOwnerId, firmId) = await _scenario.NewVerifiedFirmAsync();
         await _scenario.SubscribeFirmAsync(firmOwnerId, firmId);
-        Assert.Equal(firmId, (await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingFirmOnboardingService>().ListFirmsAsync(firmOwnerId, CancellationToken.None))).Single().TenantId);
+        Assert.Equal(firmId, (await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingFirmOnboardingService>().ListFirmsAsync(firmOwnerId, default))).Single().TenantId);
         var (clientOwnerId, clientEmail) = await _scenario.NewUserAsync();
         var nif = Scenario.NewCompanyNif();
         var clientId = await _scenario.NewCompanyAsync(clientOwnerId, nif);
 
         var requested = await _scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>()
-            .CreateAsync(firmOwnerId, firmId, "Outro Nome", nif, TenantEntityType.Company, CancellationToken.None));
+            .CreateAsync(firmOwnerId, firmId, "Outro Nome", nif, TenantEntityType.Company, default));
         Assert.Equal((AccountingRelationshipStatus.Pending, clientId), (requested.Status, requested.ClientTenantId));
         Assert.StartsWith("Pedido de acesso", app.LastEmailTo(clientEmail)!["Subject"]!.GetValue<string>());
 
         var approvals = (IServiceProvider sp) => sp.GetRequiredService<AccountingRelationshipApprovalService>();
-        var pending = (await _scenario.WithAsync(sp => approvals(sp).ListPendingDetailsForApproverAsync(clientOwnerId, CancellationToken.None))).Single();
+        var pending = (await _scenario.WithAsync(sp => approvals(sp).ListPendingDetailsForApproverAsync(clientOwnerId, default))).Single();
         Assert.Equal((requested.Id, "Contas Certas Lda", true), (pending.Relationship.Id, pending.Firm.Name, pending.Firm.Verified));
-        await _scenario.WithAsync(sp => approvals(sp).ApproveAsync(requested.Id, clientId, clientOwnerId, CancellationToken.None));
-        Assert.Equal(requested.Id, (await _scenario.WithAsync(sp => approvals(sp).ListActiveDetailsForClientAsync(clientId, clientOwnerId, CancellationToken.None))).Single().Relationship.Id);
+        await _scenario.WithAsync(sp => approvals(sp).ApproveAsync(requested.Id, clientId, clientOwnerId, default));
+        Assert.Equal(requested.Id, (await _scenario.WithAsync(sp => approvals(sp).ListActiveDetailsForClientAsync(clientId, clientOwnerId, default))).Single().Relationship.Id);
 
         // The firm owner grants a plain employee documents and client-user management, which the approval authorised.
         var employeeId = await _scenario.NewMemberAsync(firmId, firmOwnerId);
         var capabilities = (IServiceProvider sp) => sp.GetRequiredService<AccountingRelationshipCapabilityService>();
         var access = (AccountingCapability capability) => _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>()
-            .FindActiveAccessAsync(employeeId, clientId, capability, CancellationToken.None));
+            .FindActiveAccessAsync(employeeId, clientId, capability, default));
         Assert.Null(await access(AccountingCapability.DocumentsRead));
-        await _scenario.WithAsync(async sp => { await capabilities(sp).GrantAsync(firmOwnerId, firmId, requested.Id, employeeId,
-            AccountingCapability.DocumentsRead | AccountingCapability.ClientUserManagement, CancellationToken.None); return 0; });
+        await _scenario.ActAsync(sp => capabilities(sp).GrantAsync(firmOwnerId, firmId, requested.Id, employeeId,
+            AccountingCapability.DocumentsRead | AccountingCapability.ClientUserManagement, default));
         Assert.NotNull(await access(AccountingCapability.ClientUserManagement));
-        var batch = await _scenario.WithAsync(sp => capabilities(sp).AssignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id, "unknown"], CancellationToken.None));
+        var batch = await _scenario.WithAsync(sp => capabilities(sp).AssignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id, "unknown"], default));
         Assert.Equal([AccountingBatchItemStatus.Succeeded, AccountingBatchItemStatus.Failed], batch.Select(b => b.Status));
         Assert.Equal(AccountingCapability.DocumentsRead | AccountingCapability.DocumentsWrite | AccountingCapability.ClientUserManagement,
-            (await _scenario.WithAsync(sp => capabilities(sp).ListForRelationshipAsync(firmOwnerId, firmId, requested.Id, CancellationToken.None))).Single().Capabilities);
+            (await _scenario.WithAsync(sp => capabilities(sp).ListForRelationshipAsync(firmOwnerId, firmId, requested.Id, default))).Single().Capabilities);
 
         // The client withdraws client-user management, then ends the relationship.
-        await _scenario.WithAsync(async sp => { await approvals(sp).SetClientUserManagementGrantAsync(requested.Id, clientId, clientOwnerId, false, CancellationToken.None); return 0; });
+        await _scenario.ActAsync(sp => approvals(sp).SetClientUserManagementGrantAsync(requested.Id, clientId, clientOwnerId, false, default));
         Assert.Null(await access(AccountingCapability.ClientUserManagement));
         Assert.NotNull(await access(AccountingCapability.DocumentsWrite));
-        var unassigned = await _scenario.WithAsync(sp => capabilities(sp).UnassignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id], CancellationToken.None));
+        var unassigned = await _scenario.WithAsync(sp => capabilities(sp).UnassignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id], default));
         Assert.Equal(AccountingBatchItemStatus.Succeeded, unassigned.Single().Status);
         Assert.Null(await access(AccountingCapability.DocumentsRead));
-        Assert.NotNull(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, CancellationToken.None)));
-        await _scenario.WithAsync(async sp => { await approvals(sp).RevokeAsync(requested.Id, clientId, clientOwnerId, CancellationToken.None); return 0; });
-        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, CancellationToken.None)));
+        Assert.NotNull(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, default)));
+        await _scenario.ActAsync(sp => approvals(sp).RevokeAsync(requested.Id, clientId, clientOwnerId, default));
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, default)));
     }
 
     [Fact]
@@ -67,12 +67,12 @@ public sealed class AccountingFirmJobTests(AppFixture app)
     {
         var (firmOwnerId, firmId, clientId, relationship) = await _scenario.NewFirmWithClientAsync();
         var (otherOwnerId, otherFirmId) = await _scenario.NewVerifiedFirmAsync();
-        var clientNif = (await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetByIdAsync(clientId, CancellationToken.None)))!.Nif!;
+        var clientNif = (await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetByIdAsync(clientId, default)))!.Nif!;
 
         await Assert.ThrowsAsync<AccountingRelationshipConflictException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>()
-            .CreateAsync(otherOwnerId, otherFirmId, "Cliente", clientNif, TenantEntityType.Company, CancellationToken.None)));
+            .CreateAsync(otherOwnerId, otherFirmId, "Cliente", clientNif, TenantEntityType.Company, default)));
         var employeeId = await _scenario.NewMemberAsync(firmId, firmOwnerId);
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingRelationshipCapabilityService>()
-            .GrantAsync(employeeId, firmId, relationship.Id, firmOwnerId, AccountingCapability.DocumentsRead, CancellationToken.None); return 0; }));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<AccountingRelationshipCapabilityService>()
+            .GrantAsync(employeeId, firmId, relationship.Id, firmOwnerId, AccountingCapability.DocumentsRead, default)));
     }
 }

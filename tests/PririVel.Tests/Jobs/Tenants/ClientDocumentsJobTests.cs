@@ -26,22 +26,22 @@ public sealed class ClientDocumentsJobTests(AppFixture app)
         await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, $"{supplierNif} - Fornecedor Lda");
 
         var search = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientDocumentSearchService>().SearchAsync(
-            firmId, ownerId, clientId, new DocumentEvidenceSelectors(Nif: supplierNif), 5, 20, CancellationToken.None));
+            firmId, ownerId, clientId, new DocumentEvidenceSelectors(Nif: supplierNif), 5, 20, default));
         Assert.Equal(upload.DocumentId, search!.Items.Single().DocumentId);
 
         var correlation = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientCorrelationService>().CorrelateEFaturaWithDocumentsAsync(
-            firmId, ownerId, clientId, today.Year, today.Month, new CorrelationLimits(10, 10, 50, 100), CancellationToken.None));
+            firmId, ownerId, clientId, today.Year, today.Month, new CorrelationLimits(10, 10, 50, 100), default));
         Assert.Equal(upload.DocumentId, correlation!.Correlations.Single().Right.SourceId);
 
         var history = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientHistoryService>().LoadAsync(
             firmId, ownerId, clientId, 2, 6, AccountingHistorySources.Readiness | AccountingHistorySources.Arrivals | AccountingHistorySources.Requests | AccountingHistorySources.Processing,
-            DateTimeOffset.UtcNow, CancellationToken.None));
+            DateTimeOffset.UtcNow, default));
         Assert.Empty(history!.Unavailable);
         Assert.Equal(2, history.Readiness.Count);
         Assert.Equal(1, history.Arrivals.Sum(a => a.Received));
 
         var activity = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientActivityService>().ListAsync(
-            firmId, ownerId, clientId, [], null, null, 1, 10, CancellationToken.None));
+            firmId, ownerId, clientId, [], null, null, 1, 10, default));
         Assert.Equal([AccountingClientActivityType.EFaturaImported, AccountingClientActivityType.DocumentUploaded], activity!.Items.Select(i => i.Type));
         Assert.Equal(ownerId, activity.Items[1].ActorUserId);
     }
@@ -53,10 +53,10 @@ public sealed class ClientDocumentsJobTests(AppFixture app)
         var (otherOwnerId, otherFirmId) = await _scenario.NewVerifiedFirmAsync();
 
         Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientDocumentSearchService>().SearchAsync(
-            otherFirmId, otherOwnerId, clientId, new DocumentEvidenceSelectors(Text: "fatura"), 5, 20, CancellationToken.None)));
+            otherFirmId, otherOwnerId, clientId, new DocumentEvidenceSelectors(Text: "fatura"), 5, 20, default)));
         Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientActivityService>().ListAsync(
-            otherFirmId, otherOwnerId, clientId, [], null, null, 1, 10, CancellationToken.None)));
+            otherFirmId, otherOwnerId, clientId, [], null, null, 1, 10, default)));
         await Assert.ThrowsAsync<ArgumentOutOfRangeException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<AccountingClientHistoryService>().LoadAsync(
-            otherFirmId, otherOwnerId, clientId, 0, 6, AccountingHistorySources.Arrivals, DateTimeOffset.UtcNow, CancellationToken.None)));
+            otherFirmId, otherOwnerId, clientId, 0, 6, AccountingHistorySources.Arrivals, DateTimeOffset.UtcNow, default)));
     }
 }

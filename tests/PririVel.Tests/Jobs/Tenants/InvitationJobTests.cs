@@ -20,19 +20,19 @@ public sealed class InvitationJobTests(AppFixture app)
         await _scenario.SubscribeFirmAsync(ownerId, firmId);
         var memberId = await _scenario.NewMemberAsync(firmId, ownerId);
 
-        Assert.Equal(TenantUserRole.user, await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUserRoleAsync(firmId, memberId, CancellationToken.None)));
-        var changed = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().UpdateUserRoleAsync(firmId, ownerId, memberId, TenantUserRole.admin, CancellationToken.None));
+        Assert.Equal(TenantUserRole.user, await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUserRoleAsync(firmId, memberId, default)));
+        var changed = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().UpdateUserRoleAsync(firmId, ownerId, memberId, TenantUserRole.admin, default));
         Assert.True(changed.Success, changed.Message);
-        var detail = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(firmId, ownerId, CancellationToken.None));
+        var detail = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(firmId, ownerId, default));
         Assert.Equal(TenantUserRole.admin, detail!.Users.Single(u => u.UserId == memberId).Role);
         Assert.Equal(TenantInviteStatus.accepted, detail.Invites.Single().Status);
         // A revoked invite no longer opens the firm.
         var (lateId, lateEmail) = await _scenario.NewUserAsync();
-        await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().InviteOrAddAsync(firmId, ownerId, lateEmail, null, TenantUserRole.user, CancellationToken.None, "https://app.example.pt"));
-        var pending = (await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUsersViewAsync(firmId, ownerId, CancellationToken.None)))!.PendingInvites.Single();
-        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<InvitationService>().RevokeInviteAsync(pending.Id); return 0; });
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<InvitationService>().AcceptInviteAsync(_scenario.InviteTokenFor(lateEmail), lateId); return 0; }));
-        var lastOwner = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().RemoveUserAsync(firmId, ownerId, ownerId, CancellationToken.None));
+        await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().InviteOrAddAsync(firmId, ownerId, lateEmail, null, TenantUserRole.user, default, "https://app.example.pt"));
+        var pending = (await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUsersViewAsync(firmId, ownerId, default)))!.PendingInvites.Single();
+        await _scenario.ActAsync(sp => sp.GetRequiredService<InvitationService>().RevokeInviteAsync(pending.Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(_scenario.InviteTokenFor(lateEmail), lateId)));
+        var lastOwner = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().RemoveUserAsync(firmId, ownerId, ownerId, default));
         Assert.False(lastOwner.Success);
     }
 
@@ -42,29 +42,29 @@ public sealed class InvitationJobTests(AppFixture app)
         var (firmOwnerId, _, clientId, _) = await _scenario.NewFirmWithClientAsync();
         var (userId, email) = await _scenario.NewUserAsync();
         var (strangerId, _) = await _scenario.NewUserAsync();
-        var clientUsers = () => _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ListUsersAsync(firmOwnerId, clientId, CancellationToken.None));
+        var clientUsers = () => _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ListUsersAsync(firmOwnerId, clientId, default));
 
         var invited = await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>()
-            .InviteUserAsync(firmOwnerId, clientId, email, null, CancellationToken.None, "https://app.example.pt"));
+            .InviteUserAsync(firmOwnerId, clientId, email, null, default, "https://app.example.pt"));
         Assert.True(invited.Ok, invited.Message);
         var invite = (await clientUsers()).PendingInvites.Single();
-        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ExtendInviteAsync(firmOwnerId, clientId, invite.Id, CancellationToken.None)));
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ExtendInviteAsync(firmOwnerId, clientId, invite.Id, default)));
         var token = _scenario.InviteTokenFor(email);
         var invitations = (IServiceProvider sp) => sp.GetRequiredService<InvitationService>();
 
-        await Assert.ThrowsAsync<InviteIdentityMismatchException>(() => _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, strangerId); return 0; }));
+        await Assert.ThrowsAsync<InviteIdentityMismatchException>(() => _scenario.ActAsync(sp => invitations(sp).AcceptInviteAsync(token, strangerId)));
         Assert.Equal("Cliente Gerido Lda", (await _scenario.WithAsync(sp => invitations(sp).GetInvitePreviewAsync(token, userId)))!.TenantName);
-        await _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, userId); return 0; });
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(async sp => { await invitations(sp).AcceptInviteAsync(token, userId); return 0; }));
+        await _scenario.ActAsync(sp => invitations(sp).AcceptInviteAsync(token, userId));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.ActAsync(sp => invitations(sp).AcceptInviteAsync(token, userId)));
         Assert.Equal(userId, (await clientUsers()).Users.Single().UserId);
 
-        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<ClientUserManagementService>().RequestPasswordResetAsync(firmOwnerId, clientId, userId,
-            "https://app.example.pt", sp.GetRequiredService<PasswordResetService>().RequestResetAsync, CancellationToken.None); return 0; });
+        await _scenario.ActAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RequestPasswordResetAsync(firmOwnerId, clientId, userId,
+            "https://app.example.pt", sp.GetRequiredService<PasswordResetService>().RequestResetAsync, default));
         Assert.Equal("Reset your password", app.LastEmailTo(email)!["Subject"]!.GetValue<string>());
 
-        var removed = await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RemoveUserAsync(firmOwnerId, clientId, userId, CancellationToken.None));
+        var removed = await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RemoveUserAsync(firmOwnerId, clientId, userId, default));
         Assert.True(removed.Ok, removed.Message);
         Assert.Empty((await clientUsers()).Users);
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ListUsersAsync(strangerId, clientId, CancellationToken.None)));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ListUsersAsync(strangerId, clientId, default)));
     }
 }

@@ -25,57 +25,56 @@ public sealed class PortfolioJobTests(AppFixture app)
         Assert.Equal(InvoiceUploadIngestionStatus.Accepted, upload.Status);
         await _scenario.ProcessUploadsOfAsync(clientId); // fails: the file says nothing the extractor reads
         var employeeId = await _scenario.NewMemberAsync(firmId, ownerId);
-        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingRelationshipCapabilityService>().GrantAsync(ownerId, firmId, relationship.Id, employeeId,
-            AccountingCapability.DocumentsRead, CancellationToken.None); return 0; });
+        await _scenario.ActAsync(sp => sp.GetRequiredService<AccountingRelationshipCapabilityService>().GrantAsync(ownerId, firmId, relationship.Id, employeeId,
+            AccountingCapability.DocumentsRead, default));
 
-        var portfolio = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPortfolioService>().ListAsync(firmId, ownerId, CancellationToken.None));
+        var portfolio = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPortfolioService>().ListAsync(firmId, ownerId, default));
         Assert.Equal(("Cliente Gerido Lda", AccountingRelationshipStatus.Active), (portfolio.Single().Name, portfolio.Single().Status));
-        var pending = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListAsync(firmId, ownerId, CancellationToken.None));
+        var pending = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListAsync(firmId, ownerId, default));
         Assert.Equal(2, pending.Count(p => p.Type == AccountingPendingWorkType.EFaturaDocumentMissing));
         Assert.Equal((AccountingPendingWorkType.DocumentProcessingFailed, Guid.Parse(upload.DocumentId!)), (pending[0].Type, pending[0].DocumentFileId));
 
-        var distribution = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, ownerId, CancellationToken.None));
+        var distribution = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, ownerId, default));
         Assert.Equal((employeeId, 1), (distribution.EmployeeWorkloads.Single().UserId, distribution.EmployeeWorkloads.Single().AssignedClientCount));
         Assert.Empty(distribution.UnassignedClients);
 
-        var readiness = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(firmId, ownerId, clientId, today.Year, today.Month, CancellationToken.None));
+        var readiness = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(firmId, ownerId, clientId, today.Year, today.Month, default));
         Assert.Equal(AccountingMonthlyReadinessState.AttentionRequired, readiness!.State);
         Assert.Equal(2, readiness.Signals.Single(s => s.Type == AccountingMonthlyReadinessSignalType.EFaturaDocumentMissing).Count);
 
         var insights = (IServiceProvider sp) => sp.GetRequiredService<AccountingPortfolioInsightsService>();
-        Assert.Equal(new PortfolioClientCounts(1, 1, 0, 0), await _scenario.WithAsync(sp => insights(sp).GetClientCountsAsync(firmId, ownerId, CancellationToken.None)));
-        var activity = await _scenario.WithAsync(sp => insights(sp).GetDocumentActivityAsync(firmId, ownerId, today.Year, today.Month, 5, CancellationToken.None));
+        Assert.Equal(new PortfolioClientCounts(1, 1, 0, 0), await _scenario.WithAsync(sp => insights(sp).GetClientCountsAsync(firmId, ownerId, default)));
+        var activity = await _scenario.WithAsync(sp => insights(sp).GetDocumentActivityAsync(firmId, ownerId, today.Year, today.Month, 5, default));
         Assert.Equal((1, clientId), (activity.TotalDocuments, activity.Top.Single().ClientTenantId));
-        var usage = await _scenario.WithAsync(sp => insights(sp).GetProcessingUsageAsync(firmId, ownerId, today.Year, today.Month, 5, CancellationToken.None));
+        var usage = await _scenario.WithAsync(sp => insights(sp).GetProcessingUsageAsync(firmId, ownerId, today.Year, today.Month, 5, default));
         Assert.Equal((1, 50), (usage!.Top.Single().Consumed, usage.Top.Single().Limit));
         var clientUserId = await _scenario.NewClientUserAsync(ownerId, clientId);
-        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<UserUsageService>().RecordLoginAsync(clientUserId, "web", CancellationToken.None)));
-        var users = await _scenario.WithAsync(sp => insights(sp).GetUserActivityAsync(firmId, ownerId, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), 5, CancellationToken.None));
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<UserUsageService>().RecordLoginAsync(clientUserId, "web", default)));
+        var users = await _scenario.WithAsync(sp => insights(sp).GetUserActivityAsync(firmId, ownerId, DateTimeOffset.UtcNow.AddHours(-1), DateTimeOffset.UtcNow.AddHours(1), 5, default));
         Assert.Equal((PortfolioUserActivityOutcome.Ok, clientUserId, 1), (users.Outcome, users.Rows.Single().Usage.UserId, users.Rows.Single().Usage.Logins));
 
         // Attention: one item for the two missing documents; a snooze hides it until it is revoked.
         var attention = (IServiceProvider sp) => sp.GetRequiredService<AccountingPortfolioAttentionService>();
-        var item = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items
+        var item = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items
             .Single(i => i.Category == AccountingAttentionCategory.EFaturaDocumentMissing);
         Assert.Equal(2, item.Evidence.Count);
-        await _scenario.WithAsync(async sp => { await attention(sp).SnoozeAsync(firmId, ownerId, item.AttentionKey, DateTimeOffset.UtcNow.AddDays(2), CancellationToken.None); return 0; });
-        var overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None));
+        await _scenario.ActAsync(sp => attention(sp).SnoozeAsync(firmId, ownerId, item.AttentionKey, DateTimeOffset.UtcNow.AddDays(2), default));
+        var overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default));
         Assert.Equal(AccountingAttentionFeedbackKind.Snooze, overview.Suppressed.Single(s => s.Item.AttentionKey == item.AttentionKey).Suppression.Kind);
-        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.WithAsync(async sp => { await attention(sp).MarkNotApplicableAsync(firmId, ownerId, item.AttentionKey, CancellationToken.None); return 0; }));
-        await _scenario.WithAsync(async sp => { await attention(sp).RevokeSnoozeAsync(firmId, ownerId, item.AttentionKey, CancellationToken.None); return 0; });
-        Assert.Contains((await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items, i => i.AttentionKey == item.AttentionKey);
+        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.ActAsync(sp => attention(sp).MarkNotApplicableAsync(firmId, ownerId, item.AttentionKey, default)));
+        await _scenario.ActAsync(sp => attention(sp).RevokeSnoozeAsync(firmId, ownerId, item.AttentionKey, default));
+        Assert.Contains((await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items, i => i.AttentionKey == item.AttentionKey);
 
         // A requested document can be dismissed as not applicable, and brought back.
-        var request = await _scenario.WithAsync(sp => sp.GetRequiredService<EFaturaDocumentRequestService>().CreateAsync(clientId, pending.First(p => p.EFaturaRecordId is not null).EFaturaRecordId!.Value,
-            relationship.Id, ownerId, CancellationToken.None));
-        var requested = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items
+        await _scenario.WithAsync(sp => sp.GetRequiredService<EFaturaDocumentRequestService>().CreateAsync(clientId, pending.First(p => p.EFaturaRecordId is not null).EFaturaRecordId!.Value,
+            relationship.Id, ownerId, default));
+        var requested = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items
             .Single(i => i.Category == AccountingAttentionCategory.EFaturaDocumentRequested);
-        await _scenario.WithAsync(async sp => { await attention(sp).MarkNotApplicableAsync(firmId, ownerId, requested.AttentionKey, CancellationToken.None); return 0; });
-        overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None));
+        await _scenario.ActAsync(sp => attention(sp).MarkNotApplicableAsync(firmId, ownerId, requested.AttentionKey, default));
+        overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default));
         Assert.Equal(AccountingAttentionFeedbackKind.NotApplicable, overview.Suppressed.Single().Suppression.Kind);
-        await _scenario.WithAsync(async sp => { await attention(sp).RevokeNotApplicableAsync(firmId, ownerId, requested.AttentionKey, CancellationToken.None); return 0; });
-        Assert.Equal(2, (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, CancellationToken.None))).Items.Count(i => i.ClientTenantId == clientId && i.Category != AccountingAttentionCategory.DocumentProcessingFailed));
-        Assert.NotNull(request);
+        await _scenario.ActAsync(sp => attention(sp).RevokeNotApplicableAsync(firmId, ownerId, requested.AttentionKey, default));
+        Assert.Equal(2, (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items.Count(i => i.ClientTenantId == clientId && i.Category != AccountingAttentionCategory.DocumentProcessingFailed));
     }
 
     [Fact]
@@ -85,12 +84,12 @@ public sealed class PortfolioJobTests(AppFixture app)
         var (otherOwnerId, otherFirmId) = await _scenario.NewVerifiedFirmAsync();
         var today = DateTime.UtcNow;
 
-        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListForClientAsync(otherFirmId, otherOwnerId, clientId, CancellationToken.None)));
-        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(otherFirmId, otherOwnerId, clientId, today.Year, today.Month, CancellationToken.None)));
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, otherOwnerId, CancellationToken.None)));
-        await Assert.ThrowsAsync<KeyNotFoundException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingPortfolioAttentionService>()
-            .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(1), CancellationToken.None); return 0; }));
-        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.WithAsync(async sp => { await sp.GetRequiredService<AccountingPortfolioAttentionService>()
-            .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(-1), CancellationToken.None); return 0; }));
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListForClientAsync(otherFirmId, otherOwnerId, clientId, default)));
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(otherFirmId, otherOwnerId, clientId, today.Year, today.Month, default)));
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, otherOwnerId, default)));
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<AccountingPortfolioAttentionService>()
+            .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(1), default)));
+        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<AccountingPortfolioAttentionService>()
+            .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(-1), default)));
     }
 }

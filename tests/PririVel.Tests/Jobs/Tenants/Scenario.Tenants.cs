@@ -12,6 +12,9 @@ namespace PririVel.Tests.App;
 
 public sealed partial class Scenario
 {
+    /// <summary>Runs one call of an entry service in a scope of its own.</summary>
+    public Task ActAsync(Func<IServiceProvider, Task> call) => WithAsync(async sp => { await call(sp); return 0; });
+
     /// <summary>The accept token of the newest invite e-mail that reached the address.</summary>
     public string InviteTokenFor(string email) =>
         Regex.Match(app.LastEmailTo(email)!["HtmlBody"]!.GetValue<string>(), "token=([^\"&]+)").Groups[1].Value;
@@ -21,13 +24,9 @@ public sealed partial class Scenario
     {
         var (userId, email) = await NewUserAsync();
         var invite = await WithAsync(sp => sp.GetRequiredService<TenantService>()
-            .InviteOrAddAsync(tenantId, inviterId, email, null, role, CancellationToken.None, "https://app.example.pt"));
+            .InviteOrAddAsync(tenantId, inviterId, email, null, role, default, "https://app.example.pt"));
         Assert.True(invite.Success, invite.Message);
-        await WithAsync(async sp =>
-        {
-            await sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, CancellationToken.None);
-            return 0;
-        });
+        await ActAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, default));
         return userId;
     }
 
@@ -36,13 +35,9 @@ public sealed partial class Scenario
     {
         var (userId, email) = await NewUserAsync();
         var invite = await WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>()
-            .InviteUserAsync(firmActorId, clientTenantId, email, null, CancellationToken.None, "https://app.example.pt"));
+            .InviteUserAsync(firmActorId, clientTenantId, email, null, default, "https://app.example.pt"));
         Assert.True(invite.Ok, invite.Message);
-        await WithAsync(async sp =>
-        {
-            await sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, CancellationToken.None);
-            return 0;
-        });
+        await ActAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, default));
         return userId;
     }
 
@@ -60,7 +55,7 @@ public sealed partial class Scenario
             OriginalFileName = "efatura.csv",
             DeclaredContentType = "text/csv",
             Content = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(csv)),
-        }, CancellationToken.None));
+        }, default));
         Assert.True(outcome.Status == EFaturaImportOutcomeStatus.Imported, outcome.RejectionReason);
         return outcome;
     }
@@ -71,10 +66,10 @@ public sealed partial class Scenario
     /// </summary>
     public async Task<IReadOnlyList<InvoiceProcessResult>> ProcessUploadsOfAsync(string tenantId)
     {
-        var candidates = await WithAsync(sp => sp.GetRequiredService<IInvoiceRepository>().ListReprocessableAsync(500, InvoiceFileSource.upload, CancellationToken.None));
+        var candidates = await WithAsync(sp => sp.GetRequiredService<IInvoiceRepository>().ListReprocessableAsync(500, InvoiceFileSource.upload, default));
         var results = new List<InvoiceProcessResult>();
         foreach (var candidate in candidates.Where(c => c.TenantId == tenantId))
-            results.Add(await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(new DriveService(), candidate, CancellationToken.None)));
+            results.Add(await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(new DriveService(), candidate, default)));
         return results;
     }
 
@@ -90,9 +85,9 @@ public sealed partial class Scenario
         var nif = NewCompanyNif();
         var clientId = await NewCompanyAsync(clientOwnerId, nif);
         var requested = await WithAsync(sp => sp.GetRequiredService<ManagedClientService>()
-            .CreateAsync(firmOwnerId, firmId, "Cliente", nif, TenantEntityType.Company, CancellationToken.None));
+            .CreateAsync(firmOwnerId, firmId, "Cliente", nif, TenantEntityType.Company, default));
         var active = await WithAsync(sp => sp.GetRequiredService<AccountingRelationshipApprovalService>()
-            .ApproveAsync(requested.Id, clientId, clientOwnerId, CancellationToken.None));
+            .ApproveAsync(requested.Id, clientId, clientOwnerId, default));
         return (firmOwnerId, firmId, clientOwnerId, clientEmail, clientId, active);
     }
 }

@@ -28,31 +28,31 @@ public sealed class TenancyPersistenceTests(AppFixture app, DatabaseFixture db)
         };
 
         var lapsed = invite("pending", -1);
-        await invites.CreateAsync(lapsed, CancellationToken.None);
-        await invites.ExpireOldInvitesAsync(CancellationToken.None);
-        Assert.Equal(TenantInviteStatus.expired, (await invites.GetByIdAsync(lapsed.Id, CancellationToken.None))!.Status);
-        await invites.MarkAcceptedAsync(lapsed.Id, CancellationToken.None);
-        Assert.NotNull((await invites.GetByIdAsync(lapsed.Id, CancellationToken.None))!.AcceptedUtc);
+        await invites.CreateAsync(lapsed, default);
+        await invites.ExpireOldInvitesAsync(default);
+        Assert.Equal(TenantInviteStatus.expired, (await invites.GetByIdAsync(lapsed.Id, default))!.Status);
+        await invites.MarkAcceptedAsync(lapsed.Id, default);
+        Assert.NotNull((await invites.GetByIdAsync(lapsed.Id, default))!.AcceptedUtc);
 #pragma warning disable CS0618 // the older form of writing an accepted invite
         var accepted = invite("accepted", 1);
-        await invites.CreateAcceptedAsync(accepted, CancellationToken.None);
+        await invites.CreateAcceptedAsync(accepted, default);
 #pragma warning restore CS0618
-        Assert.Equal(TenantInviteStatus.accepted, (await invites.GetByIdAsync(accepted.Id, CancellationToken.None))!.Status);
+        Assert.Equal(TenantInviteStatus.accepted, (await invites.GetByIdAsync(accepted.Id, default))!.Status);
 
         var members = new TenantUserRepository(uow);
-        Assert.True(await members.UserBelongsToTenantAsync(ownerId, tenantId, CancellationToken.None));
-        Assert.Equal(TenantUserRole.owner, (await members.ListUserTenantsAsync(ownerId, CancellationToken.None)).Single().Role);
+        Assert.True(await members.UserBelongsToTenantAsync(ownerId, tenantId, default));
+        Assert.Equal(TenantUserRole.owner, (await members.ListUserTenantsAsync(ownerId, default)).Single().Role);
     }
 
     [Fact]
     public async Task AnOwnerlessManagedClientMissingItsGrantGetsItBack()
     {
         var (_, _, _, relationship) = await _scenario.NewFirmWithClientAsync();
-        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<IAccountingRelationshipRepository>()
-            .SetClientGrantedCapabilitiesAsync(relationship.Id, relationship.ClientTenantId, AccountingCapability.None, CancellationToken.None); return 0; });
+        await _scenario.ActAsync(sp => sp.GetRequiredService<IAccountingRelationshipRepository>()
+            .SetClientGrantedCapabilitiesAsync(relationship.Id, relationship.ClientTenantId, AccountingCapability.None, default));
 
-        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>().BackfillOwnerlessClientUserManagementGrantsAsync(CancellationToken.None)) >= 1);
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>().BackfillOwnerlessClientUserManagementGrantsAsync(default)) >= 1);
         Assert.Equal(AccountingCapability.ClientUserManagement, (await _scenario.WithAsync(sp => sp.GetRequiredService<IAccountingRelationshipRepository>()
-            .GetByIdAsync(relationship.Id, CancellationToken.None)))!.ClientGrantedCapabilities);
+            .GetByIdAsync(relationship.Id, default)))!.ClientGrantedCapabilities);
     }
 }

@@ -20,37 +20,37 @@ public sealed class TenantJobTests(AppFixture app)
         var nif = Scenario.NewCompanyNif();
         var tenantId = await _scenario.NewCompanyAsync(ownerId, nif);
 
-        var listed = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().ListForUserWithRoleAsync(ownerId, CancellationToken.None));
+        var listed = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().ListForUserWithRoleAsync(ownerId, default));
         Assert.Equal((tenantId, nif, TenantUserRole.owner), (listed.Single().Id, listed.Single().Nif, listed.Single().Role));
 
         Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().UpdateAsync(tenantId, ownerId, "Nova Empresa", nif,
-            "Nova Empresa Lda", null, "Rua A 1", "1000-001", "Lisboa", "PT", null, null, null, CancellationToken.None)));
-        var detail = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(tenantId, ownerId, CancellationToken.None));
+            "Nova Empresa Lda", null, "Rua A 1", "1000-001", "Lisboa", "PT", null, null, null, default)));
+        var detail = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(tenantId, ownerId, default));
         Assert.Equal(("Nova Empresa", "Lisboa", ownerId), (detail!.Name, detail.City, detail.Users.Single().UserId));
 
-        var users = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUsersViewAsync(tenantId, ownerId, CancellationToken.None));
+        var users = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUsersViewAsync(tenantId, ownerId, default));
         Assert.Equal((1, 1, QuotaEvaluationStatus.Allowed), (users!.CurrentCount, users.CapacityHard, users.CapacityStatus));
 
         // The free plan holds one workspace and one user.
-        var limit = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantLimitPolicy>().CanCreateTenantAsync(ownerId, tenantId, CancellationToken.None));
+        var limit = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantLimitPolicy>().CanCreateTenantAsync(ownerId, tenantId, default));
         Assert.Equal(QuotaEvaluationStatus.HardLimitExceeded, limit.Status);
         var second = await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>()
-            .CreateAsync(ownerId, tenantId, "Segunda Lda", Scenario.NewCompanyNif(), TenantEntityType.Company, CancellationToken.None)));
+            .CreateAsync(ownerId, tenantId, "Segunda Lda", Scenario.NewCompanyNif(), TenantEntityType.Company, default)));
         Assert.Contains("tenant-creation credits", second.Message);
-        Assert.Single(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().ListForUserAsync(ownerId, CancellationToken.None)));
+        Assert.Single(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().ListForUserAsync(ownerId, default)));
         var invite = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().InviteOrAddAsync(tenantId, ownerId,
-            $"x-{Guid.NewGuid():N}@example.pt", null, TenantUserRole.user, CancellationToken.None, "https://app.example.pt"));
+            $"x-{Guid.NewGuid():N}@example.pt", null, TenantUserRole.user, default, "https://app.example.pt"));
         Assert.False(invite.Success);
 
         // Free plan: 15 documents a month; reaching the hard limit is refused.
-        var quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, CancellationToken.None));
+        var quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, default));
         Assert.Equal((QuotaEvaluationStatus.Allowed, 15, 0), (quota.Status, quota.HardLimit, quota.CurrentUsage));
-        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 12, CancellationToken.None)));
-        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<TenantQuotaService>().RegisterInvoiceIngestionAsync(tenantId, 1, CancellationToken.None); return 0; });
-        await _scenario.WithAsync(async sp => { await sp.GetRequiredService<TenantQuotaService>().RegisterExtraInvoiceFromReprocessAsync(tenantId, 1, CancellationToken.None); return 0; });
-        quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, CancellationToken.None));
+        Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 12, default)));
+        await _scenario.ActAsync(sp => sp.GetRequiredService<TenantQuotaService>().RegisterInvoiceIngestionAsync(tenantId, 1, default));
+        await _scenario.ActAsync(sp => sp.GetRequiredService<TenantQuotaService>().RegisterExtraInvoiceFromReprocessAsync(tenantId, 1, default));
+        quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, default));
         Assert.Equal((QuotaEvaluationStatus.HardLimitExceeded, 14), (quota.Status, quota.CurrentUsage));
-        Assert.False(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 2, CancellationToken.None)));
+        Assert.False(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 2, default)));
     }
 
     [Fact]
@@ -63,8 +63,8 @@ public sealed class TenantJobTests(AppFixture app)
 
         var duplicate = await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.NewCompanyAsync(otherId, nif));
         Assert.Equal("NIF already exists.", duplicate.Message);
-        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(tenantId, otherId, CancellationToken.None)));
+        Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetDetailAsync(tenantId, otherId, default)));
         Assert.False(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().UpdateAsync(tenantId, otherId, "X", nif,
-            null, null, null, null, null, null, null, null, null, CancellationToken.None)));
+            null, null, null, null, null, null, null, null, null, default)));
     }
 }
