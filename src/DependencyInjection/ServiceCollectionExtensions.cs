@@ -28,6 +28,7 @@ using PririVel.Application.Tenancy;
 using PririVel.Application.Uploads;
 using PririVel.Application.Metering;
 using PririVel.Domain.Delivery;
+using PririVel.Infrastructure.Delivery;
 using PririVel.Infrastructure.Email;
 using PririVel.Infrastructure.Google;
 using PririVel.Infrastructure.Persistence;
@@ -263,6 +264,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<IPdfArtifactVerifier, PdfArtifactVerifier>();
         services.AddScoped<DocumentPdfService>();
         services.AddScoped<DocumentPdfAccessService>();
+        services.AddScoped<DeliveryPdfMaterializationService>();
 
         // The unit of work lives for one scope. The singleton factory exists for code that runs
         // outside a request scope and must create its own.
@@ -372,6 +374,8 @@ public static class ServiceCollectionExtensions
         services.AddScoped<IDeliveryAttemptRepository, DeliveryAttemptRepository>();
         services.AddScoped<IDeliveryExecutionLogRepository, DeliveryExecutionLogRepository>();
         services.AddScoped<IWebhookEventLogRepository, WebhookEventLogRepository>();
+        services.AddHttpClient<IWebhookDispatcher, HttpWebhookDispatcher>();
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IDeliveryDispatcher, DeliveryDispatcher>());
         // Fallback outbound dispatcher; it declines every subscription.
         services.TryAddEnumerable(
             ServiceDescriptor.Scoped<IDeliveryDispatcher, NoopDeliveryDispatcher>());
