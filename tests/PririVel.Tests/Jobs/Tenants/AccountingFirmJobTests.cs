@@ -42,7 +42,7 @@ public sealed class AccountingFirmJobTests(AppFixture app)
         var access = (AccountingCapability capability) => _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>()
             .FindActiveAccessAsync(employeeId, clientId, capability, default));
         Assert.Null(await access(AccountingCapability.DocumentsRead));
-        await _scenario.ActAsync(sp => capabilities(sp).GrantAsync(firmOwnerId, firmId, requested.Id, employeeId,
+        await _scenario.DoAsync(sp => capabilities(sp).GrantAsync(firmOwnerId, firmId, requested.Id, employeeId,
             AccountingCapability.DocumentsRead | AccountingCapability.ClientUserManagement, default));
         Assert.NotNull(await access(AccountingCapability.ClientUserManagement));
         var batch = await _scenario.WithAsync(sp => capabilities(sp).AssignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id, "unknown"], default));
@@ -51,14 +51,14 @@ public sealed class AccountingFirmJobTests(AppFixture app)
             (await _scenario.WithAsync(sp => capabilities(sp).ListForRelationshipAsync(firmOwnerId, firmId, requested.Id, default))).Single().Capabilities);
 
         // The client withdraws client-user management, then ends the relationship.
-        await _scenario.ActAsync(sp => approvals(sp).SetClientUserManagementGrantAsync(requested.Id, clientId, clientOwnerId, false, default));
+        await _scenario.DoAsync(sp => approvals(sp).SetClientUserManagementGrantAsync(requested.Id, clientId, clientOwnerId, false, default));
         Assert.Null(await access(AccountingCapability.ClientUserManagement));
         Assert.NotNull(await access(AccountingCapability.DocumentsWrite));
         var unassigned = await _scenario.WithAsync(sp => capabilities(sp).UnassignBatchAsync(firmOwnerId, firmId, employeeId, [requested.Id], default));
         Assert.Equal(AccountingBatchItemStatus.Succeeded, unassigned.Single().Status);
         Assert.Null(await access(AccountingCapability.DocumentsRead));
         Assert.NotNull(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, default)));
-        await _scenario.ActAsync(sp => approvals(sp).RevokeAsync(requested.Id, clientId, clientOwnerId, default));
+        await _scenario.DoAsync(sp => approvals(sp).RevokeAsync(requested.Id, clientId, clientOwnerId, default));
         Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<DelegatedTenantAccessService>().FindActiveAccessAsync(firmOwnerId, clientId, AccountingCapability.DocumentsRead, default)));
     }
 
@@ -72,7 +72,7 @@ public sealed class AccountingFirmJobTests(AppFixture app)
         await Assert.ThrowsAsync<AccountingRelationshipConflictException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>()
             .CreateAsync(otherOwnerId, otherFirmId, "Cliente", clientNif, TenantEntityType.Company, default)));
         var employeeId = await _scenario.NewMemberAsync(firmId, firmOwnerId);
-        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<AccountingRelationshipCapabilityService>()
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.DoAsync(sp => sp.GetRequiredService<AccountingRelationshipCapabilityService>()
             .GrantAsync(employeeId, firmId, relationship.Id, firmOwnerId, AccountingCapability.DocumentsRead, default)));
     }
 }

@@ -19,9 +19,8 @@ public sealed class ClientDocumentsJobTests(AppFixture app)
         var (ownerId, firmId, clientId, relationship) = await _scenario.NewFirmWithClientAsync();
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
         var supplierNif = Scenario.NewCompanyNif();
-        var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.Pdf(
-            $"\ntipo_documento: fatura\nfornecedor_nif: {supplierNif}\nnumero_fatura: FT 2026/77\ndata_emissao: {today:yyyy-MM-dd}\ntotal: 123.00\n"), "fatura.pdf", relationship);
-        var processed = (await _scenario.ProcessUploadsOfAsync(clientId)).Single();
+        var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.InvoicePdf(supplierNif, "FT 2026/77", $"{today:yyyy-MM-dd}"), "fatura.pdf", relationship);
+        var processed = (await _scenario.ProcessPendingAsync(clientId)).Single();
         Assert.True(processed.Status == InvoiceFileStatus.persisted, processed.ErrorMessage);
         await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, $"{supplierNif} - Fornecedor Lda");
 

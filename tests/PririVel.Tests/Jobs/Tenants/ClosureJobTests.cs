@@ -46,7 +46,7 @@ public sealed class ClosureJobTests(AppFixture app)
         // The re-authentication token is spent.
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => closures(sp).RequestAsync(firmId, ownerId, null, token, default)));
 
-        await _scenario.ActAsync(sp => closures(sp).ReactivateAsync(firmId, ownerId, default));
+        await _scenario.DoAsync(sp => closures(sp).ReactivateAsync(firmId, ownerId, default));
         Assert.True(await active(firmId));
         Assert.Equal("A conta foi reativada em Fiscal Records", app.LastEmailTo(ownerEmail)!["Subject"]!.GetValue<string>());
 
@@ -63,7 +63,7 @@ public sealed class ClosureJobTests(AppFixture app)
         await RunClosureMaintenanceAsync();
         Assert.Null(await _scenario.WithAsync(sp => closures(sp).GetOpenAsync(firmId, default)));
         Assert.Equal(TenantClosureState.Closed, await _scenario.WithAsync(sp => closures(sp).GetStateAsync(firmId, default)));
-        await Assert.ThrowsAsync<TenantClosureConflictException>(() => _scenario.ActAsync(sp => closures(sp).ReactivateAsync(firmId, ownerId, default)));
+        await Assert.ThrowsAsync<TenantClosureConflictException>(() => _scenario.DoAsync(sp => closures(sp).ReactivateAsync(firmId, ownerId, default)));
     }
 
     [Fact]

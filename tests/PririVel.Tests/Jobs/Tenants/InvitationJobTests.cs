@@ -30,8 +30,8 @@ public sealed class InvitationJobTests(AppFixture app)
         var (lateId, lateEmail) = await _scenario.NewUserAsync();
         await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().InviteOrAddAsync(firmId, ownerId, lateEmail, null, TenantUserRole.user, default, "https://app.example.pt"));
         var pending = (await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().GetUsersViewAsync(firmId, ownerId, default)))!.PendingInvites.Single();
-        await _scenario.ActAsync(sp => sp.GetRequiredService<InvitationService>().RevokeInviteAsync(pending.Id));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(_scenario.InviteTokenFor(lateEmail), lateId)));
+        await _scenario.DoAsync(sp => sp.GetRequiredService<InvitationService>().RevokeInviteAsync(pending.Id));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.DoAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(_scenario.LinkTokenTo(lateEmail), lateId)));
         var lastOwner = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantService>().RemoveUserAsync(firmId, ownerId, ownerId, default));
         Assert.False(lastOwner.Success);
     }
@@ -49,16 +49,16 @@ public sealed class InvitationJobTests(AppFixture app)
         Assert.True(invited.Ok, invited.Message);
         var invite = (await clientUsers()).PendingInvites.Single();
         Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>().ExtendInviteAsync(firmOwnerId, clientId, invite.Id, default)));
-        var token = _scenario.InviteTokenFor(email);
+        var token = _scenario.LinkTokenTo(email);
         var invitations = (IServiceProvider sp) => sp.GetRequiredService<InvitationService>();
 
-        await Assert.ThrowsAsync<InviteIdentityMismatchException>(() => _scenario.ActAsync(sp => invitations(sp).AcceptInviteAsync(token, strangerId)));
+        await Assert.ThrowsAsync<InviteIdentityMismatchException>(() => _scenario.DoAsync(sp => invitations(sp).AcceptInviteAsync(token, strangerId)));
         Assert.Equal("Cliente Gerido Lda", (await _scenario.WithAsync(sp => invitations(sp).GetInvitePreviewAsync(token, userId)))!.TenantName);
-        await _scenario.ActAsync(sp => invitations(sp).AcceptInviteAsync(token, userId));
-        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.ActAsync(sp => invitations(sp).AcceptInviteAsync(token, userId)));
+        await _scenario.DoAsync(sp => invitations(sp).AcceptInviteAsync(token, userId));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.DoAsync(sp => invitations(sp).AcceptInviteAsync(token, userId)));
         Assert.Equal(userId, (await clientUsers()).Users.Single().UserId);
 
-        await _scenario.ActAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RequestPasswordResetAsync(firmOwnerId, clientId, userId,
+        await _scenario.DoAsync(sp => sp.GetRequiredService<ClientUserManagementService>().RequestPasswordResetAsync(firmOwnerId, clientId, userId,
             "https://app.example.pt", sp.GetRequiredService<PasswordResetService>().RequestResetAsync, default));
         Assert.Equal("Reset your password", app.LastEmailTo(email)!["Subject"]!.GetValue<string>());
 

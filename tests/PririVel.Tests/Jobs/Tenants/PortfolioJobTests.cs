@@ -23,9 +23,9 @@ public sealed class PortfolioJobTests(AppFixture app)
         await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, "123456789 - Loja Lda", "987654321 - Oficina Lda");
         var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.Pdf("Fatura FT 9/2026"), "a.pdf", relationship);
         Assert.Equal(InvoiceUploadIngestionStatus.Accepted, upload.Status);
-        await _scenario.ProcessUploadsOfAsync(clientId); // fails: the file says nothing the extractor reads
+        await _scenario.ProcessPendingAsync(clientId); // fails: the file says nothing the extractor reads
         var employeeId = await _scenario.NewMemberAsync(firmId, ownerId);
-        await _scenario.ActAsync(sp => sp.GetRequiredService<AccountingRelationshipCapabilityService>().GrantAsync(ownerId, firmId, relationship.Id, employeeId,
+        await _scenario.DoAsync(sp => sp.GetRequiredService<AccountingRelationshipCapabilityService>().GrantAsync(ownerId, firmId, relationship.Id, employeeId,
             AccountingCapability.DocumentsRead, default));
 
         var portfolio = await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPortfolioService>().ListAsync(firmId, ownerId, default));
@@ -58,11 +58,11 @@ public sealed class PortfolioJobTests(AppFixture app)
         var item = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items
             .Single(i => i.Category == AccountingAttentionCategory.EFaturaDocumentMissing);
         Assert.Equal(2, item.Evidence.Count);
-        await _scenario.ActAsync(sp => attention(sp).SnoozeAsync(firmId, ownerId, item.AttentionKey, DateTimeOffset.UtcNow.AddDays(2), default));
+        await _scenario.DoAsync(sp => attention(sp).SnoozeAsync(firmId, ownerId, item.AttentionKey, DateTimeOffset.UtcNow.AddDays(2), default));
         var overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default));
         Assert.Equal(AccountingAttentionFeedbackKind.Snooze, overview.Suppressed.Single(s => s.Item.AttentionKey == item.AttentionKey).Suppression.Kind);
-        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.ActAsync(sp => attention(sp).MarkNotApplicableAsync(firmId, ownerId, item.AttentionKey, default)));
-        await _scenario.ActAsync(sp => attention(sp).RevokeSnoozeAsync(firmId, ownerId, item.AttentionKey, default));
+        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.DoAsync(sp => attention(sp).MarkNotApplicableAsync(firmId, ownerId, item.AttentionKey, default)));
+        await _scenario.DoAsync(sp => attention(sp).RevokeSnoozeAsync(firmId, ownerId, item.AttentionKey, default));
         Assert.Contains((await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items, i => i.AttentionKey == item.AttentionKey);
 
         // A requested document can be dismissed as not applicable, and brought back.
@@ -70,10 +70,10 @@ public sealed class PortfolioJobTests(AppFixture app)
             relationship.Id, ownerId, default));
         var requested = (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items
             .Single(i => i.Category == AccountingAttentionCategory.EFaturaDocumentRequested);
-        await _scenario.ActAsync(sp => attention(sp).MarkNotApplicableAsync(firmId, ownerId, requested.AttentionKey, default));
+        await _scenario.DoAsync(sp => attention(sp).MarkNotApplicableAsync(firmId, ownerId, requested.AttentionKey, default));
         overview = await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default));
         Assert.Equal(AccountingAttentionFeedbackKind.NotApplicable, overview.Suppressed.Single().Suppression.Kind);
-        await _scenario.ActAsync(sp => attention(sp).RevokeNotApplicableAsync(firmId, ownerId, requested.AttentionKey, default));
+        await _scenario.DoAsync(sp => attention(sp).RevokeNotApplicableAsync(firmId, ownerId, requested.AttentionKey, default));
         Assert.Equal(2, (await _scenario.WithAsync(sp => attention(sp).ListAsync(firmId, ownerId, default))).Items.Count(i => i.ClientTenantId == clientId && i.Category != AccountingAttentionCategory.DocumentProcessingFailed));
     }
 
@@ -87,9 +87,9 @@ public sealed class PortfolioJobTests(AppFixture app)
         Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingPendingWorkService>().ListForClientAsync(otherFirmId, otherOwnerId, clientId, default)));
         Assert.Null(await _scenario.WithAsync(sp => sp.GetRequiredService<AccountingMonthlyReadinessService>().LoadAsync(otherFirmId, otherOwnerId, clientId, today.Year, today.Month, default)));
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => _scenario.WithAsync(sp => sp.GetRequiredService<AccountingWorkDistributionService>().GetOverviewAsync(firmId, otherOwnerId, default)));
-        await Assert.ThrowsAsync<KeyNotFoundException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<AccountingPortfolioAttentionService>()
+        await Assert.ThrowsAsync<KeyNotFoundException>(() => _scenario.DoAsync(sp => sp.GetRequiredService<AccountingPortfolioAttentionService>()
             .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(1), default)));
-        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.ActAsync(sp => sp.GetRequiredService<AccountingPortfolioAttentionService>()
+        await Assert.ThrowsAsync<ArgumentException>(() => _scenario.DoAsync(sp => sp.GetRequiredService<AccountingPortfolioAttentionService>()
             .SnoozeAsync(firmId, ownerId, "unknown", DateTimeOffset.UtcNow.AddDays(-1), default)));
     }
 }

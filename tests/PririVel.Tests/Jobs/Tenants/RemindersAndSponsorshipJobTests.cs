@@ -55,13 +55,13 @@ public sealed class RemindersAndSponsorshipJobTests(AppFixture app)
         Assert.Equal(QuotaEvaluationStatus.Allowed, capacity.Status);
         await Assert.ThrowsAsync<InvalidOperationException>(() => _scenario.WithAsync(sp => sponsorships(sp).ApproveAsync(proposal.Id, clientId, clientOwnerId, default)));
 
-        await _scenario.ActAsync(sp => sponsorships(sp).EndAsync(proposal.Id, clientId, clientOwnerId, default));
+        await _scenario.DoAsync(sp => sponsorships(sp).EndAsync(proposal.Id, clientId, clientOwnerId, default));
         capacity = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantCapacityPolicy>().CanAddUsersAsync(clientId, 5, default));
         Assert.Equal(QuotaEvaluationStatus.HardLimitExceeded, capacity.Status);
 
         // A new proposal can be withdrawn by the firm, after which nothing is open.
         await _scenario.WithAsync(sp => sponsorships(sp).RequestAsync(relationship.Id, firmId, firmOwnerId, default));
-        await _scenario.ActAsync(sp => sponsorships(sp).WithdrawAsync(relationship.Id, firmId, firmOwnerId, default));
+        await _scenario.DoAsync(sp => sponsorships(sp).WithdrawAsync(relationship.Id, firmId, firmOwnerId, default));
         Assert.Null(await _scenario.WithAsync(sp => sponsorships(sp).GetOpenForFirmAsync(relationship.Id, firmId, firmOwnerId, default)));
     }
 }

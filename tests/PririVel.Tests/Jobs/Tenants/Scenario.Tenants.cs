@@ -1,10 +1,5 @@
-using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
-using Google.Apis.Drive.v3;
-using PririVel.Abstractions.Application;
-using PririVel.Abstractions.Persistence;
 using PririVel.Application.EFatura;
-using PririVel.Domain.Invoices;
 using PririVel.Application.Tenancy;
 using PririVel.Domain.Tenancy;
 
@@ -12,13 +7,6 @@ namespace PririVel.Tests.App;
 
 public sealed partial class Scenario
 {
-    /// <summary>Runs one call of an entry service in a scope of its own.</summary>
-    public Task ActAsync(Func<IServiceProvider, Task> call) => WithAsync(async sp => { await call(sp); return 0; });
-
-    /// <summary>The accept token of the newest invite e-mail that reached the address.</summary>
-    public string InviteTokenFor(string email) =>
-        Regex.Match(app.LastEmailTo(email)!["HtmlBody"]!.GetValue<string>(), "token=([^\"&]+)").Groups[1].Value;
-
     /// <summary>A new user who joins the tenant through the owner's invite, accepted with the e-mailed token.</summary>
     public async Task<string> NewMemberAsync(string tenantId, string inviterId, TenantUserRole role = TenantUserRole.user)
     {
@@ -26,7 +14,7 @@ public sealed partial class Scenario
         var invite = await WithAsync(sp => sp.GetRequiredService<TenantService>()
             .InviteOrAddAsync(tenantId, inviterId, email, null, role, default, "https://app.example.pt"));
         Assert.True(invite.Success, invite.Message);
-        await ActAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, default));
+        await DoAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(LinkTokenTo(email), userId, default));
         return userId;
     }
 
@@ -37,7 +25,7 @@ public sealed partial class Scenario
         var invite = await WithAsync(sp => sp.GetRequiredService<ClientUserManagementService>()
             .InviteUserAsync(firmActorId, clientTenantId, email, null, default, "https://app.example.pt"));
         Assert.True(invite.Ok, invite.Message);
-        await ActAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(InviteTokenFor(email), userId, default));
+        await DoAsync(sp => sp.GetRequiredService<InvitationService>().AcceptInviteAsync(LinkTokenTo(email), userId, default));
         return userId;
     }
 
@@ -60,18 +48,6 @@ public sealed partial class Scenario
         return outcome;
     }
 
-    /// <summary>
-    /// Processes the tenant's uploaded documents as the host does for uploads (the stored copy is
-    /// read, so no Drive is involved); a `label: value` line per field feeds the extractor stand-in.
-    /// </summary>
-    public async Task<IReadOnlyList<InvoiceProcessResult>> ProcessUploadsOfAsync(string tenantId)
-    {
-        var candidates = await WithAsync(sp => sp.GetRequiredService<IInvoiceRepository>().ListReprocessableAsync(500, InvoiceFileSource.upload, default));
-        var results = new List<InvoiceProcessResult>();
-        foreach (var candidate in candidates.Where(c => c.TenantId == tenantId))
-            results.Add(await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(new DriveService(), candidate, default)));
-        return results;
-    }
 
     /// <summary>
     /// A subscribed firm and a company of its own owner that the firm asked for and the owner

@@ -48,7 +48,7 @@ public sealed class TenancyPersistenceTests(AppFixture app, DatabaseFixture db)
     public async Task AnOwnerlessManagedClientMissingItsGrantGetsItBack()
     {
         var (_, _, _, relationship) = await _scenario.NewFirmWithClientAsync();
-        await _scenario.ActAsync(sp => sp.GetRequiredService<IAccountingRelationshipRepository>()
+        await _scenario.DoAsync(sp => sp.GetRequiredService<IAccountingRelationshipRepository>()
             .SetClientGrantedCapabilitiesAsync(relationship.Id, relationship.ClientTenantId, AccountingCapability.None, default));
 
         Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>().BackfillOwnerlessClientUserManagementGrantsAsync(default)) >= 1);

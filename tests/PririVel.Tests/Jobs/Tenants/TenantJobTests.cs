@@ -46,8 +46,8 @@ public sealed class TenantJobTests(AppFixture app)
         var quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, default));
         Assert.Equal((QuotaEvaluationStatus.Allowed, 15, 0), (quota.Status, quota.HardLimit, quota.CurrentUsage));
         Assert.True(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 12, default)));
-        await _scenario.ActAsync(sp => sp.GetRequiredService<TenantQuotaService>().RegisterInvoiceIngestionAsync(tenantId, 1, default));
-        await _scenario.ActAsync(sp => sp.GetRequiredService<TenantQuotaService>().RegisterExtraInvoiceFromReprocessAsync(tenantId, 1, default));
+        await _scenario.DoAsync(sp => sp.GetRequiredService<TenantQuotaService>().RegisterInvoiceIngestionAsync(tenantId, 1, default));
+        await _scenario.DoAsync(sp => sp.GetRequiredService<TenantQuotaService>().RegisterExtraInvoiceFromReprocessAsync(tenantId, 1, default));
         quota = await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().CheckInvoiceIngestionAsync(tenantId, 1, default));
         Assert.Equal((QuotaEvaluationStatus.HardLimitExceeded, 14), (quota.Status, quota.CurrentUsage));
         Assert.False(await _scenario.WithAsync(sp => sp.GetRequiredService<TenantQuotaService>().TryRegisterInvoiceIngestionAtomicAsync(tenantId, ownerId, 2, default)));
