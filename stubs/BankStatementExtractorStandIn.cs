@@ -1,9 +1,11 @@
 // Stands in for the AI bank statement extractor (IBankStatementExtractor, a port the host hands in).
-// It reads the file's own text: each `date;description;amount;balance` line becomes one movement of
+// It reads the file's own text (plain lines, and the strings a PDF page shows with Tj, as
+// Scenario.Pdf writes them): each `date;description;amount;balance` line becomes one movement of
 // the extraction JSON that the statement ingestion maps (InvoiceExtractionJsonMapper's "linhas");
 // a file without such lines gives no movements.
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Text.Json.Nodes;
 using PririVel.Abstractions.Application;
 
@@ -22,7 +24,10 @@ public sealed class BankStatementExtractorStandIn : IBankStatementExtractor
         string? extractionContextJson = null)
     {
         var lines = new JsonArray();
-        foreach (var line in Encoding.UTF8.GetString(fileBytes).Split('\n'))
+        var text = Encoding.UTF8.GetString(fileBytes);
+        var shown = Regex.Matches(text, @"\(((?:\\.|[^\\)])*)\)\s*Tj")
+            .Select(m => Regex.Replace(m.Groups[1].Value, @"\\(.)", "$1"));
+        foreach (var line in text.Split('\n').Concat(shown))
         {
             var parts = line.Split(';').Select(p => p.Trim()).ToArray();
             if (parts.Length != 4

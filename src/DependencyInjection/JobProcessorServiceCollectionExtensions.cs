@@ -1,6 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using PririVel.Abstractions.Jobs;
+using PririVel.Application.BankMovements;
 using PririVel.Application.Drive;
 using PririVel.Application.Exports;
 using PririVel.Application.Jobs;
@@ -23,6 +24,7 @@ public static class JobProcessorServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DocumentExportMaintenanceService>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, TenantClosureMaintenanceTask>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DriveMirrorRelocationMaintenanceTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, BankStatementUploadProcessingTask>());
         // The catalog is a singleton built from the root provider while the processors are scoped,
         // so the build step must not keep scoped instances.
         services.TryAddSingleton<IJobProcessorCatalog>(sp => JobProcessorCatalog.Build(sp));

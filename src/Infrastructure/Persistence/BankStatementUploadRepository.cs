@@ -69,12 +69,14 @@ WHERE tenant_id = @TenantId
 INSERT INTO bank_statement_upload_files
 (
     tenant_id, user_id, source_type, source_id,
-    original_file_name, file_url, file_local_path, mime_type, content_sha256, currency, status
+    original_file_name, file_url, file_local_path, mime_type, content_sha256, currency, status,
+    metered_firm_tenant_id, metered_period_start_utc
 )
 VALUES
 (
     @TenantId, @UserId, @SourceType, @SourceId,
-    @OriginalFileName, @FileUrl, @FileLocalPath, @MimeType, @ContentSha256, @Currency, @Status
+    @OriginalFileName, @FileUrl, @FileLocalPath, @MimeType, @ContentSha256, @Currency, @Status,
+    @MeteredFirmTenantId, @MeteredPeriodStartUtc
 )
 RETURNING
     id AS Id,
@@ -113,7 +115,9 @@ RETURNING
                 upload.MimeType,
                 upload.ContentSha256,
                 upload.Currency,
-                Status = upload.Status.ToString()
+                Status = upload.Status.ToString(),
+                upload.MeteredFirmTenantId,
+                upload.MeteredPeriodStartUtc
             },
             transaction: _uow.Transaction,
             cancellationToken: ct));
