@@ -5,6 +5,7 @@ using PririVel.Application.BankMovements;
 using PririVel.Application.Drive;
 using PririVel.Application.Exports;
 using PririVel.Application.Jobs;
+using PririVel.Application.Reconciliation;
 using PririVel.Application.Tenancy;
 
 namespace PririVel.DependencyInjection;
@@ -25,6 +26,8 @@ public static class JobProcessorServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, TenantClosureMaintenanceTask>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DriveMirrorRelocationMaintenanceTask>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, BankStatementUploadProcessingTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, BankStatementLineReprocessTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, MonthlyReconciliationSummaryTask>());
         // The catalog is a singleton built from the root provider while the processors are scoped,
         // so the build step must not keep scoped instances.
         services.TryAddSingleton<IJobProcessorCatalog>(sp => JobProcessorCatalog.Build(sp));

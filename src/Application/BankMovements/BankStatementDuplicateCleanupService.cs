@@ -99,9 +99,8 @@ public sealed class BankStatementDuplicateCleanupService : IBankStatementDuplica
                 // through the catch and rolls back everything this call owns.
                 ct.ThrowIfCancellationRequested();
 
-                // Each line is evaluated against the full loaded list, which still holds lines
-                // already marked in this run. Because of that, two lines that match each other
-                // could both be marked.
+                // Each line is evaluated against the lines recorded before it, including lines
+                // already marked in this run.
                 if (processedLineIds.Contains(line.LineId))
                     continue;
 
@@ -436,8 +435,9 @@ public sealed class BankStatementDuplicateCleanupService : IBankStatementDuplica
         IReadOnlyList<BankStatementMovementDuplicateCandidate> allLines,
         string tenantId)
     {
-        // The line is left out of its own siblings so it cannot match itself.
-        var siblings = allLines.Where(candidate => candidate.LineId != line.LineId).ToList();
+        // A line can only be the copy of one recorded before it (as at ingestion), so of a pair the
+        // first recorded stays and only the later one is marked.
+        var siblings = allLines.Where(candidate => candidate.LineId != line.LineId && candidate.CreatedUtc < line.CreatedUtc).ToList();
 
         var request = new BankStatementMovementDeduplicationRequest
         {

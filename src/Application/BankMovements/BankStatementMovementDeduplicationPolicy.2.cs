@@ -115,6 +115,9 @@ internal static class BankStatementMovementDeduplicationPolicy
         foreach (var candidate in candidates)
         {
             var candidateAccountKey = NormalizeAccountKey(candidate.FinancialAccountExternalRef, candidate.AccountExternalRefHint);
+            // The same origin fallback as the line's own key, as the candidate query applies it.
+            if (string.IsNullOrWhiteSpace(candidateAccountKey))
+                candidateAccountKey = NormalizeAccountKey(financialAccountExternalRef: null, candidate.Origin);
             if (!string.Equals(candidateAccountKey, accountKey, StringComparison.Ordinal))
                 continue;
 

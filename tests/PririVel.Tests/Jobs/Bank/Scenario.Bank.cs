@@ -1,8 +1,10 @@
 using Microsoft.Extensions.DependencyInjection;
+using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Jobs;
 using PririVel.Abstractions.Persistence;
 using PririVel.Application.BankMovements;
 using PririVel.Domain.BankMovements;
+using PririVel.Domain.Financial;
 using PririVel.Domain.Tenancy;
 
 namespace PririVel.Tests.App;
@@ -61,4 +63,57 @@ public sealed partial class Scenario
             .ListLinesByImportAsync(tenantId, file.ImportId!.Value, 1, 500, null, null, CancellationToken.None));
         return (file.ImportId!.Value, imported);
     }
+
+    /// <summary>
+    /// A statement handed straight to the ingestion service, as a host that extracted it itself would;
+    /// returns the import and its lines.
+    /// </summary>
+    public async Task<(Guid ImportId, IReadOnlyList<BankStatementLine> Lines)> IngestStatementAsync(string tenantId, string userId,
+        string? accountHint, params BankStatementIngestionLine[] lines)
+    {
+        for (var i = 0; i < lines.Length; i++)
+            lines[i].LineNo = i + 1;
+        var result = await WithAsync(sp => sp.GetRequiredService<IBankStatementIngestionService>().IngestAsync(new BankStatementIngestionRequest
+        {
+            TenantId = tenantId,
+            UserId = userId,
+            SourceType = "host",
+            SourceId = Guid.NewGuid().ToString("N"),
+            AccountExternalRefHint = accountHint,
+            Lines = lines,
+        }, CancellationToken.None));
+        var imported = await WithAsync(sp => sp.GetRequiredService<IBankStatementImportRepository>()
+            .ListLinesByImportAsync(tenantId, result.ImportId, 1, 500, null, null, CancellationToken.None));
+        return (result.ImportId, imported);
+    }
+
+    /// <summary>One extracted movement: negative amounts are debits.</summary>
+    public static BankStatementIngestionLine Movement(string date, string description, decimal amount, string? origin = null, decimal? balance = null) => new()
+    {
+        MovDate = DateTime.Parse(date, System.Globalization.CultureInfo.InvariantCulture),
+        AmountDate = DateTime.Parse(date, System.Globalization.CultureInfo.InvariantCulture),
+        Description = description,
+        Origin = origin,
+        Amount = amount,
+        MovType = amount < 0 ? "debito" : "credito",
+        AccountBalance = balance,
+    };
+
+    /// <summary>
+    /// A reviewed bank account of the tenant's ledger. No service opens one: a host writes it
+    /// through the registered repository, as this does.
+    /// </summary>
+    public Task<FinancialAccount> NewBankAccountAsync(string tenantId, string externalRef) => WithAsync(sp =>
+        sp.GetRequiredService<IFinancialAccountRepository>().UpsertAsync(new FinancialAccount
+        {
+            TenantId = tenantId,
+            Type = FinancialAccountType.bank_account,
+            Name = "Conta à ordem " + externalRef[^4..],
+            ExternalRef = externalRef,
+        }, CancellationToken.None));
+
+    /// <summary>Points an import at a ledger account (the import account override).</summary>
+    public Task<BankStatementImportAccountOverrideResult> AssignAccountAsync(string tenantId, Guid importId, Guid accountId) => WithAsync(sp =>
+        sp.GetRequiredService<IBankStatementFinancialPostingService>().ApplyImportAccountOverrideAsync(
+            new BankStatementImportAccountOverrideRequest { TenantId = tenantId, ImportId = importId, FinancialAccountId = accountId }, CancellationToken.None));
 }
