@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Jobs;
@@ -24,6 +25,7 @@ public sealed class BankStatementUploadProcessingTask : IJobMaintenanceTask
     private readonly IBankStatementUploadRepository _uploads;
     private readonly ILocalFileStorageService _storage;
     private readonly ITenantRepository _tenants;
+    private readonly IBankStatementImportRepository _imports;
     private readonly IBankStatementExtractor _extractor;
     private readonly IBankStatementExtractionPostProcessor _postProcessor;
     private readonly IBankStatementMeter _meter;
@@ -35,6 +37,7 @@ public sealed class BankStatementUploadProcessingTask : IJobMaintenanceTask
         IBankStatementUploadRepository uploads,
         ILocalFileStorageService storage,
         ITenantRepository tenants,
+        IBankStatementImportRepository imports,
         IBankStatementExtractor extractor,
         IBankStatementExtractionPostProcessor postProcessor,
         IBankStatementMeter meter,
@@ -45,6 +48,7 @@ public sealed class BankStatementUploadProcessingTask : IJobMaintenanceTask
         _uploads = uploads;
         _storage = storage;
         _tenants = tenants;
+        _imports = imports;
         _extractor = extractor;
         _postProcessor = postProcessor;
         _meter = meter;
@@ -88,8 +92,10 @@ public sealed class BankStatementUploadProcessingTask : IJobMaintenanceTask
         var content = await File.ReadAllBytesAsync(fullPath, ct);
         var fileName = upload.OriginalFileName ?? Path.GetFileName(fullPath);
         var tenant = await _tenants.GetByIdAsync(upload.TenantId, ct);
+        // The tenant's own classification history guides the extractor's categories.
+        var context = await _imports.GetAutoClassificationContextAsync(upload.TenantId, 200, 20, 30, ct);
         var json = await _extractor.ExtractBankStatementJsonAsync(
-            content, fileName, upload.MimeType ?? "application/pdf", ct, tenant?.Nif ?? string.Empty);
+            content, fileName, upload.MimeType ?? "application/pdf", ct, tenant?.Nif ?? string.Empty, JsonSerializer.Serialize(context));
         var extracted = InvoiceExtractionJsonMapper.Map(upload.SourceId, fileName, json);
         if (extracted.DocType != InvoiceDocType.extrato)
         {

@@ -1301,6 +1301,30 @@ CREATE TABLE IF NOT EXISTS bank_movement_counterparty_alias_rules (
     updated_utc timestamptz DEFAULT now(),
     PRIMARY KEY (id)
 );
+CREATE TABLE IF NOT EXISTS bank_movement_counterparty_alias_proposal (
+    id uuid DEFAULT gen_random_uuid() NOT NULL,
+    tenant_id text,
+    canonical_counterparty text,
+    confidence numeric,
+    display_counterparty text,
+    is_global boolean DEFAULT false,
+    normalized_pattern text,
+    operation_type text,
+    pattern text,
+    resolved_alias_rule_id uuid,
+    review_notes text,
+    review_status text,
+    reviewed_by_user_id text,
+    reviewed_utc timestamptz,
+    source_import_id uuid,
+    source_line_no integer,
+    suggested_category text,
+    suggested_tags text[],
+    created_utc timestamptz DEFAULT now(),
+    updated_utc timestamptz DEFAULT now(),
+    PRIMARY KEY (id)
+);
+CREATE UNIQUE INDEX IF NOT EXISTS ux_bank_movement_counterparty_alias_proposal_fingerprint ON bank_movement_counterparty_alias_proposal (tenant_id, normalized_pattern, canonical_counterparty);
 CREATE TABLE IF NOT EXISTS bank_movement_invoice_matches (
     id uuid DEFAULT gen_random_uuid() NOT NULL,
     tenant_id text,
