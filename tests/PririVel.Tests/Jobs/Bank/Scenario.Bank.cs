@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Microsoft.Extensions.DependencyInjection;
 using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Jobs;
@@ -5,6 +6,8 @@ using PririVel.Abstractions.Persistence;
 using PririVel.Application.BankMovements;
 using PririVel.Domain.BankMovements;
 using PririVel.Domain.Financial;
+using PririVel.Domain.Invoices;
+using PririVel.Application.Invoices;
 using PririVel.Domain.Tenancy;
 
 namespace PririVel.Tests.App;
@@ -116,4 +119,32 @@ public sealed partial class Scenario
     public Task<BankStatementImportAccountOverrideResult> AssignAccountAsync(string tenantId, Guid importId, Guid accountId) => WithAsync(sp =>
         sp.GetRequiredService<IBankStatementFinancialPostingService>().ApplyImportAccountOverrideAsync(
             new BankStatementImportAccountOverrideRequest { TenantId = tenantId, ImportId = importId, FinancialAccountId = accountId }, CancellationToken.None));
+
+    /// <summary>
+    /// An uploaded invoice with its extraction recorded. Processing a document is job 24 (the
+    /// documents group); here the extraction JSON that the processor saves is mapped and stored
+    /// through the same repository calls, so the matching jobs start from a known total and date.
+    /// </summary>
+    public async Task<Guid> NewInvoiceAsync(string tenantId, string userId, AccountingRelationship? relationship,
+        string number, decimal total, string issueDate, string supplierNif)
+    {
+        var upload = await UploadAsync(tenantId, userId, Pdf("Fatura " + number), number.Replace('/', '-') + ".pdf", relationship);
+        Assert.True(upload.Status == InvoiceUploadIngestionStatus.Accepted, upload.RejectionReason);
+        var id = Guid.Parse(upload.DocumentId!);
+        var file = await WithAsync(sp => sp.GetRequiredService<IInvoiceManagementRepository>().GetByIdAsync(id, tenantId, userId, CancellationToken.None));
+        var json = JsonSerializer.Serialize(new Dictionary<string, object>
+        {
+            ["tipo_documento"] = "fatura", ["is_fatura"] = true, ["numero_fatura"] = number, ["data_emissao"] = issueDate,
+            ["fornecedor_nif"] = supplierNif, ["fornecedor_nome"] = "Fornecedor " + supplierNif, ["total"] = total,
+        });
+        var extracted = InvoiceExtractionJsonMapper.Map(file!.DriveFileId, file.OriginalFileName ?? number, json);
+        await WithAsync(async sp =>
+        {
+            var invoices = sp.GetRequiredService<IInvoiceRepository>();
+            await invoices.SaveExtractionAsync(tenantId, userId, file.DriveFileId, extracted, CancellationToken.None);
+            await invoices.MarkPersistedAsync(tenantId, userId, file.DriveFileId, CancellationToken.None);
+            return 0;
+        });
+        return id;
+    }
 }
