@@ -1,6 +1,8 @@
 using Microsoft.Extensions.DependencyInjection;
 using PririVel.Abstractions.Persistence;
 using PririVel.Application.BankMovements;
+using PririVel.Application.Billing;
+using PririVel.Domain.Billing;
 using PririVel.Domain.BankMovements;
 using PririVel.Tests.App;
 using PririVel.Tests.Database;
@@ -37,5 +39,36 @@ public sealed class StatementUploadTests(AppFixture app)
 
         var metered = await scenario.WithAsync(sp => sp.GetRequiredService<IBankStatementMeterRepository>().GetAttributionAsync(clientTenantId, uploadId, Ct));
         Assert.Equal((firmTenantId, 2), (metered!.FirmTenantId, metered.MeteredLines));
+
+        // A company that no firm sponsors falls to its own plan's daily limit (one statement a day).
+        var (loneOwner, _) = await scenario.NewUserAsync();
+        var loneTenant = await scenario.NewCompanyAsync(loneOwner);
+        Assert.Equal(BankStatementUploadIntakeStatus.Accepted, (await scenario.UploadStatementAsync(loneTenant, loneOwner, pdf)).Status);
+        var another = await scenario.UploadStatementAsync(loneTenant, loneOwner, Scenario.Pdf("2026-01-09;COMPRA C;-3,00;5,00"));
+        Assert.Equal(BankStatementUploadIntakeStatus.RejectedQuotaExceeded, another.Status);
+    }
+
+    [Fact]
+    public async Task AStatementBeyondTheClientsMonthlyLinesIsRefusedAtSettlementForGood()
+    {
+        var scenario = new Scenario(app);
+        var (ownerId, firmTenantId, clientTenantId, relationship) = await scenario.NewFirmWithClientAsync();
+        await scenario.WithAsync(async sp =>
+        {
+            var plans = sp.GetRequiredService<AccountingClientPlanService>();
+            var plan = await plans.CreateAsync(ownerId, firmTenantId,
+                new AccountingClientPlanTerms("Uma linha", "Extratos curtos", 50, null, "EUR") { MonthlyBankLines = 1 }, Ct);
+            await plans.AssignAsync(ownerId, firmTenantId, relationship.Id, plan.Id, Ct);
+            return 0;
+        });
+
+        var upload = await scenario.UploadStatementAsync(clientTenantId, ownerId,
+            Scenario.Pdf("2026-01-07;COMPRA A;-1,00;10,00", "2026-01-08;COMPRA B;-2,00;8,00"));
+        var uploadId = Guid.Parse(upload.UploadId!);
+        var failed = await scenario.ProcessUploadAsync(clientTenantId, uploadId);
+        Assert.Equal((BankStatementUploadStatus.failed, BankStatementMeterCodes.ClientQuota), (failed.Status, failed.ErrorMessage));
+
+        await scenario.RunMaintenanceTaskAsync("bank_statement_uploads");
+        Assert.Equal(failed.AttemptCount, (await scenario.UploadAsync(clientTenantId, uploadId)).AttemptCount);
     }
 }
