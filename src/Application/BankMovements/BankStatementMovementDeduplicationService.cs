@@ -63,13 +63,12 @@ public sealed class BankStatementMovementDeduplicationService : IBankStatementMo
         if (!normalizedSignedAmount.HasValue)
             return Array.Empty<BankStatementMovementDuplicateCandidate>();
 
-        var accountKey = BankStatementMovementDeduplicationPolicy.NormalizeAccountKey(
-            request.FinancialAccountExternalRef,
-            request.AccountExternalRefHint);
         // If the request has no account reference, the line origin is used as the account key,
-        // which mirrors COALESCE(i.account_external_ref_hint, l.origin) in the SQL.
-        if (string.IsNullOrWhiteSpace(accountKey))
-            accountKey = BankStatementMovementDeduplicationPolicy.NormalizeAccountKey(null, line.Origin);
+        // which mirrors COALESCE(i.account_external_ref_hint, l.origin) in the SQL; the key is
+        // trimmed and lower-cased as the SQL compares it (the policy's token form drops the ':' of
+        // a "bank:..." ref, which the SQL keeps).
+        var accountKey = new[] { request.FinancialAccountExternalRef, request.AccountExternalRefHint, line.Origin }
+            .FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))?.Trim().ToLowerInvariant();
 
         // The window is five days wide, two days on each side. For example, a movement on the 10th
         // is matched against lines dated the 8th to the 12th.

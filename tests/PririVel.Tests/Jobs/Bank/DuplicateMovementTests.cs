@@ -14,20 +14,20 @@ public sealed class DuplicateMovementTests(AppFixture app)
 {
     private static readonly CancellationToken Ct = CancellationToken.None;
 
-    [Fact]
-    public async Task AMovementImportedTwiceIsFlaggedAtIngestion()
+    [Theory]
+    [InlineData("bank:PT50003500001234567890154", null)]
+    [InlineData(null, "PT50 0035 0000 1234 5678 9015 4")] // the account known only from each line's origin
+    public async Task AMovementImportedTwiceIsFlaggedAtIngestion(string? accountHint, string? origin)
     {
         var scenario = new Scenario(app);
         var (ownerId, _) = await scenario.NewUserAsync();
         var tenantId = await scenario.NewCompanyAsync(ownerId);
-        // The statements name their account only in each line's origin.
-        const string account = "PT50 0035 0000 1234 5678 9015 4";
-        var (_, first) = await scenario.IngestStatementAsync(tenantId, ownerId, null,
-            Scenario.Movement("2026-02-03", "PAGAMENTO SERVICOS EDP COMERCIAL", -45.10m, account, 900m),
-            Scenario.Movement("2026-02-04", "TRF RECEBIDA ALFA LDA", 300m, account, 1200m));
-        var (_, second) = await scenario.IngestStatementAsync(tenantId, ownerId, null,
-            Scenario.Movement("2026-02-03", "PAGAMENTO SERVICOS EDP COMERCIAL", -45.10m, account, 900m),
-            Scenario.Movement("2026-02-05", "COMPRA TALHO CENTRAL", -20m, account, 1180m));
+        var (_, first) = await scenario.IngestStatementAsync(tenantId, ownerId, accountHint,
+            Scenario.Movement("2026-02-03", "PAGAMENTO SERVICOS EDP COMERCIAL", -45.10m, origin, 900m),
+            Scenario.Movement("2026-02-04", "TRF RECEBIDA ALFA LDA", 300m, origin, 1200m));
+        var (_, second) = await scenario.IngestStatementAsync(tenantId, ownerId, accountHint,
+            Scenario.Movement("2026-02-03", "PAGAMENTO SERVICOS EDP COMERCIAL", -45.10m, origin, 900m),
+            Scenario.Movement("2026-02-05", "COMPRA TALHO CENTRAL", -20m, origin, 1180m));
 
         Assert.All(first, l => Assert.Equal(BankStatementDuplicateStatus.Unique, l.DuplicateStatus));
         var copy = second.Single(l => l.Amount == -45.10m);
