@@ -50,14 +50,24 @@ public sealed class MonthlySummaryTests(AppFixture app)
         Assert.Equal(MonthlyReconciliationStatus.DocumentWithoutEFatura, Assert.Single(summary.Movements).Status);
         Assert.Equal("FT 2026/82", Assert.Single(summary.DocumentsWithoutMovement).InvoiceNumber);
 
+        var job = await scenario.WithAsync(sp => sp.GetRequiredService<IMonthlyReconciliationSummaryService>().RequestAsync(request, Ct));
+        Assert.Equal(job.Id, (await scenario.WithAsync(sp => sp.GetRequiredService<IMonthlyReconciliationSummaryService>().RequestAsync(request, Ct))).Id);
+        // Without a Drive connection the summary is written but waits for Drive.
+        MonthlyReconciliationJob? waiting = null;
+        for (var i = 0; i < 40 && waiting?.Status is not (MonthlyReconciliationJobStatus.drive_pending or MonthlyReconciliationJobStatus.failed); i++)
+        {
+            await scenario.RunMaintenanceTaskAsync("monthly_reconciliation_summaries");
+            waiting = await scenario.WithAsync(sp => sp.GetRequiredService<IMonthlyReconciliationSummaryRepository>().GetForRequesterAsync(job.Id, tenantId, ownerId, Ct));
+        }
+        Assert.Equal((MonthlyReconciliationJobStatus.drive_pending, "drive_unavailable"), (waiting!.Status, waiting.LastErrorCode));
+        Assert.StartsWith("RESUMO MENSAL DE CONCILIAÇÃO", waiting.FinalContent);
+
         await scenario.WithAsync(async sp =>
         {
             await sp.GetRequiredService<DriveOAuthService>().UpsertTokenFromCodeAsync(tenantId, ownerId, "stub-code", Ct);
             await sp.GetRequiredService<GoogleDriveService>().ConnectAsync(tenantId, ownerId, "PririVel", Ct);
             return 0;
         });
-        var job = await scenario.WithAsync(sp => sp.GetRequiredService<IMonthlyReconciliationSummaryService>().RequestAsync(request, Ct));
-        Assert.Equal(job.Id, (await scenario.WithAsync(sp => sp.GetRequiredService<IMonthlyReconciliationSummaryService>().RequestAsync(request, Ct))).Id);
         MonthlyReconciliationJob? stored = null;
         for (var i = 0; i < 40 && stored?.Status is not (MonthlyReconciliationJobStatus.completed or MonthlyReconciliationJobStatus.failed); i++)
         {
@@ -65,7 +75,7 @@ public sealed class MonthlySummaryTests(AppFixture app)
             stored = await scenario.WithAsync(sp => sp.GetRequiredService<IMonthlyReconciliationSummaryRepository>().GetForRequesterAsync(job.Id, tenantId, ownerId, Ct));
         }
         Assert.True(stored!.Status == MonthlyReconciliationJobStatus.completed, stored.LastErrorCode);
-        Assert.StartsWith("RESUMO MENSAL DE CONCILIAÇÃO", stored.FinalContent);
+        Assert.Equal(waiting.FinalContent, stored.FinalContent);
         var file = Directory.EnumerateFiles(Path.Combine(app.StubDataFolder, "drive"), "*", SearchOption.AllDirectories)
             .Select(File.ReadAllText).Where(text => text == stored.FinalContent);
         Assert.Single(file);
