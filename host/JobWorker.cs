@@ -79,7 +79,8 @@ public sealed class JobWorker(IServiceScopeFactory scopes, IJobProcessorCatalog 
             try
             {
                 var result = await task.RunAsync(ct);
-                logger.LogInformation("Maintenance task {Task} ran: {Count}.", task.Name, result);
+                if (result > 0)
+                    logger.LogInformation("Maintenance task {Task} ran: {Count}.", task.Name, result);
             }
             catch (Exception ex) when (!ct.IsCancellationRequested)
             {
