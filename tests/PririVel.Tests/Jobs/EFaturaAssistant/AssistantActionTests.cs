@@ -4,7 +4,6 @@ using PririVel.Application.EFatura;
 using PririVel.Application.Tenancy;
 using PririVel.Domain.Assistant;
 using PririVel.Domain.EFatura;
-using PririVel.Domain.Tenancy;
 using PririVel.Tests.App;
 using PririVel.Tests.Database;
 
@@ -17,15 +16,7 @@ public sealed class AssistantActionTests(AppFixture app)
     public async Task AProposedReminderRunsOnlyWithItsSignedTokenAndMailsTheClientOnce()
     {
         var scenario = new Scenario(app);
-        var (firmOwnerId, firmId) = await scenario.NewVerifiedFirmAsync();
-        await scenario.SubscribeFirmAsync(firmOwnerId, firmId);
-        var (clientOwnerId, clientEmail) = await scenario.NewUserAsync();
-        var nif = Scenario.NewCompanyNif();
-        var clientId = await scenario.NewCompanyAsync(clientOwnerId, nif);
-        var requested = await scenario.WithAsync(sp => sp.GetRequiredService<ManagedClientService>().CreateAsync(
-            firmOwnerId, firmId, "Cliente", nif, TenantEntityType.Company, CancellationToken.None));
-        var relationship = await scenario.WithAsync(sp => sp.GetRequiredService<AccountingRelationshipApprovalService>().ApproveAsync(
-            requested.Id, clientId, clientOwnerId, CancellationToken.None));
+        var (firmOwnerId, firmId, _, clientEmail, clientId, relationship) = await scenario.NewFirmWithOwnedClientAsync();
         var import = await scenario.WithAsync(sp => sp.GetRequiredService<EFaturaImportService>().ImportAsync(new EFaturaImportRequest
         {
             TenantId = clientId, UserId = firmOwnerId, AccountingRelationshipId = relationship.Id, AccountingTenantId = firmId,
