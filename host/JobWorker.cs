@@ -57,7 +57,8 @@ public sealed class JobWorker(IServiceScopeFactory scopes, IJobProcessorCatalog 
         await scope.ServiceProvider.GetRequiredService<IJobWorkerCapabilityRepository>().RemoveAsync(_instanceId, cancellationToken);
     }
 
-    private async Task RunMaintenanceAsync(CancellationToken ct)
+    /// <summary>One maintenance round: announces the capabilities, fails exhausted leases, runs each task.</summary>
+    public async Task RunMaintenanceAsync(CancellationToken ct)
     {
         using (var scope = scopes.CreateScope())
         {

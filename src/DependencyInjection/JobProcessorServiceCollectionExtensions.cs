@@ -2,8 +2,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using PririVel.Abstractions.Jobs;
 using PririVel.Application.BankMovements;
+using PririVel.Application.Delivery;
 using PririVel.Application.Drive;
 using PririVel.Application.Exports;
+using PririVel.Application.Invoices;
 using PririVel.Application.Jobs;
 using PririVel.Application.Reconciliation;
 using PririVel.Application.Tenancy;
@@ -29,6 +31,9 @@ public static class JobProcessorServiceCollectionExtensions
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, BankStatementUploadProcessingTask>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, BankStatementLineReprocessTask>());
         services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, MonthlyReconciliationSummaryTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, InvoiceProcessingTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, DeliveryOutboxTask>());
+        services.TryAddEnumerable(ServiceDescriptor.Scoped<IJobMaintenanceTask, TenantInviteExpiryTask>());
         // The catalog is a singleton built from the root provider while the processors are scoped,
         // so the build step must not keep scoped instances.
         services.TryAddSingleton<IJobProcessorCatalog>(sp => JobProcessorCatalog.Build(sp));

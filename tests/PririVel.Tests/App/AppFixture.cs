@@ -30,6 +30,10 @@ public sealed class AppFixture : IAsyncLifetime
 
     public AsyncServiceScope Scope() => Host.Services.CreateAsyncScope();
 
+    /// <summary>One maintenance round of the start's job worker (its own timer runs one every 30 seconds).</summary>
+    public Task RunWorkerMaintenanceAsync() =>
+        Host.Services.GetServices<IHostedService>().OfType<JobWorker>().Single().RunMaintenanceAsync(CancellationToken.None);
+
     /// <summary>The newest message that the Postmark stand-in received for the address, or null.</summary>
     public JsonObject? LastEmailTo(string address) => Directory.EnumerateFiles(Path.Combine(StubDataFolder, "postmark"))
         .Order(StringComparer.Ordinal).Reverse()
@@ -45,8 +49,8 @@ public sealed class AppFixture : IAsyncLifetime
         await Host.StartAsync();
     }
 
-    /// <summary>The same composition, with settings of a test's own on top (not started).</summary>
-    public IHost BuildHost(IDictionary<string, string?>? settings = null) => PririVelHost.Build([], builder =>
+    /// <summary>The same composition, with settings and command-line arguments of a test's own (not started).</summary>
+    public IHost BuildHost(IDictionary<string, string?>? settings = null, params string[] args) => PririVelHost.Build(args, builder =>
         builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
         {
             ["ConnectionStrings:Default"] = DatabaseFixture.ConnectionString,

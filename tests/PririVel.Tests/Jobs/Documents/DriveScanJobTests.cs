@@ -61,8 +61,9 @@ public sealed class DriveScanJobTests(AppFixture app)
         Assert.Equal(1, (await scenario.WithAsync(sp => sp.GetRequiredService<IAccountingProcessingReadRepository>()
             .GetAllowanceAsync(relationship.Id, $"{DateTime.UtcNow:yyyy-MM}", Ct))).ConsumedIngestionCredits);
 
-        Assert.Equal(InvoiceFileStatus.persisted, Assert.Single(await scenario.ProcessPendingAsync(clientTenantId, drive)).Status);
+        await scenario.ProcessPendingAsync(clientTenantId);
         Assert.Equal("2026-01-22_501234567_FT-2026-12.pdf", scenario.DriveItem(scan.Id)["name"]!.GetValue<string>());
-        Assert.Equal("FT 2026/12", (await scenario.DocumentAsync(clientTenantId, ownerId, documentId.ToString())).InvoiceNumber);
+        var document = await scenario.DocumentAsync(clientTenantId, ownerId, documentId.ToString());
+        Assert.Equal((InvoiceFileStatus.persisted, "FT 2026/12"), (document.Status, document.InvoiceNumber));
     }
 }

@@ -28,8 +28,7 @@ public sealed class ProcessJobTests(AppFixture app)
         var invoice = await scenario.UploadAsync(tenantId, userId, Scenario.InvoicePdf("PT 501 234 567", "FT 2026/8", "15/01/2026", "246.00"));
         var letter = await scenario.UploadAsync(tenantId, userId, Scenario.Pdf("Carta de apresentacao"), "carta.pdf");
 
-        Assert.Equal(2, (await scenario.ProcessPendingAsync(tenantId)).Count);
-        Assert.Empty(await scenario.ProcessPendingAsync(tenantId));
+        await scenario.ProcessPendingAsync(tenantId);
         var persisted = await scenario.DocumentAsync(tenantId, userId, invoice.DocumentId!);
         Assert.Equal((InvoiceFileStatus.persisted, InvoiceDocType.fatura, "PT 501 234 567", "FT 2026/8", new DateTime(2026, 1, 15), 246.00m),
             (persisted.Status, persisted.DocType, persisted.SupplierNif, persisted.InvoiceNumber, persisted.IssueDate, persisted.TotalAmount));
@@ -62,6 +61,7 @@ public sealed class ProcessJobTests(AppFixture app)
         Assert.Equal(0, (await scenario.WithAsync(sp => sp.GetRequiredService<ProcessingCreditsService>().GetAvailableBalanceAsync(tenantId, userId, Ct))).ReprocessAvailable);
         var again = await scenario.DocumentAsync(tenantId, userId, letter.DocumentId!);
         Assert.Equal((InvoiceFileStatus.detected, 1), (again.Status, again.ReprocessCount));
-        Assert.Equal(InvoiceFileStatus.failed, Assert.Single(await scenario.ProcessPendingAsync(tenantId)).Status);
+        await scenario.ProcessPendingAsync(tenantId);
+        Assert.Equal(InvoiceFileStatus.failed, (await scenario.DocumentAsync(tenantId, userId, letter.DocumentId!)).Status);
     }
 }

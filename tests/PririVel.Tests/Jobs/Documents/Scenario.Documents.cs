@@ -60,14 +60,20 @@ public sealed partial class Scenario
     public JsonObject DriveItem(string id) =>
         JsonNode.Parse(File.ReadAllText(Path.Combine(app.StubDataFolder, "drive", id + ".json")))!.AsObject();
 
-    /// <summary>Processes the tenant's documents waiting for it, as the host's processing loop would.</summary>
-    public async Task<IReadOnlyList<InvoiceProcessResult>> ProcessPendingAsync(string tenantId, DriveService? drive = null)
+    /// <summary>
+    /// Runs maintenance rounds of the start's job worker, which processes the documents waiting for
+    /// it, until none of the tenant's documents waits (its own timer may take a document first).
+    /// </summary>
+    public async Task ProcessPendingAsync(string tenantId)
     {
-        var pending = await WithAsync(sp => sp.GetRequiredService<IInvoiceRepository>().ListReprocessableAsync(10_000, null, CancellationToken.None));
-        var results = new List<InvoiceProcessResult>();
-        foreach (var candidate in pending.Where(c => c.TenantId == tenantId))
-            results.Add(await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(drive!, candidate, CancellationToken.None)));
-        return results;
+        Task<bool> Waiting() => WithAsync(async sp => (await sp.GetRequiredService<IInvoiceRepository>()
+            .ListReprocessableAsync(10_000, null, CancellationToken.None)).Any(c => c.TenantId == tenantId));
+        for (var i = 0; i < 20 && await Waiting(); i++)
+        {
+            await app.RunWorkerMaintenanceAsync();
+            await Task.Delay(100);
+        }
+        Assert.False(await Waiting());
     }
 
     public Task<InvoiceFile> DocumentAsync(string tenantId, string userId, string documentId) => WithAsync(async sp =>

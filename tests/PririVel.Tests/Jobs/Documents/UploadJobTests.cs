@@ -39,7 +39,7 @@ public sealed class UploadJobTests(AppFixture app)
         // invoice, and the review shows the two as one group.
         var receipt = await scenario.UploadAsync(clientTenantId, ownerId,
             Scenario.InvoicePdf("501234567", null, "2026-01-20", "50.00", "recibo"), "recibo.pdf", relationship);
-        Assert.All(await scenario.ProcessPendingAsync(clientTenantId), r => Assert.Equal(Domain.Invoices.InvoiceFileStatus.persisted, r.Status));
+        await scenario.ProcessPendingAsync(clientTenantId);
         var group = Assert.Single(await scenario.WithAsync(sp => sp.GetRequiredService<InvoiceDuplicateDetectionService>()
             .ListGroupsAsync(clientTenantId, ownerId, CancellationToken.None)));
         Assert.Equal(new[] { upload.DocumentId, receipt.DocumentId }.Order(), group.Candidates.Select(c => c.Id.ToString()).Order());

@@ -48,9 +48,8 @@ public sealed partial class Scenario
             $"\ntipo_documento: fatura\nis_fatura: true\nfornecedor_nif: {supplierNif}\nnumero_fatura: {number}\ndata_emissao: {date}\ntotal: {total:0.00}\n"),
             fileName, relationship);
         Assert.True(upload.Status == InvoiceUploadIngestionStatus.Accepted, upload.RejectionReason);
-        var candidate = (await WithAsync(sp => sp.GetRequiredService<IInvoiceRepository>().ListReprocessableAsync(1000, null, CancellationToken.None)))
-            .Single(c => c.TenantId == tenantId && c.OriginalFileName == fileName);
-        var processed = await WithAsync(sp => sp.GetRequiredService<IInvoiceProcessor>().ProcessAsync(new DriveService(), candidate, CancellationToken.None));
+        await ProcessPendingAsync(tenantId);
+        var processed = await DocumentAsync(tenantId, userId, upload.DocumentId!);
         Assert.True(processed.Status == InvoiceFileStatus.persisted, processed.ErrorMessage);
         return Guid.Parse(upload.DocumentId!);
     }

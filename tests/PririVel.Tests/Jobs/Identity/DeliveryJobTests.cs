@@ -1,4 +1,7 @@
 using Dapper;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Npgsql;
 using PririVel.Abstractions.Application;
@@ -10,7 +13,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Identity;
 
-/// <summary>Job 42: an invoice-ready event delivered to its subscriptions, retried, logged and replayed.</summary>
+/// <summary>Job 42: an invoice-ready event delivered by the start's worker to its subscriptions, retried, logged and replayed.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class DeliveryJobTests(AppFixture app)
 {
@@ -41,13 +44,30 @@ public sealed class DeliveryJobTests(AppFixture app)
         return (userId, companyId, messageId!.Value);
     }
 
-    /// <summary>Claims the due messages as of the given time, as a delivery worker would, and processes ours.</summary>
-    private Task<DeliveryProcessResult> ProcessAsync(Guid messageId, DateTimeOffset now) => _scenario.WithAsync(async sp =>
+    /// <summary>
+    /// Runs maintenance rounds of the start's job worker, which delivers the due messages, until our
+    /// message is no longer waiting or being sent (its own timer may take it first); returns its status.
+    /// </summary>
+    private async Task<(DeliveryStatus Status, int AttemptCount)> DeliverAsync(Guid messageId)
     {
-        var delivery = sp.GetRequiredService<IDeliveryService>();
-        var message = Assert.Single(await delivery.LockPendingMessagesAsync(now, 100, Ct), m => m.Id == messageId);
-        return await delivery.ProcessMessageAsync(message, Ct);
-    });
+        await using var connection = await app.Host.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        (string Status, int AttemptCount) state;
+        var round = 0;
+        do
+        {
+            await app.RunWorkerMaintenanceAsync();
+            state = await connection.QuerySingleAsync<(string, int)>("select status, attempt_count from delivery.message where id = @messageId", new { messageId });
+        }
+        while (state.Status is "Pending" or "Processing" && ++round < 20);
+        return (Enum.Parse<DeliveryStatus>(state.Status), state.AttemptCount);
+    }
+
+    /// <summary>Lets the retry's backoff pass: the message becomes due now.</summary>
+    private async Task PassBackoffAsync(Guid messageId)
+    {
+        await using var connection = await app.Host.Services.GetRequiredService<NpgsqlDataSource>().OpenConnectionAsync();
+        await connection.ExecuteAsync("update delivery.message set next_retry_at = now() - interval '1 second' where id = @messageId", new { messageId });
+    }
 
     [Fact]
     public async Task AnEmailSubscriptionReceivesTheEventWhichCanBeReplayedOnce()
@@ -55,7 +75,7 @@ public sealed class DeliveryJobTests(AppFixture app)
         var address = Scenario.NewEmail();
         var (userId, companyId, messageId) = await RaiseInvoiceReadyAsync("mailto:" + address);
 
-        Assert.Equal(DeliveryStatus.Delivered, (await ProcessAsync(messageId, DateTimeOffset.UtcNow)).FinalStatus);
+        Assert.Equal(DeliveryStatus.Delivered, (await DeliverAsync(messageId)).Status);
         var email = app.LastEmailTo(address)!;
         Assert.Equal(DeliveryEventNames.InvoiceReadyForAccounting, email["Subject"]!.GetValue<string>());
         Assert.Contains("FT 9/2026", email["HtmlBody"]!.GetValue<string>());
@@ -72,10 +92,28 @@ public sealed class DeliveryJobTests(AppFixture app)
         var again = await _scenario.WithAsync(sp => sp.GetRequiredService<IWebhookReplayService>().ReplaySingleAsync(new WebhookReplayRequest { MessageId = messageId, CompanyId = companyId, RequestedByUserId = userId }, Ct));
         Assert.StartsWith("already_replayed", again.DenialReason);
 
-        Assert.Equal(DeliveryStatus.Delivered, (await ProcessAsync(messageId, DateTimeOffset.UtcNow)).FinalStatus);
+        Assert.Equal(DeliveryStatus.Delivered, (await DeliverAsync(messageId)).Status);
         Assert.Equal(2, _scenario.EmailsTo(address).Count);
         var attempts = await _scenario.WithAsync(sp => sp.GetRequiredService<IWebhookReplayService>().ListAttemptsAsync(messageId, companyId, Ct));
         Assert.Equal([false, true], attempts.Select(a => a.IsManualReplay));
+    }
+
+    [Fact]
+    public async Task AWebhookThatFailsOnceIsRetriedAfterItsBackoffAndDeliveredOnALaterRound()
+    {
+        var calls = 0;
+        var builder = WebApplication.CreateBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var receiver = builder.Build();
+        receiver.MapPost("/hook", () => Interlocked.Increment(ref calls) == 1 ? Results.StatusCode(503) : Results.Ok());
+        await receiver.StartAsync();
+        var (_, _, messageId) = await RaiseInvoiceReadyAsync(receiver.Urls.First() + "/hook");
+
+        Assert.Equal((DeliveryStatus.RetryScheduled, 1), await DeliverAsync(messageId));
+        Assert.Equal((DeliveryStatus.RetryScheduled, 1), await DeliverAsync(messageId)); // not due yet
+        await PassBackoffAsync(messageId);
+        Assert.Equal(DeliveryStatus.Delivered, (await DeliverAsync(messageId)).Status);
+        Assert.Equal(2, calls);
     }
 
     [Fact]
@@ -84,12 +122,13 @@ public sealed class DeliveryJobTests(AppFixture app)
         var endpoint = app.StubUrl + "/no-such-webhook";
         var (userId, companyId, messageId) = await RaiseInvoiceReadyAsync(endpoint, TenantEntityType.SelfEmployed);
 
-        var first = await ProcessAsync(messageId, DateTimeOffset.UtcNow);
-        Assert.Equal((DeliveryStatus.RetryScheduled, 1), (first.FinalStatus, first.AttemptCount));
-        Assert.DoesNotContain(await _scenario.WithAsync(sp => sp.GetRequiredService<IDeliveryService>().LockPendingMessagesAsync(DateTimeOffset.UtcNow, 100, Ct)), m => m.Id == messageId);
+        Assert.Equal((DeliveryStatus.RetryScheduled, 1), await DeliverAsync(messageId));
         var results = new List<DeliveryStatus>();
         for (var i = 0; i < 5; i++)
-            results.Add((await ProcessAsync(messageId, DateTimeOffset.UtcNow.AddDays(1))).FinalStatus);
+        {
+            await PassBackoffAsync(messageId);
+            results.Add((await DeliverAsync(messageId)).Status);
+        }
         Assert.Equal([.. Enumerable.Repeat(DeliveryStatus.RetryScheduled, 4), DeliveryStatus.DeadLetter], results);
 
         var logged = Assert.Single((await _scenario.WithAsync(sp => sp.GetRequiredService<IWebhookReplayService>().ListEventsAsync(new WebhookEventLogFilter { CompanyId = companyId, ErrorsOnly = true }, Ct))).Items);

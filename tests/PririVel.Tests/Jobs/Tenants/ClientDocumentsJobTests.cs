@@ -20,7 +20,8 @@ public sealed class ClientDocumentsJobTests(AppFixture app)
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
         var supplierNif = Scenario.NewCompanyNif();
         var upload = await _scenario.UploadAsync(clientId, ownerId, Scenario.InvoicePdf(supplierNif, "FT 2026/77", $"{today:yyyy-MM-dd}"), "fatura.pdf", relationship);
-        var processed = (await _scenario.ProcessPendingAsync(clientId)).Single();
+        await _scenario.ProcessPendingAsync(clientId);
+        var processed = await _scenario.DocumentAsync(clientId, ownerId, upload.DocumentId!);
         Assert.True(processed.Status == InvoiceFileStatus.persisted, processed.ErrorMessage);
         await _scenario.ImportPurchasesAsync(clientId, ownerId, relationship, today, $"{supplierNif} - Fornecedor Lda");
 
