@@ -4,16 +4,19 @@ using Google.Apis.Drive.v3;
 using Microsoft.Extensions.Logging;
 using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Persistence;
+using PririVel.Application.Metering;
 using PririVel.Common.Files;
 using PririVel.Domain.Drive;
 using PririVel.Domain.Invoices;
+using PririVel.Domain.Metering;
 
 namespace PririVel.Application.Invoices;
 
 /// <summary>
 /// Processes one document: claims the attempt, reads the file (stored copy, Drive or URL),
 /// checks it, extracts it, renames a Drive file to the standard name and persists the extraction
-/// with its lines. A refused file fails with one of the DocumentFailureMessages prefixes.
+/// with its lines. A refused file fails with one of the DocumentFailureMessages prefixes. The usage of
+/// each extraction call, successful or failed, is recorded against the document and its attempt.
 /// </summary>
 public sealed class InvoiceProcessor : IInvoiceProcessor
 {
@@ -21,6 +24,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
     public const int MaxAttempts = 3;
     public const int StaleMinutes = 15;
     public const long MaxFileSizeBytes = 15 * 1024 * 1024;
+    public const string ExtractionOperation = "invoice_extraction";
 
     private static readonly HashSet<string> SupportedMimeTypes =
         new(StringComparer.OrdinalIgnoreCase) { "application/pdf", "image/jpeg", "image/png" };
@@ -32,6 +36,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
     private readonly IInvoiceExtractor _extractor;
     private readonly IInvoiceRenamer _renamer;
     private readonly IUnitOfWork _uow;
+    private readonly IGeminiUsageRecorder _usage;
     private readonly ILogger<InvoiceProcessor>? _logger;
 
     public InvoiceProcessor(
@@ -42,6 +47,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
         IInvoiceExtractor extractor,
         IInvoiceRenamer renamer,
         IUnitOfWork uow,
+        IGeminiUsageRecorder usage,
         ILogger<InvoiceProcessor>? logger = null)
     {
         _invoices = invoices;
@@ -51,6 +57,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
         _extractor = extractor;
         _renamer = renamer;
         _uow = uow;
+        _usage = usage;
         _logger = logger;
     }
 
@@ -78,17 +85,23 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
             if (refusal is not null)
                 return await FailAsync(candidate, gate, refusal, ct);
 
-            string json;
+            InvoiceExtractionResult extraction;
             try
             {
-                json = (await _extractor.ExtractInvoiceAsync(file.Content, file.FileName, file.MimeType, ct, candidate.TenantNif)).ExtractedJson;
+                extraction = await _extractor.ExtractInvoiceAsync(file.Content, file.FileName, file.MimeType, ct, candidate.TenantNif);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
+                if (ex is GeminiUsageCapturedException captured)
+                    await RecordUsageAsync(candidate, gate, captured.Usage, ct);
                 _logger?.LogWarning(ex, "Invoice extraction failed. Tenant={TenantId} File={FileId}", tenantId, fileId);
                 await _invoices.ReleaseAttemptAsync(tenantId, userId, fileId, DocumentFailureMessages.ProviderUnavailable(ex.Message), ct);
                 return new InvoiceProcessResult(InvoiceFileStatus.detected, gate.Id, DocumentFailureMessages.AiProviderUnavailable);
             }
+
+            if (extraction.Usage is not null)
+                await RecordUsageAsync(candidate, gate, extraction.Usage, ct);
+            var json = extraction.ExtractedJson;
 
             InvoiceFile normalized;
             try
@@ -204,6 +217,9 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
             normalized.SupplierNif, normalized.SupplierName, normalized.TotalAmount, normalized.IssueDate, ct);
         return existing is null ? null : $"{DocumentFailureMessages.DuplicateByBusinessKeyPrefix}: {existing.Id}";
     }
+
+    private Task RecordUsageAsync(InvoiceReprocessable candidate, InvoiceAttemptGate gate, GeminiUsageSnapshot usage, CancellationToken ct) =>
+        _usage.RecordAsync(candidate.TenantId, gate.Id!.Value, ExtractionOperation, gate.AttemptCount, usage, ct);
 
     private async Task<InvoiceProcessResult> FailAsync(InvoiceReprocessable candidate, InvoiceAttemptGate gate, string message, CancellationToken ct)
     {

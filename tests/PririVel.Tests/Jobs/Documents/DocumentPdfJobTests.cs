@@ -1,5 +1,6 @@
 using Microsoft.Extensions.DependencyInjection;
 using PririVel.Abstractions.Application;
+using PririVel.Abstractions.Persistence;
 using PririVel.Application.Invoices;
 using PririVel.Domain.Invoices;
 using PririVel.Tests.App;
@@ -52,6 +53,16 @@ public sealed class DocumentPdfJobTests(AppFixture app)
         Assert.Equal((DocumentPdfResolutionStatus.Ready, "converted_image"), (resolutions.Item2.Status, resolutions.Item2.SourceKind));
         Assert.True(File.ReadAllBytes(Path.Combine(app.FilesRoot, resolutions.Item2.RelativePath!)).AsSpan().StartsWith("%PDF-"u8));
         Assert.True((await Open(fresh)).IsDerived);
+
+        // A reprocessed PDF upload has no delivery PDF to rebuild: the batch leaves it as it was, with none.
+        await scenario.WithAsync(async sp =>
+        {
+            await sp.GetRequiredService<InvoiceReprocessPolicy>().RegisterReprocessAsync(original, Ct);
+            return 0;
+        });
+        await scenario.WithAsync(sp => sp.GetRequiredService<DeliveryPdfMaterializationService>().ProcessBatchAsync(100, 5, 10, Ct));
+        Assert.Null(await scenario.WithAsync(async sp =>
+            (await sp.GetRequiredService<IDeliveryPdfRepository>().ListPdfSourcesAsync(tenantId, [original], Ct)).Single().DeliveryPdfStatus));
     }
 
     private static async Task<byte[]> ReadAsync(Stream stream)

@@ -10,8 +10,9 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 24: uploads are extracted through the extractor stand-in and persisted with their fields; a
-/// document that is no invoice fails, and is reprocessed only behind the plan's reprocess limit.
+/// Uploads are processed by the start's worker: extracted through the extractor stand-in, metered, and
+/// persisted with their fields and lines; a document that is no invoice fails, and is reprocessed only
+/// behind the plan's reprocess limit.
 /// (The Drive download and rename of a Drive document: DriveScanJobTests.)
 /// </summary>
 [Collection(DatabaseCollection.Name)]
@@ -20,18 +21,20 @@ public sealed class ProcessJobTests(AppFixture app)
     private static readonly CancellationToken Ct = CancellationToken.None;
 
     [Fact]
-    public async Task AnInvoiceIsPersistedWithItsFieldsAndAFailedLetterIsReprocessedOnlyWithACredit()
+    public async Task AnInvoiceIsPersistedWithItsFieldsAndLinesAndAFailedLetterIsReprocessedOnlyWithACredit()
     {
         var scenario = new Scenario(app);
         var (userId, _) = await scenario.NewUserAsync();
         var tenantId = await scenario.NewCompanyAsync(userId);
-        var invoice = await scenario.UploadAsync(tenantId, userId, Scenario.InvoicePdf("PT 501 234 567", "FT 2026/8", "15/01/2026", "246.00"));
+        var invoice = await scenario.UploadAsync(tenantId, userId, Scenario.InvoicePdf("PT 501 234 567", "FT 2026/8", "15/01/2026", "246.00", "fatura",
+            "Farinha T65; 2; 15,00; 30,00", "Fermento; 1; 216,00; 216,00"));
         var letter = await scenario.UploadAsync(tenantId, userId, Scenario.Pdf("Carta de apresentacao"), "carta.pdf");
 
         await scenario.ProcessPendingAsync(tenantId);
         var persisted = await scenario.DocumentAsync(tenantId, userId, invoice.DocumentId!);
         Assert.Equal((InvoiceFileStatus.persisted, InvoiceDocType.fatura, "PT 501 234 567", "FT 2026/8", new DateTime(2026, 1, 15), 246.00m),
             (persisted.Status, persisted.DocType, persisted.SupplierNif, persisted.InvoiceNumber, persisted.IssueDate, persisted.TotalAmount));
+        await AssertLinesAndUsageAsync(1);
         var failed = await scenario.DocumentAsync(tenantId, userId, letter.DocumentId!);
         Assert.Equal(InvoiceFileStatus.failed, failed.Status);
         Assert.StartsWith(DocumentFailureMessages.UnsupportedDocTypePrefix, failed.ErrorMessage);
@@ -63,5 +66,24 @@ public sealed class ProcessJobTests(AppFixture app)
         Assert.Equal((InvoiceFileStatus.detected, 1), (again.Status, again.ReprocessCount));
         await scenario.ProcessPendingAsync(tenantId);
         Assert.Equal(InvoiceFileStatus.failed, (await scenario.DocumentAsync(tenantId, userId, letter.DocumentId!)).Status);
+
+        // Processed again, the invoice's lines take the place of its earlier ones; each extraction is metered.
+        await scenario.WithAsync(async sp =>
+        {
+            await sp.GetRequiredService<InvoiceReprocessPolicy>().RegisterReprocessAsync(Guid.Parse(invoice.DocumentId!), Ct);
+            return 0;
+        });
+        await scenario.ProcessPendingAsync(tenantId);
+        await AssertLinesAndUsageAsync(2);
+
+        async Task AssertLinesAndUsageAsync(int extractions)
+        {
+            var documentId = Guid.Parse(invoice.DocumentId!);
+            var lines = await scenario.WithAsync(sp => sp.GetRequiredService<IInvoiceLineRepository>().ListByInvoiceAsync(tenantId, userId, documentId, Ct));
+            Assert.Equal([("Farinha T65", 30m), ("Fermento", 216m)], lines.Select(l => (l.Description, l.LineTotal!.Value)));
+            var usage = await scenario.WithAsync(sp => sp.GetRequiredService<IGeminiUsageRepository>().GetSummaryForDocumentAsync(documentId, Ct));
+            Assert.Equal((extractions, extractions), (usage.Calls, usage.SuccessfulCalls));
+            Assert.True(usage.InputTokens > 0 && usage.OutputTokens > 0);
+        }
     }
 }

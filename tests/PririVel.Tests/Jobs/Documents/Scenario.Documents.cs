@@ -18,11 +18,12 @@ public sealed partial class Scenario
 {
     /// <summary>
     /// A PDF whose raw text holds the `label: value` lines that the invoice extractor stand-in reads
-    /// (each on a line of its own inside the PDF string); a null number leaves that line out.
+    /// (each on a line of its own inside the PDF string); a null number leaves that line out, and each
+    /// item (`description; quantity; unit price; total`) is a `linha:` line.
     /// </summary>
-    public static byte[] InvoicePdf(string supplierNif, string? number, string issueDate, string total = "123.00", string type = "fatura") =>
+    public static byte[] InvoicePdf(string supplierNif, string? number, string issueDate, string total = "123.00", string type = "fatura", params string[] items) =>
         Pdf($"\ntipo_documento: {type}\nfornecedor_nif: {supplierNif}\n" + (number is null ? "" : $"numero_fatura: {number}\n") +
-            $"data_emissao: {issueDate}\ntotal: {total}\n");
+            $"data_emissao: {issueDate}\ntotal: {total}\n" + string.Concat(items.Select(item => $"linha: {item}\n")));
 
     /// <summary>Uploads a file of the given declared type for a tenant through the upload job.</summary>
     public Task<InvoiceUploadIngestionResult> UploadFileAsync(string tenantId, string userId, byte[] content, string fileName, string contentType) =>
