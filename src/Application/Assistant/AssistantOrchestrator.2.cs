@@ -420,8 +420,9 @@ public sealed partial class AssistantOrchestrator
     }
 
     /// <summary>
-    /// The attention answer in words: how many items for how many clients (or for the selected
-    /// client), then one line per visible item and how many were left out.
+    /// The attention answer in words: how many failed documents, open requests or items for how
+    /// many clients (or for the selected client), then one line per visible item and how many
+    /// were left out.
     /// </summary>
     private static string AttentionText(
         AssistantTool tool,
@@ -442,7 +443,8 @@ public sealed partial class AssistantOrchestrator
             return clientScoped ? $"{clientName} não tem {many}." : $"Nenhum cliente tem {many}.";
         }
 
-        var what = $"{all.Count} {(all.Count == 1 ? one : many)}";
+        var count = tool is AssistantTool.GetProcessingFailures or AssistantTool.GetOutstandingDocumentRequests ? all.Sum(i => i.Evidence.Count) : all.Count;
+        var what = $"{count} {(count == 1 ? one : many)}";
         var lead = clientScoped
             ? $"{clientName} tem {what}."
             : $"{clientCount} {(clientCount == 1 ? "cliente tem" : "clientes têm")} {what}.";

@@ -21,19 +21,25 @@ public sealed class AssistantActionTests(AppFixture app)
         {
             TenantId = clientId, UserId = firmOwnerId, AccountingRelationshipId = relationship.Id, AccountingTenantId = firmId,
             OriginalFileName = "efatura.csv", DeclaredContentType = "text/csv",
-            Content = new MemoryStream(Scenario.EFaturaCsv(("501234567 - Fornecedor Um Lda", "FT A/1 / ABCD1234-1", "2026-01-15", 123.00m, 23.00m))),
+            Content = new MemoryStream(Scenario.EFaturaCsv(
+                ("501234567 - Fornecedor Um Lda", "FT A/1 / ABCD1234-1", "2026-01-15", 123.00m, 23.00m),
+                ("502345678 - Fornecedor Dois SA", "FT B/9 / EFGH5678-9", "2026-01-20", 61.50m, 11.50m))),
         }, CancellationToken.None));
         Assert.Equal(relationship.Id, (await scenario.WithAsync(sp => sp.GetRequiredService<EFaturaQueryService>()
             .GetDelegatedImportProvenanceAsync(Guid.Parse(import.ImportId!), CancellationToken.None)))!.AccountingRelationshipId);
-        var rowId = (await scenario.WithAsync(sp => sp.GetRequiredService<EFaturaQueryService>().ListEFaturaRecordsAsync(
-            new EFaturaRecordListFilter { TenantId = clientId }, CancellationToken.None))).Items.Single().Id!.Value;
-        await scenario.WithAsync(sp => sp.GetRequiredService<EFaturaDocumentRequestService>().CreateAsync(clientId, rowId, relationship.Id, firmOwnerId, CancellationToken.None));
+        foreach (var row in (await scenario.WithAsync(sp => sp.GetRequiredService<EFaturaQueryService>().ListEFaturaRecordsAsync(
+            new EFaturaRecordListFilter { TenantId = clientId }, CancellationToken.None))).Items)
+        {
+            await scenario.WithAsync(sp => sp.GetRequiredService<EFaturaDocumentRequestService>().CreateAsync(clientId, row.Id!.Value, relationship.Id, firmOwnerId, CancellationToken.None));
+        }
+        Assert.StartsWith("1 cliente tem 2 pedidos de documentos por receber.", (await scenario.WithAsync(sp => sp.GetRequiredService<AssistantOrchestrator>().AnswerAsync(
+            firmId, firmOwnerId, new AssistantRequest("Que pedidos de documentos continuam por receber?"), CancellationToken.None))).AnswerText);
 
         var answer = await scenario.WithAsync(sp => sp.GetRequiredService<AssistantOrchestrator>().AnswerAsync(
             firmId, firmOwnerId, new AssistantRequest("Lembre o cliente dos documentos em falta", clientId), CancellationToken.None));
 
         var proposal = answer.ActionProposal!;
-        Assert.Equal((AssistantActionType.SendDocumentReminder, 1), (proposal.Type, proposal.AffectedEntities[0].Count));
+        Assert.Equal((AssistantActionType.SendDocumentReminder, 2), (proposal.Type, proposal.AffectedEntities[0].Count));
         const string reminder = "Documento pendente em Fiscal Records";
         Assert.NotEqual(reminder, app.LastEmailTo(clientEmail)!["Subject"]!.GetValue<string>());
         var actions = (IServiceProvider sp) => sp.GetRequiredService<AccountingAssistantActionService>();
@@ -42,6 +48,6 @@ public sealed class AssistantActionTests(AppFixture app)
         Assert.Equal(AssistantActionStatus.Succeeded, (await confirm(proposal.ProposalToken)).Status);
         Assert.Equal(reminder, app.LastEmailTo(clientEmail)!["Subject"]!.GetValue<string>());
         var again = await confirm(proposal.ProposalToken);
-        Assert.Equal((AssistantActionStatus.Skipped, "recently_reminded"), (again.Status, again.Items.Single().ReasonCode));
+        Assert.Equal((AssistantActionStatus.Skipped, "recently_reminded"), (again.Status, again.Items.Select(i => i.ReasonCode).Distinct().Single()));
     }
 }
