@@ -4,7 +4,9 @@
 -- (DatabaseSchema.ApplyAsync), so every statement is CREATE ... IF NOT EXISTS or equivalent.
 -- Enumerations are stored as text (the code writes and compares their names). Where the SQL casts to
 -- a named type (invoice_file_status, tenant_user_role, ...), that name is a domain over text, so both
--- cast and uncast statements work. Timestamps are timestamptz; "*_date" columns are date.
+-- cast and uncast statements work. Timestamps are timestamptz; "*_date" columns are date, save
+-- document_files.issue_date and payment_due_date and document_lines.mov_date and amount_date:
+-- statements read them uncast into DateTime, and Npgsql reads a date as DateOnly, so they are timestamp.
 -- No seed rows: every table the code reads is written by the code or filled from outside (e-Fatura
 -- message store, knowledge catalogue), and an empty plan catalogue falls back to the configured plans.
 
@@ -1118,8 +1120,8 @@ CREATE TABLE IF NOT EXISTS bank_statement_imports (
     source_type text,
     statement_confidence numeric,
     statement_kind text,
-    statement_period_end_date timestamp,
-    statement_period_start_date timestamp,
+    statement_period_end_date date,
+    statement_period_start_date date,
     status text,
     total_lines integer DEFAULT 0,
     created_utc timestamptz DEFAULT now(),
