@@ -7,8 +7,9 @@
 -- cast and uncast statements work. Timestamps are timestamptz; "*_date" columns are date, save
 -- document_files.issue_date and payment_due_date and document_lines.mov_date and amount_date:
 -- statements read them uncast into DateTime, and Npgsql reads a date as DateOnly, so they are timestamp.
--- No seed rows: every table the code reads is written by the code or filled from outside (e-Fatura
--- message store, knowledge catalogue), and an empty plan catalogue falls back to the configured plans.
+-- No seed rows: every table the code reads is written by the code or filled from outside (platform
+-- administrators, e-Fatura message store, knowledge catalogue; see the README), and an empty plan
+-- catalogue falls back to the configured plans.
 
 -- ---------------------------------------------------------------------------
 -- Schemas, extensions, functions and enumeration domains
