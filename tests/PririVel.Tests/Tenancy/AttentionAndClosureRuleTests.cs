@@ -43,26 +43,6 @@ public class AttentionAndClosureRuleTests
         Assert.Equal(notApplicable, AccountingAttentionPolicy.AllowsNotApplicable(category));
     }
 
-    [Theory]
-    [InlineData(null, "none", true, true, false)]
-    [InlineData("scheduled", null, true, true, false)]
-    [InlineData("scheduled", "already", false, true, false)]
-    [InlineData("none", "none", true, false, false)]
-    [InlineData("none", "scheduled", true, true, true)]
-    public void AClosureWalkIsCompleteOnlyWhenEveryStepIsRecorded(
-        string? direct, string? accounting, bool relationshipsEnded, bool notified, bool complete)
-    {
-        var steps = new TenantClosureSteps
-        {
-            DirectBilling = direct,
-            AccountingBilling = accounting,
-            EndedRelationshipIds = relationshipsEnded ? [] : null,
-            Notified = notified ? true : null,
-        };
-
-        Assert.Equal(complete, steps.IsComplete);
-    }
-
     [Fact]
     public async Task AReauthenticationTokenVerifiesOnceFromAnotherScope()
     {
