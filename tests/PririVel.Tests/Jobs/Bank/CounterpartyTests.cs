@@ -7,7 +7,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Bank;
 
-/// <summary>Job 33: the uploaded lines are classified and their counterparty resolved (a tenant alias first); a seen name becomes an alias proposal once.</summary>
+/// <summary>The uploaded lines are classified and their counterparty resolved (a tenant alias first); a seen name becomes an alias proposal once.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class CounterpartyTests(AppFixture app)
 {

@@ -8,7 +8,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Bank;
 
-/// <summary>Job 32: a movement seen in two statements is flagged at ingestion, and the month's cleanup retires a copy that escaped it.</summary>
+/// <summary>A movement seen in two statements is flagged at ingestion, and the month's cleanup retires a copy that escaped it.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class DuplicateMovementTests(AppFixture app)
 {

@@ -8,7 +8,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Bank;
 
-/// <summary>Job 34: a statement is posted to the double-entry ledger once; a transfer between two accounts is recorded and read back.</summary>
+/// <summary>A statement is posted to the double-entry ledger once; a transfer between two accounts is recorded and read back.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class LedgerTests(AppFixture app)
 {

@@ -6,7 +6,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Bank;
 
-/// <summary>Job 36: a payment is suggested for the invoice it pays, reconciled, read back, and cleared; allocations never exceed the movement.</summary>
+/// <summary>A payment is suggested for the invoice it pays, reconciled, read back, and cleared; allocations never exceed the movement.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class MatchingTests(AppFixture app)
 {

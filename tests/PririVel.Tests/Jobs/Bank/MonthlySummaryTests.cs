@@ -10,7 +10,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Bank;
 
 /// <summary>
-/// Job 37: a reconciled payment enriches the counterparty with the supplier's NIF and shows in the
+/// A reconciled payment enriches the counterparty with the supplier's NIF and shows in the
 /// drift report; the month's summary is requested once, written by the start's worker and stored
 /// in the company's Drive.
 /// </summary>

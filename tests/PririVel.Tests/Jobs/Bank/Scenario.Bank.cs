@@ -121,8 +121,8 @@ public sealed partial class Scenario
             new BankStatementImportAccountOverrideRequest { TenantId = tenantId, ImportId = importId, FinancialAccountId = accountId }, CancellationToken.None));
 
     /// <summary>
-    /// An uploaded invoice with its extraction recorded. Processing a document is job 24 (the
-    /// documents group); here the extraction JSON that the processor saves is mapped and stored
+    /// An uploaded invoice with its extraction recorded. Processing a document is tested in
+    /// ProcessJobTests; here the extraction JSON that the processor saves is mapped and stored
     /// through the same repository calls, so the matching jobs start from a known total and date.
     /// </summary>
     public async Task<Guid> NewInvoiceAsync(string tenantId, string userId, AccountingRelationship? relationship,

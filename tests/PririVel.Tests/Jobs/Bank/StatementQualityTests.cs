@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Bank;
 
 /// <summary>
-/// Job 35: quality and the cutover gate read the posted window; an operator's override, the
+/// Quality and the cutover gate read the posted window; an operator's override, the
 /// historical backfill and the queued line reprocess (drained by the start's worker) correct it.
 /// </summary>
 [Collection(DatabaseCollection.Name)]

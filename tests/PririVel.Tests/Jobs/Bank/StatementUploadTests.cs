@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Bank;
 
-/// <summary>Job 31: a statement uploaded through the intake is extracted, metered and ingested by the start's upload task.</summary>
+/// <summary>A statement uploaded through the intake is extracted, metered and ingested by the start's upload task.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class StatementUploadTests(AppFixture app)
 {

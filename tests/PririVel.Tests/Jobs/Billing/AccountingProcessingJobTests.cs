@@ -5,7 +5,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Billing;
 
-/// <summary>Job 22: a client's monthly allowance of the firm's processing pool, configured, spent and read by both sides.</summary>
+/// <summary>A client's monthly allowance of the firm's processing pool, configured, spent and read by both sides.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class AccountingProcessingJobTests(AppFixture app)
 {

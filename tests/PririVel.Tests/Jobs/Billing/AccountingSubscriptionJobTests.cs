@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Billing;
 
-/// <summary>Job 21: a firm's own subscription from checkout to its end, its entitlements, client plans and capacity.</summary>
+/// <summary>A firm's own subscription from checkout to its end, its entitlements, client plans and capacity.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class AccountingSubscriptionJobTests(AppFixture app)
 {

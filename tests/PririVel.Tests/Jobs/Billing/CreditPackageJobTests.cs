@@ -8,7 +8,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Billing;
 
-/// <summary>Job 20: credit packages put in the catalogue, bought through the provider's checkout, spent.</summary>
+/// <summary>Credit packages put in the catalogue, bought through the provider's checkout, spent.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class CreditPackageJobTests(AppFixture app)
 {

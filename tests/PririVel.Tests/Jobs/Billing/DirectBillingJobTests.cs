@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Billing;
 
-/// <summary>Jobs 18 and 19: a company's direct plan, its overview and change rules, the provider's events.</summary>
+/// <summary>A company's direct plan, its overview and change rules, the provider's events.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class DirectBillingJobTests(AppFixture app)
 {

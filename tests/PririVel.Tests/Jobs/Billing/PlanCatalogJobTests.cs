@@ -7,7 +7,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Billing;
 
-/// <summary>Job 17: the plan catalogue published by platform administration, loaded into the cache at start and refreshed periodically.</summary>
+/// <summary>The plan catalogue published by platform administration, loaded into the cache at start and refreshed periodically.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class PlanCatalogJobTests(AppFixture app)
 {

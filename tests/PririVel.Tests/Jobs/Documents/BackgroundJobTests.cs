@@ -11,7 +11,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 30: the start's worker claims a queued job, reschedules it with a backoff when storage fails,
+/// The start's worker claims a queued job, reschedules it with a backoff when storage fails,
 /// runs it again to completion, and fails for good a job whose documents are all gone.
 /// </summary>
 [Collection(DatabaseCollection.Name)]

@@ -9,7 +9,7 @@ using PririVel.Tests.Documents;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 28: an uploaded image gets its delivery PDF from the background batch or on demand, the PDF
+/// An uploaded image gets its delivery PDF from the background batch or on demand, the PDF
 /// verifies, and access serves it (or the original PDF) only once it is there.
 /// </summary>
 [Collection(DatabaseCollection.Name)]

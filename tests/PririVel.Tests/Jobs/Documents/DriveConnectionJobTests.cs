@@ -8,7 +8,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 25: the consent code is exchanged at the OAuth stand-in, the expired access token is
+/// The consent code is exchanged at the OAuth stand-in, the expired access token is
 /// refreshed there, and the company's folder and month folders are found or made in the Drive
 /// replacement.
 /// </summary>

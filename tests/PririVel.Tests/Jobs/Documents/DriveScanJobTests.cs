@@ -12,7 +12,7 @@ using DriveFile = Google.Apis.Drive.v3.Data.File;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 27 (and job 24's Drive download): the scanner finds the files of a sponsored client's Drive
+/// The scanner finds the files of a sponsored client's Drive
 /// folder, fully and then only what changed; each is registered once, charged to the firm's
 /// allowance, downloaded from Drive, extracted and renamed there.
 /// </summary>

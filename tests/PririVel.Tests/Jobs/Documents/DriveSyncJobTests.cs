@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 26, and issue 10's end check: a document uploaded for a company whose Drive is connected is
+/// A document uploaded for a company whose Drive is connected is
 /// synced to the Drive replacement under its standard name, renamed and moved when its issue date
 /// changes, found again by the Drive scanner and downloaded back unchanged.
 /// </summary>

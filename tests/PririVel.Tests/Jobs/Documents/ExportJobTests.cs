@@ -10,9 +10,9 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 29 (the selected-documents happy path is App/JobWorkerTests): the firm's new documents are
-/// exported once through the queue; a selection of unknown documents, or by someone outside the
-/// firm, is refused.
+/// The firm's new documents are exported once through the queue; a selection of unknown
+/// documents, or by someone outside the firm, is refused (the selected-documents happy path is
+/// App/JobWorkerTests).
 /// </summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class ExportJobTests(AppFixture app)

@@ -10,7 +10,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 24: uploads are extracted through the extractor stand-in and persisted with their fields; a
+/// Uploads are extracted through the extractor stand-in and persisted with their fields; a
 /// document that is no invoice fails, and is reprocessed only behind the plan's reprocess limit.
 /// (The Drive download and rename of a Drive document: DriveScanJobTests.)
 /// </summary>

@@ -7,7 +7,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Documents;
 
 /// <summary>
-/// Job 23: an upload is checked by its signature, stored, charged to the client's allowance and
+/// An upload is checked by its signature, stored, charged to the client's allowance and
 /// refused when its content was sent before; the duplicate review groups persisted look-alikes.
 /// </summary>
 [Collection(DatabaseCollection.Name)]

@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Identity;
 
-/// <summary>Jobs 47 and 48: an administrator's e-mail to a user picked by a trigger; usage metering.</summary>
+/// <summary>An administrator's e-mail to a user picked by a trigger; usage metering.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class CommunicationAndUsageJobTests(AppFixture app)
 {

@@ -10,7 +10,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Identity;
 
-/// <summary>Job 42: an invoice-ready event delivered to its subscriptions, retried, logged and replayed.</summary>
+/// <summary>An invoice-ready event delivered to its subscriptions, retried, logged and replayed.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class DeliveryJobTests(AppFixture app)
 {

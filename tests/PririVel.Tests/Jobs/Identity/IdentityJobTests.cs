@@ -11,7 +11,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Identity;
 
-/// <summary>Jobs 1-5 and 7: sign-up and sign-in, refresh tokens, e-mail confirmation and welcome,
+/// <summary>Sign-up and sign-in, refresh tokens, e-mail confirmation and welcome,
 /// password reset, account deletion, upload tickets.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class IdentityJobTests(AppFixture app)

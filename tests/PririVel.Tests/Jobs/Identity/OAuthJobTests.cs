@@ -12,7 +12,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Identity;
 
-/// <summary>Job 6: the OAuth authorization server, from the client's metadata to the grant's revocation.</summary>
+/// <summary>The OAuth authorization server, from the client's metadata to the grant's revocation.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class OAuthJobTests(AppFixture app)
 {

@@ -13,7 +13,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Identity;
 
-/// <summary>Jobs 45 and 46: platform administration and the accounting knowledge look-up.</summary>
+/// <summary>Platform administration and the accounting knowledge look-up.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class PlatformJobTests(AppFixture app)
 {

@@ -7,8 +7,8 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Tenants;
 
 /// <summary>
-/// Job 10: firm onboarding, managed clients, relationship approval and capabilities; job 16's
-/// delegated access follows the grants.
+/// Firm onboarding, managed clients, relationship approval and capabilities; an employee's
+/// delegated access to the client follows the grants.
 /// </summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class AccountingFirmJobTests(AppFixture app)

@@ -7,7 +7,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Tenants;
 
-/// <summary>Job 12: a client's documents for its firm: search, correlation, history, activity.</summary>
+/// <summary>A client's documents for its firm: search, correlation, history, activity.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class ClientDocumentsJobTests(AppFixture app)
 {

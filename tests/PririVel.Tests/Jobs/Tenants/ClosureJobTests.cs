@@ -13,7 +13,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Tenants;
 
-/// <summary>Job 15: tenant closure (re-authentication, closure, notifications, maintenance, activity gate).</summary>
+/// <summary>Tenant closure (re-authentication, closure, notifications, maintenance, activity gate).</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class ClosureJobTests(AppFixture app)
 {

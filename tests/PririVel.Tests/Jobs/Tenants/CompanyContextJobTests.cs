@@ -10,7 +10,7 @@ using PririVel.Tests.Database;
 namespace PririVel.Tests.Jobs.Tenants;
 
 /// <summary>
-/// Job 16: pending attention, dashboard summary and company context of a company (delegated
+/// Pending attention, dashboard summary and company context of a company (delegated
 /// access is followed in <see cref="AccountingFirmJobTests"/>).
 /// </summary>
 [Collection(DatabaseCollection.Name)]

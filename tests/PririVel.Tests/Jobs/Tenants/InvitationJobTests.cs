@@ -7,7 +7,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Tenants;
 
-/// <summary>Job 9: invitations and client user management.</summary>
+/// <summary>Invitations and client user management.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class InvitationJobTests(AppFixture app)
 {

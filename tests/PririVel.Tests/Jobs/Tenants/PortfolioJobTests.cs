@@ -9,7 +9,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Tenants;
 
-/// <summary>Job 11: portfolio overview, attention and feedback, pending work, work distribution, monthly readiness, insights.</summary>
+/// <summary>Portfolio overview, attention and feedback, pending work, work distribution, monthly readiness, insights.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class PortfolioJobTests(AppFixture app)
 {

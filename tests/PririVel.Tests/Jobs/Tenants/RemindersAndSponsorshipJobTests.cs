@@ -8,7 +8,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Tenants;
 
-/// <summary>Job 13: document request reminders and client notifications; job 14: sponsorships.</summary>
+/// <summary>Document request reminders and client notifications; sponsorships.</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class RemindersAndSponsorshipJobTests(AppFixture app)
 {

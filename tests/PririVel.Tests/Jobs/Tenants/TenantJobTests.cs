@@ -7,7 +7,7 @@ using PririVel.Tests.Database;
 
 namespace PririVel.Tests.Jobs.Tenants;
 
-/// <summary>Job 8: tenants (create, list, details, users, quotas and limits).</summary>
+/// <summary>Tenants (create, list, details, users, quotas and limits).</summary>
 [Collection(DatabaseCollection.Name)]
 public sealed class TenantJobTests(AppFixture app)
 {
