@@ -3,7 +3,6 @@ using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Google;
 using PririVel.Abstractions.Jobs;
 using PririVel.Abstractions.Persistence;
-using PririVel.Domain.Invoices;
 
 namespace PririVel.Application.Invoices;
 
@@ -46,8 +45,7 @@ public sealed class InvoiceProcessingTask : IJobMaintenanceTask
         {
             try
             {
-                var isDrive = string.Equals(candidate.Source, nameof(InvoiceFileSource.drive), StringComparison.OrdinalIgnoreCase);
-                using var drive = isDrive ? await _driveAuth.CreateAsync(candidate.TenantId, candidate.UserId, cancellationToken) : null;
+                using var drive = candidate.IsDriveSource ? await _driveAuth.CreateAsync(candidate.TenantId, candidate.UserId, cancellationToken) : null;
                 var result = await _processor.ProcessAsync(drive!, candidate, cancellationToken);
                 if (result.Status is not null)
                     processed++;

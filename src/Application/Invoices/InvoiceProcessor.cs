@@ -75,10 +75,9 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
         if (!gate.CanProcess)
             return new InvoiceProcessResult(null, gate.Id, null, gate.Status);
 
-        var isDrive = string.Equals(candidate.Source, nameof(InvoiceFileSource.drive), StringComparison.OrdinalIgnoreCase);
         try
         {
-            var file = await DownloadAsync(drive, candidate, isDrive, ct);
+            var file = await DownloadAsync(drive, candidate, ct);
             await _invoices.UpdateStatusAsync(tenantId, userId, fileId, InvoiceFileStatus.downloaded, null, ct);
 
             var refusal = RefuseFile(file) ?? await FindDuplicateByHashAsync(candidate, file.Content, ct);
@@ -118,7 +117,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
             if (refusal is not null)
                 return await FailAsync(candidate, gate, refusal, ct);
 
-            if (isDrive)
+            if (candidate.IsDriveSource)
             {
                 var newName = await _renamer.BuildNewNameAsync(json, file.FileName, ct);
                 if (!string.Equals(newName, file.FileName, StringComparison.Ordinal))
@@ -151,7 +150,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
     /// <summary>
     /// The stored copy is read first, then Drive for a Drive-sourced file, then the file URL.
     /// </summary>
-    private async Task<DriveDownloadedFile> DownloadAsync(DriveService drive, InvoiceReprocessable candidate, bool isDrive, CancellationToken ct)
+    private async Task<DriveDownloadedFile> DownloadAsync(DriveService drive, InvoiceReprocessable candidate, CancellationToken ct)
     {
         if (!string.IsNullOrWhiteSpace(candidate.FileLocalPath)
             && _storage.TryResolve(StoredFilePath.ToRelative(candidate.FileLocalPath), out var fullPath))
@@ -167,7 +166,7 @@ public sealed class InvoiceProcessor : IInvoiceProcessor
             return new DriveDownloadedFile(candidate.DriveFileId, candidate.OriginalFileName, mime, null, bytes);
         }
 
-        if (isDrive)
+        if (candidate.IsDriveSource)
             return await _driveFiles.DownloadFileAsync(drive, candidate.DriveFileId, ct);
 
         if (!string.IsNullOrWhiteSpace(candidate.FileUrl))

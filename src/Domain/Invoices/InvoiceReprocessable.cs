@@ -15,6 +15,9 @@ public sealed class InvoiceReprocessable
     public string? FileUrl { get; set; }
     public string? FileLocalPath { get; set; }
     public string OriginalFileName { get; set; } = string.Empty;
+
+    /// <summary>Read from Drive, so its processing needs the user's Drive client.</summary>
+    public bool IsDriveSource => string.Equals(Source, nameof(InvoiceFileSource.drive), StringComparison.OrdinalIgnoreCase);
 }
 
 /// <summary>

@@ -65,17 +65,9 @@ public sealed partial class Scenario
     /// Runs maintenance rounds of the start's job worker, which processes the documents waiting for
     /// it, until none of the tenant's documents waits (its own timer may take a document first).
     /// </summary>
-    public async Task ProcessPendingAsync(string tenantId)
-    {
-        Task<bool> Waiting() => WithAsync(async sp => (await sp.GetRequiredService<IInvoiceRepository>()
-            .ListReprocessableAsync(10_000, null, CancellationToken.None)).Any(c => c.TenantId == tenantId));
-        for (var i = 0; i < 20 && await Waiting(); i++)
-        {
-            await app.RunWorkerMaintenanceAsync();
-            await Task.Delay(100);
-        }
-        Assert.False(await Waiting());
-    }
+    public Task ProcessPendingAsync(string tenantId) =>
+        RepeatUntilAsync(app.RunWorkerMaintenanceAsync, () => WithAsync(async sp => !(await sp.GetRequiredService<IInvoiceRepository>()
+            .ListReprocessableAsync(10_000, null, CancellationToken.None)).Any(c => c.TenantId == tenantId)));
 
     public Task<InvoiceFile> DocumentAsync(string tenantId, string userId, string documentId) => WithAsync(async sp =>
         (await sp.GetRequiredService<IInvoiceManagementRepository>().GetByIdAsync(Guid.Parse(documentId), tenantId, userId, CancellationToken.None))!);
@@ -96,11 +88,15 @@ public sealed partial class Scenario
     /// Runs the start's maintenance task of the given type until the condition holds (the worker
     /// may run the same task at the same moment and take the work first).
     /// </summary>
-    public async Task RunMaintenanceUntilAsync<TTask>(Func<Task<bool>> done) where TTask : IJobMaintenanceTask
+    public Task RunMaintenanceUntilAsync<TTask>(Func<Task<bool>> done) where TTask : IJobMaintenanceTask =>
+        RepeatUntilAsync(() => WithAsync(sp => sp.GetServices<IJobMaintenanceTask>().OfType<TTask>().Single().RunAsync(CancellationToken.None)), done);
+
+    /// <summary>Runs the step until the condition holds, at most 20 times.</summary>
+    private static async Task RepeatUntilAsync(Func<Task> step, Func<Task<bool>> done)
     {
         for (var i = 0; i < 20 && !await done(); i++)
         {
-            await WithAsync(sp => sp.GetServices<IJobMaintenanceTask>().OfType<TTask>().Single().RunAsync(CancellationToken.None));
+            await step();
             await Task.Delay(100);
         }
         Assert.True(await done());

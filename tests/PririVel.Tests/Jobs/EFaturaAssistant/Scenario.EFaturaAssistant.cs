@@ -1,5 +1,4 @@
 using System.Text;
-using Google.Apis.Drive.v3;
 using Microsoft.Extensions.DependencyInjection;
 using PririVel.Abstractions.Application;
 using PririVel.Abstractions.Persistence;
