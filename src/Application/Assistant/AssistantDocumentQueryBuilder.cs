@@ -101,11 +101,15 @@ public static class AssistantDocumentQueryBuilder
         foreach (Match match in InvoiceNumber.Matches(remaining))
         {
             // A match whose first word is a common preposition such as "de" is prose followed by a
-            // number, not a series, so the next match is tried instead.
-            if (SeriesStopwords.Contains(match.Groups[1].Value.Split(' ')[0])) { continue; }
+            // number, not a series, so matching is tried again just after that word, and otherwise
+            // the next match is tried.
+            var found = match;
+            var first = found.Groups[1].Value.Split(' ')[0];
+            if (SeriesStopwords.Contains(first)) { found = InvoiceNumber.Match(remaining, found.Index + first.Length); }
+            if (!found.Success || SeriesStopwords.Contains(found.Groups[1].Value.Split(' ')[0])) { continue; }
 
-            invoiceNumber = DocumentEvidenceNormalizer.InvoiceNumber(match.Groups[1].Value);
-            remaining = Cut(remaining, match);
+            invoiceNumber = DocumentEvidenceNormalizer.InvoiceNumber(found.Groups[1].Value);
+            remaining = Cut(remaining, found);
             break;
         }
 
