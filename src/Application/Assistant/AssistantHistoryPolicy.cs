@@ -191,7 +191,7 @@ internal static class AssistantHistoryPolicy
         var earlier = series.Where(p => p.Period != history.CurrentPeriod).ToList();
 
         var direction = current is { Value: { } latest } && earlier.Count > 0
-            ? Compare(latest, earlier.Select(p => p.Value!.Value).ToList())
+            ? Compare(latest, earlier.Where(p => p.Value is not null).Select(p => p.Value!.Value).ToList())
             : AssistantComparisonDirection.NotComparable;
 
         return new AssistantHistoryComparison(metric, direction, current, earlier, series);
