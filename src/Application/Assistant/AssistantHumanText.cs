@@ -302,9 +302,9 @@ internal static class AssistantHumanText
         if (unavailable.Count > 0)
             paragraphs.Add("Não foi possível obter neste momento: " + Join(unavailable) + ". O que se vê vem das fontes que responderam.");
 
-        // Next steps come from every typed signal, whether or not it needs attention; signals
+        // Next steps come from every typed signal that was evaluated and needs attention; signals
         // sharing the generic step collapse into one "verificar".
-        var steps = signals.Where(s => s.Type != null).Select(s => NextStep(s.Type!.Value)).Distinct(StringComparer.Ordinal).ToList();
+        var steps = signals.Where(s => s.Type != null && s.Evaluated && s.RequiresAttention).Select(s => NextStep(s.Type!.Value)).Distinct(StringComparer.Ordinal).ToList();
         if (steps.Count > 0) paragraphs.Add("Próximos passos: " + Join(steps) + ".");
 
         // The operational disclaimer is added only when a readiness answer is present.
