@@ -21,7 +21,7 @@ public static class DeterministicAssistantPlanner
     private static readonly Regex RemindRequest = new($"{Prefix}{RemindVerbs}\\b", RegexOptions.Compiled);
     private static readonly Regex ReprocessRequest = new($"{Prefix}{ReprocessVerbs}\\b", RegexOptions.Compiled);
     private static readonly Regex SelfAddressed = new($"{Prefix}{RemindVerbs}\\s*-?\\s*(?:me|nos)\\b", RegexOptions.Compiled);
-    private static readonly Regex Negated = new(@"\b(?:nao|nunca|jamais)\b\s+(?:\w+\s+){0,3}(?:lembr\w*|relembr\w*|avis\w*|notifi\w*|reprocess\w*|process\w*|tent\w*)", RegexOptions.Compiled);
+    private static readonly Regex Negated = new($@"{Prefix}\b(?:nao|nunca|jamais)\b\s+(?:\w+\s+){{0,3}}(?:lembr\w*|relembr\w*|avis\w*|notifi\w*|reprocess\w*|process\w*|tent\w*)", RegexOptions.Compiled);
     private static readonly Regex Missing = new(@"\b(falt\w*|pendente\w*|pedid\w*|aberto\w*|por entregar|em aberto|solicitad\w*)\b", RegexOptions.Compiled);
     private static readonly Regex Failed = new(@"\b(falh\w*|erro\w*|com problema\w*)\b", RegexOptions.Compiled);
     private static readonly Regex ClientCount = new(@"\b(quantos clientes|numero de clientes|quantidade de clientes|total de clientes)\b", RegexOptions.Compiled);

@@ -12,6 +12,7 @@ public class DeterministicAssistantPlannerTests
     [InlineData("Quem mais enviou faturas em setembro?", false, AssistantPlanIntent.PortfolioDocumentActivity, "GetPortfolioDocumentActivity")]
     [InlineData("Quais clientes com pedidos em aberto estão prontos para o fecho?", false, AssistantPlanIntent.ChainedClientReadiness, "GetOutstandingDocumentRequests,GetBusinessReadiness")]
     [InlineData("Porque é que este cliente não está pronto?", true, AssistantPlanIntent.InvestigateClientReadiness, "GetBusinessReadiness,GetOutstandingDocumentRequests,GetProcessingFailures")]
+    [InlineData("Porque é que este cliente não está pronto, se os documentos não foram processados?", true, AssistantPlanIntent.InvestigateClientReadiness, "GetBusinessReadiness,GetOutstandingDocumentRequests,GetProcessingFailures")]
     [InlineData("Lembre o cliente dos documentos em falta.", true, AssistantPlanIntent.ActSendDocumentReminder, "ProposeDocumentReminder")]
     [InlineData("O que está pendente neste cliente?", true, AssistantPlanIntent.ClientAttention, "GetBusinessAttention")]
     [InlineData("Que pedidos de documentos continuam por receber?", false, AssistantPlanIntent.OutstandingDocumentRequests, "GetOutstandingDocumentRequests")]
