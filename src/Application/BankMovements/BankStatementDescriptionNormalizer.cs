@@ -12,7 +12,7 @@ public static class BankStatementDescriptionNormalizer
 {
     private static readonly Regex MultiSpaceRegex = new("\\s+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
     private static readonly Regex NonComparisonCharRegex = new(@"[^\p{L}\p{Nd}\*\s]+", RegexOptions.Compiled | RegexOptions.CultureInvariant);
-    private static readonly Regex MaskSpaceRegex = new(@"\*+\s+(\d+)\s*\*?", RegexOptions.Compiled | RegexOptions.CultureInvariant);
+    private static readonly Regex MaskSpaceRegex = new(@"\*+\s+(\d+)(?:\s*\*)?", RegexOptions.Compiled | RegexOptions.CultureInvariant);
 
     public static string? NormalizeForComparison(string? value)
     {
