@@ -39,9 +39,9 @@ public sealed class BankStatementExtractionPostProcessor : IBankStatementExtract
             var normalizedDescription = BankStatementDescriptionNormalizer.NormalizeForDisplay(line.Description);
             var normalizedOrigin = BankStatementDescriptionNormalizer.NormalizeForDisplay(line.Origin);
             var movType = NormalizeMovType(line.MovType);
-            // A debito line always becomes negative and anything else positive, whatever sign the
-            // statement printed; e.g. debito with -12.50 or 12.50 gives -12.50, credito or an
-            // unrecognised type with -12.50 gives 12.50.
+            // A debito line always becomes negative and a credito line positive, whatever sign the
+            // statement printed; e.g. debito with -12.50 or 12.50 gives -12.50, credito with -12.50
+            // gives 12.50, and an unrecognised type keeps the printed sign.
             var amount = NormalizeSignedAmount(movType, line.LineTotal.Value);
             var operationType = _operationTypeResolver.ResolveOperationType(line.Description, line.Origin, movType);
             var counterparty = await _counterpartyResolver.ResolveAsync(
@@ -106,6 +106,11 @@ public sealed class BankStatementExtractionPostProcessor : IBankStatementExtract
 
     private static decimal NormalizeSignedAmount(string? movType, decimal amount)
     {
+        if (movType is null)
+        {
+            return amount;
+        }
+
         return string.Equals(movType, "debito", StringComparison.OrdinalIgnoreCase)
             ? -Math.Abs(amount)
             : Math.Abs(amount);
