@@ -64,6 +64,8 @@ internal static class BankStatementMovementDeduplicationPolicy
             candidates,
             accountKey,
             normalizedReference,
+            HasJsonReference(line.RawJson, line.Description, line.Origin),
+            line.AccountBalance,
             signedAmount.Value,
             effectiveDate.Value,
             currency,
@@ -102,6 +104,8 @@ internal static class BankStatementMovementDeduplicationPolicy
         IReadOnlyList<BankStatementMovementDuplicateCandidate> candidates,
         string accountKey,
         string? extractedReference,
+        bool referenceFromJson,
+        decimal? accountBalance,
         decimal signedAmount,
         DateTime effectiveDate,
         string currency,
@@ -157,9 +161,15 @@ internal static class BankStatementMovementDeduplicationPolicy
                                  !string.IsNullOrWhiteSpace(lineStrongKey) &&
                                  string.Equals(candidate.StrongMovementKey, lineStrongKey, StringComparison.Ordinal);
 
+            // A reference taken from the description rather than from JSON only proves the same
+            // movement when the running balances agree (or one is missing), so two equal movements
+            // of one day with their own balances are not a strong match.
+            var sameBalance = referenceFromJson || accountBalance is null || candidate.AccountBalance is null
+                              || candidate.AccountBalance == accountBalance;
+
             // A strong or fallback match returns at once, so candidate order decides which line is
             // reported. Suspects only win if no candidate in the whole list is a strong match.
-            if ((strongReferenceMatch && dateMatches) || strongKeyMatch)
+            if (((strongReferenceMatch && dateMatches) || strongKeyMatch) && sameBalance)
             {
                 return new DuplicateMatch
                 {
@@ -239,8 +249,8 @@ internal static class BankStatementMovementDeduplicationPolicy
         }
 
         // With no JSON reference, the normalized description becomes the "reference", so two lines
-        // with equal descriptions count as a reference match. Descriptions over 128 characters are
-        // replaced by origin.
+        // with equal descriptions and balances count as a reference match. Descriptions over 128
+        // characters are replaced by origin.
         var normalizedDescription = NormalizeToken(description is { Length: <= 128 } ? description : origin);
         return normalizedDescription;
     }
@@ -454,6 +464,17 @@ internal static class BankStatementMovementDeduplicationPolicy
             return 0m;
 
         return decimal.Round((decimal)intersection / unionCount, 4, MidpointRounding.AwayFromZero);
+    }
+
+    private static bool HasJsonReference(string? rawJson, string? description, string? origin)
+    {
+        foreach (var source in new[] { rawJson, description, origin })
+        {
+            if (TryExtractReferenceFromJson(source, out _))
+                return true;
+        }
+
+        return false;
     }
 
     private static bool TryExtractReferenceFromJson(string? rawJson, out string? reference)

@@ -36,6 +36,19 @@ public sealed class DuplicateMovementTests(AppFixture app)
     }
 
     [Fact]
+    public async Task AnEqualMovementOfTheNextDayWithItsOwnBalanceIsOnlySuspected()
+    {
+        var scenario = new Scenario(app);
+        var (ownerId, _) = await scenario.NewUserAsync();
+        var tenantId = await scenario.NewCompanyAsync(ownerId);
+        const string account = "bank:PT50003500001234567890162";
+        await scenario.IngestStatementAsync(tenantId, ownerId, account, Scenario.Movement("2026-04-06", "COMPRA CAFE CENTRAL", -1.20m, balance: 500m));
+        var (_, next) = await scenario.IngestStatementAsync(tenantId, ownerId, account, Scenario.Movement("2026-04-07", "COMPRA CAFE CENTRAL", -1.20m, balance: 498.80m));
+
+        Assert.Equal(BankStatementDuplicateStatus.SuspectedDuplicate, Assert.Single(next).DuplicateStatus);
+    }
+
+    [Fact]
     public async Task TheCleanupRetiresOnlyTheLaterCopyOnceBothStatementsHaveTheirAccount()
     {
         var scenario = new Scenario(app);
