@@ -70,7 +70,14 @@ public sealed class PlanCatalogRefreshService : BackgroundService
         // Start-up waits at most ten seconds; a timed-out first load leaves the Empty snapshots
         // until the next tick.
         bounded.CancelAfter(TimeSpan.FromSeconds(10));
-        await RefreshOnceAsync(bounded.Token);
+        try
+        {
+            await RefreshOnceAsync(bounded.Token);
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            _logger?.LogWarning("The first plan catalog load timed out; the periodic refresh will retry.");
+        }
         // The base start runs only after the first refresh, so the loop never overlaps the
         // start-up load.
         await base.StartAsync(cancellationToken);
