@@ -61,7 +61,7 @@ public sealed class FinancialTransactionWriteService : IFinancialTransactionWrit
             // creation. The request then only fills in whatever that record lacks.
             var existingBySourceId = (await _transactions.GetBySourceAsync(tenantId, sourceType!, sourceId!, ct))?.Id;
             if (existingBySourceId is { } existingId && existingId != Guid.Empty)
-                return await RepairOrReturnExistingAsync(tenantId, existingId, request, persistableMovementKeys, ct);
+                return await RepairOrReturnExistingAsync(tenantId, existingId, request, persistableMovementKeys, resolveAccounts: true, ct);
         }
 
         // Bank statement lines must carry at least one non-weak key. Without one, a later import
@@ -206,7 +206,7 @@ public sealed class FinancialTransactionWriteService : IFinancialTransactionWrit
                     .Select(key => key.FinancialTransactionId!.Value)
                     .FirstOrDefault();
                 if (transactionId != Guid.Empty)
-                    return await RepairOrReturnExistingAsync(tenantId, transactionId, request, persistableMovementKeys, ct);
+                    return await RepairOrReturnExistingAsync(tenantId, transactionId, request, persistableMovementKeys, resolveAccounts: true, ct);
             }
 
             // If no key resolves, fall back to the source identity. The record a concurrent writer
@@ -310,19 +310,21 @@ public sealed class FinancialTransactionWriteService : IFinancialTransactionWrit
                           && !string.Equals(key.KeyType, "weak", StringComparison.OrdinalIgnoreCase))
             .ToList();
 
-        return await RepairOrReturnExistingAsync(tenantId, transactionId, request, persistableMovementKeys, ct);
+        return await RepairOrReturnExistingAsync(tenantId, transactionId, request, persistableMovementKeys, resolveAccounts: false, ct);
     }
 
     /// <summary>
     /// Adds missing entries and movement keys to an existing transaction and aligns its source
     /// identity. Values that already exist are never altered. An entry that conflicts with the
     /// request throws, and a missing transaction throws. The result always has AlreadyExists set.
+    /// A request from CreateAsync has its accounts resolved as on creation.
     /// </summary>
     private async Task<CreateFinancialTransactionResult> RepairOrReturnExistingAsync(
         string tenantId,
         Guid transactionId,
         CreateFinancialTransactionRequest request,
         IReadOnlyList<FinancialTransactionMovementKey> persistableMovementKeys,
+        bool resolveAccounts,
         CancellationToken ct)
     {
         var existing = await _transactions.GetByIdAsync(tenantId, transactionId, ct);
@@ -332,7 +334,12 @@ public sealed class FinancialTransactionWriteService : IFinancialTransactionWrit
                 $"Unable to repair existing financial transaction {transactionId} because it no longer exists.");
         }
 
-        var expectedEntries = BuildExpectedRepairEntries(request.Entries, tenantId, request.Currency);
+        var expectedEntries = BuildExpectedRepairEntries(request.Entries, tenantId, request.Currency, resolveAccounts);
+        for (var i = 0; resolveAccounts && i < expectedEntries.Count; i++)
+        {
+            expectedEntries[i].FinancialAccountId = await ResolveAccountIdAsync(
+                tenantId, NormalizeCurrency(request.Currency), request.Entries[i], ct);
+        }
         // The expected entries are validated on their own before anything existing is read for
         // comparison. This rejects a request that could never form a valid transaction.
         FinancialTransactionRules.EnsureCanPersist(
@@ -575,19 +582,22 @@ public sealed class FinancialTransactionWriteService : IFinancialTransactionWrit
     }
 
     /// <summary>
-    /// Repair needs explicit account ids because it cannot fall back to the unmapped account. A
-    /// non-blank entry_kind may appear at most once, case-insensitive, since entries are matched to
-    /// existing ones by that kind.
+    /// Repair needs explicit account ids because it cannot fall back to the unmapped account,
+    /// unless the caller resolves them afterwards the same way as on creation. A non-blank
+    /// entry_kind may appear at most once, case-insensitive, since entries are matched to existing
+    /// ones by that kind.
     /// </summary>
     private static List<FinancialEntry> BuildExpectedRepairEntries(
         IReadOnlyList<CreateFinancialEntryRequest> requestedEntries,
         string tenantId,
-        string transactionCurrency)
+        string transactionCurrency,
+        bool accountsResolvedLater)
     {
         var expectedEntries = new List<FinancialEntry>(requestedEntries.Count);
         foreach (var entry in requestedEntries)
         {
-            if (entry.FinancialAccountId is not { } accountId || accountId == Guid.Empty)
+            var accountId = entry.FinancialAccountId ?? Guid.Empty;
+            if (accountId == Guid.Empty && !accountsResolvedLater)
             {
                 throw new InvalidOperationException(
                     "Financial transaction repair requires an explicit account_id for every expected entry.");

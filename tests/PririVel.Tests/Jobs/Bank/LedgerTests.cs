@@ -63,5 +63,16 @@ public sealed class LedgerTests(AppFixture app)
         Assert.Equal([(from.Id!.Value, -100m), (to.Id!.Value, 100m)], entries.OrderBy(e => e.Amount).Select(e => (e.FinancialAccountId, e.Amount)));
         transfer.Amount = 0m;
         await Assert.ThrowsAsync<InvalidOperationException>(() => scenario.WithAsync(sp => sp.GetRequiredService<IFinancialFlowService>().RecordTransferAsync(transfer, Ct)));
+
+        // Recorded again under the same source, a transfer naming its accounts by reference gives the
+        // transaction it made the first time.
+        var sourced = new RecordTransferRequest
+        {
+            TenantId = tenantId, OccurredAtUtc = new DateTime(2026, 5, 9, 0, 0, 0, DateTimeKind.Utc), Amount = 40m,
+            FromAccountExternalRef = from.ExternalRef, ToAccountExternalRef = to.ExternalRef, SourceType = "manual_transfer", SourceId = "t-1",
+        };
+        var made = await scenario.WithAsync(sp => sp.GetRequiredService<IFinancialFlowService>().RecordTransferAsync(sourced, Ct));
+        var again = await scenario.WithAsync(sp => sp.GetRequiredService<IFinancialFlowService>().RecordTransferAsync(sourced, Ct));
+        Assert.Equal((true, made.TransactionId), (again.AlreadyExists, again.TransactionId));
     }
 }
