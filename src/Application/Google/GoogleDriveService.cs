@@ -204,7 +204,7 @@ public sealed class GoogleDriveService : IGoogleDriveFileService
 	private async Task<string> FindOrCreateAppRootAsync(DriveService drive, CancellationToken ct)
 	{
 		// Always prefer the single app-owned root created by this library.
-		var ownedRootFilter = $"appProperties has {{ key='owner' and value='{AppOwnerPropertyValue}' }}";
+		var ownedRootFilter = $"appProperties has {{ key='owner' and value='{AppOwnerPropertyValue}' }} and trashed = false";
 		var req2 = drive.Files.List();
 		req2.Q = ownedRootFilter;
 		req2.Fields = "files(id,name,mimeType,createdTime)";
@@ -216,7 +216,7 @@ public sealed class GoogleDriveService : IGoogleDriveFileService
 		req2.IncludeItemsFromAllDrives = false;
 		req2.SupportsAllDrives = false;
 		var resp2 = await req2.ExecuteAsync(ct);
-		// Trashed roots are not filtered out here, so a trashed tagged folder can still be
+		// Trashed roots are filtered out by the query, so a trashed tagged folder is not
 		// returned.
 		var owned = resp2.Files?.FirstOrDefault(f => string.Equals(f.MimeType, FolderMimeType, StringComparison.OrdinalIgnoreCase));
 		if (!string.IsNullOrEmpty(owned?.Id))
