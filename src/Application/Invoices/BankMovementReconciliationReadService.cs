@@ -66,6 +66,17 @@ public sealed class BankMovementReconciliationReadService : IBankMovementReconci
         InvoiceLine? movement = await _movements
             .GetByIdAsync(tenantId.Trim(), userId.Trim(), movementLineId, ct)
             .ConfigureAwait(false);
+        if (movement is null)
+        {
+            return new BankMovementReconciliationReadResult
+            {
+                UsesN2N = true,
+                Movement = null,
+                LegacyMatch = null,
+                Allocations = Array.Empty<BankMovementInvoiceAllocation>()
+            };
+        }
+
         // Allocations are looked up by tenant and movement only, without the user scope used for
         // the movement itself.
         IReadOnlyList<BankMovementInvoiceAllocation> allocations = await _allocations
