@@ -267,9 +267,10 @@ public sealed class AccountingDocumentRequestReminderService
             return false;
         }
 
-        // Falls back to the tenant id when the tenant is gone. The name goes into the HTML
-        // unencoded here.
-        string clientName = (await _tenants.GetByIdAsync(clientTenantId, ct))?.Name ?? clientTenantId;
+        // Falls back to the tenant id when the tenant is gone. The name is HTML-encoded before it
+        // goes into the body.
+        string clientName = System.Net.WebUtility.HtmlEncode(
+            (await _tenants.GetByIdAsync(clientTenantId, ct))?.Name ?? clientTenantId);
         // A blank base URL gives a body with no link.
         string? normalizedBaseUrl = string.IsNullOrWhiteSpace(baseUrl)
             ? null
