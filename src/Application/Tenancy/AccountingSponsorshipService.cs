@@ -71,6 +71,7 @@ public sealed class AccountingSponsorshipService
             RequestedUtc = DateTimeOffset.UtcNow,
         };
 
+        bool committed = false;
         _uow.Begin();
         try
         {
@@ -85,9 +86,10 @@ public sealed class AccountingSponsorshipService
             // raw database error.
             await _sponsorships.CreateAsync(sponsorship, ct);
             // Commit comes before the notification, so a failed notification never undoes a
-            // proposal that was already stored; but a throw from the notification still reaches
-            // the general catch and calls Rollback after Commit.
+            // proposal that was already stored; a throw after Commit reaches the general catch,
+            // which returns the stored proposal instead of calling Rollback.
             _uow.Commit();
+            committed = true;
 
             if (_notifications != null)
             {
@@ -127,6 +129,8 @@ public sealed class AccountingSponsorshipService
         }
         catch
         {
+            if (committed)
+                return sponsorship;
             _uow.Rollback();
             throw;
         }
