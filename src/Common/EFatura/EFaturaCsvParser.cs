@@ -165,7 +165,9 @@ public static class EFaturaCsvParser
             }
             catch (CsvHelperException)
             {
-                break;
+                throw new EFaturaCsvFileException(
+                    EFaturaCsvFileErrorCode.InvalidEncoding,
+                    "Não foi possível interpretar o ficheiro como CSV válido.");
             }
 
             if (!more)
