@@ -90,7 +90,7 @@ public static class InvoiceExtractionJsonMapper
     }
 
     private static string? GetString(JsonElement root, string prop) =>
-        root.TryGetProperty(prop, out var el) && el.ValueKind == JsonValueKind.String
+        root.ValueKind == JsonValueKind.Object && root.TryGetProperty(prop, out var el) && el.ValueKind == JsonValueKind.String
             ? el.GetString()
             : null;
 
@@ -101,7 +101,7 @@ public static class InvoiceExtractionJsonMapper
     /// </summary>
     private static decimal? GetDecimal(JsonElement root, string prop)
     {
-        if (!root.TryGetProperty(prop, out var el)) return null;
+        if (root.ValueKind != JsonValueKind.Object || !root.TryGetProperty(prop, out var el)) return null;
         if (el.ValueKind == JsonValueKind.Number && el.TryGetDecimal(out var d)) return d;
         if (el.ValueKind == JsonValueKind.String &&
             decimal.TryParse(el.GetString(), NumberStyles.Any, CultureInfo.InvariantCulture, out var ds)) return ds;
