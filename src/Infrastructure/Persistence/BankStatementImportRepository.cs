@@ -326,6 +326,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
             from (
                 select nullif(btrim(l.category), '') as category,
                        coalesce(l.tags_json, '[]'::jsonb) as tags_json,
+                       coalesce(l.updated_utc, l.created_utc) as last_used_utc,
                        row_number() over (
                            partition by
                                lower(btrim(regexp_replace(coalesce(l.description, ''), '\s+', ' ', 'g'))),
@@ -343,7 +344,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
                   )
             ) q
             where rn = 1
-            order by category nulls last
+            order by last_used_utc desc
             limit @limit;
             """;
 
