@@ -37,7 +37,7 @@ WITH scoped_lines AS (
       AND COALESCE(l.duplicate_status::text, 'unique') NOT IN ('strong_duplicate_skipped', 'confirmed_duplicate', 'inactive_duplicate')
 ),
 scoped_transactions AS (
-    SELECT
+    SELECT DISTINCT
         t.id,
         t.tenant_id,
         t.nature,
