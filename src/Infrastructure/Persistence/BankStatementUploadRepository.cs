@@ -800,7 +800,7 @@ SET
     error_message = NULL,
     updated_utc = now()
 WHERE id = @UploadId
-  AND status <> 'completed'
+  AND status NOT IN ('completed', 'discarded')
   AND attempt_count < @MaxAttempts
   AND NOT (status = 'failed' AND coalesce(error_message, '') = ANY(@TerminalCodes))
   AND (
