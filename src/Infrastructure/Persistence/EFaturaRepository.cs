@@ -387,7 +387,7 @@ SELECT
     {RecordStateSql} AS State
 FROM efatura_import_rows r
 {where}
-ORDER BY r.issue_date DESC, r.created_utc DESC
+ORDER BY r.issue_date DESC, r.created_utc DESC, r.id
 OFFSET @Offset LIMIT @PageSize;
 
 SELECT COUNT(*)
