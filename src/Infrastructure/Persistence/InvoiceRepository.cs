@@ -40,7 +40,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
             status_updated_utc, created_utc, updated_utc, delivery_pdf_status, content_sha256
         )
         VALUES (
-            @Id, @TenantId, @UserId, @DriveFileId, @DriveFolderId, @Source,
+            @Id, @TenantId, @UserId, @DriveFileId, @DriveFolderId, @Source::invoice_file_source,
             @FileUrl, @FileLocalPath, @OriginalFileName, @CurrentFileName,
             @ReprocessCount, @DriveCreatedUtc, @DetectedUtc,
             @Status::invoice_file_status, @StatusUpdatedUtc, now(), now(), @DeliveryPdfStatus, @ContentSha256
