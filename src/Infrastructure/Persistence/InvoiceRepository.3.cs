@@ -210,12 +210,13 @@ VALUES (
   @DiscountAmount,
   @Balance,
   @Origin
-);";
+)
+RETURNING id;";
 
         foreach (var line in lines)
         {
             var movementKey = BuildMovementKey(line);
-            await _uow.Connection.ExecuteAsync(new CommandDefinition(
+            var documentLineId = await _uow.Connection.ExecuteScalarAsync<Guid>(new CommandDefinition(
                 insertSql,
                 new
                 {
@@ -243,8 +244,8 @@ VALUES (
 
             if (!string.IsNullOrWhiteSpace(movementKey))
             {
-                // The reference "dl:" plus the file id and line number identifies the line without
-                // waiting for a generated line id.
+                // The reference "dl:" plus the file id and line number is kept as the match
+                // reference; the allocation links to the generated line id.
                 var reference = $"dl:{target.Id}:{line.LineNo}";
                 const string allocUpsertSql = @"INSERT INTO bank_movement_invoice_allocations
   (tenant_id, document_line_id, invoice_file_id, movement_key, allocated_amount, movement_kind, match_method, status, source_json)
@@ -262,7 +263,7 @@ SET invoice_file_id = EXCLUDED.invoice_file_id,
                     new
                     {
                         TenantId = tenantId,
-                        DocumentLineId = reference,
+                        DocumentLineId = documentLineId,
                         InvoiceFileId = target.Id,
                         MovementKey = movementKey,
                         AllocatedAmount = line.LineTotal,

@@ -76,6 +76,19 @@ public sealed class ProcessJobTests(AppFixture app)
         await scenario.ProcessPendingAsync(tenantId);
         await AssertLinesAndUsageAsync(2);
 
+        // A line read as a bank movement (date, amount and type) is saved with the allocation that
+        // links the document to that line.
+        await scenario.WithAsync(async sp =>
+        {
+            await sp.GetRequiredService<IInvoiceRepository>().SaveLinesAsync(tenantId, userId, persisted.DriveFileId,
+                [new InvoiceLine { LineNo = 1, Description = "TRF MOAGEM", LineTotal = -246m, MovDate = new DateTime(2026, 1, 20), MovType = "debito" }], Ct);
+            return 0;
+        });
+        var movement = Assert.Single(await scenario.WithAsync(sp => sp.GetRequiredService<IInvoiceLineRepository>().ListByInvoiceAsync(tenantId, userId, Guid.Parse(invoice.DocumentId!), Ct)));
+        var listed = await scenario.WithAsync(sp => sp.GetRequiredService<IInvoiceManagementRepository>().ListPagedAsync(
+            new InvoiceListFilter { TenantId = tenantId, UserId = userId, Statuses = [InvoiceFileStatus.persisted] }, Ct));
+        Assert.Equal(movement.Id, Assert.Single(listed.Items).MatchedMovementLineId);
+
         async Task AssertLinesAndUsageAsync(int extractions)
         {
             var documentId = Guid.Parse(invoice.DocumentId!);
