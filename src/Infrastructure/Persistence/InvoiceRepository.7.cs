@@ -351,8 +351,8 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
 
         // The WHERE repeats the gate checks inside the UPDATE itself, so two workers racing past
         // the earlier reads cannot both claim the row: only the one whose UPDATE matches gets a
-        // row count of 1. Persisted and file_available documents are skipped unless their status
-        // is stale.
+        // row count of 1. Persisted and file_available documents are always skipped; a locked row
+        // is only taken over once its status is stale.
         const string lockSql = """
             UPDATE document_files
             SET
@@ -363,8 +363,9 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
             WHERE id = @Id
               AND (
                     status NOT IN (@LockedStatus::invoice_file_status, @PersistedStatus::invoice_file_status, @FileAvailableStatus::invoice_file_status)
-                    OR status_updated_utc
-                       < (NOW() AT TIME ZONE 'utc') - (@StaleMinutes || ' minutes')::interval
+                    OR (status = @LockedStatus::invoice_file_status
+                        AND status_updated_utc
+                       < (NOW() AT TIME ZONE 'utc') - (@StaleMinutes || ' minutes')::interval)
                   )
               AND COALESCE(attempt_count, 0) < @MaxAttempts;
             """;
