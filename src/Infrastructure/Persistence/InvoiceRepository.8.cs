@@ -60,7 +60,7 @@ RETURNING id, attempt_count, status::text AS status_text;
 """;
 
             // QuerySingleOrDefaultAsync on a value tuple gives default when no row returns, so an
-            // Id of Guid.Empty is how "not claimed" is detected.
+            // Id of Guid.Empty, or a returned row still in 'detected', is how "not claimed" is detected.
             var row = await _uow.Connection.QuerySingleOrDefaultAsync<(Guid Id, int AttemptCount, string Status)>(
                 new CommandDefinition(sql, new
                 {
@@ -73,7 +73,8 @@ RETURNING id, attempt_count, status::text AS status_text;
                 }, transaction: _uow.Transaction, cancellationToken: ct)
             );
 
-            if (row.Id != Guid.Empty)
+            if (row.Id != Guid.Empty
+                && string.Equals(row.Status, InvoiceFileStatus.processing.ToString(), StringComparison.OrdinalIgnoreCase))
             {
                 // The status text comes from the database enum; an unknown label gives a null
                 // status while the claim itself still succeeds.
