@@ -156,12 +156,12 @@ FROM monthly_reconciliation_summary_jobs WHERE id = @JobId AND tenant_id = @Tena
     {
         // SKIP LOCKED lets concurrent workers each take a different job without waiting; FOR
         // UPDATE inside the CTE keeps the row locked until this UPDATE commits, so two workers
-        // cannot claim the same id. A 'processing' job is reclaimable only once its lease has
-        // passed, which covers a worker that stopped mid-run.
+        // cannot claim the same id. A 'processing' or 'generated' job is reclaimable only once its
+        // lease has passed, which covers a worker that stopped mid-run.
         const string sql = """
 WITH candidate AS (
   SELECT id FROM monthly_reconciliation_summary_jobs
-  WHERE (status IN ('pending','drive_pending') OR (status = 'processing' AND lease_expires_utc < now()))
+  WHERE (status IN ('pending','drive_pending') OR (status IN ('processing','generated') AND lease_expires_utc < now()))
     AND NOT EXISTS (SELECT 1 FROM tenant tact WHERE tact.id = monthly_reconciliation_summary_jobs.tenant_id AND tact.closure_state <> 'active')
   ORDER BY created_utc FOR UPDATE SKIP LOCKED LIMIT 1)
 UPDATE monthly_reconciliation_summary_jobs j SET status = 'processing', attempt_count = attempt_count + 1,
