@@ -5,7 +5,7 @@ using PririVel.Domain.Billing;
 namespace PririVel.Infrastructure.Persistence;
 
 /// <summary>
-/// Postgres-backed accounting client plan repository (Z-9a). The tenant id is always supplied by
+/// Postgres-backed accounting client plan repository. The tenant id is always supplied by
 /// callers, and every query is scoped to it.
 /// </summary>
 public sealed class AccountingClientPlanRepository : IAccountingClientPlanRepository
@@ -61,7 +61,7 @@ public sealed class AccountingClientPlanRepository : IAccountingClientPlanReposi
         public DateTime CreatedUtc { get; set; }
         public DateTime UpdatedUtc { get; set; }
 
-        // Z-9e resource limits — null = uncapped.
+        // Resource limits — null = uncapped.
         public int? MonthlyBankImports { get; set; }
         public int? MonthlyBankLines { get; set; }
         public int? MaxClientUsers { get; set; }
@@ -91,7 +91,7 @@ public sealed class AccountingClientPlanRepository : IAccountingClientPlanReposi
         public string BillingInterval { get; set; } = "monthly";
         public DateTime AssignedUtc { get; set; }
 
-        // Z-9e — denormalized snapshot of the assigned plan's caps at assignment time (like the
+        // Denormalized snapshot of the assigned plan's caps at assignment time (like the
         // monthly_ingestion_allowance snapshot).
         public int? MonthlyBankImports { get; set; }
         public int? MonthlyBankLines { get; set; }

@@ -6,7 +6,7 @@ namespace PririVel.Infrastructure.Persistence;
 // the claim, the expiry sweep, nor the spend model may recompute pool membership
 // or activity differently.
 // `Remaining` is the single definition of a grant's unconsumed balance, shared
-// by the expiry forfeit and the spend model (ETAPA D).
+// by the expiry forfeit and the spend model.
 // `g` is the caller's alias for accounting_ingestion_grants and the caller must
 // keep that alias too, since `Spendable` references it unqualified.
 internal static class AccountingGrantSql

@@ -30,7 +30,7 @@ public sealed class BackgroundJobRepository : IBackgroundJobRepository, IJobWork
     {
         // Context-aware jobs (DR restore/apply/cleanup) are single-flight per tenant context:
         // if one is already active, the same job row is returned instead of a duplicate
-        // (Release 9 §9 — "a context cannot have two active restore jobs"). The refresh
+        // ("a context cannot have two active restore jobs"). The refresh
         // touches a column so RETURNING always yields the active row — a DO NOTHING
         // would return nothing.
         string sql = "INSERT INTO background_jobs (tenant_id, job_type, payload_version, context_id, created_by_user_id, max_attempts)\n" +
@@ -46,7 +46,7 @@ public sealed class BackgroundJobRepository : IBackgroundJobRepository, IJobWork
     /// instance has advertised is left pending.
     /// Returns null when nothing claimable. SKIP LOCKED makes concurrent workers cooperate safely.
     /// Claiming a processing job whose lease has expired recovers it (attempt_count already advanced).
-    /// A job owned by a tenant whose context is being closed away is skipped (Release 9 §9):
+    /// A job owned by a tenant whose context is being closed away is skipped:
     /// its worker is draining, and a run must not keep the context pinned.</summary>
     public async Task<ClaimedJob?> TryClaimNextAsync(string leaseOwner, IReadOnlyCollection<JobCapability> capabilities,
         TimeSpan lease, CancellationToken ct)

@@ -5,7 +5,7 @@ using PririVel.Domain.Billing;
 
 namespace PririVel.Infrastructure.Persistence;
 
-/// <summary>The plan catalog + its gates (backend spec §4/§5) — every query rides the caller's
+/// <summary>The plan catalog + its gates — every query rides the caller's
 /// unit-of-work so a MERGE apply commits, or not, as one.</summary>
 public sealed class PlanCatalogRepository(IUnitOfWork uow) : IPlanCatalogRepository
 {
@@ -362,7 +362,7 @@ public sealed class PlanCatalogRepository(IUnitOfWork uow) : IPlanCatalogReposit
 
     public Task<int> CountFreeFirmsAsync(CancellationToken ct)
     {
-        // Exact paying-firm rule (backend spec §5.4): a firm is free iff it has NO manual assignment AND NO
+        // Exact paying-firm rule: a firm is free iff it has NO manual assignment AND NO
         // Stripe subscription in a live status.
         const string sql = """
             select count(*)::int
