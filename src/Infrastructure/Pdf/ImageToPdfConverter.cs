@@ -105,14 +105,14 @@ public sealed class ImageToPdfConverter : IDeliveryPdfConverter
             throw new DeliveryPdfConversionException("Não foi possível ler o ficheiro original.", false, exception);
         }
 
-        var front = ImageHeaderInspector.InspectPng(data, false);
-        if (!front.IsValid)
+        var inspection = ImageHeaderInspector.InspectPng(data, false);
+        if (!inspection.IsValid)
         {
-            throw new DeliveryPdfConversionException(front.Reason, true);
+            throw new DeliveryPdfConversionException(inspection.Reason, true);
         }
 
-        var width = front.Width;
-        var height = front.Height;
+        var width = inspection.Width;
+        var height = inspection.Height;
 
         using var output = new MemoryStream(data.Length + 4096);
         try

@@ -76,10 +76,10 @@ public sealed class AccountingClientHistoryRepository : IAccountingClientHistory
             FROM document_requests r
             WHERE r.tenant_id = @TenantId AND r.status = 'open';
             """;
-        var p = new { TenantId = tenantId, FromUtc = fromUtc, ToUtc = toUtc };
+        var parameters = new { TenantId = tenantId, FromUtc = fromUtc, ToUtc = toUtc };
         // Results are read in the same order as the three SELECT statements. Reordering either
         // side breaks the mapping.
-        using var multi = await _uow.Connection.QueryMultipleAsync(new CommandDefinition(sql, p, transaction: _uow.Transaction, cancellationToken: ct));
+        using var multi = await _uow.Connection.QueryMultipleAsync(new CommandDefinition(sql, parameters, transaction: _uow.Transaction, cancellationToken: ct));
         var opened = (await multi.ReadAsync<OpenedRow>()).ToDictionary(r => r.Month, r => r.Opened, StringComparer.Ordinal);
         var resolved = (await multi.ReadAsync<ResolvedRow>()).ToDictionary(r => r.Month, StringComparer.Ordinal);
         // An aggregate with no GROUP BY always returns exactly one row. With no open requests,

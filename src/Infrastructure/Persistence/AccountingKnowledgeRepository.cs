@@ -106,7 +106,7 @@ public sealed class AccountingKnowledgeRepository : IAccountingKnowledgeReposito
             r.SourceReference,
             r.SourceUrl,
             DateOnly.FromDateTime(r.ValidFrom),
-            r.ValidTo is { } from ? DateOnly.FromDateTime(from) : null,
+            r.ValidTo is { } validTo ? DateOnly.FromDateTime(validTo) : null,
             r.TaxYear,
             DateOnly.FromDateTime(r.LastVerifiedAt),
             r.IsActive,

@@ -232,7 +232,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         // The page size is forced into 100..2000, so a caller asking for 10 still gets up to 100
         // rows. Callers should detect the end of the data from an empty page rather than a short
         // one.
-        var safePage = Math.Clamp(pageSize, 100, 2000);
+        var safePageSize = Math.Clamp(pageSize, 100, 2000);
 
         // Keyset paging: rows are ordered by (created_utc, id), and the cursor is the last row's
         // pair from the previous page. The id tiebreak keeps rows sharing one created_utc from
@@ -309,7 +309,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
                 ToUtc = toUtc,
                 CursorCreatedUtc = cursorCreatedUtc,
                 CursorLineId = cursorLineId,
-                PageSize = safePage
+                PageSize = safePageSize
             }, transaction: _uow.Transaction, cancellationToken: ct));
 
         return rows.Select(Map).ToList();

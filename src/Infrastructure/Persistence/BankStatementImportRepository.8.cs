@@ -101,7 +101,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
         // earlier inserts to that transaction's commit or rollback.
         foreach (var l in lines)
         {
-            var row = new
+            var parameters = new
             {
                 ImportId = importId,
                 TenantId = tenantId,
@@ -141,7 +141,7 @@ public sealed partial class BankStatementImportRepository : IBankStatementImport
                 l.ExcludedByUserId
             };
 
-            var cmd = new CommandDefinition(sql, row, _uow.Transaction, cancellationToken: ct);
+            var cmd = new CommandDefinition(sql, parameters, _uow.Transaction, cancellationToken: ct);
 
             // QuerySingleOrDefault returns null when ON CONFLICT skipped the row, which is the
             // expected result for a duplicate and not an error.

@@ -140,7 +140,7 @@ public sealed partial class EFaturaReconciliationOverviewRepository : IEFaturaRe
         // exemption stands in for a missing leg: 'no_document' (dex) covers the document leg, and
         // 'no_efatura' (ex) covers the tax-portal leg. For the document anchor, the movement leg
         // is satisfied only by an allocation.
-        var (complete1Column, complete2Column) = filter.Anchor switch
+        var (otherLeg1IdColumn, otherLeg2IdColumn) = filter.Anchor switch
         {
             EFaturaReconciliationChainAnchor.efatura => ("COALESCE(d.id, dex.id)", "COALESCE(a.id, dex.id)"),
             EFaturaReconciliationChainAnchor.document => ("COALESCE(r.id, ex.id)", "a.id"),
@@ -152,7 +152,7 @@ public sealed partial class EFaturaReconciliationOverviewRepository : IEFaturaRe
         // only the period filter, so they still report all three buckets when a status filter
         // narrows the page.
         var periodWhere = BuildPeriodWhere(filter, chronologicalColumn);
-        var statusWhere = BuildStatusWhere(filter, complete1Column, complete2Column);
+        var statusWhere = BuildStatusWhere(filter, otherLeg1IdColumn, otherLeg2IdColumn);
         var whereFragment = periodWhere + statusWhere;
 
         var sql = filter.Anchor switch

@@ -415,9 +415,9 @@ GROUP BY 1;
         // Every state starts at zero so states with no rows still appear in the result; database
         // labels that do not parse to a known state are dropped.
         var stateCounts = Enum.GetValues<EFaturaRecordState>().ToDictionary(value => value, _ => 0);
-        foreach (var (id, count) in countByState)
+        foreach (var (stateName, count) in countByState)
         {
-            if (Enum.TryParse<EFaturaRecordState>(id, out var recordState))
+            if (Enum.TryParse<EFaturaRecordState>(stateName, out var recordState))
             {
                 stateCounts[recordState] = count;
             }

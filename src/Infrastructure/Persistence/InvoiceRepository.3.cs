@@ -432,20 +432,20 @@ WHERE id = @Id;";
         var cmd = _uow.Connection.CreateCommand();
         cmd.CommandText = selectSql;
 
-        var p1 = cmd.CreateParameter();
-        p1.ParameterName = "@TenantId";
-        p1.Value = tenantId;
-        cmd.Parameters.Add(p1);
+        var tenantIdParameter = cmd.CreateParameter();
+        tenantIdParameter.ParameterName = "@TenantId";
+        tenantIdParameter.Value = tenantId;
+        cmd.Parameters.Add(tenantIdParameter);
 
-        var p2 = cmd.CreateParameter();
-        p2.ParameterName = "@UserId";
-        p2.Value = userId;
-        cmd.Parameters.Add(p2);
+        var userIdParameter = cmd.CreateParameter();
+        userIdParameter.ParameterName = "@UserId";
+        userIdParameter.Value = userId;
+        cmd.Parameters.Add(userIdParameter);
 
-        var p3 = cmd.CreateParameter();
-        p3.ParameterName = "@DriveFileId";
-        p3.Value = driveFileId;
-        cmd.Parameters.Add(p3);
+        var driveFileIdParameter = cmd.CreateParameter();
+        driveFileIdParameter.ParameterName = "@DriveFileId";
+        driveFileIdParameter.Value = driveFileId;
+        cmd.Parameters.Add(driveFileIdParameter);
 
         // The row is read with FOR UPDATE so that two workers checking the same file wait on each
         // other and cannot both move it to processing within one transaction.
@@ -542,10 +542,10 @@ WHERE id = @Id;";
 
         var upCmd = _uow.Connection.CreateCommand();
         upCmd.CommandText = beginProcessingSql;
-        var p = upCmd.CreateParameter();
-        p.ParameterName = "@Id";
-        p.Value = row.Id;
-        upCmd.Parameters.Add(p);
+        var idParameter = upCmd.CreateParameter();
+        idParameter.ParameterName = "@Id";
+        idParameter.Value = row.Id;
+        upCmd.Parameters.Add(idParameter);
 
         // The transaction is attached only when the unit of work has one, so this raw command also
         // runs without a surrounding transaction.
