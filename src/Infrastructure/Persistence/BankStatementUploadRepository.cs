@@ -404,7 +404,7 @@ WHERE tenant_id = @TenantId
         var dayStartUtc = utcDate.Date;
         var dayEndUtc = dayStartUtc.AddDays(1);
 
-        var count = await _uow.Connection.ExecuteScalarAsync<int>(new CommandDefinition(
+        return await _uow.Connection.ExecuteScalarAsync<int>(new CommandDefinition(
             sql,
             new
             {
@@ -414,8 +414,6 @@ WHERE tenant_id = @TenantId
             },
             transaction: _uow.Transaction,
             cancellationToken: ct));
-
-        return count;
     }
 
     public async Task<BankStatementUploadFile?> GetLatestCompletedByTenantAndMonthAsync(

@@ -274,12 +274,11 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
 
         // The caller's key is only trimmed here, so it must already be in the normalised 'nif:' or
         // 'name:' form to match anything.
-        var summary = await _uow.Connection.QuerySingleOrDefaultAsync<SupplierSummary>(
+        return await _uow.Connection.QuerySingleOrDefaultAsync<SupplierSummary>(
             new CommandDefinition(
                 sql,
                 new { TenantId = tenantId, SupplierKey = supplierKey.Trim() },
                 transaction: _uow.Transaction,
                 cancellationToken: ct));
-        return summary;
     }
 }

@@ -94,7 +94,7 @@ public sealed class TenantClosureRepository(IUnitOfWork uow) : ITenantClosureRep
     {
         // Both updates run as one statement: the tenant goes back to active only if the closure
         // row was changed, and the result is true only when both changed.
-        var done = await uow.Connection.ExecuteScalarAsync<bool>(
+        return await uow.Connection.ExecuteScalarAsync<bool>(
             new CommandDefinition(
                 """
                 with c as (
@@ -110,7 +110,6 @@ public sealed class TenantClosureRepository(IUnitOfWork uow) : ITenantClosureRep
                 select exists (select 1 from t);
                 """,
                 new { Id = closureId, TenantId = tenantId, UserId = reactivatedByUserId, NowUtc = nowUtc }, uow.Transaction, cancellationToken: ct));
-        return done;
     }
 
     public async Task<IReadOnlyList<TenantClosure>> ListOpenEndingWithinAsync(DateTimeOffset nowUtc, TimeSpan window, int limit, CancellationToken ct)
@@ -137,7 +136,7 @@ public sealed class TenantClosureRepository(IUnitOfWork uow) : ITenantClosureRep
     {
         // Finalize and reactivate both require status 'open', so whichever commits first wins and
         // the other returns false.
-        var done = await uow.Connection.ExecuteScalarAsync<bool>(
+        return await uow.Connection.ExecuteScalarAsync<bool>(
             new CommandDefinition(
                 """
                 with c as (
@@ -152,7 +151,6 @@ public sealed class TenantClosureRepository(IUnitOfWork uow) : ITenantClosureRep
                 select exists (select 1 from t);
                 """,
                 new { Id = closureId, TenantId = tenantId, NowUtc = nowUtc }, uow.Transaction, cancellationToken: ct));
-        return done;
     }
 
     private static TenantClosure Map(Row r) => new(

@@ -493,8 +493,8 @@ public sealed class TenantRepository : ITenantRepository
             cancellationToken: ct
         );
 
-        var rows = await _uow.Connection.QueryAsync<(string id, string name)>(cmd);
-        return rows.Select(r => (r.id, r.name)).ToList();
+        var rows = await _uow.Connection.QueryAsync<(string TenantId, string Name)>(cmd);
+        return rows.ToList();
     }
 
     /// <summary>
