@@ -36,7 +36,7 @@ public sealed class ImageToPdfConverter : IDeliveryPdfConverter
         var info = JpegInspector.Inspect(data);
         // The product is widened to long first, because two int dimensions can overflow int: 65535
         // × 65535 is about 4.3 billion.
-        if ((long)info.Width * info.Height > 120_000_000L)
+        if ((long)info.Width * info.Height > ImageLimits.MaxJpegPixels)
         {
             throw new DeliveryPdfConversionException("Imagem excede o limite de pixels suportado.", true);
         }

@@ -198,7 +198,7 @@ public sealed class AccountingRelationshipRepository : IAccountingRelationshipRe
               )
             order by r.created_utc desc;
             """,
-            new { AccountingTenantId = accountingTenantId, ActorUserId = actorUserId, DocumentsRead = 1 },
+            new { AccountingTenantId = accountingTenantId, ActorUserId = actorUserId, DocumentsRead = (int)AccountingCapability.DocumentsRead },
             _uow.Transaction, cancellationToken: ct));
         return rows.Select(Map).ToList();
     }
@@ -267,7 +267,7 @@ public sealed class AccountingRelationshipRepository : IAccountingRelationshipRe
 
     public async Task<IReadOnlyList<AccountingRelationship>> ListActiveOwnerlessClientsMissingUserManagementGrantAsync(CancellationToken ct)
     {
-        const int BitClientUserManagement = 8;
+        const int BitClientUserManagement = (int)AccountingCapability.ClientUserManagement;
         var rows = await _uow.Connection.QueryAsync<Row>(new CommandDefinition(
             """
             select r.id Id, r.accounting_tenant_id AccountingTenantId, r.client_tenant_id ClientTenantId,

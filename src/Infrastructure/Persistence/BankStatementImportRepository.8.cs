@@ -317,7 +317,7 @@ public sealed class BankStatementMeterRepository(IUnitOfWork uow) : IBankStateme
                 FirmTenantId = firmTenantId,
                 PeriodStartUtc = periodStartUtc,
                 ExcludeUploadId = excludeUploadId,
-                MaxAttempts = 3,
+                MaxAttempts = BankStatementUploadFile.MaxProcessingAttempts,
                 TerminalCodes = BankStatementMeterCodes.TerminalAtSettlement,
                 ClientTenantId = clientTenantId
             }, _uow.Transaction, cancellationToken: ct));
