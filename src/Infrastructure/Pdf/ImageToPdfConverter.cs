@@ -36,7 +36,7 @@ public sealed class ImageToPdfConverter : IDeliveryPdfConverter
         var info = JpegInspector.Inspect(data);
         // The product is widened to long first, because two int dimensions can overflow int: 65535
         // × 65535 is about 4.3 billion.
-        if ((long)info.Width * info.Height > 120_000_000L)
+        if ((long)info.Width * info.Height > ImageLimits.MaxJpegPixels)
         {
             throw new DeliveryPdfConversionException("Imagem excede o limite de pixels suportado.", true);
         }
@@ -105,14 +105,14 @@ public sealed class ImageToPdfConverter : IDeliveryPdfConverter
             throw new DeliveryPdfConversionException("Não foi possível ler o ficheiro original.", false, exception);
         }
 
-        var front = ImageHeaderInspector.InspectPng(data, false);
-        if (!front.IsValid)
+        var inspection = ImageHeaderInspector.InspectPng(data, false);
+        if (!inspection.IsValid)
         {
-            throw new DeliveryPdfConversionException(front.Reason, true);
+            throw new DeliveryPdfConversionException(inspection.Reason, true);
         }
 
-        var width = front.Width;
-        var height = front.Height;
+        var width = inspection.Width;
+        var height = inspection.Height;
 
         using var output = new MemoryStream(data.Length + 4096);
         try
