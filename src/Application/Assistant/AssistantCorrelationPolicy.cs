@@ -29,21 +29,21 @@ public static class AssistantCorrelationPolicy
         EFaturaImportRow record, InvoiceFile document)
     {
         var baseScore = EFaturaDocumentMatchScorePolicy.Score(record, document);
-        var recordAtcud = baseScore.Reasons.Contains("atcud_exact");
+        var atcudSame = baseScore.Reasons.Contains("atcud_exact");
         var nifDocSame = baseScore.Reasons.Contains("issuer_nif_exact");
         var numSame = baseScore.Reasons.Contains("document_number_exact");
         var amountSame = baseScore.Reasons.Contains("amount_exact");
 
         // Amount or date agreement alone never produces a suggestion; one of these identity
         // anchors is required.
-        var hasStrongAnchor = recordAtcud || nifDocSame || numSame;
+        var hasStrongAnchor = atcudSame || nifDocSame || numSame;
         if (!hasStrongAnchor)
         {
             return null; // sem ancoragem forte, não há suposição.
         }
 
         var reasons = new List<AssistantCorrelationReason> { AssistantCorrelationReason.ExistingCanonicalCandidate };
-        if (recordAtcud)
+        if (atcudSame)
         {
             reasons.Add(AssistantCorrelationReason.SameAtcud);
         }
@@ -78,19 +78,19 @@ public static class AssistantCorrelationPolicy
                              && !amountSame;
         // A supplier conflict is raised only when both NIFs are present; a blank NIF on either
         // side counts as missing data, not disagreement.
-        var hasConflict = (recordAtcud || numSame) && hasIssuerNif && !nifDocSame;
+        var hasConflict = (atcudSame || numSame) && hasIssuerNif && !nifDocSame;
         if (hasConflict)
         {
             reasons.Add(AssistantCorrelationReason.ConflictingSupplier);
         }
-        if ((recordAtcud || numSame) && amountConflict)
+        if ((atcudSame || numSame) && amountConflict)
         {
             reasons.Add(AssistantCorrelationReason.ConflictingAmount);
             hasConflict = true;
         }
         // Supplier NIF and number agree and both sides carry an ATCUD, yet the scorer did not
         // report atcud_exact, so the two ATCUD values are treated as disagreeing.
-        if (!recordAtcud && hasAtcud && nifDocSame && numSame)
+        if (!atcudSame && hasAtcud && nifDocSame && numSame)
         {
             reasons.Add(AssistantCorrelationReason.ConflictingAtcud);
             hasConflict = true;
@@ -100,7 +100,7 @@ public static class AssistantCorrelationPolicy
         // or amount yields Conflict, not Exact.
         var strength = hasConflict
             ? AssistantCorrelationStrength.Conflict
-            : recordAtcud
+            : atcudSame
                 ? AssistantCorrelationStrength.Exact
                 : nifDocSame && numSame
                     ? AssistantCorrelationStrength.Strong
@@ -215,7 +215,7 @@ public static class AssistantCorrelationPolicy
                         ? AssistantCorrelationStrength.Possible
                         : AssistantCorrelationStrength.Weak;
 
-        var rightSide = new AssistantCorrelationSide(
+        var documentSide = new AssistantCorrelationSide(
             AssistantCorrelationSideKind.Document,
             SourceId: candidate.InvoiceFileId.ToString("D"),
             Label: Label(candidate.SupplierName, candidate.InvoiceNumber),
@@ -228,7 +228,7 @@ public static class AssistantCorrelationPolicy
         // side, as in the e-fatura family where the record is on the left.
         return new AssistantCorrelation(
             AssistantCorrelationType.DocumentToBankMovement,
-            Left: rightSide,
+            Left: documentSide,
             Right: movement,
             Strength: strength,
             Reasons: reasons,

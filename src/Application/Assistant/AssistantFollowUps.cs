@@ -113,7 +113,7 @@ public static class AssistantFollowUps
         var clientCount = Integer("attention.client_count");
         // True when either count parses to zero; a missing or unparsable fact yields null, which
         // never equals zero, so it leaves this false.
-        var hasItems = itemCount == 0 || clientCount == 0;
+        var noItems = itemCount == 0 || clientCount == 0;
         var ready = answer.Facts.Any(f => f.Key == "readiness.state" && f.Value == "Ready");
 
         // Order in each array is display order. Arms are tried top to bottom, and a kind whose
@@ -124,11 +124,11 @@ public static class AssistantFollowUps
             AssistantAnswerKind.ProcessingUsage => new[] { Documents, Requests },
             AssistantAnswerKind.UserActivity => new[] { Documents, Processing },
 
-            AssistantAnswerKind.PortfolioAttention when !hasItems => new[] { ChainRequests, Failures },
-            AssistantAnswerKind.OutstandingDocumentRequests when !hasClient && !hasItems => new[] { ChainRequests, Failures },
-            AssistantAnswerKind.ProcessingFailures when !hasClient && !hasItems => new[] { ChainFailures, Requests },
+            AssistantAnswerKind.PortfolioAttention when !noItems => new[] { ChainRequests, Failures },
+            AssistantAnswerKind.OutstandingDocumentRequests when !hasClient && !noItems => new[] { ChainRequests, Failures },
+            AssistantAnswerKind.ProcessingFailures when !hasClient && !noItems => new[] { ChainFailures, Requests },
 
-            AssistantAnswerKind.BusinessAttention when hasClient && !hasItems => new[] { ClientWhy, ClientDocuments },
+            AssistantAnswerKind.BusinessAttention when hasClient && !noItems => new[] { ClientWhy, ClientDocuments },
             AssistantAnswerKind.BusinessReadiness when hasClient && !ready => new[] { ClientWhy, ClientDocuments },
             AssistantAnswerKind.ClientInvestigation when hasClient => new[] { ClientDocuments, ClientEarlier },
 

@@ -101,9 +101,9 @@ internal static class AssistantHistoryText
 
         // Notes are given the final comparison lines so that caveats are only stated when a line
         // they qualify is actually shown.
-        List<string> asked = Notes(composed, comparison, !empty);
-        asked.Add($"Período analisado: {PeriodSpan(history)}.");
-        paragraphs.Add(string.Join(" ", asked));
+        List<string> notes = Notes(composed, comparison, !empty);
+        notes.Add($"Período analisado: {PeriodSpan(history)}.");
+        paragraphs.Add(string.Join(" ", notes));
 
         if (history.Unavailable.Count > 0)
         {

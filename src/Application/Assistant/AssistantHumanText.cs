@@ -185,15 +185,15 @@ internal static class AssistantHumanText
                      .Select(f => f.Key["readiness.signal.".Length..].Split('.')[0])
                      .Distinct(StringComparer.Ordinal))
         {
-            string? P(string leaf) => facts.FirstOrDefault(f => f.Key == "readiness.signal." + name + "." + leaf)?.Value;
+            string? LeafValue(string leaf) => facts.FirstOrDefault(f => f.Key == "readiness.signal." + name + "." + leaf)?.Value;
             // A name that parses but is not a defined member (for example a bare number) is kept
             // as untyped, so it shows under its raw name and yields no next step.
             AccountingMonthlyReadinessSignalType? type = Enum.TryParse<AccountingMonthlyReadinessSignalType>(name, out var parsed)
                                                          && Enum.IsDefined(parsed) ? parsed : null;
             // A missing or non-numeric count leaves n at 0 rather than failing; only the literal
             // "true" counts as evaluated or requiring attention.
-            _ = int.TryParse(P("count"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n);
-            list.Add(new Signal(name, type, P("evaluated") == "true", n, P("requires_attention") == "true"));
+            _ = int.TryParse(LeafValue("count"), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n);
+            list.Add(new Signal(name, type, LeafValue("evaluated") == "true", n, LeafValue("requires_attention") == "true"));
         }
 
         return list;
@@ -266,9 +266,9 @@ internal static class AssistantHumanText
 
         // Only the first readiness part with a response drives the lead, the coverage checks and
         // the next steps; later readiness parts are skipped in the loop below.
-        AssistantResponse? readineessResponse = parts.FirstOrDefault(p => p.Tool == AssistantTool.GetBusinessReadiness && p.Response != null)?.Response;
-        List<Signal> signals = readineessResponse == null ? new List<Signal>() : Signals(readineessResponse.Facts);
-        if (readineessResponse != null) paragraphs.Add(ReadinessLead(who, readineessResponse.Facts));
+        AssistantResponse? readinessResponse = parts.FirstOrDefault(p => p.Tool == AssistantTool.GetBusinessReadiness && p.Response != null)?.Response;
+        List<Signal> signals = readinessResponse == null ? new List<Signal>() : Signals(readinessResponse.Facts);
+        if (readinessResponse != null) paragraphs.Add(ReadinessLead(who, readinessResponse.Facts));
 
         var details = new List<string>();
         foreach (var part in parts.Where(p => p.Response != null))
@@ -308,7 +308,7 @@ internal static class AssistantHumanText
         if (steps.Count > 0) paragraphs.Add("Próximos passos: " + Join(steps) + ".");
 
         // The operational disclaimer is added only when a readiness answer is present.
-        if (readineessResponse != null) paragraphs.Add(OperationalDisclaimer);
+        if (readinessResponse != null) paragraphs.Add(OperationalDisclaimer);
         return string.Join("\n\n", paragraphs);
     }
 

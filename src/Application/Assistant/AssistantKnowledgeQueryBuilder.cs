@@ -75,9 +75,9 @@ public static class AssistantKnowledgeQueryBuilder
         var iso = IsoDate.Match(text);
         // A syntactically valid but impossible ISO date falls through to the dd/mm/yyyy check
         // instead of returning.
-        if (iso.Success && DateOnly.TryParseExact(iso.Value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
+        if (iso.Success && DateOnly.TryParseExact(iso.Value, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var isoDate))
         {
-            return d;
+            return isoDate;
         }
 
         var pt = PtDate.Match(text);
@@ -89,9 +89,9 @@ public static class AssistantKnowledgeQueryBuilder
             var day = int.Parse(pt.Groups[1].Value, CultureInfo.InvariantCulture);
             var month = int.Parse(pt.Groups[2].Value, CultureInfo.InvariantCulture);
             var year = pt.Groups[3].Value;
-            if (DateOnly.TryParseExact($"{day:D2}/{month:D2}/{year}", "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d2))
+            if (DateOnly.TryParseExact($"{day:D2}/{month:D2}/{year}", "dd/MM/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var ptDate))
             {
-                return d2;
+                return ptDate;
             }
         }
         return null;

@@ -146,7 +146,7 @@ public sealed partial class AssistantOrchestrator
             return Insufficient(AssistantAnswerKind.ClientHistory, "Esse cliente não está disponível na sua carteira.", new[] { "client" }, toolCalls: 1);
         }
 
-        var ask = AssistantHistoryPolicy.Compose(
+        var composed = AssistantHistoryPolicy.Compose(
             history,
             focus,
             AssistantHistoryIntent.AsksWhy(DeterministicAssistantIntentResolver.Normalize(question)));
@@ -154,8 +154,8 @@ public sealed partial class AssistantOrchestrator
         // facts or sources are reported, and the response is marked empty, even though the
         // composed text is still returned.
         var totalFailure = history.Unavailable.Count == history.Sources.CountFlags();
-        var facts = totalFailure ? new List<AssistantFact>() : AssistantHistoryFacts.Build(ask);
-        var text = AssistantHistoryText.Compose(ask);
+        var facts = totalFailure ? new List<AssistantFact>() : AssistantHistoryFacts.Build(composed);
+        var text = AssistantHistoryText.Compose(composed);
 
         // Uncertainty is carried by the evidence state and the deterministic
         // paragraph — the safety codes stay what they are, a failed or empty
@@ -166,7 +166,7 @@ public sealed partial class AssistantOrchestrator
             dataIssues.Add($"source_unavailable:{nameof(AssistantTool.GetBusinessHistory)}:{unavailable}");
         }
 
-        foreach (var conflict in ask.Conflicts)
+        foreach (var conflict in composed.Conflicts)
         {
             dataIssues.Add("conflict:" + conflict);
         }

@@ -51,32 +51,32 @@ public static class DeterministicAssistantPlanner
 
         if (MostProcessing.IsMatch(text))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
                 AssistantPlanIntent.PortfolioProcessingUsage,
                 [new AssistantReadStep(AssistantTool.GetPortfolioProcessingUsage, AssistantReadScope.Portfolio,
-                    new AssistantReadFilters(from, to))]),
+                    new AssistantReadFilters(year, month))]),
                 AssistantUnsupportedReason.None);
         }
 
         if (LoginQuestion.IsMatch(text) || UsageQuestion.IsMatch(text))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
-            var usage = from is null ? UsageWindowOf(text) : null;
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var usage = year is null ? UsageWindowOf(text) : null;
             return new AssistantPlanDecision(new AssistantPlan(
                 AssistantPlanIntent.PortfolioUserActivity,
                 [new AssistantReadStep(AssistantTool.GetPortfolioUserActivity, AssistantReadScope.Portfolio,
-                    new AssistantReadFilters(from, to, Window: usage))]),
+                    new AssistantReadFilters(year, month, Window: usage))]),
                 AssistantUnsupportedReason.None);
         }
 
         if (MostUploads.IsMatch(text))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
                 AssistantPlanIntent.PortfolioDocumentActivity,
                 [new AssistantReadStep(AssistantTool.GetPortfolioDocumentActivity, AssistantReadScope.Portfolio,
-                    new AssistantReadFilters(from, to))]),
+                    new AssistantReadFilters(year, month))]),
                 AssistantUnsupportedReason.None);
         }
 
@@ -90,7 +90,7 @@ public static class DeterministicAssistantPlanner
             && DeterministicAssistantIntentResolver.IsPluralClients(text) && !Negated.IsMatch(text)
             && (Missing.IsMatch(text) || Failed.IsMatch(text)))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             var issue = Failed.IsMatch(text) && !Missing.IsMatch(text)
                 ? AssistantTool.GetProcessingFailures : AssistantTool.GetOutstandingDocumentRequests;
             return new AssistantPlanDecision(new AssistantPlan(
@@ -98,7 +98,7 @@ public static class DeterministicAssistantPlanner
                 [
                     new AssistantReadStep(issue, AssistantReadScope.Portfolio),
                     new AssistantReadStep(AssistantTool.GetBusinessReadiness, AssistantReadScope.SelectedClient,
-                        new AssistantReadFilters(from, to), AssistantStepInput.PreviousClients)
+                        new AssistantReadFilters(year, month), AssistantStepInput.PreviousClients)
                 ]), AssistantUnsupportedReason.None);
         }
 
@@ -124,32 +124,32 @@ public static class DeterministicAssistantPlanner
         if (EFatura.IsMatch(text) && Correspond.IsMatch(text) && DocumentWord.IsMatch(text)
             && !DeterministicAssistantIntentResolver.IsPluralClients(text))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
                 AssistantPlanIntent.InvestigateEFaturaDocuments,
                 [new AssistantReadStep(AssistantTool.CorrelateEFaturaWithDocuments, AssistantReadScope.SelectedClient,
-                    new AssistantReadFilters(from, to))]), AssistantUnsupportedReason.None);
+                    new AssistantReadFilters(year, month))]), AssistantUnsupportedReason.None);
         }
 
         if (MovementWord.IsMatch(text) && InvoiceWord.IsMatch(text) && PaymentLink.IsMatch(text)
             && !DeterministicAssistantIntentResolver.IsPluralClients(text))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
                 AssistantPlanIntent.InvestigateDocumentMovements,
                 [new AssistantReadStep(AssistantTool.CorrelateDocumentsWithBankMovements, AssistantReadScope.SelectedClient,
-                    new AssistantReadFilters(from, to))]), AssistantUnsupportedReason.None);
+                    new AssistantReadFilters(year, month))]), AssistantUnsupportedReason.None);
         }
 
         if (Why.IsMatch(text) && NotReady.IsMatch(text) && DeterministicAssistantIntentResolver.IsReadinessQuestion(text)
             && !DeterministicAssistantIntentResolver.IsPluralClients(text))
         {
-            var (from, to) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
+            var (year, month) = DeterministicAssistantIntentResolver.ExtractPeriod(text, nowLisbon);
             return new AssistantPlanDecision(new AssistantPlan(
                 AssistantPlanIntent.InvestigateClientReadiness,
                 [
                     new AssistantReadStep(AssistantTool.GetBusinessReadiness, AssistantReadScope.SelectedClient,
-                        new AssistantReadFilters(from, to)),
+                        new AssistantReadFilters(year, month)),
                     new AssistantReadStep(AssistantTool.GetOutstandingDocumentRequests, AssistantReadScope.SelectedClient),
                     new AssistantReadStep(AssistantTool.GetProcessingFailures, AssistantReadScope.SelectedClient)
                 ]), AssistantUnsupportedReason.None);
