@@ -115,9 +115,8 @@ public static class AssistantCorrelationPolicy
             Date: record.IssueDate,
             Amount: record.TotalAmount,
             Currency: LedgerCurrency);
-        var documentKind = AssistantCorrelationSideKind.Document;
         var rightSide = new AssistantCorrelationSide(
-            documentKind,
+            AssistantCorrelationSideKind.Document,
             SourceId: document.Id!.Value.ToString("D"),
             Label: Label(document.SupplierName, document.InvoiceNumber),
             Date: document.IssueDate is DateTime d ? DateOnly.FromDateTime(d) : null,

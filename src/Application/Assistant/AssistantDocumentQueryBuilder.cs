@@ -139,8 +139,7 @@ public static class AssistantDocumentQueryBuilder
         }
         else
         {
-            (DateOnly? from, DateOnly? to) month = MonthRange(ref remaining, nowLisbon);
-            window = (month.from, month.to);
+            window = MonthRange(ref remaining, nowLisbon);
         }
 
         // The amount is parsed before the tax number so that "123456789 €" is read as money; Nif's

@@ -361,7 +361,7 @@ internal static class AssistantHistoryText
             ? "nos meses anteriores"
             : AssistantHumanText.Join(comparison.Earlier.OrderByDescending(p => p.Period).Select(p => $"em {Month(history, p.Period)}").ToList());
 
-        string sentence = comparison.Direction switch
+        direction = comparison.Direction switch
         {
             AssistantComparisonDirection.MoreThanBefore =>
                 IsState(comparison.Metric) ? $"mais do que {earlier}" : $"{Month(history, comparison.Latest.Period)} teve mais do que {earlier}",
@@ -375,8 +375,6 @@ internal static class AssistantHistoryText
             AssistantComparisonDirection.Mixed => "sem uma tendência clara face aos meses anteriores",
             _ => null,
         };
-
-        direction = sentence;
 
         if (direction is not null)
             return $"{metric}: {values}{caveat} — {direction}.";

@@ -141,7 +141,7 @@ internal static class AssistantHumanText
             // lookup reason; only the final fallback adds the disclaimer.
             default:
             {
-                string message = result.Reason switch
+                return result.Reason switch
                 {
                     KnowledgeLookupReason.MissingInputs => $"Não consigo determinar a regra aplicável em {when}: falta indicar {Phrases(result.MissingInputs)}.",
                     KnowledgeLookupReason.NoRuleInForce => "Existem regras sobre este tema, mas nenhuma está em vigor em " + when + ".",
@@ -149,7 +149,6 @@ internal static class AssistantHumanText
                     _ => "Não existe, no conhecimento curado, uma regra para essa pergunta. Não uso conhecimento próprio como fonte. "
                          + KnowledgeDisclaimer
                 };
-                return message;
             }
         }
     }

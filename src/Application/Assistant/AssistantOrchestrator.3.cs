@@ -297,13 +297,12 @@ public sealed partial class AssistantOrchestrator
         // OCR can leave a fact's date empty; empty is nothing, not a date to echo.
         facts.RemoveAll(f => f.Key == "document.date" && f.Value.Length == 0);
 
-        var truncated = found.Truncated;
         var text = DocumentsText(found, selectors);
         // The evidence state is Confirmed even with zero items; the telemetry flags noEvidence in
         // that case.
         return new AssistantResponse(
             text, AssistantAnswerKind.ClientDocuments, AssistantEvidenceState.Confirmed,
-            facts, sources, Array.Empty<string>(), truncated,
+            facts, sources, Array.Empty<string>(), found.Truncated,
             Telemetry(toolCalls: 1, providerMs: 0, noEvidence: found.Items.Count == 0));
     }
 
