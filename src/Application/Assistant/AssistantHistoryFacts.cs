@@ -183,7 +183,7 @@ internal static class AssistantHistoryFacts
                     Month("arrival_lag_samples", period, Count(arrivals.LagSamples));
                     // Median lag is rounded half away from zero, e.g. 2.5 days becomes 3 and 2.4
                     // becomes 2.
-                    if (arrivals.LagSamples >= 3 && arrivals.MedianLagDays is { } median)
+                    if (arrivals.LagSamples >= AssistantHistoryPolicy.MinLagSamples && arrivals.MedianLagDays is { } median)
                         Month("arrival_lag_days", period, Count((int)Math.Round(median, MidpointRounding.AwayFromZero)));
                 }
             }

@@ -294,7 +294,7 @@ public sealed partial class AssistantOrchestrator
     {
         var (year, month) = InsightPeriod(step, nowLisbon);
         var activity = await _insights.GetDocumentActivityAsync(
-            accountingTenantId, actorUserId, year, month, top: 5, ct);
+            accountingTenantId, actorUserId, year, month, top: MaxInsightRanking, ct);
         var period = $"{PortugueseMonthName.FromMonth(month).ToLowerInvariant()} de {year}";
 
         var facts = new List<AssistantFact>
@@ -356,7 +356,7 @@ public sealed partial class AssistantOrchestrator
     {
         var (year, month) = InsightPeriod(step, nowLisbon);
         var usage = await _insights.GetProcessingUsageAsync(
-            accountingTenantId, actorUserId, year, month, top: 5, ct);
+            accountingTenantId, actorUserId, year, month, top: MaxInsightRanking, ct);
         // Null is not an empty month. It is a permission refusal, and it still counts as one tool
         // call.
         if (usage is null)

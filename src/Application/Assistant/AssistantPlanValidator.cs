@@ -137,7 +137,7 @@ public static class AssistantPlanValidator
                 // The bounded-history filters survive only on the trusted path, range-checked;
                 // an untrusted proposal gets no filters at all for this tool.
                 if (trustedFilters
-                    && filters.HistoryPeriods is { } periods && periods is < 1 or > 120)
+                    && filters.HistoryPeriods is { } periods && periods is < 1 or > AssistantHistoryIntent.MaxAskedPeriods)
                 {
                     return (null, AssistantPlanRejection.InvalidPeriod);
                 }
