@@ -10,14 +10,14 @@ using Microsoft.Extensions.Options;
 
 namespace PririVel.Application.Assistant;
 
-/// <summary>One bounded page of a conversation's messages (#331).</summary>
+/// <summary>One bounded page of a conversation's messages.</summary>
 public sealed record AssistantConversationView(
     AssistantConversationSummary Summary,
     IReadOnlyList<AssistantConversationMessage> Messages,
     bool HasMoreBefore);
 
 /// <summary>
-/// Server-owned conversations (#331). Every operation re-checks that the caller
+/// Server-owned conversations. Every operation re-checks that the caller
 /// is still an accountant member before touching the store, so a history never
 /// outlives the relationship it was stored under. Answers go through
 /// <see cref="AssistantOrchestrator"/> unchanged: this layer adds no evidence, no
@@ -63,11 +63,11 @@ public sealed class AssistantConversationService
         _logger = logger;
     }
 
-    /// <summary>Bounds, exposed so callers can hand them to the client (#331).</summary>
+    /// <summary>Bounds, exposed so callers can hand them to the client.</summary>
     public AssistantConversationOptions Options => _options;
 
     /// <summary>
-    /// Resolves an ask to a durable exchange (#331 AC 1, 2, 4, 7). The user turn is
+    /// Resolves an ask to a durable exchange. The user turn is
     /// stored (pending) before the provider runs; the answer can be interrupted,
     /// retried or on a second device without orphaning the conversation.
     /// </summary>
@@ -85,8 +85,8 @@ public sealed class AssistantConversationService
         if (ask.ConversationId == Guid.Empty || ask.ClientMessageId == Guid.Empty)
             throw new ArgumentException("A conversa e a mensagem têm de ter identificador.", nameof(ask));
 
-        // Reject a planted over-length question before anything is stored or paid
-        // (#331 review) — the cap is the orchestrator's, checked at the front door.
+        // Reject a planted over-length question before anything is stored or paid —
+        // the cap is the orchestrator's, checked at the front door.
         _assistant.ValidateRequest(new AssistantRequest(question, ask.ClientTenantId, ask.Year, ask.Month, null));
 
         // A blank client id is treated as null, so it matches a conversation opened without a
@@ -131,7 +131,7 @@ public sealed class AssistantConversationService
         if (replay is not null)
         {
             // A settled answer to the same message — retrying after a dropped
-            // connection re-reads it, it does not call the provider again (AC 1).
+            // connection re-reads it, it does not call the provider again.
             await EnsureReadableAsync(accountingTenantId, actorUserId, replay, ct);
             // The true flag marks a replay. No fresh orchestrator response exists for it, so that
             // slot is null.
@@ -139,12 +139,12 @@ public sealed class AssistantConversationService
         }
 
         // Only turns this tenant can still read go back to the provider, and never
-        // the answer being produced for this message (#331 AC 15, 16).
+        // the answer being produced for this message.
         var history = await BuildHistoryAsync(accountingTenantId, actorUserId, conversation.Id, append.Message.SequenceNo, ct);
         var response = await _assistant.AnswerAsync(
             accountingTenantId, actorUserId, new AssistantRequest(question, clientTenantId, ask.Year, ask.Month, history), ct);
 
-        // The refs the answer actually cited (#331 AC 8) — the same ids the
+        // The refs the answer actually cited — the same ids the
         // orchestrator re-reads, never a model-supplied id the read loop did not use.
         var refs = ClientRefsOf(response);
         var (reply, created) = await _repository.AppendAssistantMessageAsync(
@@ -170,7 +170,7 @@ public sealed class AssistantConversationService
 
         var recent = await _repository.ListMessagesAsync(conversationId, currentSequenceNo, bound, ct);
         // Grounding authority is the caller's portfolio *now*, not whatever was
-        // cited when the transcript turn was written (#331 AC 15).
+        // cited when the transcript turn was written.
         var authorized = recent.Any(m => m.ClientRefs.Count > 0)
             ? await AuthorizedClientIdsAsync(accountingTenantId, actorUserId, ct)
             : null;
@@ -184,12 +184,12 @@ public sealed class AssistantConversationService
 
         foreach (var message in recent)
         {
-            // No content, no grounding evidence, no authorized client ref (#331 AC 16):
+            // No content, no grounding evidence, no authorized client ref:
             // a turn with nothing the caller may see is withheld, never redacted-and-kept.
             if (authorized is not null && message.ClientRefs.Any(id => !authorized.Contains(id)))
                 continue;
 
-            // The caps below the front door are character, not token (#331 AC 4).
+            // The caps below the front door are character, not token.
             var content = message.Content;
             if (content.Length > cap)
             {
@@ -206,7 +206,7 @@ public sealed class AssistantConversationService
         return turns;
     }
 
-    /// <summary>Owned summaries, most recent first, pinned client names (#331 AC 3).</summary>
+    /// <summary>Owned summaries, most recent first, pinned client names.</summary>
     public async Task<AssistantConversationPage> ListAsync(
         string accountingTenantId,
         string actorUserId,
@@ -223,7 +223,7 @@ public sealed class AssistantConversationService
         var take = Math.Clamp(limit ?? _options.ConversationsPageSize, 1, _options.ConversationsPageSize);
 
         // One portfolio read authorizes and names every section, so the list and
-        // the client page agree about who a section is for (#276). A client the
+        // the client page agree about who a section is for. A client the
         // portfolio no longer carries renders with no name.
         var clients = await ActiveClientsAsync(accountingTenantId, actorUserId, ct);
 
@@ -236,7 +236,7 @@ public sealed class AssistantConversationService
             c,
             c.ClientTenantId is null ? null : clients.GetValueOrDefault(c.ClientTenantId))).ToList();
 
-        // Retention rides on listings (#331 AC 14): the bounded list above is
+        // Retention rides on listings: the bounded list above is
         // already read when the purge runs.
         await PurgeIfDueAsync(ct);
 
@@ -245,7 +245,7 @@ public sealed class AssistantConversationService
         return new AssistantConversationPage(items, rows.Count > take);
     }
 
-    /// <summary>A bounded load, not a projection of every message (#331 AC 9).</summary>
+    /// <summary>A bounded load, not a projection of every message.</summary>
     public async Task<AssistantConversationView> GetAsync(
         string accountingTenantId,
         string actorUserId,
@@ -261,7 +261,7 @@ public sealed class AssistantConversationService
             ?? throw Deny(AssistantConversationDenial.NotAvailable);
 
         // A pinned conversation is readable only while its client is still an
-        // Active relationship the caller can see (#331 AC 3).
+        // Active relationship the caller can see.
         string? clientName = null;
         if (conversation.ClientTenantId is not null)
             clientName = (await RequireClientAsync(accountingTenantId, conversation.ClientTenantId, actorUserId, ct)).Name;
@@ -283,8 +283,8 @@ public sealed class AssistantConversationService
         {
             // Stored content outlives the grounding evidence behind it, so each
             // message is re-checked against the caller's portfolio *now*: a cited
-            // client that is gone redacts the turn rather than replaying it (#331,
-            // the same release-authorization principle as #250/#263).
+            // client that is gone redacts the turn rather than replaying it (the
+            // same release-authorization principle).
             var redacted = authorized is not null && m.ClientRefs.Any(id => !authorized.Contains(id));
             return new AssistantConversationMessage(
                 m.Id, m.SequenceNo, m.Role, redacted ? null : m.Content, m.CreatedUtc,
@@ -306,7 +306,7 @@ public sealed class AssistantConversationService
         await _repository.DeleteAsync(accountingTenantId, actorUserId, conversationId, ct);
     }
 
-    /// <summary>Lazy expiry after the retention period (#331 AC 14): at most one bounded run per interval per process.</summary>
+    /// <summary>Lazy expiry after the retention period: at most one bounded run per interval per process.</summary>
     public async Task PurgeIfDueAsync(CancellationToken ct)
     {
         var now = _utcNow();
@@ -331,7 +331,7 @@ public sealed class AssistantConversationService
                 if (removed < PurgeBatch) break;
             }
         }
-        // Background hygiene must never fail a listing (#331 AC 14).
+        // Background hygiene must never fail a listing.
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             // Only the exception type is logged, not its message.
@@ -345,7 +345,7 @@ public sealed class AssistantConversationService
         if (role is null) throw Deny(AssistantConversationDenial.NotMember);
     }
 
-    /// <summary>The #250/#263 release rule: an Active relationship the caller can still see.</summary>
+    /// <summary>The release rule: an Active relationship the caller can still see.</summary>
     private async Task<AccountingPortfolioClient> RequireClientAsync(
         string accountingTenantId, string clientTenantId, string actorUserId, CancellationToken ct)
     {
@@ -355,7 +355,7 @@ public sealed class AssistantConversationService
         return client is { ClientTenantId: not null } ? client : throw Deny(AssistantConversationDenial.ClientUnavailable);
     }
 
-    /// <summary>Active client ids → names for this accountant (#331 AC 14).</summary>
+    /// <summary>Active client ids → names for this accountant.</summary>
     private async Task<Dictionary<string, string>> ActiveClientsAsync(
         string accountingTenantId, string actorUserId, CancellationToken ct)
     {
@@ -398,7 +398,7 @@ public sealed class AssistantConversationService
     /// <summary>
     /// The first question, normalized and clipped to 60 characters: predictable
     /// and derivable from the first user message rather than an extra provider
-    /// call (#331 AC 2).
+    /// call.
     /// </summary>
     internal static string TitleFrom(string question)
     {

@@ -74,7 +74,7 @@ public sealed partial class AssistantOrchestrator
         string accountingTenantId, string actorUserId, AssistantRequest request, AssistantPlan plan,
         string question, DateTimeOffset nowLisbon, long providerMs, int providerCalls, CancellationToken ct)
     {
-        // Several whitelisted read steps, each grounded independently. Read-only, A2-bounded, never a gate: asking about every
+        // Several whitelisted read steps, each grounded independently. Read-only, bounded, never a gate: asking about every
         // unhealthy client area must not require ten round trips, and it must not punish the turn the grammar already allows.
         var budget = new AssistantReadBudget(_budgets.MaxReadToolCalls);
         var run = new PlanRun();
@@ -91,7 +91,7 @@ public sealed partial class AssistantOrchestrator
             // entry, so it is not reported as a failed source.
             if (!budget.TryCharge(step.Tool))
             {
-                continue; // A2 over: that question is simply not investigated further, and says so.
+                continue; // Over budget: that question is simply not investigated further, and says so.
             }
             // One step failing (a dependency, a bad id) must not erase the others: report what respected authority found, and say what could not.
             try
