@@ -386,10 +386,10 @@ public sealed partial class AssistantOrchestrator
 
     private sealed class PlanRun
     {
-        public PririVel.Domain.Tenancy.AccountingAttentionOverview Attention { get; set; }
+        public AccountingAttentionOverview Attention { get; set; }
 
         /// <summary>The attention items the last attention step found, read by a chained readiness step.</summary>
-        public IReadOnlyList<PririVel.Domain.Tenancy.AccountingAttentionItem>? PreviousClients { get; set; }
+        public IReadOnlyList<AccountingAttentionItem>? PreviousClients { get; set; }
     }
 
     private sealed record StepOutcome(
