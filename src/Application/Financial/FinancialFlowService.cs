@@ -64,7 +64,7 @@ public sealed class FinancialFlowService : IFinancialFlowService
     {
         ValidateRequest(request);
 
-        var fromSideRequest = new CreateFinancialTransactionRequest
+        var tx = new CreateFinancialTransactionRequest
         {
             TenantId = request.TenantId.Trim(),
             OccurredAtUtc = request.OccurredAtUtc,
@@ -97,7 +97,7 @@ public sealed class FinancialFlowService : IFinancialFlowService
             ]
         };
 
-        return _writer.CreateAsync(fromSideRequest, ct);
+        return _writer.CreateAsync(tx, ct);
     }
 
     public Task<CreateFinancialTransactionResult> RecordCreditCardPaymentAsync(

@@ -88,28 +88,28 @@ public sealed class InvoicePaymentMatchService : IInvoicePaymentMatchService
         }
 
         var hasManualRange = from.HasValue || to.HasValue;
-        DateTime from07;
-        DateTime to07;
+        DateTime searchFrom;
+        DateTime searchTo;
 
         if (hasManualRange)
         {
             // A single bound gives a one-day range, e.g. only from = 3 March searches 3 March to 3
             // March. Both bounds are cut to the date, so any time of day is dropped.
-            from07 = (from ?? to!.Value).Date;
-            to07 = (to ?? from!.Value).Date;
+            searchFrom = (from ?? to!.Value).Date;
+            searchTo = (to ?? from!.Value).Date;
         }
         else
         {
             // The default window is two days either side of the due date, e.g. due 10 March
             // searches 8 to 12 March.
-            from07 = dueDate.Value.AddDays(-2);
-            to07 = dueDate.Value.AddDays(2);
+            searchFrom = dueDate.Value.AddDays(-2);
+            searchTo = dueDate.Value.AddDays(2);
         }
 
         // With no amount, or a non-positive one, the exact-amount searches are skipped and only
         // the broad fallback runs.
         List<PaymentMatchCandidate> candidates = expectedAmount.HasValue && expectedAmount.Value > 0
-            ? (await _lines.ListPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount.Value, from07, to07, ct)).ToList()
+            ? (await _lines.ListPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount.Value, searchFrom, searchTo, ct)).ToList()
             : new List<PaymentMatchCandidate>();
 
         string matchScope = hasManualRange ? "manual_range" : "window";
@@ -119,9 +119,9 @@ public sealed class InvoicePaymentMatchService : IInvoicePaymentMatchService
         if (candidates.Count == 0 && !hasManualRange && expectedAmount.HasValue && expectedAmount.Value > 0)
         {
             // Ventana ampliada (p. ej. ±33 días) con la misma política de importe; no se amplía el criterio de importe.
-            from07 = dueDate.Value.AddDays(-33);
-            to07 = dueDate.Value.AddDays(33);
-            candidates = (await _lines.ListPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount.Value, from07, to07, ct)).ToList();
+            searchFrom = dueDate.Value.AddDays(-33);
+            searchTo = dueDate.Value.AddDays(33);
+            candidates = (await _lines.ListPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount.Value, searchFrom, searchTo, ct)).ToList();
             matchScope = "proximity_window";
         }
 
@@ -129,13 +129,13 @@ public sealed class InvoicePaymentMatchService : IInvoicePaymentMatchService
         {
             // Si no hay coincidencias por regla exacta, inclúyelas como candidatos sugeridos.
             // El frontend puede mostrarlos, revisarlos y confirmar uno si el importe/fecha son correctos.
-            (from07, to07) = hasManualRange
-                ? (from07, to07)
+            (searchFrom, searchTo) = hasManualRange
+                ? (searchFrom, searchTo)
                 : (dueDate.Value.AddDays(-33), dueDate.Value.AddDays(33));
             matchScope = hasManualRange ? "manual_range" : "proximity_window";
             // The last fallback drops the exact-amount rule and lists any movement in the range. A
             // missing amount is passed as 0, so scoring has to rank these candidates.
-            candidates = (await _lines.ListAllPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount ?? 0m, from07, to07, ct)).ToList();
+            candidates = (await _lines.ListAllPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount ?? 0m, searchFrom, searchTo, ct)).ToList();
         }
 
         if (activeAllocation != null)
