@@ -153,7 +153,7 @@ public sealed class FinancialTransactionWriteService : IFinancialTransactionWrit
                         "duplicate key value violates unique constraint",
                         "ERROR",
                         "ERROR",
-                        "23505",
+                        PostgresErrorCodes.UniqueViolation,
                         string.Empty,
                         string.Empty,
                         0,

@@ -40,7 +40,7 @@ public static class ImageHeaderInspector
         int height = (int)h;
         // The product is taken in long because two valid int sides can overflow int, e.g. 50,000 ×
         // 50,000 = 2.5e9.
-        if ((long)width * height > 25_000_000L)
+        if ((long)width * height > ImageLimits.MaxPngPixels)
             return new ImageInspection(ImageInspectionStatus.ExceedsPixelLimit, width, height,
                 "Imagem excede o limite de pixels suportado.");
 
@@ -118,7 +118,7 @@ public static class ImageHeaderInspector
                 int w = (d[p + 7] << 8) | d[p + 8];
                 // The JPEG limit (120M) is higher than the PNG one (25M); a height or width of 0
                 // skips the check and is returned as Valid.
-                if (h > 0 && w > 0 && (long)w * h > 120_000_000L)
+                if (h > 0 && w > 0 && (long)w * h > ImageLimits.MaxJpegPixels)
                     return new ImageInspection(ImageInspectionStatus.ExceedsPixelLimit, w, h,
                         "Imagem excede o limite de pixels suportado.");
                 return new ImageInspection(ImageInspectionStatus.Valid, w, h);
