@@ -231,7 +231,7 @@ public sealed class EFaturaDocumentMatchingService
 		{
 			var byAtcud = await _documents.ListPersistedByAtcudAsync(
 				tenantId, row.Atcud!, Array.Empty<Guid>(), ct);
-			var known = candidates.Select(d => (Guid?)d.Id).ToHashSet();
+			var known = candidates.Select(d => d.Id).ToHashSet();
 			candidates.AddRange(byAtcud.Where(d => !known.Contains(d.Id)));
 		}
 		// The whole list is ranked, eligible or not. Only the first entry is rebuilt with
