@@ -105,7 +105,7 @@ public sealed class EFaturaQueryService
         CancellationToken ct)
         => _matches.GetActiveByRowsAsync(tenantId, recordIds, ct);
 
-    /// <summary>EFATUR3: documento casado com linha e-fatura. Null se o id não existir no tenant.</summary>
+    /// <summary>Documento casado com linha e-fatura. Null se o id não existir no tenant.</summary>
     public async Task<EFaturaMatchedDocumentSummary?> GetMatchedDocumentSummaryAsync(
         string tenantId,
         Guid documentFileId,
@@ -130,7 +130,7 @@ public sealed class EFaturaQueryService
         };
     }
 
-    /// <summary>Isenção «sem e-fatura» pelo documento casado com a linha e-fatura (EFATUR4).</summary>
+    /// <summary>Isenção «sem e-fatura» pelo documento casado com a linha e-fatura.</summary>
     public async Task<EFaturaSupplierExemption?> CreateSupplierExemptionForDocumentAsync(
         string tenantId,
         Guid documentFileId,
@@ -159,7 +159,7 @@ public sealed class EFaturaQueryService
         }, ct);
     }
 
-    /// <summary>Isenção «documento ausente» pelo emitente da linha sem documento correspondente (EFATUR4).</summary>
+    /// <summary>Isenção «documento ausente» pelo emitente da linha sem documento correspondente.</summary>
     public async Task<EFaturaSupplierExemption?> CreateSupplierExemptionForEFaturaRowAsync(
         string tenantId,
         Guid efaturaImportRowId,
@@ -233,9 +233,9 @@ public sealed record EFaturaRecordDetail(
     EFaturaDocumentMatch? Match,
     EFaturaMatchedDocumentSummary? Document,
     IReadOnlyList<EFaturaRecordBankMovement> BankMovements,
-    /// <summary>No-efatura exemption from the matched document's supplier (EFATUR4).</summary>
+    /// <summary>No-efatura exemption from the matched document's supplier.</summary>
     EFaturaSupplierExemption? DocumentExemption,
-    /// <summary>Open supplier request for «falta de documento» (EFATUR5).</summary>
+    /// <summary>Open supplier request for «falta de documento».</summary>
     EFaturaDocumentRequest? OpenRequest);
 
 /// <summary>
