@@ -139,21 +139,21 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
                 break;
             }
 
-            foreach (var content in lines)
+            foreach (var listedLine in lines)
             {
                 // Cancellation is checked once per line, before any unit-of-work transaction for
                 // that line is begun, so a cancelled run never leaves a half-written line open.
                 ct.ThrowIfCancellationRequested();
                 result.EvaluatedLines++;
 
-                if (!content.Id.HasValue || content.Id.Value == Guid.Empty)
+                if (!listedLine.Id.HasValue || listedLine.Id.Value == Guid.Empty)
                 {
                     result.SkippedNonPostableLines++;
                     result.SkippedLines++;
                     continue;
                 }
 
-                if (content.FinancialTransactionId.HasValue && content.FinancialTransactionId.Value != Guid.Empty)
+                if (listedLine.FinancialTransactionId.HasValue && listedLine.FinancialTransactionId.Value != Guid.Empty)
                 {
                     result.SkippedAlreadyLinkedLines++;
                     result.SkippedLines++;
@@ -163,18 +163,18 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
                 // Lines flagged as any kind of statement duplicate, or excluded from analytics,
                 // never reach the ledger. This is the cheap pre-check on the unlocked copy and is
                 // repeated after the lock.
-                if (content.DuplicateStatus is BankStatementDuplicateStatus.StrongDuplicateSkipped
+                if (listedLine.DuplicateStatus is BankStatementDuplicateStatus.StrongDuplicateSkipped
                     or BankStatementDuplicateStatus.SuspectedDuplicate
                     or BankStatementDuplicateStatus.ConfirmedDuplicate
                     or BankStatementDuplicateStatus.InactiveDuplicate
-                    || content.ExcludedFromAnalytics)
+                    || listedLine.ExcludedFromAnalytics)
                 {
                     result.SkippedDuplicateLines++;
                     result.SkippedLines++;
                     continue;
                 }
 
-                if (!content.Amount.HasValue || content.Amount.Value == decimal.Zero)
+                if (!listedLine.Amount.HasValue || listedLine.Amount.Value == decimal.Zero)
                 {
                     result.SkippedNonPostableLines++;
                     result.SkippedLines++;
@@ -195,7 +195,7 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
                     // The line is re-read under lock and every earlier skip check is repeated on
                     // this copy. The paged list may be stale if another request linked or flagged
                     // the line meanwhile, and only the locked copy decides.
-                    var line = await _imports.GetLineForUpdateAsync(tenantId, request.ImportId, content.Id.Value, ct);
+                    var line = await _imports.GetLineForUpdateAsync(tenantId, request.ImportId, listedLine.Id.Value, ct);
                     if (line == null || !line.Id.HasValue || line.Id.Value == Guid.Empty)
                     {
                         if (ownsTransaction)
@@ -972,9 +972,9 @@ public sealed class BankStatementFinancialPostingService : IBankStatementFinanci
 
         // Only incomplete lines may be deleted: those with no date at all, or with a missing or
         // zero amount. A complete line is refused.
-        var hasMissingNonDateFields = line.AmountDate == null && line.MovDate == null;
+        var hasMissingDate = line.AmountDate == null && line.MovDate == null;
         var hasMissingAmount = line.Amount == null || line.Amount.Value == decimal.Zero;
-        if (!hasMissingNonDateFields && !hasMissingAmount)
+        if (!hasMissingDate && !hasMissingAmount)
         {
             return new BankStatementLineDeleteResult
             {

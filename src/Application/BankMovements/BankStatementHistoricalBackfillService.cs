@@ -396,8 +396,8 @@ public sealed class BankStatementHistoricalBackfillService : IBankStatementHisto
             classification.Version,
             StringComparison.OrdinalIgnoreCase);
         var existingConfidence = line.AiConfidence ?? -1m;
-        var escreverConfidenceChanged = Math.Abs(existingConfidence - classification.Confidence) >= 0.0001m;
+        var confidenceChanged = Math.Abs(existingConfidence - classification.Confidence) >= 0.0001m;
 
-        return natureChanged || categoryChanged || sourceChanged || versionChanged || escreverConfidenceChanged;
+        return natureChanged || categoryChanged || sourceChanged || versionChanged || confidenceChanged;
     }
 }

@@ -13,11 +13,11 @@ public sealed class BankStatementOperationTypeResolver : IBankStatementOperation
     /// </summary>
     public string ResolveOperationType(string description, string? origin = null, string? movType = null)
     {
-        var nd = BankStatementDescriptionNormalizer.NormalizeForComparison(description) ?? string.Empty;
-        var no = BankStatementDescriptionNormalizer.NormalizeForComparison(origin) ?? string.Empty;
+        var normalizedDescription = BankStatementDescriptionNormalizer.NormalizeForComparison(description) ?? string.Empty;
+        var normalizedOrigin = BankStatementDescriptionNormalizer.NormalizeForComparison(origin) ?? string.Empty;
         // The description and the origin are matched as a single string, so a keyword in either
         // field can decide the type. If both are empty, the result is "unknown".
-        var text = string.Join(' ', nd, no).Trim();
+        var text = string.Join(' ', normalizedDescription, normalizedOrigin).Trim();
 
         if (StartsWith(text, "devol compra"))
             return "refund";

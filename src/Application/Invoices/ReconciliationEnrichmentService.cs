@@ -617,7 +617,7 @@ public sealed class ReconciliationEnrichmentService : IReconciliationEnrichmentS
             version = RuleVersion,
         });
 
-        var existingDecision = BuildDecision(
+        var appliedDecision = BuildDecision(
             "movement_category",
             DocumentEntityType.document_line.ToString(),
             movement.Id.Value,
@@ -677,8 +677,8 @@ public sealed class ReconciliationEnrichmentService : IReconciliationEnrichmentS
             }
         }
 
-        result = result.WithDecision(existingDecision);
-        await RecordEventAsync(tenantId, userId, movement.Id.Value, invoice.Id, existingDecision, "invoice_file", invoice.Id, null, ct);
+        result = result.WithDecision(appliedDecision);
+        await RecordEventAsync(tenantId, userId, movement.Id.Value, invoice.Id, appliedDecision, "invoice_file", invoice.Id, null, ct);
         result.AppliedCount++;
         return result;
     }
