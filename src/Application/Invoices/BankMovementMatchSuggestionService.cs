@@ -105,8 +105,8 @@ public sealed class BankMovementMatchSuggestionService : IBankMovementMatchSugge
 
         // Candidates come from a window of 33 days on each side, 67 calendar days in all; e.g. a
         // movement on 10 March searches 6 February to 12 April.
-        DateTime fromDate = relevantDate.Value.AddDays(-33);
-        DateTime toDate = relevantDate.Value.AddDays(33);
+        DateTime fromDate = relevantDate.Value.AddDays(-ReconciliationCandidateScorePolicy.CandidateSearchMaxDateDistanceDays);
+        DateTime toDate = relevantDate.Value.AddDays(ReconciliationCandidateScorePolicy.CandidateSearchMaxDateDistanceDays);
         IReadOnlyList<InvoiceFile> invoices = await listCandidateInvoicesAsync(fromDate, toDate)
             .ConfigureAwait(false);
         if (invoices.Count == 0)

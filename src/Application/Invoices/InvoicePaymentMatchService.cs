@@ -119,8 +119,8 @@ public sealed class InvoicePaymentMatchService : IInvoicePaymentMatchService
         if (candidates.Count == 0 && !hasManualRange && expectedAmount.HasValue && expectedAmount.Value > 0)
         {
             // Ventana ampliada (p. ej. ±33 días) con la misma política de importe; no se amplía el criterio de importe.
-            searchFrom = dueDate.Value.AddDays(-33);
-            searchTo = dueDate.Value.AddDays(33);
+            searchFrom = dueDate.Value.AddDays(-ReconciliationCandidateScorePolicy.CandidateSearchMaxDateDistanceDays);
+            searchTo = dueDate.Value.AddDays(ReconciliationCandidateScorePolicy.CandidateSearchMaxDateDistanceDays);
             candidates = (await _lines.ListPaymentCandidatesAsync(tenantId, userId, invoiceId, expectedAmount.Value, searchFrom, searchTo, ct)).ToList();
             matchScope = "proximity_window";
         }
@@ -131,7 +131,7 @@ public sealed class InvoicePaymentMatchService : IInvoicePaymentMatchService
             // El frontend puede mostrarlos, revisarlos y confirmar uno si el importe/fecha son correctos.
             (searchFrom, searchTo) = hasManualRange
                 ? (searchFrom, searchTo)
-                : (dueDate.Value.AddDays(-33), dueDate.Value.AddDays(33));
+                : (dueDate.Value.AddDays(-ReconciliationCandidateScorePolicy.CandidateSearchMaxDateDistanceDays), dueDate.Value.AddDays(ReconciliationCandidateScorePolicy.CandidateSearchMaxDateDistanceDays));
             matchScope = hasManualRange ? "manual_range" : "proximity_window";
             // The last fallback drops the exact-amount rule and lists any movement in the range. A
             // missing amount is passed as 0, so scoring has to rank these candidates.
