@@ -338,8 +338,7 @@ public sealed class BankStatementCounterpartyResolver : IBankStatementCounterpar
             source = StripPrefix(source, "pag serv");
             source = RegexReplace(source, @"\bapp\s+\d+\b", " ");
             source = RemoveTrailingNumbers(source);
-            source = FirstMeaningfulSegment(source);
-            return source;
+            return FirstMeaningfulSegment(source);
         }
 
         if (string.Equals(operationType, "government_payment", StringComparison.OrdinalIgnoreCase))

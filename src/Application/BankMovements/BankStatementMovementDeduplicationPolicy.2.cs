@@ -251,8 +251,7 @@ internal static class BankStatementMovementDeduplicationPolicy
         // With no JSON reference, the normalized description becomes the "reference", so two lines
         // with equal descriptions and balances count as a reference match. Descriptions over 128
         // characters are replaced by origin.
-        var normalizedDescription = NormalizeToken(description is { Length: <= 128 } ? description : origin);
-        return normalizedDescription;
+        return NormalizeToken(description is { Length: <= 128 } ? description : origin);
     }
 
     internal static string NormalizeCurrency(string? raw)
