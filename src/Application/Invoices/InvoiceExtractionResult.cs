@@ -3,7 +3,7 @@ using PririVel.Domain.Metering;
 namespace PririVel.Application.Invoices;
 
 /// <summary>
-/// Resultado de extracción de datos de una factura. ExtractedJson: JSON serializado (p. ej. resultado de Gemini). Usage: snapshot opcional para medición (plan 11.4.3).
+/// Resultado de extracción de datos de una factura. ExtractedJson: JSON serializado (p. ej. resultado de Gemini). Usage: snapshot opcional para medición.
 /// </summary>
 public sealed class InvoiceExtractionResult
 {
