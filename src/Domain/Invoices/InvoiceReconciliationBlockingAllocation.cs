@@ -1,10 +1,3 @@
-using Dapper;
-using Microsoft.Extensions.Logging;
-#pragma warning disable CA1031
-using PririVel.Domain.BankMovements;
-using PririVel.Domain.Exports;
-#pragma warning restore CA1031
-
 namespace PririVel.Domain.Invoices;
 
 /// <summary>
