@@ -205,20 +205,20 @@ public sealed class GoogleDriveService : IGoogleDriveFileService
 	{
 		// Always prefer the single app-owned root created by this library.
 		var ownedRootFilter = $"appProperties has {{ key='owner' and value='{AppOwnerPropertyValue}' }} and trashed = false";
-		var req2 = drive.Files.List();
-		req2.Q = ownedRootFilter;
-		req2.Fields = "files(id,name,mimeType,createdTime)";
-		req2.PageSize = 10;
+		var ownedRootRequest = drive.Files.List();
+		ownedRootRequest.Q = ownedRootFilter;
+		ownedRootRequest.Fields = "files(id,name,mimeType,createdTime)";
+		ownedRootRequest.PageSize = 10;
 		// Oldest first, so if several tagged roots exist the first one created always wins.
-		req2.OrderBy = "createdTime asc";
-		req2.Spaces = "drive";
-		req2.Corpora = "user";
-		req2.IncludeItemsFromAllDrives = false;
-		req2.SupportsAllDrives = false;
-		var resp2 = await req2.ExecuteAsync(ct);
+		ownedRootRequest.OrderBy = "createdTime asc";
+		ownedRootRequest.Spaces = "drive";
+		ownedRootRequest.Corpora = "user";
+		ownedRootRequest.IncludeItemsFromAllDrives = false;
+		ownedRootRequest.SupportsAllDrives = false;
+		var ownedRootResponse = await ownedRootRequest.ExecuteAsync(ct);
 		// Trashed roots are filtered out by the query, so a trashed tagged folder is not
 		// returned.
-		var owned = resp2.Files?.FirstOrDefault(f => string.Equals(f.MimeType, FolderMimeType, StringComparison.OrdinalIgnoreCase));
+		var owned = ownedRootResponse.Files?.FirstOrDefault(f => string.Equals(f.MimeType, FolderMimeType, StringComparison.OrdinalIgnoreCase));
 		if (!string.IsNullOrEmpty(owned?.Id))
 		{
 			return owned.Id;

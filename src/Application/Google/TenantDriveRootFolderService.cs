@@ -34,11 +34,11 @@ public sealed class TenantDriveRootFolderService : ITenantDriveRootFolderService
         string userId,
         CancellationToken ct)
     {
-        var tenant = await _tenantConnections.GetEnabledAsync(tenantId, userId, ct)
+        var connection = await _tenantConnections.GetEnabledAsync(tenantId, userId, ct)
             ?? throw new InvalidOperationException(
                 $"Drive connection not found for tenant={tenantId} user={userId}.");
 
-        return await ResolveTenantRootFolderIdAsync(drive, tenant, ct);
+        return await ResolveTenantRootFolderIdAsync(drive, connection, ct);
     }
 
     /// <summary>

@@ -292,10 +292,10 @@ public class AccountingAssistantActionService
 
         // From here on payload is known valid and matching, so its type and client are used
         // instead of anything from the caller.
-        var tags1 = new KeyValuePair<string, object?>("action_type", payload.Type.ToString());
+        var tags = new KeyValuePair<string, object?>("action_type", payload.Type.ToString());
         // Counted as confirmed before the access re-check, so a confirmed action can still end as
         // Unauthorized.
-        AssistantMetrics.ActionConfirmed.Add(1, tags1);
+        AssistantMetrics.ActionConfirmed.Add(1, tags);
 
         // INVARIANT-SEMI-18: the actor's CURRENT access and capability
         // over THIS client is re-checked at confirmation time,
@@ -304,7 +304,7 @@ public class AccountingAssistantActionService
             accountingTenantId, payload.Client, actorUserId, CapabilityFor(payload.Type), ct);
         if (access == null)
         {
-            AssistantMetrics.ActionRevalidationFailed.Add(1, tags1);
+            AssistantMetrics.ActionRevalidationFailed.Add(1, tags);
             _logger?.LogWarning(
                 "Assistant action {ActionType} denied at confirmation (access no longer valid) correlation={ActionId}.",
                 payload.Type, payload.ActionId);
@@ -320,36 +320,36 @@ public class AccountingAssistantActionService
                 ? await ExecuteRemindersAsync(accountingTenantId, actorUserId, payload, baseUrl, ct)
                 : await ExecuteReprocessAsync(payload, ct);
 
-            var status2 = Summarize(items);
-            switch (status2)
+            var outcome = Summarize(items);
+            switch (outcome)
             {
                 case AssistantActionStatus.Succeeded:
                 case AssistantActionStatus.PartiallySucceeded:
-                    AssistantMetrics.ActionSucceeded.Add(1, tags1);
+                    AssistantMetrics.ActionSucceeded.Add(1, tags);
                     break;
                 case AssistantActionStatus.Skipped:
                 case AssistantActionStatus.Stale:
-                    AssistantMetrics.ActionSkipped.Add(1, tags1);
+                    AssistantMetrics.ActionSkipped.Add(1, tags);
                     break;
                 default:
-                    AssistantMetrics.ActionFailed.Add(1, tags1);
+                    AssistantMetrics.ActionFailed.Add(1, tags);
                     break;
             }
 
             _logger?.LogInformation(
                 "Assistant action {ActionType} {Outcome} actor={ActorUserId} firm={AccountingTenantId} client={ClientTenantId} correlation={ActionId} items={Succeeded}/{Skipped}/{Failed}",
-                payload.Type, status2, actorUserId, accountingTenantId, payload.Client, payload.ActionId,
+                payload.Type, outcome, actorUserId, accountingTenantId, payload.Client, payload.ActionId,
                 items.Count(i => i.Status == AssistantActionItemStatus.Succeeded),
                 items.Count(i => i.Status == AssistantActionItemStatus.Skipped),
                 items.Count(i => i.Status == AssistantActionItemStatus.Failed));
-            return new AssistantActionExecutionResult(payload.ActionId, payload.Type, status2, items);
+            return new AssistantActionExecutionResult(payload.ActionId, payload.Type, outcome, items);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogError(ex,
                 "Assistant action {ActionType} failed unexpectedly correlation={ActionId}.",
                 payload.Type, payload.ActionId);
-            AssistantMetrics.ActionFailed.Add(1, tags1);
+            AssistantMetrics.ActionFailed.Add(1, tags);
             return new AssistantActionExecutionResult(
                 payload.ActionId, payload.Type, AssistantActionStatus.Failed,
                 payload.Targets.Select(t => new AssistantActionItemResult(

@@ -66,16 +66,16 @@ public static class AccountingKnowledgeApplicabilityPolicy
     {
         // Jurisdiction is pinned again here, ignoring case, even though callers should already
         // have filtered by it.
-        var sameClient = candidates.Where(r =>
+        var sameJurisdiction = candidates.Where(r =>
             string.Equals(r.Jurisdiction, query.Jurisdiction, StringComparison.OrdinalIgnoreCase)).ToList();
 
-        if (sameClient.Count == 0)
+        if (sameJurisdiction.Count == 0)
         {
             return KnowledgeLookupResult.Insufficient(KnowledgeLookupReason.NoRuleFound);
         }
 
         // AsOf is the only date the policy consults.
-        var inForce = sameClient.Where(r => r.IsInForceOn(query.AsOf!)).ToList();
+        var inForce = sameJurisdiction.Where(r => r.IsInForceOn(query.AsOf!)).ToList();
 
         if (inForce.Count == 0)
         {
