@@ -77,7 +77,6 @@ public sealed class AccountingClientNotificationService
                 .Where(member => member.Member.Role is TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager)
                 .Select(member => member.Email)
                 .Where(email => !string.IsNullOrWhiteSpace(email))
-                .Select(email => email)
                 .Distinct(StringComparer.OrdinalIgnoreCase)
                 .ToList();
             // With nobody to mail, the tenants are never loaded and nothing is logged.

@@ -308,7 +308,6 @@ public sealed class AccountingDocumentRequestReminderService
             .Where(member => member.Member.Role is TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager)
             .Select(member => member.Email)
             .Where(email => !string.IsNullOrWhiteSpace(email))
-            .Select(email => email)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
