@@ -209,10 +209,6 @@ public sealed class TenantService
 		// Business rules: self-employed cannot change company name or business name.
 		var companyNameToPersist = tenant.EntityType == TenantEntityType.SelfEmployed ? tenant.CompanyName : companyName;
 		var businessNameToPersist = tenant.EntityType == TenantEntityType.SelfEmployed ? tenant.BusinessName : businessName;
-		var addressToPersist = address;
-		var postalCodeToPersist = postalCode;
-		var cityToPersist = city;
-		var countryCodeToPersist = countryCode;
 
 		// Self-employed cannot change software certification fields.
 		var softwareCertificationNumberToPersist = tenant.EntityType == TenantEntityType.SelfEmployed ? tenant.SoftwareCertificationNumber : softwareCertificationNumber;
@@ -237,10 +233,10 @@ public sealed class TenantService
 			normalizedNif,
 			companyNameToPersist,
 			businessNameToPersist,
-			addressToPersist,
-			postalCodeToPersist,
-			cityToPersist,
-			countryCodeToPersist,
+			address,
+			postalCode,
+			city,
+			countryCode,
 			softwareCertificationNumberToPersist,
 			softwareIdToPersist,
 			softwareVersionToPersist,
