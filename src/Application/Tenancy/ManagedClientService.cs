@@ -148,7 +148,7 @@ public sealed class ManagedClientService
             return relationship;
         }
         catch (PostgresException pg) when (
-            pg.SqlState == "23505"
+            pg.SqlState == PostgresErrorCodes.UniqueViolation
             && string.Equals(
                 pg.ConstraintName,
                 "ux_accounting_relationships_one_open_per_client",
