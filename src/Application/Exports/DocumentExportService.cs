@@ -100,7 +100,7 @@ public sealed class DocumentExportService(
         var freshness=TimeSpan.FromSeconds(_options.CapabilityFreshnessSeconds);
         // Checked before anything is written so no batch is recorded when no worker with this
         // capability has reported within the freshness window.
-        if(!await capabilities.IsAvailableAsync("create_zip_documents",1,freshness,ct))
+        if(!await capabilities.IsAvailableAsync("create_zip_documents",CreateZipDocumentsProcessor.PayloadVersion,freshness,ct))
             return new(DocumentExportRequestStatus.ProcessingUnavailable);
         var sources=await exports.ListSourcesAsync(clientTenantId,ids,ct);
         // Fewer sources than distinct ids means some ids are unknown for this client tenant, so
@@ -123,7 +123,7 @@ public sealed class DocumentExportService(
             var (batchId,created)=await exports.CreateBatchAsync(batch,items,requestKey,ct);
             // MaxAttempts is clamped to at least 1, so a zero or negative setting still allows one
             // attempt.
-            if(created)await jobs.EnqueueAsync(new(clientTenantId,"create_zip_documents",1,batchId,actorUserId,Math.Max(1,_options.MaxAttempts)),ct);
+            if(created)await jobs.EnqueueAsync(new(clientTenantId,"create_zip_documents",CreateZipDocumentsProcessor.PayloadVersion,batchId,actorUserId,Math.Max(1,_options.MaxAttempts)),ct);
             await uow.CommitAsync(ct);
             // A reused batch reports AlreadyInProgress only for the "new_documents" mode; a
             // selected-documents request with a matching key reports Created with the existing

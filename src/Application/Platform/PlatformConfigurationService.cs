@@ -29,7 +29,7 @@ public class PlatformConfigurationService
 				p.PriceAmount,
 				p.Currency)).ToList(),
 			true,
-			10000);
+			PlatformFirmService.MaxPoolGrantPerCall);
 	}
 
 }

@@ -64,7 +64,7 @@ public class AccountingAssistantActionService
 
     private int TargetCap(AssistantActionType type)
         => type == AssistantActionType.SendDocumentReminder
-            ? Math.Min(_budgets.MaxActionTargets, 10) // never unbounded
+            ? Math.Min(_budgets.MaxActionTargets, AccountingBatchLimits.MaxReminderItems) // never unbounded
             : _budgets.MaxActionTargets;
 
     /// <summary>

@@ -90,7 +90,7 @@ public sealed class AccountingDocumentRequestReminderService
             throw new ArgumentException("At least one item is required.", nameof(items));
         }
 
-        if (items.Count > 10)
+        if (items.Count > AccountingBatchLimits.MaxReminderItems)
         {
             throw new ArgumentException(
                 "A reminder batch accepts at most 10 items.",

@@ -95,7 +95,7 @@ public sealed class AccountingRelationshipCapabilityService
         string actorUserId, string accountingTenantId, string targetUserId,
         IReadOnlyList<string> relationshipIds, CancellationToken ct)
     {
-        var ids = NormalizeBatchIds(relationshipIds, maxItems: 50);
+        var ids = NormalizeBatchIds(relationshipIds, maxItems: AccountingBatchLimits.MaxItems);
         // Checked after the ids are normalized, so an invalid list is reported before a
         // self-assignment.
         if (string.Equals(actorUserId, targetUserId, StringComparison.Ordinal))
@@ -147,7 +147,7 @@ public sealed class AccountingRelationshipCapabilityService
         string actorUserId, string accountingTenantId, string targetUserId,
         IReadOnlyList<string> relationshipIds, CancellationToken ct)
     {
-        var ids = NormalizeBatchIds(relationshipIds, maxItems: 50);
+        var ids = NormalizeBatchIds(relationshipIds, maxItems: AccountingBatchLimits.MaxItems);
         await RequireFirmAdminAsync(actorUserId, accountingTenantId, ct);
         var active = await LoadActiveRelationshipsAsync(accountingTenantId, actorUserId, ct);
         // Only the relationship ids matter here: any grant row, whatever its bits, counts as

@@ -148,6 +148,6 @@ public static class ClientDocumentEvidencePolicy
 
         // At most 160 characters: longer text keeps 159, drops trailing space and adds an
         // ellipsis. For example, 200 characters become 159 or fewer plus "…".
-        return collapsed.Length <= 160 ? collapsed : collapsed[..159].TrimEnd() + "…";
+        return collapsed.Length <= AccountingClientDocumentSearchService.MaxExcerptLength ? collapsed : collapsed[..159].TrimEnd() + "…";
     }
 }
