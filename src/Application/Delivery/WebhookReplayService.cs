@@ -5,16 +5,15 @@ using PririVel.Domain.Delivery;
 namespace PririVel.Application.Delivery;
 
 /// <summary>
-/// Handles replay eligibility enforcement and batch orchestration
-/// for RF-12-185, RF-12-186, and RF-12-187.
+/// Handles replay eligibility enforcement and batch orchestration.
 ///
 /// Replay eligibility rules (enforced server-side, in order):
 ///   1. Feature gate — plan/trial must allow webhook access.
 ///   2. Has-been-delivered — the message must have a first success timestamp.
 ///   3. No-prior-use — replay_used must be false (one use per message, non-negotiable).
-///   4. Window — 7 days from first_success_at (RF-12-185).
+///   4. Window — 7 days from first_success_at.
 ///
-/// Batch replay rules (RF-12-186):
+/// Batch replay rules:
 ///   - Each eligible event is replayed at most once (same replay_used constraint).
 ///   - Dry-run (preview) returns the eligible set with block reasons for ineligible ones.
 /// </summary>

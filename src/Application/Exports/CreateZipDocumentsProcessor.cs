@@ -14,7 +14,7 @@ using Microsoft.Extensions.Options;
 namespace PririVel.Application.Exports;
 
 /// <summary>
-/// Builds the selection ZIP in the background (RF-004 stages D and E): resolve each PDF
+/// Builds the selection ZIP in the background: resolve each PDF
 /// without per-file publication, stream entries into a lease-specific artifact, publish
 /// atomically, and close exactly once. Never retries a publish whose lease was lost.
 /// </summary>

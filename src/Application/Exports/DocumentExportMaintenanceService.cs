@@ -5,7 +5,7 @@ using PririVel.Abstractions.Persistence;
 namespace PririVel.Application.Exports;
 
 /// <summary>
-/// Keeps document-export storage honest (RF-004 stages E and G): a ready batch that can no
+/// Keeps document-export storage honest: a ready batch that can no
 /// longer be downloaded closes as failed, an artifact past its retention window is deleted.
 /// Reconciliation runs before expiry so a dead-lettered prepare job cannot strand a batch.
 /// </summary>

@@ -297,7 +297,7 @@ public class AccountingAssistantActionService
         // Unauthorized.
         AssistantMetrics.ActionConfirmed.Add(1, tags);
 
-        // INVARIANT-SEMI-18: the actor's CURRENT access and capability
+        // The actor's CURRENT access and capability
         // over THIS client is re-checked at confirmation time,
         // independently — signature proves authorship, not standing.
         var access = await _portfolio.GetActiveClientAsync(
@@ -367,7 +367,7 @@ public class AccountingAssistantActionService
         && string.Equals(payload.Firm, accountingTenantId, StringComparison.Ordinal);
 
     /// <summary>
-    /// Reminders are SEQUENTIAL by construction (INVARIANT-AUD-32):
+    /// Reminders are SEQUENTIAL by construction:
     /// <see cref="AccountingDocumentRequestReminderService.SendBatchAsync"/>
     /// loads the signed requests and calls the per-request send one at
     /// a time. No fan-out path reaches mail here.

@@ -70,7 +70,7 @@ public sealed class AccountingDocumentRequestReminderService
     }
 
     /// <summary>
-    /// §3.17 batch. Each distinct item runs the SAME single-item core that
+    /// Batch. Each distinct item runs the SAME single-item core that
     /// `SendAsync` uses (authorization → atomic claim → deliver →
     /// release-on-failure), authorized per item against the caller's
     /// `accountingTenantId`. Returns one result per distinct item; a per-item

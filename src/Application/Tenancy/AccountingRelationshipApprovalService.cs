@@ -4,7 +4,7 @@ using PririVel.Domain.Tenancy;
 namespace PririVel.Application.Tenancy;
 
 /// <summary>
-/// Drives the discovery → approval flow of an accounting relationship (#54): a client tenant's
+/// Drives the discovery → approval flow of an accounting relationship: a client tenant's
 /// managers list relationships awaiting their approval, and approve or reject them. The
 /// authorization is from the client's side — only those who manage the client tenant can act.
 /// </summary>
@@ -31,7 +31,7 @@ public sealed class AccountingRelationshipApprovalService
         ITenantRepository tenants,
         IAccountingRelationshipRepository relationships,
         IAccountingFirmCapacityGuard firmCapacity,
-        // Optional, for the verified-firm badge on the discovery lists (#57) — null leaves the
+        // Optional, for the verified-firm badge on the discovery lists — null leaves the
         // badge off (never falsely asserted).
         IAccountingFirmVerificationRepository? verification = null,
         IAccountingSponsorshipRepository? sponsorships = null)
@@ -50,7 +50,7 @@ public sealed class AccountingRelationshipApprovalService
         => _relationships.ListPendingForApproverAsync(userId, ct);
 
     /// <summary>The active relationships a client tenant has with its accounting firms; visible only
-    /// to the client tenant's managers (#79).</summary>
+    /// to the client tenant's managers.</summary>
     public async Task<IReadOnlyList<AccountingRelationship>> ListActiveForClientAsync(
         string clientTenantId, string actorUserId, CancellationToken ct)
     {
@@ -62,8 +62,8 @@ public sealed class AccountingRelationshipApprovalService
         return await _relationships.ListActiveForClientAsync(clientTenantId, ct);
     }
 
-    /// <summary>Pending relationships plus the requesting firm's identity (#55): the relationship ids
-    /// are random, so the firm's name/NIF — and whether it's verified (#57) — are how a client
+    /// <summary>Pending relationships plus the requesting firm's identity: the relationship ids
+    /// are random, so the firm's name/NIF — and whether it's verified — are how a client
     /// recognises the firm before approving.</summary>
     public async Task<IReadOnlyList<AccountingRelationshipDetail>> ListPendingDetailsForApproverAsync(
         string userId, CancellationToken ct)
@@ -74,7 +74,7 @@ public sealed class AccountingRelationshipApprovalService
         return await WithFirmIdentityAsync(pending, ct);
     }
 
-    /// <summary>Active relationships plus the firm's identity (#56).</summary>
+    /// <summary>Active relationships plus the firm's identity.</summary>
     public async Task<IReadOnlyList<AccountingRelationshipDetail>> ListActiveDetailsForClientAsync(
         string clientTenantId, string actorUserId, CancellationToken ct)
     {
@@ -135,7 +135,7 @@ public sealed class AccountingRelationshipApprovalService
 
     /// <summary>The client's manager grants (or revokes) delegated client-user management for an
     /// active relationship: <see cref="AccountingCapability.ClientUserManagement"/> is set as the
-    /// client-granted capability of the relationship (#62, invariant AC-7).</summary>
+    /// client-granted capability of the relationship.</summary>
     public async Task SetClientUserManagementGrantAsync(
         string relationshipId, string clientTenantId, string actorUserId, bool grant, CancellationToken ct)
     {
@@ -155,7 +155,7 @@ public sealed class AccountingRelationshipApprovalService
     }
 
     /// <summary>Ends an authorized accounting relationship: the client's manager revokes an active
-    /// relationship (#67) and, in the same transaction, ends its open sponsorships. Idempotent —
+    /// relationship and, in the same transaction, ends its open sponsorships. Idempotent —
     /// an already-revoked relationship returns without error.</summary>
     public async Task RevokeAsync(string relationshipId, string clientTenantId, string actorUserId, CancellationToken ct)
     {
@@ -175,7 +175,7 @@ public sealed class AccountingRelationshipApprovalService
             throw new InvalidOperationException("Only an active accounting relationship can be ended.");
         // Everything is optimistic against a concurrent client-side transition, reported as
         // "no longer active"; ending the relationship and ending its write sponsorships are one
-        // step — a dead link must never keep a writable sponsorship (#76, invariant AS-4).
+        // step — a dead link must never keep a writable sponsorship.
         if (_sponsorships is null)
             throw new NotSupportedException("Accounting sponsorship lifecycle is not configured.");
         _uow.Begin();
@@ -204,7 +204,7 @@ public sealed class AccountingRelationshipApprovalService
     private async Task<AccountingRelationship> TransitionAsync(
         string relationshipId, string clientTenantId, string actorUserId, AccountingRelationshipStatus newStatus, CancellationToken ct)
     {
-        // AC-3: only the client tenant's managers decide. AC-4: a forbidden caller is rejected
+        // Only the client tenant's managers decide. A forbidden caller is rejected
         // before any UoW transaction begins (`Begin()` is never called).
         var role = await _tenants.GetUserRoleAsync(clientTenantId, actorUserId, ct);
         if (role is not (TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager))
@@ -216,9 +216,9 @@ public sealed class AccountingRelationshipApprovalService
             throw new InvalidOperationException("Only a pending accounting relationship can be approved or rejected.");
 
         // The firm-capacity guard, the status transition and the capability grant are one logical
-        // step: the guard closes the approve-time max-clients TOCTOU (#59) — two simultaneous
+        // step: the guard closes the approve-time max-clients TOCTOU — two simultaneous
         // approvals each seeing N-1 clients and both landing as N+1 — and the grant keeps the
-        // status/capability pair consistent (#76, invariant AS-3).
+        // status/capability pair consistent.
         _uow.Begin();
         try
         {
@@ -235,7 +235,7 @@ public sealed class AccountingRelationshipApprovalService
             // Approval always grants ClientUserManagement; the client can later withdraw it
             // through SetClientUserManagementGrantAsync without the relationship leaving Active.
             if (newStatus == AccountingRelationshipStatus.Active)
-                // AC-10: approval grants the delegated client-user management capability.
+                // Approval grants the delegated client-user management capability.
                 await _relationships.SetClientGrantedCapabilitiesAsync(
                     relationshipId, clientTenantId, AccountingCapability.ClientUserManagement, ct);
             _uow.Commit();
