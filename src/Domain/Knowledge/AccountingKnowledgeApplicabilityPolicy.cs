@@ -1,16 +1,16 @@
 namespace PririVel.Domain.Knowledge;
 
 /// <summary>
-/// Deterministic, side-effect-free rule applicability policy (R-NFSE-219-DOMAIN-001).
+/// Deterministic, side-effect-free rule applicability policy.
 /// </summary>
 /// <remarks>
-/// <para><b>Determinism (SC-219-09 / NFSE-IC-11).</b> The evaluation is a pure
+/// <para><b>Determinism.</b> The evaluation is a pure
 /// function of its inputs: there are no calls to <c>DateTime.UtcNow</c>,
 /// no <c>Random</c>, no I/O, no static mutable state, no service resolution and no
 /// culture-sensitive string comparison. Returned collections are sorted
 /// using ordinal semantics.</para>
 ///
-/// <para><b>Temporal anchor (SC-219-05).</b> The service uses
+/// <para><b>Temporal anchor.</b> The service uses
 /// <see cref="KnowledgeQuery.AsOf"/> and <see cref="AccountingKnowledgeRule.IsInForceOn"/>
 /// as the <i>only</i> temporal source.</para>
 ///
@@ -23,14 +23,14 @@ namespace PririVel.Domain.Knowledge;
 /// <see cref="KnowledgeLookupReason.NoRuleInForce"/> when nothing survives.</description></item>
 /// <item><description>Keywords: when the query carries keywords, keep only the rules
 /// with the largest keyword overlap.</description></item>
-/// <item><description>Overlap detection (AC-309): if two or more rules share the same
+/// <item><description>Overlap detection: if two or more rules share the same
 /// <see cref="AccountingKnowledgeRule.Code"/> (case-insensitive), emit
 /// <see cref="KnowledgeLookupReason.OverlappingVersions"/> outcome with the
 /// conflicting rules.</description></item>
 /// <item><description>Attribute requirements: every mandatory attribute key must
 /// be present and its value in the rule's allowed set. A missing key makes the rule
 /// insufficient, a mismatching value makes it not applicable.</description></item>
-/// <item><description>Exclusivity (AC-211): if more than one applicable rule
+/// <item><description>Exclusivity: if more than one applicable rule
 /// shares an <see cref="AccountingKnowledgeRule.ExclusivityGroup"/>, emit
 /// <see cref="KnowledgeLookupReason.ExclusiveRulesConflict"/> outcome with the
 /// rule codes. If an insufficient rule shares a group with an applicable rule,

@@ -12,7 +12,7 @@ namespace PririVel.Domain.Knowledge;
 /// <see cref="AttributeKey"/> is present in the query.</para>
 ///
 /// <para>When a requirement's attribute is missing from the query the rule
-/// becomes <i>insufficient input</i> — strictly per SC-219-04, the policy never
+/// becomes <i>insufficient input</i> — the policy never
 /// silently assumes a missing value. When any requirement mismatches the query
 /// value, the rule is <i>not applicable</i> for that lookup.</para>
 /// </remarks>

@@ -4,7 +4,7 @@ using System;
 using System.Linq;
 
 /// <summary>
-/// Pure, side-effect-free string rules for the OAuth admin UI (issue #1876): sanitising an
+/// Pure, side-effect-free string rules for the OAuth admin UI: sanitising an
 /// application's free-text display name at admin intake and vetting a redirect URI before it is
 /// rendered as a link. Kept in the shared library so the rules are testable without the web host
 /// and the admin-app call sites agree.
