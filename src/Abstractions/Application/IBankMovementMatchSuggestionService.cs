@@ -10,8 +10,8 @@ namespace PririVel.Abstractions.Application
     /// attributed to (or explicitly associated with) the movement. Suggestions are advisory only:
     /// the service never writes reconciliation rows or mutates movement state.
     ///
-    /// <para><b>Scope (bounded v1):</b> candidates only from an explicit link to the movement
-    /// (<c>movement_id</c> or junction). No cross-tenant, CNPJ-broad, or broken-link (H08) candidate
+    /// <para><b>Scope (bounded):</b> candidates only from an explicit link to the movement
+    /// (<c>movement_id</c> or junction). No cross-tenant, CNPJ-broad, or broken-link candidate
     /// universe. Company scoping comes from the BSM-bound <c>fiscal_companies</c> tuple only — never
     /// per-line extraction JSON.</para>
     ///

@@ -3,7 +3,7 @@ using PririVel.Domain.BankMovements;
 namespace PririVel.Abstractions.Application
 {
     /// <summary>
-    /// Metering port for metered bank-statement service. A/3.3b.
+    /// Metering port for metered bank-statement service.
     ///
     /// Operates against <c>bank_statement_meter_period</c> (migration 092),
     /// distinct from <c>accounting_meter_period</c>, so the two activities
@@ -34,12 +34,12 @@ namespace PririVel.Abstractions.Application
         /// are idempotent. Returns None on success; a denial on cap
         /// break so the action can decide how to unwind.
         ///
-        /// Phase 2 reserves only the upload-level key. The actual
+        /// Reserves only the upload-level key. The actual
         /// lines_used movement lands in the projection step after the
         /// extractor reports how many lines came out of the PDF.
-        /// A/3.3d wires the delegated-multi-tenant path through
-        /// client_tenant_id = delegado; until then the existing tenant_id =
-        /// owner scope is preserved end-to-end.
+        /// The delegated-multi-tenant path through client_tenant_id = delegado
+        /// is not wired yet; the existing tenant_id = owner scope is preserved
+        /// end-to-end.
         /// </summary>
         Task<BankStatementMeterDenial> ReserveImportAsync(
             BankStatementMeterContext context,

@@ -34,7 +34,7 @@ namespace PririVel.Abstractions.Application
     public interface IBankStatementMeteringPort
     {
         /// <summary>
-        /// File-level parsing is no-op per Step 43: soft billing consent resolves to a full import
+        /// File-level parsing is no-op: soft billing consent resolves to a full import
         /// when <paramref name="meterContext"/> has no plan limits. Plan-target callers use
         /// <see cref="ProbePlanTargetLimitsAsync"/> for bounded pre-flight diagnostics.
         /// </summary>
@@ -65,7 +65,7 @@ namespace PririVel.Abstractions.Application
     }
 
     /// <summary>
-    /// Marker interface for the Step 42 no-op implementation used when no tenant wires
+    /// Marker interface for the no-op implementation used when no tenant wires
     /// real metering. Composition/diagnostics accept this deliberate wrapper without
     /// weakening the general port contract.
     /// </summary>

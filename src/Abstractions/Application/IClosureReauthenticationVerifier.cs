@@ -5,7 +5,7 @@ namespace PririVel.Abstractions.Application;
 
 /// <summary>Verifies step-up authentication for high-risk reconciliation decisions.</summary>
 /// <remarks>
-/// C3 — recent re-auth gate. Verifies a short-lived "recent re-auth token"
+/// Recent re-auth gate. Verifies a short-lived "recent re-auth token"
 /// issued by the backend's `/api/users/re-auth` endpoint, which in turn
 /// requires re-entry of the user's password or TOTP.
 ///

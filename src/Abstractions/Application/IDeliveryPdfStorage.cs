@@ -1,7 +1,7 @@
 namespace PririVel.Abstractions.Application
 {
     /// <summary>
-    /// Durable private PDF artifact storage for invoice delivery (Phase C). The
+    /// Durable private PDF artifact storage for invoice delivery. The
     /// database stores only <c>RelativePath</c> + <c>Sha256</c>; bytes never enter
     /// public Drive. Implementations live in service layers (e.g. Api.FiscalRecords).
     /// </summary>

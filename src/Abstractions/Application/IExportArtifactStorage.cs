@@ -1,10 +1,10 @@
 namespace PririVel.Abstractions.Application
 {
     /// <summary>
-    /// Durable-but-temporary artifact storage for accounting exports (UN-7.3.c).
+    /// Durable-but-temporary artifact storage for accounting exports.
     /// Every export format (Soldipro, Excel, ODS) writes a file under a single
     /// root and references it from the <c>accounting_export</c> ledger. This
-    /// interface is the seam Phase A.1 needed to inject the ledger writer
+    /// interface is the seam needed to inject the ledger writer
     /// into the export workflows without coupling the service layer to a
     /// particular filesystem implementation.
     /// </summary>

@@ -9,7 +9,7 @@ namespace PririVel.Abstractions.Application
     public interface IInvoiceReconciliationCommandService
     {
         /// <summary>
-        /// Saves an allocation. Returns null on success (P0-05 fail-closed).
+        /// Saves an allocation. Returns null on success (fail-closed).
         /// Returns a failure result when the invoice definitive date falls within
         /// a closed/reconciled period. The transport layer maps non-null to HTTP 409.
         /// </summary>
@@ -31,7 +31,7 @@ namespace PririVel.Abstractions.Application
             CancellationToken ct);
 
         /// <summary>
-        /// A2.5 §6.5 — removes one allocation row and syncs movement / invoice summary
+        /// Removes one allocation row and syncs movement / invoice summary
         /// statuses without wiping other allocations on the same movement line.
         /// </summary>
         Task<bool> ClearAllocationAsync(

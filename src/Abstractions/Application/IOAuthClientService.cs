@@ -27,8 +27,8 @@ namespace PririVel.Abstractions.Application
         Task<OAuthClientRecord?> GetCimdClientAsync(string clientId, CancellationToken ct);
 
         /// <summary>
-        /// Persists the outcome of a CIMD probe according to criteria v1
-        /// table 4. The record may be a real OAuth metadata document, a
+        /// Persists the outcome of a CIMD probe.
+        /// The record may be a real OAuth metadata document, a
         /// decode-failure attempt cache, or an explicit miss.
         /// </summary>
         Task<OAuthCimdCacheOutcome> CacheCimdMetadataAsync(

@@ -23,7 +23,7 @@ namespace PririVel.Abstractions.Application
         Task RevokeAsync(string userId, Guid grantId, CancellationToken ct);
 
         /// <summary>
-        /// Client-initiated revocation (5.1 P4). Called by the token controller
+        /// Client-initiated revocation. Called by the token controller
         /// when an OAuth client posts to /oauth/token/revoke with its refresh
         /// token. Idempotent — does nothing if the token is unknown.
         /// </summary>
@@ -39,7 +39,7 @@ namespace PririVel.Abstractions.Application
             string clientId, Guid grantId, CancellationToken ct);
 
         /// <summary>
-        /// C19.b — revokes every non-revoked OAuth grant the user owns,
+        /// Revokes every non-revoked OAuth grant the user owns,
         /// cascading the access + refresh tokens so an account-move flow
         /// (initiated from LibAuth POST /api/account/move, gated by step-up)
         /// kills downstream client credentials in one shot. Idempotent.

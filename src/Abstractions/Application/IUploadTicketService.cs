@@ -3,7 +3,7 @@ using PririVel.Domain.Uploads;
 namespace PririVel.Abstractions.Application
 {
     /// <summary>
-    /// One-time upload ticket service (criteria v1 §7). The implementation
+    /// One-time upload ticket service. The implementation
     /// is single-use, scope-bound, content-addressed; nothing in this
     /// interface persists the plaintext secret.
     ///
@@ -17,7 +17,7 @@ namespace PririVel.Abstractions.Application
     {
         /// <summary>
         /// Mints a ticket. <paramref name="kind"/> must equal
-        /// <see cref="UploadTicketKind.BankStatement"/> in v1; the
+        /// <see cref="UploadTicketKind.BankStatement"/>; the
         /// <c>UploadTicketKindRejected</c> outcome covers the rest.
         /// <paramref name="delegated"/> gates the tenant-isolation check
         /// — false means <paramref name="tenantId"/> MUST equal the user’s
@@ -49,8 +49,7 @@ namespace PririVel.Abstractions.Application
         /// (corrupt secret, unknown prefix, revoked / expired / used).
         /// <see cref="UploadTicketDescription.Status"/> is always
         /// <see cref="UploadTicketState.Claimed"/> on a non-null return —
-        /// the SELECT filters to that status by design (§9.2 of the
-        /// operational checklist).
+        /// the SELECT filters to that status by design.
         /// </summary>
         Task<UploadTicketDescription?> DescribeAsync(
             string secret, CancellationToken ct);

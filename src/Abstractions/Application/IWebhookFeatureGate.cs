@@ -3,7 +3,7 @@ namespace PririVel.Abstractions.Application
     /// <summary>
     /// Application-layer view of webhook feature availability. The default
     /// implementation reads LibAuth’s feature catalog over HTTP; the cached
-    /// state contributed by Phase B-3.1 stays in LibAuth — this port is the
+    /// state stays in LibAuth — this port is the
     /// consumer-side seam.
     /// </summary>
     public interface IWebhookFeatureGate
