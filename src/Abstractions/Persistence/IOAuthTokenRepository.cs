@@ -3,7 +3,7 @@ using PririVel.Domain.OAuth;
 namespace PririVel.Abstractions.Persistence;
 
 /// <summary>
-/// Phase 2B OAuth persistence over the global oauth_* tables.
+/// OAuth persistence over the global oauth_* tables.
 /// Single-use codes + rotating refresh families; cross-tenant by design.
 /// </summary>
 public interface IOAuthTokenRepository

@@ -18,7 +18,7 @@ public interface IPlanCatalogRepository
     Task<PlanWithVersions> GetAsync(Guid planId, CancellationToken ct);
 
     /// <summary>SELECT ... FOR UPDATE on the plan row; every version write
-    /// URA-locks the parent (RDR-108), so two concurrent modals serialize.
+    /// URA-locks the parent, so two concurrent modals serialize.
     /// False when the plan does not exist.</summary>
     Task<bool> LockPlanAsync(Guid planId, CancellationToken ct);
 
@@ -26,8 +26,8 @@ public interface IPlanCatalogRepository
     /// (codes are org invariants, not display data).</summary>
     Task<bool> CodeExistsAsync(PlanAudience audience, string code, CancellationToken ct);
 
-    /// <summary>Creates the plan + its first DRAFT v1 in ONE transaction
-    /// (helper Q29). The service has already validated terms and rejected a
+    /// <summary>Creates the plan + its first DRAFT v1 in ONE transaction.
+    /// The service has already validated terms and rejected a
     /// duplicate Stripe PRODUCT identifier.</summary>
     Task CreatePlanAsync(
         PlanRecord plan,
@@ -76,15 +76,15 @@ public interface IPlanCatalogRepository
         CancellationToken ct);
 
     /// <summary>Hard-deletes a draft version — the abort path when the
-    /// Stripe integration could not be wired (helper Q29: a manually
+    /// Stripe integration could not be wired (a manually
     /// invented price id is never a substitute for a provisioned price).
     /// Drafts are unpinned by construction; false when missing/non-draft.</summary>
     Task<bool> TryDeleteDraftAsync(Guid versionId, CancellationToken ct);
 
     /// <summary>Publishes a draft IF the plan still has audience capacity:
     /// published versions referencing the plan, plus explicit direct
-    /// subscribers of its code, must stay within cap_max (helper roundtable
-    /// Q28). False when the version is not a live draft.</summary>
+    /// subscribers of its code, must stay within cap_max.
+    /// False when the version is not a live draft.</summary>
     Task<bool> TryPublishAsync(Guid versionId, string actorUserId, CancellationToken ct);
 
     /// <summary>Suggestion guard for the Stripe id modal — the partial
@@ -104,14 +104,14 @@ public interface IPlanCatalogRepository
     Task<IReadOnlyDictionary<Guid, int>> CountPinsAsync(Guid planId, CancellationToken ct);
 
     /// <summary>Subscribers with no pin — indeterminate capacity, widens the
-    /// impact preview and blocks eliminate (roundtable homework 6).</summary>
+    /// impact preview and blocks eliminate.</summary>
     Task<int> CountUnpinnedSubscribersAsync(Guid planId, CancellationToken ct);
 
     /// <summary>Explicit MANUAL subscribers of a plan code (tenant_feature
     /// for business clients, its accounting_plan_id column for firms).
     /// `planCode` is the immutable plan key read from the source
     /// `platform_plan_dictionary` SELECT — never a plan-id-derived literal.
-    /// Capacity slice (F4-live); `active = false` rows contribute 0.</summary>
+    /// `active = false` rows contribute 0.</summary>
     Task<int> CountDirectSubscribersAsync(string planCode, CancellationToken ct);
 
     /// <summary>Firm-level direct free-modality subscribers. Capacity pinning
@@ -125,7 +125,7 @@ public interface IPlanCatalogRepository
     /// <summary>Explicit pin write — ONLY the approved-datetime contract
     /// edit and the eliminate re-pointing call this; the reassignment
     /// 3-way choose/revert/upgrade suggestion never writes it in this slice.
-    /// Caller has row-locked the firm (first writer wins, roundtable Q28).</summary>
+    /// Caller has row-locked the firm (first writer wins).</summary>
     Task SetPinAsync(string accountingTenantId, Guid versionId, string actorUserId, CancellationToken ct);
 
     /// <summary>Moves every firm pinned to one version to another (the

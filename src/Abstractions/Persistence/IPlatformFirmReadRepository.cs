@@ -7,7 +7,7 @@ namespace PririVel.Abstractions.Persistence;
 /// list calls aggregate duplicate counts per listed tenant at month
 /// granularity (separate indexed counts, not one multiplied join); an
 /// intra-snapshot race is tolerated for this monitoring surface
-/// (platform-admin roundtable 2026-07-09) and the UI clarifies the state
+/// and the UI clarifies the state
 /// clock is a granted-access SNAPSHOT, not live authorization. Large-total
 /// OFFSET paging does no per-tenant work.</summary>
 public interface IPlatformFirmReadRepository

@@ -3,18 +3,18 @@ using PririVel.Domain.Billing;
 namespace PririVel.Abstractions.Persistence;
 
 /// <summary>
-/// Persistence seam for PAID one-time PROCESSING packages (slice F3 — the
-/// tenant preflight UX decision, RDR-109). Kind-matching model:
+/// Persistence seam for PAID one-time PROCESSING packages (the
+/// tenant preflight UX decision). Kind-matching model:
 /// <list type="bullet">
 ///   <item><description>upload-credit packages have ONE dimension (uploads = quantity) — buying N grants N, consumed 1 per upload.</description></item>
 ///   <item><description>filing-package packages have TWO dimensions (uploads + operations) — ONE grant carries both, consumed together.</description></item>
 /// </list>
 /// All tables are CROSS-TENANT, nullable-tenant-by-grant: platform admin creates
 /// the SKU + grants it to a tenant/user; the tenant preflight reads the ledger
-/// before an upload and consumes when the upload is accepted. Phase 1 is
+/// before an upload and consumes when the upload is accepted. It is
 /// community-only (no admin catalog UI, no purchase). Every write uses an
 /// own-command connection (the closed proven pattern), BEGIN/COMMIT only,
-/// never @-parameters (CLAUDE.md §R7/§R8).
+/// never @-parameters.
 /// </summary>
 public interface IProcessingCreditsRepository
 {

@@ -14,7 +14,7 @@ namespace PririVel.Abstractions.Persistence;
 /// <c>IProcessingCreditOrdersRepository</c>, the operator
 /// <c>TryConsumeAsync</c> the consumption path) — THIS SKU catalog admin
 /// remains a placeholder.
-/// Own-command connections only, BEGIN/COMMIT, never <c>@</c>-params (R7).
+/// Own-command connections only, BEGIN/COMMIT, never <c>@</c>-params.
 /// </summary>
 public interface IProcessingPackageAdminRepository
 {

@@ -7,7 +7,7 @@ namespace PririVel.Abstractions.Persistence;
 /// authoritative evidence log. The table is locked three ways
 /// (surrogate PK, unique replay key, REVOKE where-only UPDATE/DELETE);
 /// nothing here reads the derived invoice materialization — that
-/// assembly belongs to the 3g executor slice behind the pinned
+/// assembly belongs to the executor slice behind the pinned
 /// event→materialization mapping contract.
 /// </summary>
 public interface IReconciliationEnrichmentRepository

@@ -3,11 +3,11 @@ using PririVel.Domain.Billing;
 namespace PririVel.Abstractions.Persistence;
 
 /// <summary>
-/// Per-tenant billing + Stripe link persistence (billing groomed slice, RDR-089 pattern).
+/// Per-tenant billing + Stripe link persistence.
 ///
 /// GetBillingAsync/GetSubscriptionStateAsync are tenant-scoped READS shared by the morning view,
 /// the reporting gate and the upload/reprocess caps. Writes are own-command, so they never pile
-/// into the Dapper parameter-cache pathology (R7).
+/// into the Dapper parameter-cache pathology.
 /// </summary>
 public interface ITenantBillingRepository
 {
@@ -48,11 +48,11 @@ public interface ITenantBillingRepository
         string stripeSubscriptionId, DateTime? currentPeriodEndUtc, CancellationToken ct);
 
     /// <summary>
-    /// Set the single deferred plan change (memory plan-pending-header-design §1):
+    /// Set the single deferred plan change:
     /// mirror the hook identifiers into pending_plan_key / pending_plan_effective_utc.
     /// plan_key / plan_code / active / subscription_plan / plan are NOT touched — an
     /// applied-at-next-renewal client revision MUST cover every visible/gating read
-    /// surface (memory synopsis settled-architecture warning), never partially.
+    /// surface, never partially.
     /// Own-command, BEGIN/COMMIT, tag <c>plan.schedule-pending</c>. False when the
     /// tenant has no <c>business_profiles</c> row (WHERE 0 — nothing recorded locally).
     /// </summary>
@@ -71,8 +71,8 @@ public interface ITenantBillingRepository
     /// mirror the new plan identifier into the bare <c>plan</c> COLUMN
     /// (business_profiles.plan — NEVER its plan_code shape), which is what
     /// the operator plan selector reads. Stays LOCAL with plan_pricing_adjust /
-    /// tenant_pending_plan_clear (no blocking Stripe dependency, RDR-084's
-    /// reasons). own-command, BEGIN/COMMIT, tag <c>plan.assign-local</c>.
+    /// tenant_pending_plan_clear (no blocking Stripe dependency).
+    /// own-command, BEGIN/COMMIT, tag <c>plan.assign-local</c>.
     /// False when the tenant has no business_profiles row (WHERE 0).
     /// </summary>
     Task<bool> UpsertPlanAsync(string tenantId, string planKey, CancellationToken ct);

@@ -4,7 +4,7 @@ namespace PririVel.Abstractions.Persistence;
 
 /// <summary>
 /// Persistence seam for PAID accounting-firm tenant-creation CAPACITY packages
-/// (operational slice Q5 / F3 — the dedicated purchase mechanism the
+/// (the dedicated purchase mechanism the
 /// builder created tenants now CONSUME).
 ///
 /// A separate product from the processing-credit packages: they consume
@@ -15,7 +15,7 @@ namespace PririVel.Abstractions.Persistence;
 /// its sum of active remaining capacity beyond the first-included tenant.
 ///
 /// Mirrors the processing-credit contract faithfully: own-command connections,
-/// BEGIN/COMMIT, never @-parameters (CLAUDE.md R7/R8), conditional UPDATE
+/// BEGIN/COMMIT, never @-parameters, conditional UPDATE
 /// consumption so a concurrent create cannot oversubscribe a grant.
 /// </summary>
 public interface ITenantCreationCreditsRepository

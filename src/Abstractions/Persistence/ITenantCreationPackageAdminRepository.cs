@@ -10,9 +10,9 @@ namespace PririVel.Abstractions.Persistence;
 /// NO-tenant surface, billing's the firm-scoped one. The payment/entitlement
 /// slice was the last placeholder of this product — the admin SKU CRUD, the
 /// cross-tenant grant ledger read and the paid purchase + effective-limit
-/// consumption part are now all real; client.c.3 flips
-/// cfg.ProductEntitlementMode to StripeLedger.
-/// Own-command connections only, BEGIN/COMMIT, never <c>@</c>-params (R7).
+/// consumption part are now all real; cfg.ProductEntitlementMode
+/// flips to StripeLedger.
+/// Own-command connections only, BEGIN/COMMIT, never <c>@</c>-params.
 /// </summary>
 public interface ITenantCreationPackageAdminRepository
 {

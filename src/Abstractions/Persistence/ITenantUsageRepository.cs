@@ -20,7 +20,7 @@ public interface ITenantUsageRepository
     Task IncrementReprocessAsync(string tenantId, string yearMonth, int count, CancellationToken ct);
 
     /// <summary>
-    /// H5 backstop distinct from the billing cap: atomically increment only when the
+    /// Backstop distinct from the billing cap: atomically increment only when the
     /// hard storage-protection ceiling (Upload:HardLimit) would not be exceeded by
     /// <paramref name="count"/>. True = the upload is within backstop; false = reject.
     /// </summary>

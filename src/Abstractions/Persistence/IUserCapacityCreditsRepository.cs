@@ -3,8 +3,8 @@ using PririVel.Domain.Billing;
 namespace PririVel.Abstractions.Persistence;
 
 /// <summary>
-/// Persistence seam for PAID accounting-firm USER CAPACITY packages (slice —
-/// the "accounting firms need more users" product). A separate axis from the
+/// Persistence seam for PAID accounting-firm USER CAPACITY packages
+/// (the "accounting firms need more users" product). A separate axis from the
 /// processing-credit packages (which meter UPLOAD QUANTITY, not user headcount):
 /// this one extends a firm's purchased USER CAPACITY (plan users_min/users_max),
 /// sold against <see cref="UserCapacityConsumptionKind.UsersCreated"/> /
@@ -12,7 +12,7 @@ namespace PririVel.Abstractions.Persistence;
 /// tenant-credit consume engine (<c>IProductEntitlementService.TryGrantPrincipalAsync</c>).
 ///
 /// Cross-tenant, nullable-tenant-by-grant: platform admin defines the SKU + grants
-/// it to a firm. Own-command connections, BEGIN/COMMIT, never @-parameters (§R7/§R8),
+/// it to a firm. Own-command connections, BEGIN/COMMIT, never @-parameters,
 /// conditional UPDATE on the dimension so a concurrent grant cannot oversubscribe.
 /// </summary>
 public interface IUserCapacityCreditsRepository

@@ -10,7 +10,7 @@ namespace PririVel.Abstractions.Persistence;
 /// entitlement adapter slice was the last placeholder of this product and is
 /// now REAL: <c>StripeUserCapacityEntitlementService</c> purchases + consumes
 /// against these packages. Own-command connections only, BEGIN/COMMIT, never
-/// <c>@</c>-params (CLAUDE.md R7).
+/// <c>@</c>-params.
 /// </summary>
 public interface IUserCapacityPackageAdminRepository
 {
