@@ -64,7 +64,7 @@ public class AccountingAssistantActionService
 
     private int TargetCap(AssistantActionType type)
         => type == AssistantActionType.SendDocumentReminder
-            ? Math.Min(_budgets.MaxActionTargets, 10) // never unbounded
+            ? Math.Min(_budgets.MaxActionTargets, AccountingBatchLimits.MaxReminderItems) // never unbounded
             : _budgets.MaxActionTargets;
 
     /// <summary>
@@ -292,19 +292,19 @@ public class AccountingAssistantActionService
 
         // From here on payload is known valid and matching, so its type and client are used
         // instead of anything from the caller.
-        var tags1 = new KeyValuePair<string, object?>("action_type", payload.Type.ToString());
+        var tags = new KeyValuePair<string, object?>("action_type", payload.Type.ToString());
         // Counted as confirmed before the access re-check, so a confirmed action can still end as
         // Unauthorized.
-        AssistantMetrics.ActionConfirmed.Add(1, tags1);
+        AssistantMetrics.ActionConfirmed.Add(1, tags);
 
-        // INVARIANT-SEMI-18: the actor's CURRENT access and capability
+        // The actor's CURRENT access and capability
         // over THIS client is re-checked at confirmation time,
         // independently — signature proves authorship, not standing.
         var access = await _portfolio.GetActiveClientAsync(
             accountingTenantId, payload.Client, actorUserId, CapabilityFor(payload.Type), ct);
         if (access == null)
         {
-            AssistantMetrics.ActionRevalidationFailed.Add(1, tags1);
+            AssistantMetrics.ActionRevalidationFailed.Add(1, tags);
             _logger?.LogWarning(
                 "Assistant action {ActionType} denied at confirmation (access no longer valid) correlation={ActionId}.",
                 payload.Type, payload.ActionId);
@@ -320,36 +320,36 @@ public class AccountingAssistantActionService
                 ? await ExecuteRemindersAsync(accountingTenantId, actorUserId, payload, baseUrl, ct)
                 : await ExecuteReprocessAsync(payload, ct);
 
-            var status2 = Summarize(items);
-            switch (status2)
+            var outcome = Summarize(items);
+            switch (outcome)
             {
                 case AssistantActionStatus.Succeeded:
                 case AssistantActionStatus.PartiallySucceeded:
-                    AssistantMetrics.ActionSucceeded.Add(1, tags1);
+                    AssistantMetrics.ActionSucceeded.Add(1, tags);
                     break;
                 case AssistantActionStatus.Skipped:
                 case AssistantActionStatus.Stale:
-                    AssistantMetrics.ActionSkipped.Add(1, tags1);
+                    AssistantMetrics.ActionSkipped.Add(1, tags);
                     break;
                 default:
-                    AssistantMetrics.ActionFailed.Add(1, tags1);
+                    AssistantMetrics.ActionFailed.Add(1, tags);
                     break;
             }
 
             _logger?.LogInformation(
                 "Assistant action {ActionType} {Outcome} actor={ActorUserId} firm={AccountingTenantId} client={ClientTenantId} correlation={ActionId} items={Succeeded}/{Skipped}/{Failed}",
-                payload.Type, status2, actorUserId, accountingTenantId, payload.Client, payload.ActionId,
+                payload.Type, outcome, actorUserId, accountingTenantId, payload.Client, payload.ActionId,
                 items.Count(i => i.Status == AssistantActionItemStatus.Succeeded),
                 items.Count(i => i.Status == AssistantActionItemStatus.Skipped),
                 items.Count(i => i.Status == AssistantActionItemStatus.Failed));
-            return new AssistantActionExecutionResult(payload.ActionId, payload.Type, status2, items);
+            return new AssistantActionExecutionResult(payload.ActionId, payload.Type, outcome, items);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             _logger?.LogError(ex,
                 "Assistant action {ActionType} failed unexpectedly correlation={ActionId}.",
                 payload.Type, payload.ActionId);
-            AssistantMetrics.ActionFailed.Add(1, tags1);
+            AssistantMetrics.ActionFailed.Add(1, tags);
             return new AssistantActionExecutionResult(
                 payload.ActionId, payload.Type, AssistantActionStatus.Failed,
                 payload.Targets.Select(t => new AssistantActionItemResult(
@@ -367,7 +367,7 @@ public class AccountingAssistantActionService
         && string.Equals(payload.Firm, accountingTenantId, StringComparison.Ordinal);
 
     /// <summary>
-    /// Reminders are SEQUENTIAL by construction (INVARIANT-AUD-32):
+    /// Reminders are SEQUENTIAL by construction:
     /// <see cref="AccountingDocumentRequestReminderService.SendBatchAsync"/>
     /// loads the signed requests and calls the per-request send one at
     /// a time. No fan-out path reaches mail here.

@@ -70,7 +70,7 @@ public sealed class AccountingDocumentRequestReminderService
     }
 
     /// <summary>
-    /// §3.17 batch. Each distinct item runs the SAME single-item core that
+    /// Batch. Each distinct item runs the SAME single-item core that
     /// `SendAsync` uses (authorization → atomic claim → deliver →
     /// release-on-failure), authorized per item against the caller's
     /// `accountingTenantId`. Returns one result per distinct item; a per-item
@@ -90,7 +90,7 @@ public sealed class AccountingDocumentRequestReminderService
             throw new ArgumentException("At least one item is required.", nameof(items));
         }
 
-        if (items.Count > 10)
+        if (items.Count > AccountingBatchLimits.MaxReminderItems)
         {
             throw new ArgumentException(
                 "A reminder batch accepts at most 10 items.",
@@ -308,7 +308,6 @@ public sealed class AccountingDocumentRequestReminderService
             .Where(member => member.Member.Role is TenantUserRole.owner or TenantUserRole.admin or TenantUserRole.manager)
             .Select(member => member.Email)
             .Where(email => !string.IsNullOrWhiteSpace(email))
-            .Select(email => email)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
