@@ -11,7 +11,7 @@ namespace PririVel.Abstractions.Application
     {
         /// <summary>
         /// Crea (idempotente) un mensaje pending cuando la factura se confirma. El ámbito
-        /// de conflicto es global por <c>SourceDocumentId</c> (UN-7.3.b).
+        /// de conflicto es global por <c>SourceDocumentId</c>.
         /// </summary>
         Task<Guid?> MarkInvoiceReadyForAccountingAsync(InvoiceReadyForAccountingRequest request, CancellationToken ct);
 

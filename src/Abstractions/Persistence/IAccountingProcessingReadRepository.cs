@@ -62,7 +62,7 @@ public sealed record AccountingClientAllowanceReadModel(
 
 /// <summary>
 /// Foto de una relacion y su consumo de ingestas en el mes actual para la vista de gestion de firma.
-/// El limite incluye gracias vigentes (P0-2): siguen siendo cupo ya concedido de esa relacion.
+/// El limite incluye gracias vigentes: siguen siendo cupo ya concedido de esa relacion.
 /// </summary>
 public sealed record AccountingRelationshipAllowanceUsage(
     string AccountingRelationshipId,

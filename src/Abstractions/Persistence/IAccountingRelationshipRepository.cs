@@ -15,7 +15,7 @@ public interface IAccountingRelationshipRepository
     Task CreateAsync(AccountingRelationship relationship, CancellationToken ct);
 
     /// <summary>
-    /// P0-7: acceso diferido JIT. La relacion sigue autorizando, pero asigna/reactiva la capacidad
+    /// Acceso diferido JIT. La relacion sigue autorizando, pero asigna/reactiva la capacidad
     /// solicitada solo para el usuario que abre un contexto activo del mismo cliente. No es el
     /// correlativo por usuario descartado para clientes.
     /// </summary>
@@ -78,7 +78,7 @@ public interface IAccountingRelationshipRepository
     /// <summary>
     /// Revoca todas las capacidades de un usuario en la relación y borra las filas de delegación
     /// en la misma transacción. Las marcas consumed_at se eliminan con la fila: un re-grant
-    /// siguiente emite un delegation id nuevo y el usuario puede reclamarlo. El valor P0-1
+    /// siguiente emite un delegation id nuevo y el usuario puede reclamarlo. El valor
     /// (un id, un owner, una vez) se preserva dentro del ciclo de vida de cada delegación.
     /// </summary>
     public Task RevokeUserCapabilityAsync(
@@ -120,8 +120,8 @@ public interface IAccountingRelationshipRepository
     /// <summary>
     /// Relaciones active cuyo tenant cliente tiene algun miembro y ningun mandato active lleva
     /// user_management (huerfanas que nadie puede gobernar via 0067 reparado). El barrido
-    /// global no escribe: la afloracion es por firma (CG2), privada en (tenant firma,
-    /// user_management) y sin ningun endpoint de cliente. Solo operador, GL26.
+    /// global no escribe: la afloracion es por firma, privada en (tenant firma,
+    /// user_management) y sin ningun endpoint de cliente. Solo operador.
     /// </summary>
     public Task<IReadOnlyList<AccountingRelationship>>
         ListActiveOwnerlessClientsMissingUserManagementGrantAsync(CancellationToken ct) =>

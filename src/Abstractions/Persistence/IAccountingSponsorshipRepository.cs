@@ -3,8 +3,8 @@ using PririVel.Domain.Tenancy;
 namespace PririVel.Abstractions.Persistence;
 
 /// <summary>
-/// Apoyo temporal e inmediato (P0-2 / migracion 0069 / GL55): segundo plano independiente del
-/// mandato permanente. Concede un cupo OPERATIVO EXTRA para alta masiva/consultas grandes; J4:
+/// Apoyo temporal e inmediato (migracion 0069): segundo plano independiente del
+/// mandato permanente. Concede un cupo OPERATIVO EXTRA para alta masiva/consultas grandes;
 /// jamas alza la SALUD del cliente (el asistente de regularizacion sigue bloqueado para el
 /// patrocinador). Inmediato a partir de Pendiente marcado activo y tiempo agotado: sin
 /// aceptacion del cliente. El cliente puede RECHAZAR (P0): si queda
@@ -93,9 +93,9 @@ public interface IAccountingSponsorshipRepository
         throw new NotSupportedException($"{GetType().Name} does not implement ExpireStaleForClientAsync.");
 
     /// <summary>
-    /// Apoyos ABIERTOS del cliente para el gate Y capacidades (P0-2 2026-05-04 de las
-    /// capacidades): requested/pending_payer_approval/pending_client_acknowledgement (todavia
-    /// NO effective; el apoyo pendiente de confirmacion se muestra tambien, CG2) con
+    /// Apoyos ABIERTOS del cliente para el gate Y capacidades:
+    /// requested/pending_payer_approval/pending_client_acknowledgement (todavia
+    /// NO effective; el apoyo pendiente de confirmacion se muestra tambien) con
     /// expires_at vigente y proposed_for del mes ACTUAL. El payer_user_id que viaja es el
     /// propietario del borrador visible; activated_by_user_id solo se usa en effective y no
     /// guarda un interlocutor. UI solo pintura; el consumo contable va por el pool global.

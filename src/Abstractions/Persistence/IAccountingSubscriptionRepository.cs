@@ -11,7 +11,7 @@ public interface IAccountingSubscriptionRepository
     Task<AccountingSubscription?> GetAsync(string accountingTenantId, CancellationToken ct);
 
     /// <summary>
-    /// Lookup del webhook (Phase 4): el customer/subscription llegan SOLO en el evento, asi
+    /// Lookup del webhook: el customer/subscription llegan SOLO en el evento, asi
     /// que se resuelven contra el accounting_tenant_id guardado. Solo PK (la UNIQUE de
     /// stripe_customer_id NO cambia el rol de PK: un unique es enforcement, no routing).
     /// </summary>
@@ -56,8 +56,8 @@ public interface IAccountingSubscriptionRepository
     /// <summary>
     /// FOR UPDATE primero (las dos primeras instrucciones: SELECT ... FOR UPDATE + INSERT idempotente
     /// del grant v1) y solo entonces calculo; devuelve false ante redelivery. El
-    /// current_period_end_utc del grant es el del CUERPO del evento (CG2), no el de la fila.
-    /// Version cableada en prod (el INSERT del grant corre ANTES y su ON CONFLICT atrapa la redelivery, GL32).
+    /// current_period_end_utc del grant es el del CUERPO del evento, no el de la fila.
+    /// Version cableada en prod (el INSERT del grant corre ANTES y su ON CONFLICT atrapa la redelivery).
     /// </summary>
     Task<bool> TryRecordGrantAsync(AccountingSubscriptionGrantRequest grant, CancellationToken ct);
 
@@ -87,7 +87,7 @@ public interface IAccountingSubscriptionRepository
     /// estado de la fila (status=active AND post_cancellation_window_open) via CTE en el
     /// mismo UPDATE, sin que la capa de integracion pueda excluirlo; su stripe_event_id
     /// sustituye a la huella del evento de pago arrastrado que tranquiliza el limite 20m de la
-    /// suscripcion 1 (CG6), antes de cancelation-Checkout. Matiz
+    /// suscripcion 1, antes de cancelation-Checkout. Matiz
     /// legal que NO se altera (es Stripe: la huella/genero del cobro). Devuelve false si la
     /// CTE no encuentra una ventana abierta (no corresponde alargar la gracia visual:
     /// no-op sin tocar la huella).

@@ -1,6 +1,6 @@
 namespace PririVel.Abstractions.Persistence;
 
-/// <summary>Abstração do snapshot SQL global do gate §16.6 (mesmos predicados do hotfix inline).</summary>
+/// <summary>Abstração do snapshot SQL global do gate (mesmos predicados do hotfix inline).</summary>
 public interface IBankStatementCutoverGateRepository
 {
     /// <summary>
