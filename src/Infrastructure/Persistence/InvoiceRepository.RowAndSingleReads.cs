@@ -168,7 +168,7 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
     /// Same projection as GetByIdAsync, but without the invoice_payment_references join, so
     /// PaymentReference comes only from document_files.
     /// </summary>
-    public async Task<InvoiceFile?> GetCrossJoinInvoiceFileageByIdAsync(Guid id, string tenantId, CancellationToken ct)
+    public async Task<InvoiceFile?> GetByIdWithoutPaymentReferenceJoinAsync(Guid id, string tenantId, CancellationToken ct)
     {
         var join = BuildInvoiceMatchJoinSql("document_files");
         var sql = """
