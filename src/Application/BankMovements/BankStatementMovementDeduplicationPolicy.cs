@@ -64,7 +64,7 @@ internal static class BankStatementMovementDeduplicationPolicy
             candidates,
             accountKey,
             normalizedReference,
-            HasJsonReference(line.RawJson, line.Description, line.Origin),
+            JsonReference(line.RawJson, line.Description, line.Origin) is not null,
             line.AccountBalance,
             signedAmount.Value,
             effectiveDate.Value,
@@ -237,8 +237,17 @@ internal static class BankStatementMovementDeduplicationPolicy
 
     internal static string ExtractReference(string? rawJson, string? description, string? origin)
     {
+        // With no JSON reference, the normalized description becomes the "reference", so two lines
+        // with equal descriptions and balances count as a reference match. Descriptions over 128
+        // characters are replaced by origin.
+        return JsonReference(rawJson, description, origin)
+            ?? NormalizeToken(description is { Length: <= 128 } ? description : origin);
+    }
+
+    private static string? JsonReference(string? rawJson, string? description, string? origin)
+    {
         // Description and origin only give a reference here if they are themselves a JSON object
-        // with a reference property. Plain text falls through to the fallback below.
+        // with a reference property. Plain text gives none.
         foreach (var source in new[] { rawJson, description, origin })
         {
             if (string.IsNullOrWhiteSpace(NormalizeToken(source)))
@@ -248,10 +257,7 @@ internal static class BankStatementMovementDeduplicationPolicy
                 return jsonReference!;
         }
 
-        // With no JSON reference, the normalized description becomes the "reference", so two lines
-        // with equal descriptions and balances count as a reference match. Descriptions over 128
-        // characters are replaced by origin.
-        return NormalizeToken(description is { Length: <= 128 } ? description : origin);
+        return null;
     }
 
     internal static string NormalizeCurrency(string? raw)
@@ -463,17 +469,6 @@ internal static class BankStatementMovementDeduplicationPolicy
             return 0m;
 
         return decimal.Round((decimal)intersection / unionCount, 4, MidpointRounding.AwayFromZero);
-    }
-
-    private static bool HasJsonReference(string? rawJson, string? description, string? origin)
-    {
-        foreach (var source in new[] { rawJson, description, origin })
-        {
-            if (TryExtractReferenceFromJson(source, out _))
-                return true;
-        }
-
-        return false;
     }
 
     private static bool TryExtractReferenceFromJson(string? rawJson, out string? reference)
