@@ -66,22 +66,13 @@ public sealed class BankMovementReconciliationReadService : IBankMovementReconci
         InvoiceLine? movement = await _movements
             .GetByIdAsync(tenantId.Trim(), userId.Trim(), movementLineId, ct)
             .ConfigureAwait(false);
-        if (movement is null)
-        {
-            return new BankMovementReconciliationReadResult
-            {
-                UsesN2N = true,
-                Movement = null,
-                LegacyMatch = null,
-                Allocations = Array.Empty<BankMovementInvoiceAllocation>()
-            };
-        }
-
-        // Allocations are looked up by tenant and movement only, without the user scope used for
-        // the movement itself.
-        IReadOnlyList<BankMovementInvoiceAllocation> allocations = await _allocations
-            .ListActiveByMovementAsync(tenantId.Trim(), movementLineId, ct)
-            .ConfigureAwait(false);
+        // Allocations are looked up by tenant and movement only, so they are read only once the
+        // user-scoped lookup has found the movement.
+        IReadOnlyList<BankMovementInvoiceAllocation> allocations = movement is null
+            ? Array.Empty<BankMovementInvoiceAllocation>()
+            : await _allocations
+                .ListActiveByMovementAsync(tenantId.Trim(), movementLineId, ct)
+                .ConfigureAwait(false);
         return new BankMovementReconciliationReadResult
         {
             UsesN2N = true,
