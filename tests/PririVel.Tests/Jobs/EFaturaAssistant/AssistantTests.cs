@@ -61,4 +61,17 @@ public sealed class AssistantTests(AppFixture app)
         await Assert.ThrowsAsync<ArgumentException>(() => scope.ServiceProvider.GetRequiredService<AssistantOrchestrator>().AnswerAsync(
             firmId, ownerId, new AssistantRequest(" "), CancellationToken.None));
     }
+
+    [Fact]
+    public async Task AnInvestigationWhoseReadinessStepFailsStillAnswersWithTheOtherSteps()
+    {
+        var scenario = new Scenario(app);
+        var (ownerId, firmId, clientId, _) = await scenario.NewFirmWithClientAsync();
+
+        var answer = await scenario.WithAsync(sp => sp.GetRequiredService<AssistantOrchestrator>().AnswerAsync(firmId, ownerId,
+            new AssistantRequest("Porque é que este cliente não está pronto?", clientId, 2026, 13), CancellationToken.None));
+
+        Assert.Equal((AssistantAnswerKind.ClientInvestigation, true), (answer.AnswerKind, answer.Telemetry.PartialResult));
+        Assert.Contains("source_unavailable:GetBusinessReadiness", answer.MissingInputs);
+    }
 }
