@@ -285,10 +285,11 @@ public sealed partial class InvoiceRepository : IInvoiceRepository, IInvoiceMana
                            FROM document_files
                            WHERE id = @Id
                              AND tenant_id = @TenantId
+                             AND user_id = @UserId
                            LIMIT 1;
                            """;
 
-        object parameters = new { Id = id, TenantId = tenantId };
+        object parameters = new { Id = id, TenantId = tenantId, UserId = userId };
 
         var command = new CommandDefinition(
             sql, parameters, _uow.Transaction,

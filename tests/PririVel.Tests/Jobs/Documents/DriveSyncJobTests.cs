@@ -36,6 +36,8 @@ public sealed class DriveSyncJobTests(AppFixture app)
         Task<DocumentDriveMirrorState?> Mirror(Guid id) => scenario.WithAsync(sp => sp.GetRequiredService<IDocumentDriveMirrorRepository>().GetByDocumentFileIdAsync(tenantId, userId, id, Ct));
         Assert.Equal(InvoiceDriveSyncStatus.MissingInvoiceDate, (await Queue(Guid.Parse(letter.DocumentId!))).Status);
         Assert.Equal(InvoiceDriveSyncStatus.Unauthorized, (await Queue(Guid.NewGuid())).Status);
+        var (otherUserId, _) = await scenario.NewUserAsync();
+        Assert.Equal(InvoiceDriveSyncStatus.Unauthorized, (await scenario.WithAsync(sp => sp.GetRequiredService<IInvoiceDriveSyncService>().QueueAsync(tenantId, otherUserId, documentId, Ct))).Status);
         await scenario.ProcessPendingAsync(tenantId);
         Assert.Equal(InvoiceDriveSyncStatus.Success, (await Queue(documentId)).Status);
         Assert.Equal(InvoiceDriveSyncStatus.AlreadyQueued, (await Queue(documentId)).Status);
