@@ -210,6 +210,12 @@ public sealed class AccountingSponsorshipService
         catch
         {
             _uow.Rollback();
+            // Unless another approval of the proposal holds, the end of the direct subscription
+            // that this approval scheduled is taken back, so the client keeps the service it pays for.
+            if (result.Status == DirectSubscriptionNonRenewalStatus.Scheduled
+                && (await _sponsorships.GetByIdForClientAsync(sponsorshipId, clientTenantId, ct))?.Status
+                    is not (AccountingSponsorshipStatus.Scheduled or AccountingSponsorshipStatus.Active))
+                await _nonRenewal.ResumeAsync(clientTenantId, ct);
             throw;
         }
     }
