@@ -299,8 +299,8 @@ public sealed class BankStatementDuplicateCleanupService : IBankStatementDuplica
         var fromDate = new DateTime(year, month, 1);
         var toDate = fromDate.AddMonths(1);
 
-        // Account id is selected as NULL. When an account filter is given, only lines reconciled
-        // to a transaction with an entry on that account match; unreconciled lines are left out.
+        // Account id is selected as NULL. When an account filter is given, a line matches when its
+        // statement is of that account or it is reconciled to a transaction with an entry on it.
         const string sql = """
                            SELECT
                                l.id AS LineId,
@@ -351,6 +351,11 @@ public sealed class BankStatementDuplicateCleanupService : IBankStatementDuplica
                                    JOIN financial_entries e ON e.financial_transaction_id = t.id
                                    WHERE t.id = l.financial_transaction_id
                                      AND e.financial_account_id = @FinancialAccountId
+                               ) OR i.account_external_ref_hint = (
+                                   SELECT fa.external_ref
+                                   FROM financial_accounts fa
+                                   WHERE fa.id = @FinancialAccountId
+                                     AND fa.tenant_id = l.tenant_id
                                ))
                            ORDER BY COALESCE(l.amount_date, l.mov_date) ASC, l.line_no ASC;
                            """;

@@ -67,6 +67,9 @@ public sealed class DuplicateMovementTests(AppFixture app)
         var cleanup = new BankStatementDuplicateCleanupApplyRequest { TenantId = tenantId, Year = 2026, Month = 3 };
         var dryRun = await scenario.WithAsync(sp => sp.GetRequiredService<IBankStatementDuplicateCleanupService>().ApplyDuplicateCleanupAsync(cleanup, Ct));
         Assert.Equal((false, 1), (dryRun.Persisted, dryRun.Preview.SafeToExclude));
+        var accountDryRun = await scenario.WithAsync(sp => sp.GetRequiredService<IBankStatementDuplicateCleanupService>()
+            .ApplyDuplicateCleanupAsync(new BankStatementDuplicateCleanupApplyRequest { TenantId = tenantId, Year = 2026, Month = 3, FinancialAccountId = account.Id }, Ct));
+        Assert.Equal(1, accountDryRun.Preview.SafeToExclude);
 
         cleanup.DryRun = false;
         cleanup.ExecutedByUserId = ownerId;
