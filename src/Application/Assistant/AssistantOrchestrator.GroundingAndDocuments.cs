@@ -34,15 +34,16 @@ public sealed partial class AssistantOrchestrator
         // a known one only in case is therefore rejected.
         if (RuleCodeShape.Matches(text).Any(m => !knownCodes.Contains(m.Value)))
             return false;
-        // Certainty wording is rejected as soon as any correlation has a strength other than the
-        // two candidate levels.
-        if (answer.Correlations.Any(c => c.Strength is not (AssistantCorrelationStrength.Possible or AssistantCorrelationStrength.Weak))
+        // Certainty wording is rejected when there are correlations and none of them is exact or
+        // strong.
+        if (answer.Correlations.Count > 0
+            && !answer.Correlations.Any(c => c.Strength is AssistantCorrelationStrength.Exact or AssistantCorrelationStrength.Strong)
             && Certainty.IsMatch(normalized))
             return false;
         // The check is done on the normalized text, so "conflit" matches both accented and plural
         // forms of the conflict word.
-        if (answer.Correlations.Any(c => c.Strength == AssistantCorrelationStrength.Conflict)
-            && !normalized.Contains("conflit", StringComparison.Ordinal))
+        if (!answer.Correlations.Any(c => c.Strength == AssistantCorrelationStrength.Conflict)
+            && normalized.Contains("conflit", StringComparison.Ordinal))
             return false;
         var states = answer.Facts.Where(f => f.Key == "readiness.state").Select(f => f.Value).ToList();
         // With no readiness.state fact this check is skipped. It only blocks readiness wording
