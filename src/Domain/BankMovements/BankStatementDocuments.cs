@@ -74,9 +74,9 @@ public sealed class BankStatementLine
     public decimal? AccountBalance { get; set; }
     public string? RawJson { get; set; }
     /// <summary>
-    /// Lines default to ignored for review and pending for processing.
+    /// Lines default to pending review and pending processing.
     /// </summary>
-    public BankStatementLineReviewStatus ReviewStatus { get; set; } = BankStatementLineReviewStatus.ignored;
+    public BankStatementLineReviewStatus ReviewStatus { get; set; } = BankStatementLineReviewStatus.pending_review;
     public BankStatementLineStatus Status { get; set; } = BankStatementLineStatus.pending;
     /// <summary>
     /// A line reads as Unique until deduplication records a match.

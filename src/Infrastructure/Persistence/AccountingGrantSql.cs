@@ -7,7 +7,7 @@ namespace PririVel.Infrastructure.Persistence;
 // or activity differently.
 // `Remaining` is the single definition of a grant's unconsumed balance, shared
 // by the expiry forfeit and the spend model.
-// `g` is the caller's alias for accounting_ingestion_grants and the caller must
+// `g` is the caller's alias for accounting_subscription_grants and the caller must
 // keep that alias too, since `Spendable` references it unqualified.
 internal static class AccountingGrantSql
 {
