@@ -211,7 +211,7 @@ public sealed partial class AssistantOrchestrator
         var state = anyGrounded && grounded ? AssistantEvidenceState.Confirmed : AssistantEvidenceState.Unresolved;
         var insufficient = state == AssistantEvidenceState.Unresolved && facts.Count == 0;
         var investigation = AssistantHumanText.Investigation(
-            outcomes.Select(o => o.Response).SelectMany(r => r?.Sources ?? []).FirstOrDefault(src => src.ClientTenantId is not null)?.Label,
+            sources.FirstOrDefault(src => src.ClientTenantId is not null)?.Label,
             outcomes.Select(o => new AssistantHumanText.InvestigationPart(o.Step.Tool, SectionTitle(o.Step.Tool), o.Unavailable ? null : o.Response)).ToList());
         return new AssistantResponse(
             investigation, AssistantAnswerKind.ClientInvestigation, state, facts, sources, missing, truncated,
